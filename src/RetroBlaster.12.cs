@@ -95,7 +95,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                         for (int i = 0; i < 65536; i = i + 2048)
                         {
                             myport.Write(blank_full_bank, i, 2048);
-                            char idk = myport.ReadChar();
+                            char idk = (char)myport.ReadChar();
                         }
                     }
                     else
@@ -200,7 +200,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                                 System.Array.ConstrainedCopy(blankbyte, 0, blankbuffer, i, 1);
                             }
                             myport.Write(blankbuffer, 0, 2048);
-                            char idk = myport.ReadChar();
+                            char idk = (char)myport.ReadChar();
                         }
                         else
                         {
@@ -208,7 +208,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                             for (int i = 0; i < writeSize; i = i + 2048)
                             {
                                 myport.Write(gameboygame, i, 2048);
-                                char idk = myport.ReadChar();
+                                char idk = (char)myport.ReadChar();
                             }
                         }
                     }
@@ -406,7 +406,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                                 for (int i = 0; i < 65536; i = i + 2048)
                                 {
                                     myport.Write(gameboygame, i, 2048);
-                                    char idk = myport.ReadChar();
+                                    char idk = (char)myport.ReadChar();
                                 }
                             }
                             else
@@ -435,7 +435,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                                 for (int i = 65536; i < 131072; i = i + 2048)
                                 {
                                     myport.Write(gameboygame, i, 2048);
-                                    char idk = myport.ReadChar();
+                                    char idk = (char)myport.ReadChar();
                                 }
                             }
                             else
@@ -463,7 +463,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                                 for (int i = 0; i < 65536; i = i + 2048)
                                 {
                                     myport.Write(gameboygame, i, 2048);
-                                    char idk = myport.ReadChar();
+                                    char idk = (char)myport.ReadChar();
                                 }
                             }
                             else
@@ -786,7 +786,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                         for (z = 0; z < gameboygame.Length; z = z + 512)
                         {
                             myport.Write(gameboygame, z, 512);
-                            char idk = myport.ReadChar();
+                            char idk = (char)myport.ReadChar();
                             progressBar1.BeginInvoke(
             (Action)(() =>
             {

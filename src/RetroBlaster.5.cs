@@ -159,6 +159,8 @@ namespace RetroBlaster2._0._1
                 AppendText("Elapsed Time: " + elapsedtime);
                 myport.Close();
             }
+            isNES = false;
+            busy = false;
         }
 
         /// <summary>

@@ -308,7 +308,14 @@ namespace RetroBlaster2._0._1
 			RetroBlaster.myport.DataBits = 8;
 			RetroBlaster.myport.StopBits = StopBits.One;
 			RetroBlaster.myport.Handshake = Handshake.None;
-			RetroBlaster.myport.ReceivedBytesThreshold = 2048;
+			try
+			{
+				RetroBlaster.myport.ReceivedBytesThreshold = 2048;
+			}
+			catch (NotImplementedException)
+			{
+				// Mono's SerialPort has no such setting; nothing here waits on DataReceived.
+			}
 			RetroBlaster.myport.WriteTimeout = 300000;
 			RetroBlaster.myport.ReadTimeout = 300000;
 			RetroBlaster.myport.DtrEnable = true;

@@ -536,6 +536,7 @@ namespace RetroBlaster2._0._1 {
                     MessageBox.Show("Input boxes cannot be left blank.");
                     // The menu item is unchecked so it again matches the fact that no port was
                     // forced.
+                    forceComport = false;
                     forceCOMToolStripMenuItem.Checked = false;
                     return;
                 }

@@ -1,0 +1,358 @@
+// Stand-in for the programmer (a device), not part of the program: the NES/Famicom commands.
+// The inserted cartridge is an iNES image (16-byte header, PRG, CHR); the mapper comes from its
+// header. The commands are played as the cartridge sees them: writes to CPU addresses (the
+// mapper's registers take them), reads of CPU $8000-$FFFF (PRG through the mapper's banks) and of
+// PPU $0000-$1FFF (CHR through its banks). Banking only as far as serving the right bytes needs.
+namespace ProgrammerStandIn
+{
+    internal partial class Device
+    {
+        // 8 KB PRG banks at $8000, $A000, $C000, $E000 and 1 KB CHR banks at PPU $0000-$1C00.
+        private readonly int[] prg8 = new int[4];
+        private readonly int[] chr1 = new int[8];
+        // Mapper registers: MMC1 control, CHR 0, CHR 1, PRG and its shift register; MMC3 bank
+        // select and R0-R7; MMC2/MMC4 PRG, CHR FD/FE 0 and 1 and the two latches; one latch for
+        // the discrete boards.
+        private int mmc1Control = 0x0C, mmc1Chr0, mmc1Chr1, mmc1Prg, mmc1Shift, mmc1Count;
+        private int mmc3Select;
+        private readonly int[] mmc3 = { 0, 2, 4, 5, 6, 7, 0, 1 };
+        private int mmc2Prg, mmc2Fd0, mmc2Fe0, mmc2Fd1, mmc2Fe1;
+        private bool mmc2Latch0Fe = true, mmc2Latch1Fe = true;
+        private int latch;
+
+        private int NesMapper => cart.Length >= 16 ? (cart[6] >> 4) | (cart[7] & 0xF0) : 0;
+        private int PrgSize => cart.Length >= 16 ? cart[4] * 16384 : 0;
+        private int ChrSize => cart.Length >= 16 ? cart[5] * 8192 : 0;
+
+        private void AddNes()
+        {
+            NesMap();
+            // The setups ready the programmer's lines; the mapper keeps its state.
+            On("setupNES", () => { });
+            On("setup_MMC1", () => { });
+            On("setup_MMC3", () => { });
+            // address, value: one CPU write.
+            On("writeBankNES", () =>
+            {
+                int address = ReadNumber();
+                CpuWrite(address, ReadNumber());
+            });
+            // offset from $8000: a block of CPU $8000+offset.
+            On("dumpNROM_PRG", () => SendCpu(0x8000 + ReadNumber(), BlockSize));
+            On("dumpCamerica", () => SendCpu(0x8000 + ReadNumber(), BlockSize));
+            // offset from $8000, bank, and on the Mini the CPU address the bank is written at.
+            On("dumpUxROM", () =>
+            {
+                int offset = ReadNumber();
+                int bank = ReadNumber();
+                CpuWrite(mini ? ReadNumber() : 0x8000, bank);
+                SendCpu(0x8000 + offset, BlockSize);
+            });
+            // PPU offset, bank, and on the Mini the CPU address the bank is written at.
+            On("dumpCNROM_CHR", () =>
+            {
+                int offset = ReadNumber();
+                int bank = ReadNumber();
+                CpuWrite(mini ? ReadNumber() : 0x8000, bank);
+                SendPpu(offset, BlockSize);
+            });
+            // offset in the 8 KB bank, bank: R6 takes the bank, read at $8000.
+            On("dumpMMC3_PRG", () =>
+            {
+                int offset = ReadNumber();
+                int bank = ReadNumber();
+                CpuWrite(0x8000, 6);
+                CpuWrite(0x8001, bank);
+                SendCpu(0x8000 + offset, BlockSize);
+            });
+            // offset in 4 KB, 1 KB bank number (even): R0 and R1 take bank and bank+2, read at
+            // PPU $0000.
+            On("dumpMMC3_CHR", () =>
+            {
+                int offset = ReadNumber();
+                int bank = ReadNumber();
+                CpuWrite(0x8000, 0);
+                CpuWrite(0x8001, bank);
+                CpuWrite(0x8000, 1);
+                CpuWrite(0x8001, bank + 2);
+                SendPpu(offset, BlockSize);
+            });
+            // PPU address, and on the Mini the end address: 512 bytes of CHR on both models.
+            On("readBankNES", () =>
+            {
+                int address = ReadNumber();
+                SendPpu(address, mini ? ReadNumber() - address : 512);
+            });
+            // PPU address: one read (it moves the MMC2/MMC4 latches), no reply.
+            On("genericReadNES", () => PpuRead(ReadNumber()));
+            // offset from $8000, 16 KB page: mapper 30 takes the page, read at $8000.
+            On("readmap30", () =>
+            {
+                int offset = ReadNumber();
+                CpuWrite(0xC000, ReadNumber());
+                SendCpu(0x8000 + offset, BlockSize);
+            });
+        }
+
+        private void SendCpu(int address, int count)
+        {
+            byte[] data = new byte[count];
+            for (int i = 0; i < count; i++)
+            {
+                data[i] = CpuRead(address + i);
+            }
+            Send(data, 0, count);
+        }
+
+        private void SendPpu(int address, int count)
+        {
+            byte[] data = new byte[count];
+            for (int i = 0; i < count; i++)
+            {
+                data[i] = PpuRead(address + i);
+            }
+            Send(data, 0, count);
+        }
+
+        private byte CpuRead(int address)
+        {
+            if (address >= 0x8000 && address <= 0xFFFF && PrgSize > 0)
+            {
+                int bank = Wrap(prg8[(address - 0x8000) >> 13], PrgSize / 8192);
+                return cart[16 + bank * 8192 + (address & 0x1FFF)];
+            }
+            if (address >= 0x6000 && address < 0x8000 && address - 0x6000 < save.Length)
+            {
+                return save[address - 0x6000];
+            }
+            return 0xFF;
+        }
+
+        private byte PpuRead(int address)
+        {
+            address &= 0x1FFF;
+            byte value = 0xFF;
+            if (ChrSize > 0)
+            {
+                int bank = Wrap(chr1[address >> 10], ChrSize / 1024);
+                value = cart[16 + PrgSize + bank * 1024 + (address & 0x3FF)];
+            }
+            // MMC2/MMC4: reading $0FD8/$0FE8 (and $1FD8-$1FDF/$1FE8-$1FEF) flips a latch.
+            if ((address & 0x0FF0) == 0x0FD0 || (address & 0x0FF0) == 0x0FE0)
+            {
+                bool fe = (address & 0x0FF0) == 0x0FE0;
+                if (address < 0x1000 && (address & 0x0F) == 8)
+                {
+                    mmc2Latch0Fe = fe;
+                }
+                else if (address >= 0x1000 && (address & 0x0F) >= 8)
+                {
+                    mmc2Latch1Fe = fe;
+                }
+                NesMap();
+            }
+            return value;
+        }
+
+        private static int Wrap(int bank, int count) => count <= 0 ? 0 : ((bank % count) + count) % count;
+
+        /// <summary>A CPU write: the mapper's registers at $8000-$FFFF take it.</summary>
+        private void CpuWrite(int address, int value)
+        {
+            value &= 0xFF;
+            if (address >= 0x6000 && address < 0x8000)
+            {
+                return;
+            }
+            if (address < 0x8000 || address > 0xFFFF)
+            {
+                return;
+            }
+            switch (NesMapper)
+            {
+                case 1:
+                    if ((value & 0x80) != 0)
+                    {
+                        mmc1Shift = 0;
+                        mmc1Count = 0;
+                        mmc1Control |= 0x0C;
+                        break;
+                    }
+                    mmc1Shift |= (value & 1) << mmc1Count;
+                    if (++mmc1Count == 5)
+                    {
+                        switch ((address >> 13) & 3)
+                        {
+                            case 0: mmc1Control = mmc1Shift; break;
+                            case 1: mmc1Chr0 = mmc1Shift; break;
+                            case 2: mmc1Chr1 = mmc1Shift; break;
+                            default: mmc1Prg = mmc1Shift; break;
+                        }
+                        mmc1Shift = 0;
+                        mmc1Count = 0;
+                    }
+                    break;
+                case 4:
+                case 206:
+                    if (address < 0xA000)
+                    {
+                        if ((address & 1) == 0)
+                        {
+                            mmc3Select = value;
+                        }
+                        else
+                        {
+                            mmc3[mmc3Select & 7] = value;
+                        }
+                    }
+                    break;
+                case 9:
+                case 10:
+                    switch (address & 0xF000)
+                    {
+                        case 0xA000: mmc2Prg = value & 0x0F; break;
+                        case 0xB000: mmc2Fd0 = value & 0x1F; break;
+                        case 0xC000: mmc2Fe0 = value & 0x1F; break;
+                        case 0xD000: mmc2Fd1 = value & 0x1F; break;
+                        case 0xE000: mmc2Fe1 = value & 0x1F; break;
+                    }
+                    break;
+                case 71:
+                    // $8000-$BFFF is the Fire Hawk mirroring register; the bank is at $C000-$FFFF.
+                    if (address >= 0xC000)
+                    {
+                        latch = value;
+                    }
+                    break;
+                default:
+                    latch = value;
+                    break;
+            }
+            NesMap();
+        }
+
+        private void Prg16(int slot, int bank)
+        {
+            prg8[slot * 2] = bank * 2;
+            prg8[slot * 2 + 1] = bank * 2 + 1;
+        }
+
+        private void Prg32(int bank)
+        {
+            Prg16(0, bank * 2);
+            Prg16(1, bank * 2 + 1);
+        }
+
+        private void Chr4(int slot, int bank)
+        {
+            for (int i = 0; i < 4; i++)
+            {
+                chr1[slot * 4 + i] = bank * 4 + i;
+            }
+        }
+
+        private void Chr8(int bank)
+        {
+            Chr4(0, bank * 2);
+            Chr4(1, bank * 2 + 1);
+        }
+
+        /// <summary>Sets the PRG and CHR banks from the mapper's registers.</summary>
+        private void NesMap()
+        {
+            int last16 = PrgSize / 16384 - 1;
+            int last8 = PrgSize / 8192 - 1;
+            Prg32(0);
+            Chr8(0);
+            switch (NesMapper)
+            {
+                case 1:
+                    int outer = PrgSize > 262144 ? mmc1Chr0 & 0x10 : 0;
+                    int bank = mmc1Prg & 0x0F;
+                    switch ((mmc1Control >> 2) & 3)
+                    {
+                        case 0:
+                        case 1:
+                            Prg32((bank | outer) >> 1);
+                            break;
+                        case 2:
+                            Prg16(0, outer);
+                            Prg16(1, bank | outer);
+                            break;
+                        default:
+                            Prg16(0, bank | outer);
+                            Prg16(1, 0x0F | outer);
+                            break;
+                    }
+                    if ((mmc1Control & 0x10) != 0)
+                    {
+                        Chr4(0, mmc1Chr0);
+                        Chr4(1, mmc1Chr1);
+                    }
+                    else
+                    {
+                        Chr8(mmc1Chr0 >> 1);
+                    }
+                    break;
+                case 2:
+                case 30:
+                case 71:
+                    Prg16(0, NesMapper == 30 ? latch & 0x1F : latch);
+                    Prg16(1, last16);
+                    if (NesMapper == 30)
+                    {
+                        Chr8((latch >> 5) & 3);
+                    }
+                    break;
+                case 3:
+                    Chr8(latch);
+                    break;
+                case 4:
+                case 206:
+                    bool prgMode = NesMapper == 4 && (mmc3Select & 0x40) != 0;
+                    int chrHigh = NesMapper == 4 && (mmc3Select & 0x80) != 0 ? 4 : 0;
+                    prg8[0] = prgMode ? last8 - 1 : mmc3[6];
+                    prg8[1] = mmc3[7];
+                    prg8[2] = prgMode ? mmc3[6] : last8 - 1;
+                    prg8[3] = last8;
+                    chr1[chrHigh] = mmc3[0] & 0xFE;
+                    chr1[chrHigh + 1] = mmc3[0] | 1;
+                    chr1[chrHigh + 2] = mmc3[1] & 0xFE;
+                    chr1[chrHigh + 3] = mmc3[1] | 1;
+                    for (int i = 0; i < 4; i++)
+                    {
+                        chr1[(4 - chrHigh) + i] = mmc3[2 + i];
+                    }
+                    break;
+                case 7:
+                    Prg32(latch & 0x0F);
+                    break;
+                case 9:
+                    prg8[0] = mmc2Prg;
+                    prg8[1] = last8 - 2;
+                    prg8[2] = last8 - 1;
+                    prg8[3] = last8;
+                    Chr4(0, mmc2Latch0Fe ? mmc2Fe0 : mmc2Fd0);
+                    Chr4(1, mmc2Latch1Fe ? mmc2Fe1 : mmc2Fd1);
+                    break;
+                case 10:
+                    Prg16(0, mmc2Prg);
+                    Prg16(1, last16);
+                    Chr4(0, mmc2Latch0Fe ? mmc2Fe0 : mmc2Fd0);
+                    Chr4(1, mmc2Latch1Fe ? mmc2Fe1 : mmc2Fd1);
+                    break;
+                case 11:
+                    Prg32(latch & 3);
+                    Chr8(latch >> 4);
+                    break;
+                case 34:
+                    Prg32(latch);
+                    break;
+                case 66:
+                    Prg32((latch >> 4) & 3);
+                    Chr8(latch & 3);
+                    break;
+            }
+        }
+    }
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Windows.Forms;
+using Xunit;
+
+namespace RetroBlaster.Tests
+{
+    public class ConnectionTests
+    {
+        [Theory]
+        [InlineData("mini", true, "Mini")]
+        [InlineData("2.0", false, "2.0")]
+        public void CheckVersionFindsTheProgrammerAndTellsItsModel(string model, bool mini, string named)
+        {
+            using (new StandIn(model))
+            using (var form = FormAccess.New())
+            using (var dialogs = new Dialogs())
+            {
+                form.Call("checkVersionToolStripMenuItem_Click", null, EventArgs.Empty);
+                // The update check that follows has no server to reach here.
+                for (int i = 0; i < 100 && dialogs.Shown.Count < 2; i++)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(50);
+                }
+                Assert.Equal("Unable to reach server to check for updates.", dialogs.Shown[1]);
+                Assert.Equal(StandIn.Port, form.Get<string>("isConnected"));
+                Assert.Equal(mini, form.Get<bool>("isMini"));
+                Assert.Contains(named, dialogs.Shown[0]);
+                Assert.Contains("2.2.7", dialogs.Shown[0]);
+                Assert.False(form.Get<bool>("busy"));
+            }
+        }
+
+        [Theory]
+        [InlineData(StandIn.Port, true, StandIn.Port + " is assigned!")]
+        [InlineData("/dev/nosuchport", false, "This port doesn't seem to be available! Check your 'Device Manager' for available COM ports.")]
+        [InlineData("", false, "Input boxes cannot be left blank.")]
+        public void ForceComKeepsOnlyAListedPort(string answer, bool kept, string message)
+        {
+            using (new StandIn("mini"))
+            using (var form = FormAccess.New())
+            using (var dialogs = new Dialogs(answer))
+            {
+                ToolStripMenuItem item = form.Get<ToolStripMenuItem>("forceCOMToolStripMenuItem");
+                item.PerformClick();
+                Assert.Equal(new[] { message }, dialogs.Shown);
+                Assert.Equal(kept, item.Checked);
+                Assert.Equal(kept, form.Get<bool>("forceComport"));
+                if (kept)
+                {
+                    Assert.Equal(StandIn.Port, form.Call("AutodetectRetroBlaster"));
+                }
+            }
+        }
+
+        [Fact]
+        public void WithNoProgrammerAButtonReportsTheFailedConnection()
+        {
+            using (var form = FormAccess.New())
+            {
+                form.Call("dumpROM_SNES_Click", null, EventArgs.Empty);
+                Assert.StartsWith("Failed to connect to RetroBlaster.", form.Status());
+                Assert.False(form.Get<bool>("busy"));
+            }
+        }
+    }
+}
