@@ -48,6 +48,7 @@ namespace ProgrammerStandIn
                 ? "RetroBlaster Mini - Firmware version 1.10\r\n"
                 : "RetroBlaster 2.0 - Firmware version 2.20\r\n"));
             AddNes();
+            AddNesWrite();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>
