@@ -188,6 +188,10 @@ namespace RetroBlaster2._0._1
                         myport.Write(dumpCNROM_CHR, 0, 1);
                         myport.Write(incoming.ToString() + "n");
                         myport.Write(Bank.ToString() + "n");
+                        if (isMini == true)
+                        {
+                            myport.Write("32768n");
+                        }
 
                         int workingBuffSize = bufferSize;
 

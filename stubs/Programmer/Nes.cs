@@ -65,16 +65,16 @@ namespace ProgrammerStandIn
                 CpuWrite(0x8001, bank);
                 SendCpu(0x8000 + offset, BlockSize);
             });
-            // offset in 4 KB, 1 KB bank number (even): R0 and R1 take bank and bank+2, read at
-            // PPU $0000.
+            // offset in 4 KB, bank in 2 KB units (the callers step it by 2 per 4 KB): R0 and R1
+            // take the two 2 KB halves, read at PPU $0000.
             On("dumpMMC3_CHR", () =>
             {
                 int offset = ReadNumber();
                 int bank = ReadNumber();
                 CpuWrite(0x8000, 0);
-                CpuWrite(0x8001, bank);
+                CpuWrite(0x8001, bank * 2);
                 CpuWrite(0x8000, 1);
-                CpuWrite(0x8001, bank + 2);
+                CpuWrite(0x8001, bank * 2 + 2);
                 SendPpu(offset, BlockSize);
             });
             // PPU address, and on the Mini the end address: 512 bytes of CHR on both models.
