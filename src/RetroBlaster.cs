@@ -42,8 +42,7 @@ namespace RetroBlaster2._0._1
             }
 
             // On cancel the port is closed here, but the script is still parsed below. A parse
-            // error then shows its message box and returns early, skipping the isNES/busy reset at
-            // the end.
+            // error then shows its message box and ends the job with the flags cleared.
             if (dlgResult != DialogResult.OK)
             {
                 userCancelled = true;
@@ -60,6 +59,9 @@ namespace RetroBlaster2._0._1
             catch (Exception ex)
             {
                 MessageBox.Show("Script error:\n\n" + ex.Message);
+                isNES = false;
+                busy = false;
+                myport.Close();
                 return;
             }
 

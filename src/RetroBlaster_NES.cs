@@ -55,10 +55,10 @@ namespace RetroBlaster2._0._1
 
             List<BankScriptEngine.ScriptInstruction> scriptProgram;
 
-            // A parse error returns before the busy and isNES flags are cleared at the end.
+            // A parse error ends the job here, with the flags cleared and the port closed.
             try { scriptProgram = BankScriptEngine.Parse(cfg.MapperScript); }
 
-            catch (Exception ex) { MessageBox.Show("Script error:\n\n" + ex.Message); return; }
+            catch (Exception ex) { MessageBox.Show("Script error:\n\n" + ex.Message); isNES = false; busy = false; RetroBlaster.myport.Close(); return; }
 
             if (!cancelled)
             {

@@ -219,6 +219,27 @@ namespace RetroBlaster.Tests
             }
         }
 
+        [Fact]
+        public void CustomWithAScriptErrorSaysSoAndEndsTheJob()
+        {
+            using (new StandIn("2.0", Image(1, 32, 8)))
+            using (var form = FormAccess.New())
+            using (new ConfigAnswer(32, 8, 16, 4, 1, "PRG:\nBOGUS $8000 0x00\n"))
+            using (var dialogs = new Dialogs())
+            {
+                form.Connect();
+                form.Set("busy", true);
+                form.Set("mapperSelected", 9999);
+                form.Set("isNES", true);
+                form.Work("dumpRomBackground_DoWork");
+                Assert.StartsWith("Script error:", dialogs.Shown.Single());
+                Assert.Contains("Line 2:", dialogs.Shown.Single());
+                Assert.False(form.Get<SerialPort>("myport").IsOpen);
+                Assert.False(form.Get<bool>("busy"));
+                Assert.False(form.Get<bool>("isNES"));
+            }
+        }
+
         /// <summary>Answers the Custom dump's NesDumpConfigDialog through its controls.</summary>
         private sealed class ConfigAnswer : IDisposable
         {
