@@ -22,6 +22,26 @@ namespace RetroBlaster2._0._1
         }
 
         /// <summary>
+        /// Reports a finished dump: a file of another length than expected is a failed dump. The
+        /// elapsed time follows, and the sound plays after a good dump when the box is unchecked.
+        /// </summary>
+        private void NES_DumpReport(long expectedLength, Stopwatch watch)
+        {
+            AppendText(Environment.NewLine);
+            bool good = new FileInfo(filePath).Length == expectedLength;
+            AppendText(good ? "Dump of '" + fileName + "' completed successfully!" : "Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
+            watch.Stop();
+            TimeSpan ts = watch.Elapsed;
+            AppendText(Environment.NewLine);
+            AppendText("Elapsed Time: " + String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10));
+            if (good && playsound.Checked == false)
+            {
+                playSimpleSound();
+            }
+        }
+
+
+        /// <summary>
         /// Dumps an MMC1 board: PRG in 16 KB banks read at $8000, then CHR in 8 KB banks read at
         /// PPU $0000. 512 KB boards take the 256 KB half from bit 4 of CHR bank 0.
         /// </summary>
@@ -175,32 +195,8 @@ namespace RetroBlaster2._0._1
 
                 Thread.Sleep(3000);
 
-                if (new FileInfo(filePath).Length != (prgfileSize + chrfileSize + 16))
-                {
-                    AppendText(Environment.NewLine);
-                    AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
-                    mywatch.Stop();
-                    TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
-                    AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
-                    myport.Close();
-                }
-                else
-                {
-                    AppendText(Environment.NewLine);
-                    AppendText("Dump of '" + fileName + "' completed successfully!");
-                    mywatch.Stop();
-                    TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
-                    AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
-                    myport.Close();
-                    if (playsound.Checked == false)
-                    {
-                        playSimpleSound();
-                    }
-                }
+                NES_DumpReport(prgfileSize + chrfileSize + 16, mywatch);
+                myport.Close();
             }
             else
             {
@@ -277,32 +273,8 @@ namespace RetroBlaster2._0._1
 
             Thread.Sleep(3000);
 
-            if (new FileInfo(filePath).Length != sramSize)
-            {
-                AppendText(Environment.NewLine);
-                AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
-                sw.Stop();
-                TimeSpan ts = sw.Elapsed;
-                string elapsedtime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
-                AppendText(Environment.NewLine);
-                AppendText("Elapsed Time: " + elapsedtime);
-                myport.Close();
-            }
-            else
-            {
-                AppendText(Environment.NewLine);
-                AppendText("Dump of '" + fileName + "' completed successfully!");
-                sw.Stop();
-                TimeSpan ts = sw.Elapsed;
-                string elapsedtime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
-                AppendText(Environment.NewLine);
-                AppendText("Elapsed Time: " + elapsedtime);
-                myport.Close();
-                if (playsound.Checked == false)
-                {
-                    playSimpleSound();
-                }
-            }
+            NES_DumpReport(sramSize, sw);
+            myport.Close();
             isNES = false;
             busy = false;
         }
@@ -427,30 +399,7 @@ namespace RetroBlaster2._0._1
 
                 Thread.Sleep(3000);
 
-                if (new FileInfo(filePath).Length != (prgfileSize + 16))
-                {
-                    AppendText(Environment.NewLine);
-                    AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
-                    mywatch.Stop();
-                    TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
-                    AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
-                }
-                else
-                {
-                    AppendText(Environment.NewLine);
-                    AppendText("Dump of '" + fileName + "' completed successfully!");
-                    mywatch.Stop();
-                    TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
-                    AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
-                    if (playsound.Checked == false)
-                    {
-                        playSimpleSound();
-                    }
-                }
+                NES_DumpReport(prgfileSize + 16, mywatch);
             }
             myport.Close();
             isNES = false;
@@ -592,30 +541,7 @@ namespace RetroBlaster2._0._1
 
                 Thread.Sleep(3000);
 
-                if (new FileInfo(filePath).Length != (prgfileSize + chrfileSize + 16))
-                {
-                    AppendText(Environment.NewLine);
-                    AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
-                    mywatch.Stop();
-                    TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
-                    AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
-                }
-                else
-                {
-                    AppendText(Environment.NewLine);
-                    AppendText("Dump of '" + fileName + "' completed successfully!");
-                    mywatch.Stop();
-                    TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
-                    AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
-                    if (playsound.Checked == false)
-                    {
-                        playSimpleSound();
-                    }
-                }
+                NES_DumpReport(prgfileSize + chrfileSize + 16, mywatch);
             }
             myport.Close();
             isNES = false;
@@ -721,30 +647,7 @@ namespace RetroBlaster2._0._1
 
                 Thread.Sleep(3000);
 
-                if (new FileInfo(filePath).Length != (prgfileSize + 16))
-                {
-                    AppendText(Environment.NewLine);
-                    AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
-                    mywatch.Stop();
-                    TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
-                    AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
-                }
-                else
-                {
-                    AppendText(Environment.NewLine);
-                    AppendText("Dump of '" + fileName + "' completed successfully!");
-                    mywatch.Stop();
-                    TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
-                    AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
-                    if (playsound.Checked == false)
-                    {
-                        playSimpleSound();
-                    }
-                }
+                NES_DumpReport(prgfileSize + 16, mywatch);
             }
             myport.Close();
             isNES = false;
