@@ -143,7 +143,7 @@ namespace RetroBlaster2._0._1
     }
 
     /// <summary>
-    /// Dumps a VRC7 board: program data in 16 KiB banks, then graphics data in 8 KiB groups of
+    /// Dumps a VRC7 board: program data in 8 KiB banks, then graphics data in 8 KiB groups of
     /// eight 1 KiB banks. Sizes come from the detected game or from three prompts.
     /// </summary>
     private void NES_VRC7_dump(bool enable)
@@ -224,16 +224,16 @@ namespace RetroBlaster2._0._1
         RetroBlaster.myport.Write(this.setupNES, 0, 1);
         int length3;
         int fullFile1;
-        for (fullFile1 = 0; fullFile1 < length1; fullFile1 += 16384)
+        for (fullFile1 = 0; fullFile1 < length1; fullFile1 += 8192)
         {
           RetroBlaster.myport.Write(this.writeBankNES, 0, 1);
-          // Selects the 16 KiB program bank through the register at 32768 (0x8000), then reads the
+          // Selects the 8 KiB program bank through the register at 32768 (0x8000), then reads the
           // whole bank.
           RetroBlaster.myport.Write(Convert.ToString(32768) + "n");
           RetroBlaster.myport.Write(Convert.ToString(num10) + "n");
           RetroBlaster.myport.Write(this.setupNES, 0, 1);
           num9 = 0;
-          while (num9 < 16384)
+          while (num9 < 8192)
           {
             RetroBlaster.myport.Write(this.dumpCamerica, 0, 1);
             RetroBlaster.myport.Write(Convert.ToString(num9) + "n");
@@ -384,8 +384,9 @@ namespace RetroBlaster2._0._1
     }
 
     /// <summary>
-    /// Dumps a VRC6 board. It matches the VRC7 routine, except that graphics are read in 4 KiB
-    /// groups of four banks, or 8 KiB groups of eight when the board has no battery RAM.
+    /// Dumps a VRC6 board. It matches the VRC7 routine, except that program data is in 16 KiB
+    /// banks and graphics are read in 4 KiB groups of four banks, or 8 KiB groups of eight when
+    /// the board has no battery RAM.
     /// </summary>
     private void NES_VRC6_dump(bool enable)
     {
@@ -526,10 +527,6 @@ namespace RetroBlaster2._0._1
             RetroBlaster.myport.Write(this.writeBankNES, 0, 1);
             RetroBlaster.myport.Write(Convert.ToString(53251) + "n");
             RetroBlaster.myport.Write(Convert.ToString(num10 + 3) + "n");
-            // This trailing command ends both branches. In the RAM branch nothing follows it
-            // before readBankNES, while in the other branch the block below supplies its address
-            // and value.
-            RetroBlaster.myport.Write(this.writeBankNES, 0, 1);
           }
           if (isMini)
           {

@@ -12,7 +12,12 @@ namespace ProgrammerStandIn
         private readonly int[] chr1 = new int[8];
         // Mapper registers: MMC1 control, CHR 0, CHR 1, PRG and its shift register; MMC3 bank
         // select and R0-R7; MMC2/MMC4 PRG, CHR FD/FE 0 and 1 and the two latches; one latch for
-        // the discrete boards.
+        // the discrete boards. The other ROM-banking boards (VRC2/4/6/7, FME-7, Namco 163, MMC5,
+        // Nanjing, 470): their PRG and CHR bank registers, FME-7's command and an outer bank (MMC5's
+        // upper CHR bits, 470's 256 KB bank).
+        private readonly int[] prgReg = new int[4];
+        private readonly int[] chrReg = new int[8];
+        private int fme7Command, outerBank;
         private int mmc1Control = 0x0C, mmc1Chr0, mmc1Chr1, mmc1Prg, mmc1Shift, mmc1Count;
         private int mmc3Select;
         private readonly int[] mmc3 = { 0, 2, 4, 5, 6, 7, 0, 1 };
@@ -20,7 +25,8 @@ namespace ProgrammerStandIn
         private bool mmc2Latch0Fe = true, mmc2Latch1Fe = true;
         private int latch;
 
-        private int NesMapper => cart.Length >= 16 ? (cart[6] >> 4) | (cart[7] & 0xF0) : 0;
+        // NES 2.0 headers (byte 7 bits 2-3 = 10) carry mapper bits 8-11 in byte 8.
+        private int NesMapper => cart.Length >= 16 ? (cart[6] >> 4) | (cart[7] & 0xF0) | ((cart[7] & 0x0C) == 0x08 ? (cart[8] & 0x0F) << 8 : 0) : 0;
         private int PrgSize => cart.Length >= 16 ? cart[4] * 16384 : 0;
         private int ChrSize => cart.Length >= 16 ? cart[5] * 8192 : 0;
 
@@ -160,6 +166,39 @@ namespace ProgrammerStandIn
         private void CpuWrite(int address, int value)
         {
             value &= 0xFF;
+            // $5000-$5FFF: MMC5's PRG ($5114-$5117), CHR ($5120-$5127) and upper CHR ($5130)
+            // registers, Nanjing's PRG low ($5000) and high ($5200) bits, 470's outer bank.
+            if (address >= 0x5000 && address < 0x6000)
+            {
+                switch (NesMapper)
+                {
+                    case 5:
+                        if (address >= 0x5114 && address <= 0x5117)
+                        {
+                            prgReg[address - 0x5114] = value;
+                        }
+                        else if (address >= 0x5120 && address <= 0x5127)
+                        {
+                            chrReg[address - 0x5120] = value;
+                        }
+                        else if (address == 0x5130)
+                        {
+                            outerBank = value & 3;
+                        }
+                        break;
+                    case 163:
+                        if ((address & 0x0300) == 0x0000 || (address & 0x0300) == 0x0200)
+                        {
+                            prgReg[(address >> 9) & 1] = value;
+                        }
+                        break;
+                    case 470:
+                        outerBank = value;
+                        break;
+                }
+                NesMap();
+                return;
+            }
             if (address >= 0x6000 && address < 0x8000)
             {
                 return;
@@ -217,6 +256,89 @@ namespace ProgrammerStandIn
                         case 0xE000: mmc2Fe1 = value & 0x1F; break;
                     }
                     break;
+                case 19:
+                    // Namco 163: $8000-$BFFF CHR 0-7 a 2 KB step apart, $E000/$E800/$F000 PRG
+                    // at $8000/$A000/$C000 (its CHR-RAM enables are ignored).
+                    if (address < 0xC000)
+                    {
+                        chrReg[(address - 0x8000) >> 11] = value;
+                    }
+                    else if (address >= 0xE000 && address < 0xF800)
+                    {
+                        prgReg[(address - 0xE000) >> 11] = value & 0x3F;
+                    }
+                    break;
+                case 21:
+                case 22:
+                case 23:
+                case 25:
+                    // VRC2/VRC4: $8000 PRG at $8000, $A000 PRG at $A000, $B000-$E003 the low and
+                    // high nibbles of CHR 0-7, two registers a $1000 page; the mapper number
+                    // tells which address lines pick the register.
+                    int line = VrcLine(address);
+                    if (address < 0x9000)
+                    {
+                        prgReg[0] = value & 0x1F;
+                    }
+                    else if (address >= 0xA000 && address < 0xB000)
+                    {
+                        prgReg[1] = value & 0x1F;
+                    }
+                    else if (address >= 0xB000 && address < 0xF000)
+                    {
+                        int r = ((address - 0xB000) >> 12) * 2 + (line >> 1);
+                        chrReg[r] = (line & 1) != 0 ? (chrReg[r] & 0x0F) | (value << 4) : (chrReg[r] & ~0x0F) | (value & 0x0F);
+                    }
+                    break;
+                case 24:
+                case 26:
+                    // VRC6: $8000 16 KB PRG at $8000, $C000 8 KB PRG at $C000, $D000-$E003 CHR
+                    // 0-7 (mapper 26 swaps A0 and A1); the CHR mode at $B003 is taken as 0.
+                    int vrc6 = NesMapper == 26 ? ((address & 1) << 1) | ((address >> 1) & 1) : address & 3;
+                    switch (address & 0xF000)
+                    {
+                        case 0x8000: prgReg[0] = value; break;
+                        case 0xC000: prgReg[1] = value; break;
+                        case 0xD000: chrReg[vrc6] = value; break;
+                        case 0xE000: chrReg[4 + vrc6] = value; break;
+                    }
+                    break;
+                case 69:
+                    // FME-7: $8000 takes a command, $A000 its parameter: 0-7 CHR, 9-11 PRG at
+                    // $8000/$A000/$C000.
+                    if (address < 0xA000)
+                    {
+                        fme7Command = value & 0x0F;
+                    }
+                    else if (address < 0xC000)
+                    {
+                        if (fme7Command < 8)
+                        {
+                            chrReg[fme7Command] = value;
+                        }
+                        else if (fme7Command >= 9 && fme7Command <= 11)
+                        {
+                            prgReg[fme7Command - 9] = value & 0x3F;
+                        }
+                    }
+                    break;
+                case 85:
+                    // VRC7: $8000/$8010 PRG at $8000/$A000, $9000 PRG at $C000, $A000-$D010 CHR
+                    // 0-7, the second of each pair at A4 (VRC7a) or A3 (VRC7b).
+                    int second = (address & 0x18) != 0 ? 1 : 0;
+                    if (address < 0x9000)
+                    {
+                        prgReg[second] = value & 0x3F;
+                    }
+                    else if (address < 0xA000 && second == 0)
+                    {
+                        prgReg[2] = value & 0x3F;
+                    }
+                    else if (address >= 0xA000 && address < 0xE000)
+                    {
+                        chrReg[((address - 0xA000) >> 12) * 2 + second] = value;
+                    }
+                    break;
                 case 71:
                     // $8000-$BFFF is the Fire Hawk mirroring register; the bank is at $C000-$FFFF.
                     if (address >= 0xC000)
@@ -229,6 +351,22 @@ namespace ProgrammerStandIn
                     break;
             }
             NesMap();
+        }
+
+        /// <summary>The VRC2/VRC4 register (0-3) that an address picks, by the mapper's wiring.</summary>
+        private int VrcLine(int a)
+        {
+            switch (NesMapper)
+            {
+                case 21:
+                    return (((a >> 1) | (a >> 6)) & 1) | ((((a >> 2) | (a >> 7)) & 1) << 1);
+                case 22:
+                    return ((a >> 1) & 1) | ((a & 1) << 1);
+                case 23:
+                    return ((a | (a >> 2)) & 1) | ((((a >> 1) | (a >> 3)) & 1) << 1);
+                default:
+                    return (((a >> 1) | (a >> 3)) & 1) | (((a | (a >> 2)) & 1) << 1);
+            }
         }
 
         private void Prg16(int slot, int bank)
@@ -307,6 +445,40 @@ namespace ProgrammerStandIn
                 case 3:
                     Chr8(latch);
                     break;
+                case 5:
+                    // PRG mode 3 and CHR mode 0, as the dump sets them: $5114 at $8000, $5127
+                    // the 8 KB CHR page with the upper bits.
+                    prg8[0] = prgReg[0] & 0x7F;
+                    Chr8((outerBank << 8) | chrReg[7]);
+                    break;
+                case 19:
+                case 21:
+                case 22:
+                case 23:
+                case 25:
+                case 69:
+                case 85:
+                    bool vrc = NesMapper >= 21 && NesMapper <= 25;
+                    prg8[0] = prgReg[0];
+                    prg8[1] = prgReg[1];
+                    prg8[2] = vrc ? last8 - 1 : prgReg[2];
+                    prg8[3] = last8;
+                    for (int i = 0; i < 8; i++)
+                    {
+                        // VRC2a (mapper 22) drops the low bit of its CHR banks.
+                        chr1[i] = NesMapper == 22 ? chrReg[i] >> 1 : chrReg[i];
+                    }
+                    break;
+                case 24:
+                case 26:
+                    Prg16(0, prgReg[0]);
+                    prg8[2] = prgReg[1];
+                    prg8[3] = last8;
+                    for (int i = 0; i < 8; i++)
+                    {
+                        chr1[i] = chrReg[i];
+                    }
+                    break;
                 case 4:
                 case 206:
                     bool prgMode = NesMapper == 4 && (mmc3Select & 0x40) != 0;
@@ -351,6 +523,13 @@ namespace ProgrammerStandIn
                 case 66:
                     Prg32((latch >> 4) & 3);
                     Chr8(latch & 3);
+                    break;
+                case 163:
+                    Prg32(((prgReg[1] & 3) << 4) | (prgReg[0] & 0x0F));
+                    break;
+                case 470:
+                    // AxROM-like 32 KB banks inside 256 KB outer banks.
+                    Prg32(((outerBank & 3) << 3) | (latch & 7));
                     break;
             }
         }

@@ -48,7 +48,14 @@ namespace RetroBlaster.Tests
         private static void Dump(string model, byte[] image, int mapperSelected, bool found, params string[] answers) =>
             Dump(model, image, mapperSelected, found, true, answers);
 
-        private static void Dump(string model, byte[] image, int mapperSelected, bool found, bool sameFlags, params string[] answers)
+        private static void Dump(string model, byte[] image, int mapperSelected, bool found, bool sameFlags, params string[] answers) =>
+            Dump(model, image, mapperSelected, found, sameFlags, null, answers);
+
+        /// <summary>
+        /// As above; header, when given, is the header that the routine's inputs call for, and the
+        /// file must be that header and the image's PRG and CHR.
+        /// </summary>
+        private static void Dump(string model, byte[] image, int mapperSelected, bool found, bool sameFlags, byte[] header, params string[] answers)
         {
             using (var standIn = new StandIn(model, image))
             using (var form = FormAccess.New())
@@ -61,12 +68,21 @@ namespace RetroBlaster.Tests
                 form.Set("fileName", file);
                 form.Set("mapperSelected", mapperSelected);
                 form.Set("gameFound", found);
+                form.Set("MAPPER", image[6] >> 4 | (image[7] & 0xF0));
                 form.Set("PRGSIZE", image[4] * 16384);
                 form.Set("CHRSIZE", image[5] * 8192);
                 form.Set("MIRROR", image[6] & 1);
                 form.Set("HASRAM", (image[6] >> 1) & 1);
                 form.Set("isNES", true);
                 form.Work("dumpRomBackground_DoWork");
+                if (header != null)
+                {
+                    Assert.Contains("completed successfully", form.Status());
+                    Assert.Equal(header.Concat(image.Skip(16)), File.ReadAllBytes(file));
+                    Assert.False(form.Get<SerialPort>("myport").IsOpen);
+                    Assert.False(form.Get<bool>("busy"));
+                    return;
+                }
                 AssertDumped(form, file, image, image[6] >> 4 | (image[7] & 0xF0));
                 if (sameFlags)
                 {
@@ -194,6 +210,117 @@ namespace RetroBlaster.Tests
         {
             // Only the mapper is checked in byte 6 here (mapper 30 sets its four-screen bit).
             Dump(model, Image(mapper, prgKb, chrKb), mapper, true, false);
+        }
+
+        /// <summary>The header a VRC2/VRC4/VRC6/VRC7 dump writes: byte 7 holds the mapper's high nibble.</summary>
+        private static byte[] Header(byte[] image) => image.Take(16).ToArray();
+
+        [Theory]
+        [InlineData("mini", 5, 128, 128, false)]
+        [InlineData("2.0", 5, 128, 128, true)]
+        [InlineData("mini", 19, 128, 128, false)]
+        [InlineData("2.0", 19, 128, 128, true)]
+        [InlineData("mini", 69, 128, 128, false)]
+        [InlineData("2.0", 69, 128, 128, false)]
+        [InlineData("mini", 85, 128, 128, false)]
+        [InlineData("2.0", 85, 128, 128, true)]
+        [InlineData("mini", 24, 128, 128, false)]
+        [InlineData("2.0", 24, 128, 128, false)]
+        [InlineData("mini", 26, 128, 128, true)]
+        [InlineData("2.0", 26, 128, 128, true)]
+        public void MapperBoardsDumpEachBank(string model, int mapper, int prgKb, int chrKb, bool battery)
+        {
+            // VRC6 is mapper 24 without battery and 26 with it; VRC7 is 85; MMC5 is 5.
+            byte[] image = Image(mapper, prgKb, chrKb);
+            if (battery)
+            {
+                // MMC5 sets the vertical bit with the battery bit.
+                image[6] |= (byte)(mapper == 5 ? 0x03 : 0x02);
+            }
+            Dump(model, image, mapper == 26 ? 24 : mapper, true, false, Header(image));
+        }
+
+        [Theory]
+        [InlineData("2.0", 21, 165, true)]
+        [InlineData("mini", 21, 32, false)]
+        [InlineData("2.0", 23, 0, true)]
+        [InlineData("mini", 25, 189, true)]
+        [InlineData("2.0", 25, 5, false)]
+        [InlineData("2.0", 23, 17, true)]
+        public void Vrc4DumpsEachBoardWiring(string model, int mapper, int signature, bool found)
+        {
+            // PRG byte 1 picks the CHR high-nibble register ($B002, $B040, $B004, $B00A, else
+            // $B001) and, for sizes from the input boxes, the header's mapper and battery bits.
+            byte[] image = Image(mapper, 128, 128);
+            image[17] = (byte)signature;
+            if (signature == 32)
+            {
+                image[6] |= 0x02;
+            }
+            Dump(model, image, 25, found, false, Header(image), found ? new string[0] : new[] { "128", "128", "N" });
+        }
+
+        [Theory]
+        [InlineData("2.0", 22, 165, true)]
+        [InlineData("mini", 22, 173, false)]
+        [InlineData("mini", 23, 37, true)]
+        [InlineData("2.0", 25, 128, false)]
+        public void Vrc2DumpsEachBoardWiring(string model, int mapper, int signature, bool found)
+        {
+            // PRG byte 1 picks the CHR registers ($B000/$B002 with the bank doubled, $B000/$B001,
+            // else $B000/$B00A) and, for sizes from the input boxes, the header.
+            byte[] image = Image(mapper, 128, 128);
+            image[17] = (byte)signature;
+            if (signature == 128)
+            {
+                image[6] |= 0x02;
+            }
+            Dump(model, image, 22, found, false, Header(image), found ? new string[0] : new[] { "128", "128", "N" });
+        }
+
+        [Theory]
+        [InlineData("mini")]
+        [InlineData("2.0")]
+        public void NanjingDumpsEach32KBank(string model)
+        {
+            // 1 MB: the bank's high bits go to $5200. The header is always mapper 163, vertical,
+            // battery.
+            byte[] image = Image(163, 1024, 0);
+            image[6] |= 0x03;
+            Dump(model, image, 163, false, false, Header(image), "1024");
+        }
+
+        [Theory]
+        [InlineData("mini")]
+        [InlineData("2.0")]
+        public void Mapper470DumpsItsMegabyte(string model)
+        {
+            byte[] image = Image(470, 1024, 0);
+            byte[] header = { 0x4E, 0x45, 0x53, 0x1A, 64, 0, 0x60, 0xD8, 1, 0, 0, 0x70, 0, 0, 0, 1 };
+            Array.Copy(header, image, 16);
+            Dump(model, image, 470, false, false, header);
+        }
+
+        [Theory]
+        [InlineData("mini", true)]
+        [InlineData("2.0", false)]
+        public void Mapper206DumpsWithAnMmc3Header(string model, bool vertical)
+        {
+            // The header names mapper 4 with the mirroring asked for.
+            byte[] image = Image(206, 128, 64, vertical);
+            byte[] header = { 0x4E, 0x45, 0x53, 0x1A, 8, 8, (byte)(vertical ? 0x41 : 0x40), 0, 0, 0, 0, 0, 0, 0, 0, 0 };
+            Dump(model, image, 206, true, false, header);
+        }
+
+        [Theory]
+        [InlineData("mini")]
+        [InlineData("2.0")]
+        public void Mmc6DumpsItsFixedSizesThroughMmc3Banking(string model)
+        {
+            // 256 KB PRG and 256 KB CHR always, header mapper 4 with battery.
+            byte[] image = Image(4, 256, 256);
+            image[6] |= 0x02;
+            Dump(model, image, 6, true, false, Header(image));
         }
 
         [Theory]
