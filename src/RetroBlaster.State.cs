@@ -60,7 +60,8 @@ namespace RetroBlaster2._0._1
         private bool gameFound;
         private int MAPPER, PRGSIZE, CHRSIZE, HASRAM, MIRROR;
         private string nesExternalDBPath = "nesdb_external.txt";
-        private int[] supportMappers = { 0, 1, 2, 3, 4, 5, 7, 9, 10, 11, 19, 21, 22, 23, 25, 30, 66, 69, 71, 85, 162, 163, 206 };
+        // Database mapper numbers that Auto Detect hands to a dump routine (directly or redirected).
+        private int[] supportMappers = { 0, 1, 2, 3, 4, 5, 7, 9, 10, 11, 19, 21, 22, 23, 24, 25, 30, 34, 66, 69, 71, 85, 162, 163, 206, 232, 470 };
 
         public RetroBlaster()
         {
