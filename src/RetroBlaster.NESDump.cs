@@ -22,6 +22,24 @@ namespace RetroBlaster2._0._1
         }
 
         /// <summary>
+        /// Waits until a whole block is buffered, reads it into buffer at offset, and on the Mini
+        /// acknowledges it so that the next one comes.
+        /// </summary>
+        private void NES_ReadBlock(byte[] buffer, int offset, int size)
+        {
+            do
+            {
+                Thread.Sleep(1);
+            } while (myport.BytesToRead < size);
+
+            myport.Read(buffer, offset, size);
+            if (isMini)
+            {
+                SerialWriteByte(1);
+            }
+        }
+
+        /// <summary>
         /// Reports a finished dump: a file of another length than expected is a failed dump. The
         /// elapsed time follows, and the sound plays after a good dump when the box is unchecked.
         /// </summary>
@@ -123,17 +141,7 @@ namespace RetroBlaster2._0._1
 
                         progressBar1.BeginInvoke(new Action(() => progressBar1.Value = fullFile + incoming));
 
-                        do
-                        {
-                            Thread.Sleep(1);
-                        } while (myport.BytesToRead < bufferSize);
-
-                        myport.Read(prgarray, incoming + fullFile, bufferSize);
-
-                        if (isMini)
-                        {
-                            SerialWriteByte(1);
-                        }
+                        NES_ReadBlock(prgarray, incoming + fullFile, bufferSize);
                         incoming = incoming + bufferSize;
                     }
                     Bank = Bank + 1;
@@ -170,17 +178,7 @@ namespace RetroBlaster2._0._1
 
                             progressBar1.BeginInvoke(new Action(() => progressBar1.Value = prgfileSize + fullFile + incoming));
 
-                            do
-                            {
-                                Thread.Sleep(1);
-                            } while (myport.BytesToRead < 512);
-
-                            myport.Read(chrarray, incoming + fullFile, 512);
-
-                            if (isMini)
-                            {
-                                SerialWriteByte(1);
-                            }
+                            NES_ReadBlock(chrarray, incoming + fullFile, 512);
                             incoming = incoming + 512;
                         }
                         Bank = Bank + 1;
@@ -330,13 +328,7 @@ namespace RetroBlaster2._0._1
                     myport.Write("0n");
                     myport.Write("32768n");
 
-                    do
-                    {
-                        Thread.Sleep(1);
-                    } while (myport.BytesToRead < 2048);
-
-                    myport.Read(data, 0, 2048);
-                    SerialWriteByte(1);
+                    NES_ReadBlock(data, 0, 2048);
 
                     // IndexOf gives -1 for a value that is absent, which becomes address 49151.
                     for (int i = 0; i < bankcheck.Length; i++)
@@ -374,17 +366,7 @@ namespace RetroBlaster2._0._1
 
                         progressBar1.BeginInvoke(new Action(() => progressBar1.Value = fullFile + incoming));
 
-                        do
-                        {
-                            Thread.Sleep(1);
-                        } while (myport.BytesToRead < bufferSize);
-
-                        myport.Read(prgarray, incoming + fullFile, bufferSize);
-
-                        if (isMini)
-                        {
-                            SerialWriteByte(1);
-                        }
+                        NES_ReadBlock(prgarray, incoming + fullFile, bufferSize);
                         incoming = incoming + bufferSize;
                     }
                     Bank = Bank + 1;
@@ -471,17 +453,7 @@ namespace RetroBlaster2._0._1
 
                     progressBar1.BeginInvoke(new Action(() => progressBar1.Value = incoming));
 
-                    do
-                    {
-                        Thread.Sleep(1);
-                    } while (myport.BytesToRead < bufferSize);
-
-                    myport.Read(prgarray, incoming, bufferSize);
-
-                    if (isMini)
-                    {
-                        SerialWriteByte(1);
-                    }
+                    NES_ReadBlock(prgarray, incoming, bufferSize);
                     incoming = incoming + bufferSize;
                 }
 
@@ -516,17 +488,7 @@ namespace RetroBlaster2._0._1
 
                         progressBar1.BeginInvoke(new Action(() => progressBar1.Value = prgfileSize + fullFile + incoming));
 
-                        do
-                        {
-                            Thread.Sleep(1);
-                        } while (myport.BytesToRead < bufferSize);
-
-                        myport.Read(chrarray, incoming + fullFile, bufferSize);
-
-                        if (isMini)
-                        {
-                            SerialWriteByte(1);
-                        }
+                        NES_ReadBlock(chrarray, incoming + fullFile, bufferSize);
                         incoming = incoming + bufferSize;
                     }
                     Bank = Bank + 1;
@@ -622,17 +584,7 @@ namespace RetroBlaster2._0._1
 
                         progressBar1.BeginInvoke(new Action(() => progressBar1.Value = fullFile + incoming));
 
-                        do
-                        {
-                            Thread.Sleep(1);
-                        } while (myport.BytesToRead < bufferSize);
-
-                        myport.Read(prgarray, incoming + fullFile, bufferSize);
-
-                        if (isMini)
-                        {
-                            SerialWriteByte(1);
-                        }
+                        NES_ReadBlock(prgarray, incoming + fullFile, bufferSize);
                         incoming = incoming + bufferSize;
                     }
                     Bank = Bank + 1;
