@@ -734,8 +734,7 @@ namespace RetroBlaster2._0._1
             if (!cancel)
             {
                 // The upper nibble of header byte 6 must be 0xE, the low nibble of mapper 30. If
-                // it is not, only a message is shown and the erase is skipped, but writing still
-                // continues.
+                // it is not, a message is shown and nothing is erased or written.
                 if (((int)nesgame[6] >> 4) == 0xE)
                 {
                     SetText("Erasing...");
@@ -754,6 +753,10 @@ namespace RetroBlaster2._0._1
                 else
                 {
                     SetText("This game is not a NES MAKER (mapper 30) game. Please select a NES MAKER (mapper 30) game.");
+                    busy = false;
+                    myport.Close();
+                    isNES = false;
+                    return;
                 }
 
                 AppendText(Environment.NewLine);

@@ -5,7 +5,7 @@
 // 512 KB PRG and 128 KB CHR, all 0xFF. The erase fills the PRG and CHR areas with 0xFF. Written
 // PRG goes to the PRG area from its start and written CHR to the CHR area from its start; what
 // goes past an area's end is dropped. The header is never changed: the board's configuration
-// bytes (soft serial) are taken and dropped. Save writes go to the save image at address - 0x6000.
+// bytes (soft serial) are kept apart (NesBoards.cs). Save writes go to the save image at address - 0x6000.
 namespace ProgrammerStandIn
 {
     internal partial class Device
@@ -13,10 +13,10 @@ namespace ProgrammerStandIn
         private void AddNesWrite()
         {
             // One raw byte follows: a configuration byte for the board.
-            On("setupSoftSerialN64", () => ReadByte());
-            On("setupSoftSerialNES", () => ReadByte());
-            // The flash id of a rewritable 512 KB Blaster.
-            On("idPRG_NROM", () => SendByte(0xB6));
+            On("setupSoftSerialN64", () => Configure(ReadByte()));
+            On("setupSoftSerialNES", () => Configure(ReadByte()));
+            // The board's flash id (NesBoards.cs).
+            On("idPRG_NROM", () => SendByte(FlashId));
             // Mini only, raw byte 0x4B (no table entry) and "0n" before the erase: one byte back.
             handlers[0x4B] = () =>
             {

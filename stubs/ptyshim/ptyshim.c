@@ -1,12 +1,15 @@
 /* Stand-in support, not part of the program: a preload library that lets Mono's SerialPort open a
  * pseudo-terminal (the programmer's stand-in). A pty refuses the modem-line ioctls that Open() and
  * the DTR/RTS setters send; this answers them with success (no lines set) where the real call
- * fails with ENOTTY. Build: gcc -shared -fPIC -o libptyshim.so ptyshim.c -ldl */
+ * fails with ENOTTY. DiscardOutBuffer (tcflush of the output queue) is let pass without discarding:
+ * a Windows serial write returns once the device has taken the data, so there is nothing left to
+ * discard, where on a pty the bytes that the stand-in has not read yet would be lost. Build: gcc -shared -fPIC -o libptyshim.so ptyshim.c -ldl */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
+#include <termios.h>
 
 int ioctl(int fd, unsigned long request, ...)
 {
@@ -25,4 +28,14 @@ int ioctl(int fd, unsigned long request, ...)
         return 0;
     }
     return result;
+}
+
+int tcflush(int fd, int queue)
+{
+    static int (*real_tcflush)(int, int);
+    if (!real_tcflush)
+        real_tcflush = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
+    if (queue == TCOFLUSH)
+        return 0;
+    return real_tcflush(fd, queue == TCIOFLUSH ? TCIFLUSH : queue);
 }
