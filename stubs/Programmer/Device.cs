@@ -50,6 +50,7 @@ namespace ProgrammerStandIn
             AddNes();
             AddNesWrite();
             AddGbc();
+            AddNesBoards();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>
