@@ -52,6 +52,7 @@ namespace RetroBlaster2._0._1
 				{
 					cancelled = true;
 					SetText("Use the MMC6 option from the dropdown box.");
+					RetroBlaster.myport.Close();
 				}
 				else
 				{

@@ -172,6 +172,61 @@ namespace RetroBlaster2._0._1
             isNES = false;
             busy = false;
         }
+
+        /// <summary>
+        /// Writes the save in nesgame to the cartridge's PRG-RAM through the user's banking script,
+        /// as NES_CUSTOM_SRAM_DUMP reads it: the Init phase once, then for each 8 KB bank the Ram
+        /// phase and that bank's part of the file to 0x6000-0x8000, then the Finish phase.
+        /// </summary>
+        private void NES_CUSTOM_SRAM_WRITE(bool enable)
+        {
+            NesDumpConfig config = new NesDumpConfig();
+            DialogResult dlgResult = DialogResult.Cancel;
+            Invoke((Action)(() =>
+            {
+                using (var dlg = new NesDumpConfigDialog(config, NesScriptDialogMode.RamOnly))
+                    dlgResult = dlg.ShowDialog(this);
+            }));
+            List<BankScriptEngine.ScriptInstruction> script = null;
+            try
+            {
+                script = BankScriptEngine.Parse(config.MapperScript);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Script error:\n\n" + ex.Message);
+                dlgResult = DialogResult.Cancel;
+            }
+            if (dlgResult == DialogResult.OK && nesgame.Length != config.PrgRamKb * 1024)
+            {
+                MessageBox.Show("The selected save is an invalid file size. Size must be " + config.PrgRamKb * 1024 + " bytes.");
+            }
+            else if (dlgResult == DialogResult.OK)
+            {
+                SetText("Writing PRG-RAM, please wait...");
+                myport.DiscardInBuffer();
+                myport.DiscardOutBuffer();
+                SendUSBCommand(setupNES);
+                System.Threading.Thread.Sleep(1000);
+                BankScriptEngine.ExecutePhase(BankScriptEngine.Phase.Init, 0, 0, script, WriteMapper);
+                for (int bank = 0; bank < config.PrgRamKb / 8; bank++)
+                {
+                    BankScriptEngine.ExecutePhase(BankScriptEngine.Phase.Ram, bank, 0, script, WriteMapper);
+                    // The generic NES SRAM write: command, start and end address, the bytes.
+                    SendUSBCommand(isMini ? new byte[] { 0x84 } : writeGenericNesSram);
+                    myport.Write("24576n");
+                    myport.Write("32768n");
+                    myport.Write(nesgame, bank * 8192, 8192);
+                }
+                BankScriptEngine.ExecutePhase(BankScriptEngine.Phase.Finish, 0, 0, script, WriteMapper);
+                AppendText(Environment.NewLine + "Write completed successfully!");
+                AppendText(Environment.NewLine + "Finished writing '" + fileName + "'");
+                if (playsound.Checked == false) { playSimpleSound(); }
+            }
+            myport.Close();
+            isNES = false;
+            busy = false;
+        }
         #endregion 
 
         #region write_TGBlaster

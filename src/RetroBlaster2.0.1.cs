@@ -113,6 +113,9 @@ namespace RetroBlaster2._0._1
 								MessageBox.Show("No SRAM to write - ColorDreams / Wisdom Tree doesn't use SRAM.");
 								this.busy = false;
 								return;
+							case 9999:
+								this.NES_CUSTOM_SRAM_WRITE(true);
+								return;
 							default:
 								if (num == 66)
 								{

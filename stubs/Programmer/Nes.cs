@@ -43,9 +43,10 @@ namespace ProgrammerStandIn
                 int address = ReadNumber();
                 CpuWrite(address, ReadNumber());
             });
-            // offset from $8000: a block of CPU $8000+offset.
+            // offset from $8000: a block of CPU $8000+offset. The cartridge has 15 address lines
+            // under $8000, so the MMC3 save probe's offset 253952 reads $E000.
             On("dumpNROM_PRG", () => SendCpu(0x8000 + ReadNumber(), BlockSize));
-            On("dumpCamerica", () => SendCpu(0x8000 + ReadNumber(), BlockSize));
+            On("dumpCamerica", () => SendCpu(0x8000 | (ReadNumber() & 0x7FFF), BlockSize));
             // offset from $8000, bank, and on the Mini the CPU address the bank is written at.
             On("dumpUxROM", () =>
             {
@@ -184,6 +185,11 @@ namespace ProgrammerStandIn
                         else if (address == 0x5130)
                         {
                             outerBank = value & 3;
+                        }
+                        else if (address >= 0x5100 && address < 0x5114)
+                        {
+                            // $5102/$5103 PRG-RAM protect, $5113 PRG-RAM bank (NesSave.cs).
+                            mmc5Low[address - 0x5100] = value;
                         }
                         break;
                     case 163:

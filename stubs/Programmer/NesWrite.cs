@@ -5,7 +5,7 @@
 // 512 KB PRG and 128 KB CHR, all 0xFF. The erase fills the PRG and CHR areas with 0xFF. Written
 // PRG goes to the PRG area from its start and written CHR to the CHR area from its start; what
 // goes past an area's end is dropped. The header is never changed: the board's configuration
-// bytes (soft serial) are taken and dropped. Save writes go to the save image at address - 0x6000.
+// bytes (soft serial) are taken and dropped. Save writes go to the save image as NesSave.cs maps it.
 namespace ProgrammerStandIn
 {
     internal partial class Device
@@ -81,7 +81,7 @@ namespace ProgrammerStandIn
         {
             int start = ReadNumber();
             int end = ReadNumber();
-            WriteSave(start - 0x6000, ReadBlock(end - start));
+            StoreSave(start, ReadBlock(end - start));
         }
     }
 }

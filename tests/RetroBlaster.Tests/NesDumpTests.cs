@@ -368,11 +368,11 @@ namespace RetroBlaster.Tests
         }
 
         /// <summary>Answers the Custom dump's NesDumpConfigDialog through its controls.</summary>
-        private sealed class ConfigAnswer : IDisposable
+        internal sealed class ConfigAnswer : IDisposable
         {
             private readonly Timer timer = new Timer { Interval = 100 };
 
-            public ConfigAnswer(int prgKb, int chrKb, int prgBankKb, int chrBankKb, int mapper, string script)
+            public ConfigAnswer(int prgKb, int chrKb, int prgBankKb, int chrBankKb, int mapper, string script, int prgRamKb = 0)
             {
                 timer.Tick += (sender, e) =>
                 {
@@ -387,6 +387,7 @@ namespace RetroBlaster.Tests
                             Find<NumericUpDown>(open, "chrBankKb").Value = chrBankKb;
                             Find<NumericUpDown>(open, "mapperNumber").Value = mapper;
                             Find<TextBox>(open, "mapperScript").Text = script;
+                            Find<NumericUpDown>(open, "prgRamKb").Value = prgRamKb;
                             Find<Button>(open, "okButton").PerformClick();
                         }
                     }
@@ -399,8 +400,8 @@ namespace RetroBlaster.Tests
             public void Dispose() => timer.Dispose();
         }
 
-        /// <summary>Answers a SaveFileDialog (Mono's own form) with a file name.</summary>
-        private sealed class SaveAs : IDisposable
+        /// <summary>Answers a SaveFileDialog or an OpenFileDialog (Mono's own form) with a file name.</summary>
+        internal sealed class SaveAs : IDisposable
         {
             private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
             private readonly Timer timer = new Timer { Interval = 100 };
