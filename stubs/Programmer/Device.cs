@@ -51,6 +51,7 @@ namespace ProgrammerStandIn
             AddNesWrite();
             AddGbc();
             AddNesBoards();
+            AddNesSave();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>
