@@ -20,7 +20,8 @@ namespace RetroBlaster.Tests
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "rbtest-" + Guid.NewGuid().ToString("N"));
         private readonly Process socat;
 
-        public StandIn(string model, byte[] cart = null, byte[] save = null)
+        /// <param name="board">A fourth argument for the stand-in (the N64 board kind), or none.</param>
+        public StandIn(string model, byte[] cart = null, byte[] save = null, string board = null)
         {
             Directory.CreateDirectory(Folder);
             File.WriteAllBytes(CartPath, cart ?? new byte[0]);
@@ -28,7 +29,7 @@ namespace RetroBlaster.Tests
             File.Delete(Port);
             string dll = Path.Combine(Root, "stubs", "Programmer", "bin", "Debug", "net10.0", "Programmer.dll");
             socat = Process.Start(new ProcessStartInfo("socat",
-                $"PTY,link={Port},raw,echo=0 \"EXEC:dotnet {dll} {model} {CartPath} {SavePath}\"") { UseShellExecute = false });
+                $"PTY,link={Port},raw,echo=0 \"EXEC:dotnet {dll} {model} {CartPath} {SavePath}{(board == null ? "" : " " + board)}\"") { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists(Port); i++)
             {
                 Thread.Sleep(50);
