@@ -104,5 +104,62 @@ namespace RetroBlaster.Tests
                 Assert.Equal(name.Contains(".n64") ? PairSwapped(listed) : listed, File.ReadAllBytes(standIn.OutFile(name)));
             }
         }
+
+        /// <summary>The worker a flag's job runs in: the ROM and GameShark dumps, or the save dumps.</summary>
+        private static string DumpWorker(string flag) =>
+            flag == "isN64ROM" || flag == "isN64GameShark" ? "dumpRomBackground_DoWork" : "dumpSaveBackground_DoWork";
+
+        [Theory]
+        // Manual ROM Dump ticked: the typed size, not the listed 8 MB.
+        [InlineData("isN64ROM", "2.0", "manulN64ROMsize", "NSME", "1", 1024 * 1024)]
+        // An id the list does not hold: the code's message, then the typed size.
+        [InlineData("isN64ROM", "mini", null, "ZZZE", "1", 1024 * 1024)]
+        // Manual Save Dump ticked: 16 Kbit typed where the list says 4 Kbit.
+        [InlineData("isN64EEPROM", "2.0", "manualN64SaveType", "NSME", "16", 2048)]
+        [InlineData("isN64EEPROM", "mini", null, "ZZZE", "4", 512)]
+        public void DumpsTypedSize(string flag, string model, string box, string id, string answer, int length)
+        {
+            byte[] game = Game(id, 2 * 1024 * 1024);
+            byte[] save = Random(2048, 5);
+            using (var standIn = new StandIn(model, game, save, "retail"))
+            using (var dialogs = new Dialogs(answer))
+            using (var form = StartDump(flag, standIn.OutFile("dump")))
+            {
+                if (box != null)
+                {
+                    form.Get<System.Windows.Forms.CheckBox>(box).Checked = true;
+                }
+                form.Work(DumpWorker(flag));
+
+                Assert.Contains("completed successfully", form.Status());
+                AssertFinished(form, flag);
+                Assert.Equal((flag == "isN64ROM" ? game : save).Take(length), File.ReadAllBytes(standIn.OutFile("dump")));
+                Assert.Equal(box == null, dialogs.Shown.Any(m => m.StartsWith("Game header not recognized")));
+            }
+        }
+
+        [Theory]
+        [InlineData("isN64SRAM", "mini", "NSME", null, "This game uses 4K EEPROM saves. Please use the 'Dump EEPROM' button.")]
+        [InlineData("isN64EEPROM", "2.0", "NZLE", null, "This game uses SRAM saves. Please use the 'Dump SRAM' button.")]
+        [InlineData("isN64FlashRAM", "2.0", "NDOE", null, "This game uses 16K EEPROM saves. Please use the 'Dump EEPROM' button.")]
+        // Manual ROM Dump ticked and no size typed.
+        [InlineData("isN64ROM", "mini", "NSME", "manulN64ROMsize", "Must enter a dump size first.")]
+        public void RefusesDump(string flag, string model, string id, string box, string message)
+        {
+            using (var standIn = new StandIn(model, Game(id, 4096), Random(0x20000, 6), "retail"))
+            using (var dialogs = new Dialogs(""))
+            using (var form = StartDump(flag, standIn.OutFile("dump")))
+            {
+                if (box != null)
+                {
+                    form.Get<System.Windows.Forms.CheckBox>(box).Checked = true;
+                }
+                form.Work(DumpWorker(flag));
+
+                Assert.Equal(new[] { message }, dialogs.Shown);
+                AssertFinished(form, flag);
+                Assert.False(File.Exists(standIn.OutFile("dump")));
+            }
+        }
     }
 }
