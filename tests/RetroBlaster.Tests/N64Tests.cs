@@ -161,5 +161,38 @@ namespace RetroBlaster.Tests
                 Assert.False(File.Exists(standIn.OutFile("dump")));
             }
         }
+
+        [Theory]
+        [InlineData("isN64SRAM", "mini", "retail", "NZLE", 0x8000)]
+        // On a Blaster the EEPROM is read and written through the Blaster's commands.
+        [InlineData("isN64EEPROM", "2.0", null, "NSME", 512)]
+        [InlineData("isN64EEPROM", "mini", "retail", "NDOE", 2048)]
+        [InlineData("isN64FlashRAM", "2.0", "retail", "NZSE", 0x20000)]
+        public void DumpsAndWritesSave(string flag, string model, string board, string id, int length)
+        {
+            byte[] save = Random(length, 7);
+            byte[] written = Random(length, 8);
+            using (var standIn = new StandIn(model, Game(id, 4096), save, board))
+            using (new Dialogs())
+            {
+                using (var form = StartDump(flag, standIn.OutFile("dump")))
+                {
+                    form.Work("dumpSaveBackground_DoWork");
+
+                    Assert.Contains("completed successfully", form.Status());
+                    AssertFinished(form, flag);
+                    Assert.Equal(save, File.ReadAllBytes(standIn.OutFile("dump")));
+                }
+                using (var form = StartWrite(flag, written))
+                {
+                    form.Work("writeSaveBackground_DoWork");
+
+                    Assert.Contains("Write completed successfully!", form.Status());
+                    AssertFinished(form, flag);
+                    Settle(() => standIn.Save.SequenceEqual(written));
+                    Assert.Equal(written, standIn.Save);
+                }
+            }
+        }
     }
 }
