@@ -194,5 +194,97 @@ namespace RetroBlaster.Tests
                 }
             }
         }
+
+        /// <summary>The Blaster's setup as sent five times: CIC, region, EEPROM size.</summary>
+        private static byte[] Setup(byte cic, byte region, byte eeprom) =>
+            Enumerable.Repeat(new[] { cic, region, eeprom }, 5).SelectMany(b => b).ToArray();
+
+        private static byte[] SetupOf(StandIn standIn)
+        {
+            string file = standIn.CartPath + ".setup";
+            Settle(() => File.Exists(file) && new FileInfo(file).Length >= 15);
+            return File.ReadAllBytes(file);
+        }
+
+        /// <summary>A 1 MB game with the CIC-6105 bytes at 371-372, region byte and version.</summary>
+        private static byte[] BlasterGame(string id, byte version, byte cic0 = 0x14, byte cic1 = 0x3C)
+        {
+            byte[] game = Game(id, 1024 * 1024, 9, version);
+            game[371] = cic0;
+            game[372] = cic1;
+            return game;
+        }
+
+        [Theory]
+        [InlineData("mini", false)]
+        [InlineData("2.0", true)]
+        public void WritesRomInEachByteOrder(string model, bool pairSwapped)
+        {
+            // A PAL game whose version byte's upper nibble 2 asks for 16 Kbit EEPROM.
+            byte[] game = BlasterGame("NXXP", 0x20);
+            byte[] old = Enumerable.Repeat((byte)0x5A, game.Length).ToArray();
+            using (var standIn = new StandIn(model, old))
+            using (new Dialogs())
+            using (var form = StartWrite("isN64Blaster", pairSwapped ? PairSwapped(game) : game))
+            {
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Contains("Finished writing", form.Status());
+                AssertFinished(form, "isN64Blaster");
+                Assert.Equal(Setup(0x65, 0x01, 0x10), SetupOf(standIn));
+                Settle(() => standIn.Cart.SequenceEqual(game));
+                Assert.Equal(game, standIn.Cart);
+            }
+        }
+
+        [Theory]
+        // Listed 16 Kbit id, NTSC, CIC 6101 from the header.
+        [InlineData("NDOE", 0x00, 0x00, 0xAF, false, false, null, null, 0x61, 0x00, 0x10)]
+        // Forced PAL, CIC 6103 and 16 Kbit over an NTSC 4 Kbit header.
+        [InlineData("NSME", 0x00, 0xDE, 0x00, true, false, "16", "6103", 0x63, 0x01, 0x10)]
+        // Forced NTSC over a PAL header, 4 Kbit typed over a listed 16 Kbit id, no CIC typed.
+        [InlineData("NDOP", 0x00, 0x14, 0x3C, false, true, "4", "", 0x62, 0x00, 0x04)]
+        public void SetsUpBlaster(string id, int version, int cic0, int cic1, bool pal, bool ntsc, string eeprom, string cic, int setCic, int setRegion, int setEeprom)
+        {
+            using (var standIn = new StandIn("2.0"))
+            using (var dialogs = new Dialogs(new[] { eeprom, cic }.Where(a => a != null).ToArray()))
+            using (var form = StartWrite("isN64Blaster", BlasterGame(id, (byte)version, (byte)cic0, (byte)cic1)))
+            {
+                form.Get<System.Windows.Forms.CheckBox>("forceN64PAL").Checked = pal;
+                form.Get<System.Windows.Forms.CheckBox>("forceN64NTSC").Checked = ntsc;
+                form.Get<System.Windows.Forms.CheckBox>("forceEEPn64").Checked = eeprom != null;
+                form.Get<System.Windows.Forms.CheckBox>("forceN64cic").Checked = cic != null;
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Contains("Finished writing", form.Status());
+                Assert.Equal(Setup((byte)setCic, (byte)setRegion, (byte)setEeprom), SetupOf(standIn));
+                Assert.Equal(cic == "", dialogs.Shown.Any(m => m.StartsWith("Input boxes cannot be left blank. Defaulting to 6102")));
+            }
+        }
+
+        [Theory]
+        // A game cartridge, not a Blaster: its id is refused.
+        [InlineData("isN64Blaster", "2.0", "retail", 0x80, "Flash ROM type not found! Try reseating your Blaster. Error Code: ")]
+        // A game in word-swapped order (first byte 0x40): not one of the orders the writer takes.
+        [InlineData("isN64Blaster", "mini", null, 0x40, "Game header is showing as invalid.")]
+        // A Blaster in place of a GameShark.
+        [InlineData("isN64GameShark", "2.0", null, 0x80, "Flash ROM type not found! Try reseating your GameShark. Error ")]
+        public void RefusesWrite(string flag, string model, string board, int first, string message)
+        {
+            byte[] cart = Game("NSME", 4096);
+            byte[] file = Game("NSME", 0x40000, 10);
+            file[0] = (byte)first;
+            using (var standIn = new StandIn(model, cart, null, board))
+            using (new Dialogs())
+            using (var form = StartWrite(flag, file))
+            {
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.StartsWith(message, form.Status());
+                AssertFinished(form, flag);
+                Assert.Equal(cart, standIn.Cart);
+                Assert.False(File.Exists(standIn.CartPath + ".setup"));
+            }
+        }
     }
 }
