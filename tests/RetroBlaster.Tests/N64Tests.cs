@@ -286,5 +286,44 @@ namespace RetroBlaster.Tests
                 Assert.False(File.Exists(standIn.CartPath + ".setup"));
             }
         }
+
+        [Theory]
+        [InlineData("mini")]
+        [InlineData("2.0")]
+        public void DumpsGameShark(string model)
+        {
+            byte[] firmware = Random(0x40000, 11);
+            using (var standIn = new StandIn(model, firmware, null, "gameshark"))
+            using (new Dialogs())
+            using (var form = StartDump("isN64GameShark", standIn.OutFile("gs.bin")))
+            {
+                form.Work("dumpRomBackground_DoWork");
+
+                Assert.Contains("completed successfully", form.Status());
+                AssertFinished(form, "isN64GameShark");
+                Assert.Equal(firmware, File.ReadAllBytes(standIn.OutFile("gs.bin")));
+            }
+        }
+
+        [Theory]
+        [InlineData("mini", true)]
+        [InlineData("2.0", false)]
+        public void WritesGameShark(string model, bool pairSwapped)
+        {
+            byte[] firmware = Random(0x40000, 12);
+            firmware[0] = 0x80;
+            firmware[1] = 0x37;
+            using (var standIn = new StandIn(model, Random(0x40000, 13), null, "gameshark"))
+            using (new Dialogs())
+            using (var form = StartWrite("isN64GameShark", pairSwapped ? PairSwapped(firmware) : firmware))
+            {
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Contains("Finished writing", form.Status());
+                AssertFinished(form, "isN64GameShark");
+                Settle(() => standIn.Cart.SequenceEqual(firmware));
+                Assert.Equal(firmware, standIn.Cart);
+            }
+        }
     }
 }
