@@ -9,8 +9,10 @@
 // the Blaster's flash (manufacturer 01, device words 227E 2223 2201) "01", "7E", "2301"; the
 // GameShark's "0808". A mask ROM or a flash at another address takes no id sequence, so the same
 // reads return the bytes that the bus holds there.
-// The Blaster's setup bytes sent by soft serial (CIC, region, EEPROM size) are kept in the order
-// they come in a file beside the cartridge image, CARTRIDGE_IMAGE.setup.
+// The bytes that follow setupSoftSerialN64 (the N64 Blaster's setup: CIC, region, EEPROM size;
+// on the Mini also other boards' setup bytes) are kept in the order they come in a file beside
+// the cartridge image, CARTRIDGE_IMAGE.setup. This handler takes the place of NesWrite.cs's one,
+// which drops them.
 using System;
 using System.IO;
 
