@@ -52,6 +52,7 @@ namespace ProgrammerStandIn
             AddGbc();
             AddNesBoards();
             AddNesSave();
+            AddN64();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>
