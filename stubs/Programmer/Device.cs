@@ -50,6 +50,7 @@ namespace ProgrammerStandIn
             AddNes();
             AddNesWrite();
             AddMegaDrive();
+            AddTg16();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>
