@@ -53,6 +53,8 @@ namespace ProgrammerStandIn
             AddNesBoards();
             AddNesSave();
             AddN64();
+            AddMegaDrive();
+            AddTg16();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>
