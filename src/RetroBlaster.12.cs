@@ -620,9 +620,9 @@ namespace RetroBlaster2._0._1 // 2.2.7
                     {
                         myport.Write("k");
                     }
-                    // At offset 65536 bank 1 is selected. Input is then cleared so that
-                    // bank-switch traffic is not read as save data.
-                    if ((dumpSize == 131072) && (incoming == 65536))
+                    // After the last chunk of bank 0, bank 1 is selected. Input is then cleared so
+                    // that bank-switch traffic is not read as save data.
+                    if ((dumpSize == 131072) && (incoming + dumpIncrement == 65536))
                     {
                         myport.Write(switchGBAFlashBank, 0, 1);
                         myport.Write("1" + "n");

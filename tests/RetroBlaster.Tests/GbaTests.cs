@@ -1,0 +1,300 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace RetroBlaster.Tests
+{
+    public class GbaTests
+    {
+        /// <summary>Save-type strings of GBA_SCAN_FILE, by the names its comments give them.</summary>
+        private static readonly Dictionary<string, byte[]> SaveStrings = new Dictionary<string, byte[]>
+        {
+            ["A"] = new byte[] { 0xA2, 0xB0, 0x0D, 0x1C, 0x00, 0x04, 0x03, 0x0C, 0x03, 0x48, 0x00, 0x68, 0x80, 0x88, 0x83, 0x42, 0x05, 0xD3, 0x01, 0x48 },
+            ["B"] = new byte[] { 0x30, 0xB5, 0xA9, 0xB0, 0x0D, 0x1C, 0x00, 0x04, 0x04, 0x0C, 0x03, 0x48, 0x00, 0x68, 0x80, 0x88, 0x84, 0x42, 0x05, 0xD3, 0x01, 0x48 },
+            ["C1"] = new byte[] { 0xF0, 0xB5, 0xAC, 0xB0, 0x0D, 0x1C, 0x00, 0x04, 0x01, 0x0C, 0x12, 0x06, 0x17, 0x0E, 0x03, 0x48, 0x00, 0x68, 0x80, 0x88, 0x81, 0x42 },
+            ["C2"] = new byte[] { 0xF0, 0xB5, 0x47, 0x46, 0x80, 0xB4, 0xAC, 0xB0, 0x0E, 0x1C, 0x00, 0x04, 0x05, 0x0C, 0x12, 0x06, 0x12, 0x0E, 0x90, 0x46, 0x03, 0x48 },
+            ["Repeat"] = new byte[] { 0x0E, 0x48, 0x39, 0x68, 0x01, 0x60, 0x0E, 0x48 },
+            ["Es"] = new byte[] { 0x27, 0xE0, 0xD0, 0x20, 0x00, 0x05, 0x01, 0x88 },
+            ["U"] = new byte[] { 0x80, 0xB5, 0x94, 0xB0, 0x6F, 0x46, 0x39, 0x1C, 0x08, 0x80, 0x38, 0x1C, 0x01, 0x88, 0x0F, 0x29, 0x04, 0xD9, 0x01, 0x48, 0x56, 0xE0, 0x00, 0x00, 0xFF, 0x80, 0x00, 0x00, 0x23, 0x48, 0x23, 0x49, 0x0A, 0x88, 0x23 },
+        };
+
+        /// <summary>A ROM of random bytes with its game code at 0xAC; it starts with a branch, as games do.</summary>
+        private static byte[] Rom(int size, string code)
+        {
+            byte[] rom = new byte[size];
+            new Random(size).NextBytes(rom);
+            new byte[] { 0x2E, 0x00, 0x00, 0xEA }.CopyTo(rom, 0);
+            Encoding.ASCII.GetBytes(code).CopyTo(rom, 0xAC);
+            return rom;
+        }
+
+        private static byte[] Bytes(int size, int seed)
+        {
+            byte[] data = new byte[size];
+            new Random(seed).NextBytes(data);
+            return data;
+        }
+
+        /// <summary>The stand-in with a GBA Blaster inserted.</summary>
+        private static StandIn Blaster(string model, byte[] cart, byte[] save)
+        {
+            Environment.SetEnvironmentVariable("GBA_CART", "blaster");
+            try
+            {
+                return new StandIn(model, cart, save);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("GBA_CART", null);
+            }
+        }
+
+        /// <summary>Does what the GBA click handlers do after their dialogs.</summary>
+        private static RetroBlaster2._0._1.RetroBlaster Start(string flag, string file, byte[] data = null)
+        {
+            var form = FormAccess.New();
+            form.Connect();
+            form.Set("busy", true);
+            form.Set("filePath", file);
+            form.Set("fileName", Path.GetFileName(file));
+            form.Set("gameboygame", data);
+            form.Set(flag, true);
+            return form;
+        }
+
+        private static void AssertFinished(RetroBlaster2._0._1.RetroBlaster form, string flag)
+        {
+            Assert.False(form.Get<SerialPort>("myport").IsOpen);
+            Assert.False(form.Get<bool>("busy"));
+            Assert.False(form.Get<bool>(flag));
+        }
+
+        /// <summary>
+        /// The port closes as soon as the last bytes are sent; gives the stand-in up to 5 s to take
+        /// them into its image, then reads it.
+        /// </summary>
+        private static byte[] Taken(Func<byte[]> image, byte[] expected)
+        {
+            for (int i = 0; i < 50 && !image().SequenceEqual(expected); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return image();
+        }
+
+        [Theory]
+        // Listed as 2 MB in the gba resource; its second megabyte starts in 0xFF padding, where
+        // probing would end it.
+        [InlineData("mini", "ZTSE", 2, "")]
+        // Not listed: probing finds where the ROM ends.
+        [InlineData("2.0", "ZZZE", 1, "")]
+        // Manual ROM Dump: the size typed in MB.
+        [InlineData("mini", "ZTSE", 1, "1")]
+        public void DumpsRom(string model, string code, int mb, string typed)
+        {
+            byte[] rom = Rom(mb * 0x100000, code);
+            if (mb == 2)
+            {
+                Array.Copy(Enumerable.Repeat((byte)0xFF, 2048).ToArray(), 0, rom, 0x100000, 2048);
+            }
+            using (var standIn = new StandIn(model, rom))
+            using (var form = Start("isGBA", standIn.OutFile("game.gba")))
+            using (new Dialogs(typed))
+            {
+                form.Get<CheckBox>("manualGBAROMsize").Checked = typed != "";
+                form.Work("dumpRomBackground_DoWork");
+
+                Assert.Contains("Dumping " + mb + "MB ROM...", form.Status());
+                Assert.Contains("Dump of 'game.gba' completed successfully!", form.Status());
+                Assert.Equal(rom, File.ReadAllBytes(standIn.OutFile("game.gba")));
+                AssertFinished(form, "isGBA");
+            }
+        }
+
+        [Theory]
+        [InlineData("A B", 1)]
+        [InlineData("A C1", 2)]
+        [InlineData("A C2", 3)]
+        [InlineData("A", 4)]
+        [InlineData("Repeat Es", 4)]
+        [InlineData("U", 7)]
+        [InlineData("", 0)]
+        public void ScanFindsSaveType(string strings, int type)
+        {
+            byte[] rom = Rom(0x8000, "ZZZE");
+            string[] names = strings.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < names.Length; i++)
+            {
+                SaveStrings[names[i]].CopyTo(rom, 0x1000 * (i + 1));
+            }
+            using (var form = FormAccess.New())
+            {
+                Assert.Equal(type, (int)form.Call("GBA_SCAN_FILE", rom));
+            }
+        }
+
+        [Theory]
+        // A game that saves to EEPROM (GBA_SCAN_FILE's first type): converted to SRAM.
+        [InlineData("mini", "A B")]
+        [InlineData("2.0", "")]
+        public void WritesRomToBlaster(string model, string strings)
+        {
+            byte[] rom = Rom(0x20000, "ZZZE");
+            List<int> sites = new List<int>();
+            foreach (string name in strings.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                sites.Add(0x1000 * (sites.Count + 1));
+                SaveStrings[name].CopyTo(rom, sites.Last());
+            }
+            using (var standIn = Blaster(model, Enumerable.Repeat((byte)0x5A, 0x20000).ToArray(), null))
+            using (var form = Start("isGBA", "game.gba", (byte[])rom.Clone()))
+            {
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Contains("Finished writing 'game.gba'", form.Status());
+                Assert.Equal(sites.Count > 0, form.Status().StartsWith("Converting from EEPROM to SRAM done!"));
+                AssertFinished(form, "isGBA");
+                byte[] written = form.Get<byte[]>("gameboygame");
+                Assert.Equal(written, Taken(() => standIn.Cart, written));
+                // The conversion changes the game at its save-type strings and nowhere else.
+                for (int i = 0; i < rom.Length; i++)
+                {
+                    Assert.True(rom[i] == written[i] || sites.Any(s => i >= s && i < s + 40), "changed at " + i);
+                }
+                Assert.All(sites, s => Assert.NotEqual(rom.Skip(s).Take(20), written.Skip(s).Take(20)));
+            }
+        }
+
+        [Fact]
+        public void RefusesBoardThatIsNotABlaster()
+        {
+            byte[] rom = Rom(0x20000, "ZZZE");
+            using (var standIn = new StandIn("2.0", rom))
+            using (var form = Start("isGBA", "game.gba", Bytes(0x20000, 5)))
+            {
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Equal("GBA Blaster not recognized. Normal game carts cannot be rewritten!" + Environment.NewLine + "Error code: 2E00EA", form.Status());
+                AssertFinished(form, "isGBA");
+                Assert.Equal(rom, standIn.Cart);
+            }
+        }
+
+        [Theory]
+        // 32 KB, or 64 KB to an emulator save (.sav).
+        [InlineData("2.0", "game.srm", 0x8000)]
+        [InlineData("mini", "game.sav", 0x10000)]
+        public void DumpsSram(string model, string name, int size)
+        {
+            byte[] save = Bytes(size, 6);
+            using (var standIn = new StandIn(model, null, save))
+            using (var form = Start("isGBA", standIn.OutFile(name)))
+            {
+                form.Work("dumpSaveBackground_DoWork");
+
+                Assert.Contains("SRAM dump of '" + name + "' completed successfully!", form.Status());
+                Assert.Equal(save, File.ReadAllBytes(standIn.OutFile(name)));
+                AssertFinished(form, "isGBA");
+            }
+        }
+
+        [Theory]
+        // Write SRAM to a game; the Blaster's Write Save, which blanks its 64 KB first.
+        [InlineData("2.0", false, 0x8000)]
+        [InlineData("mini", true, 512)]
+        public void WritesSram(string model, bool blaster, int size)
+        {
+            byte[] file = Bytes(size, 7);
+            byte[] old = Enumerable.Repeat((byte)0x5A, blaster ? 0x10000 : 0x8000).ToArray();
+            using (var standIn = blaster ? Blaster(model, null, old) : new StandIn(model, null, old))
+            using (var form = Start("isGBA", "game.sav", file))
+            {
+                form.Work("writeSaveBackground_DoWork");
+
+                Assert.Contains("Write completed successfully!", form.Status());
+                AssertFinished(form, "isGBA");
+                byte[] expected = file.Concat(Enumerable.Repeat((byte)0xFF, old.Length - size)).ToArray();
+                Assert.Equal(expected, Taken(() => standIn.Save, expected));
+            }
+        }
+
+        [Theory]
+        // 1 Mbit: two 64 KB banks, switched between.
+        [InlineData("2.0", 0x10000, "BFD4")]
+        [InlineData("mini", 0x20000, "C209")]
+        public void DumpsFlash(string model, int size, string id)
+        {
+            byte[] save = Bytes(size, 8);
+            using (var standIn = new StandIn(model, null, save))
+            using (var form = Start("isGBAFlash", standIn.OutFile("game.sav")))
+            using (var dialogs = new Dialogs())
+            {
+                form.Work("dumpSaveBackground_DoWork");
+
+                Assert.Equal("Flash ID: " + id, dialogs.Shown.Single());
+                Assert.Contains("Flash dump of 'game.sav' completed successfully!", form.Status());
+                Assert.Equal(save, File.ReadAllBytes(standIn.OutFile("game.sav")));
+                AssertFinished(form, "isGBAFlash");
+            }
+        }
+
+        [Theory]
+        [InlineData("mini", 0x10000)]
+        [InlineData("2.0", 0x20000)]
+        public void WritesFlash(string model, int size)
+        {
+            byte[] file = Bytes(size, 9);
+            using (var standIn = new StandIn(model, null, Bytes(size, 10)))
+            using (var form = Start("isGBAFlash", "game.sav", file))
+            {
+                form.Work("writeSaveBackground_DoWork");
+
+                Assert.Contains("Finished writing 'game.sav'", form.Status());
+                AssertFinished(form, "isGBAFlash");
+                Assert.Equal(file, Taken(() => standIn.Save, file));
+            }
+        }
+
+        [Theory]
+        // 4 Kbit: its 512 bytes repeat in the 8 KB probe read.
+        [InlineData("mini", 512, "4Kbit")]
+        [InlineData("2.0", 8192, "64Kbit")]
+        public void DumpsEeprom(string model, int size, string kind)
+        {
+            byte[] save = Bytes(size, 11);
+            using (var standIn = new StandIn(model, null, save))
+            using (var form = Start("isGBAEEPROM", standIn.OutFile("game.sav")))
+            {
+                form.Work("dumpSaveBackground_DoWork");
+
+                Assert.StartsWith("Dumping GBA " + kind + " EEPROM", form.Status());
+                Assert.Contains("EEPROM dump of 'game.sav' completed successfully!", form.Status());
+                Assert.Equal(save, File.ReadAllBytes(standIn.OutFile("game.sav")));
+                AssertFinished(form, "isGBAEEPROM");
+            }
+        }
+
+        [Theory]
+        [InlineData("2.0", 512)]
+        [InlineData("mini", 8192)]
+        public void WritesEeprom(string model, int size)
+        {
+            byte[] file = Bytes(size, 12);
+            using (var standIn = new StandIn(model, null, Bytes(size, 13)))
+            using (var form = Start("isGBAEEPROM", "game.sav", file))
+            {
+                form.Work("writeSaveBackground_DoWork");
+
+                Assert.Contains("Write completed successfully!", form.Status());
+                AssertFinished(form, "isGBAEEPROM");
+                Assert.Equal(file, Taken(() => standIn.Save, file));
+            }
+        }
+    }
+}
