@@ -55,6 +55,7 @@ namespace ProgrammerStandIn
             AddN64();
             AddMegaDrive();
             AddTg16();
+            AddGba();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>
