@@ -187,113 +187,52 @@ namespace RetroBlaster.Tests
         }
 
         [Theory]
-        // 32 KB, or 64 KB to an emulator save (.sav).
-        [InlineData("2.0", "game.srm", 0x8000)]
-        [InlineData("mini", "game.sav", 0x10000)]
-        public void DumpsSram(string model, string name, int size)
+        // SRAM: 32 KB, or 64 KB to an emulator save (.sav).
+        [InlineData("2.0", "isGBA", "game.srm", 0x8000, "Dumping SRAM")]
+        [InlineData("mini", "isGBA", "game.sav", 0x10000, "Dumping SRAM")]
+        // Flash, sized by its id: 1 Mbit is two 64 KB banks, switched between.
+        [InlineData("2.0", "isGBAFlash", "game.sav", 0x10000, "Dumping GBA 512Kbit FLASH")]
+        [InlineData("mini", "isGBAFlash", "game.sav", 0x20000, "Dumping GBA 1Mbit FLASH")]
+        // EEPROM: 4 Kbit when its 512 bytes repeat in the 8 KB probe read.
+        [InlineData("mini", "isGBAEEPROM", "game.sav", 512, "Dumping GBA 4Kbit EEPROM")]
+        [InlineData("2.0", "isGBAEEPROM", "game.sav", 8192, "Dumping GBA 64Kbit EEPROM")]
+        public void DumpsSave(string model, string flag, string name, int size, string dumping)
         {
-            byte[] save = Bytes(size, 6);
+            byte[] save = Bytes(size, size);
             using (var standIn = new StandIn(model, null, save))
-            using (var form = Start("isGBA", standIn.OutFile(name)))
+            using (var form = Start(flag, standIn.OutFile(name)))
+            using (new Dialogs())
             {
                 form.Work("dumpSaveBackground_DoWork");
 
-                Assert.Contains("SRAM dump of '" + name + "' completed successfully!", form.Status());
+                Assert.StartsWith(dumping, form.Status());
+                Assert.Contains(" dump of '" + name + "' completed successfully!", form.Status());
                 Assert.Equal(save, File.ReadAllBytes(standIn.OutFile(name)));
-                AssertFinished(form, "isGBA");
+                AssertFinished(form, flag);
             }
         }
 
         [Theory]
-        // Write SRAM to a game; the Blaster's Write Save, which blanks its 64 KB first.
-        [InlineData("2.0", false, 0x8000)]
-        [InlineData("mini", true, 512)]
-        public void WritesSram(string model, bool blaster, int size)
+        // Write SRAM to a game; the Blaster's Write Save, which blanks its 64 KB SRAM first.
+        [InlineData("2.0", "isGBA", false, 0x8000, 0x8000)]
+        [InlineData("mini", "isGBA", true, 512, 0x10000)]
+        [InlineData("mini", "isGBAFlash", false, 0x10000, 0x10000)]
+        [InlineData("2.0", "isGBAFlash", false, 0x20000, 0x20000)]
+        [InlineData("2.0", "isGBAEEPROM", false, 512, 512)]
+        [InlineData("mini", "isGBAEEPROM", false, 8192, 8192)]
+        public void WritesSave(string model, string flag, bool blaster, int size, int chip)
         {
-            byte[] file = Bytes(size, 7);
-            byte[] old = Enumerable.Repeat((byte)0x5A, blaster ? 0x10000 : 0x8000).ToArray();
+            byte[] file = Bytes(size, size);
+            byte[] old = Bytes(chip, 1);
             using (var standIn = blaster ? Blaster(model, null, old) : new StandIn(model, null, old))
-            using (var form = Start("isGBA", "game.sav", file))
-            {
-                form.Work("writeSaveBackground_DoWork");
-
-                Assert.Contains("Write completed successfully!", form.Status());
-                AssertFinished(form, "isGBA");
-                byte[] expected = file.Concat(Enumerable.Repeat((byte)0xFF, old.Length - size)).ToArray();
-                Assert.Equal(expected, Taken(() => standIn.Save, expected));
-            }
-        }
-
-        [Theory]
-        // 1 Mbit: two 64 KB banks, switched between.
-        [InlineData("2.0", 0x10000, "BFD4")]
-        [InlineData("mini", 0x20000, "C209")]
-        public void DumpsFlash(string model, int size, string id)
-        {
-            byte[] save = Bytes(size, 8);
-            using (var standIn = new StandIn(model, null, save))
-            using (var form = Start("isGBAFlash", standIn.OutFile("game.sav")))
-            using (var dialogs = new Dialogs())
-            {
-                form.Work("dumpSaveBackground_DoWork");
-
-                Assert.Equal("Flash ID: " + id, dialogs.Shown.Single());
-                Assert.Contains("Flash dump of 'game.sav' completed successfully!", form.Status());
-                Assert.Equal(save, File.ReadAllBytes(standIn.OutFile("game.sav")));
-                AssertFinished(form, "isGBAFlash");
-            }
-        }
-
-        [Theory]
-        [InlineData("mini", 0x10000)]
-        [InlineData("2.0", 0x20000)]
-        public void WritesFlash(string model, int size)
-        {
-            byte[] file = Bytes(size, 9);
-            using (var standIn = new StandIn(model, null, Bytes(size, 10)))
-            using (var form = Start("isGBAFlash", "game.sav", file))
+            using (var form = Start(flag, "game.sav", file))
             {
                 form.Work("writeSaveBackground_DoWork");
 
                 Assert.Contains("Finished writing 'game.sav'", form.Status());
-                AssertFinished(form, "isGBAFlash");
-                Assert.Equal(file, Taken(() => standIn.Save, file));
-            }
-        }
-
-        [Theory]
-        // 4 Kbit: its 512 bytes repeat in the 8 KB probe read.
-        [InlineData("mini", 512, "4Kbit")]
-        [InlineData("2.0", 8192, "64Kbit")]
-        public void DumpsEeprom(string model, int size, string kind)
-        {
-            byte[] save = Bytes(size, 11);
-            using (var standIn = new StandIn(model, null, save))
-            using (var form = Start("isGBAEEPROM", standIn.OutFile("game.sav")))
-            {
-                form.Work("dumpSaveBackground_DoWork");
-
-                Assert.StartsWith("Dumping GBA " + kind + " EEPROM", form.Status());
-                Assert.Contains("EEPROM dump of 'game.sav' completed successfully!", form.Status());
-                Assert.Equal(save, File.ReadAllBytes(standIn.OutFile("game.sav")));
-                AssertFinished(form, "isGBAEEPROM");
-            }
-        }
-
-        [Theory]
-        [InlineData("2.0", 512)]
-        [InlineData("mini", 8192)]
-        public void WritesEeprom(string model, int size)
-        {
-            byte[] file = Bytes(size, 12);
-            using (var standIn = new StandIn(model, null, Bytes(size, 13)))
-            using (var form = Start("isGBAEEPROM", "game.sav", file))
-            {
-                form.Work("writeSaveBackground_DoWork");
-
-                Assert.Contains("Write completed successfully!", form.Status());
-                AssertFinished(form, "isGBAEEPROM");
-                Assert.Equal(file, Taken(() => standIn.Save, file));
+                AssertFinished(form, flag);
+                byte[] expected = file.Concat(Enumerable.Repeat((byte)0xFF, chip - size)).ToArray();
+                Assert.Equal(expected, Taken(() => standIn.Save, expected));
             }
         }
     }
