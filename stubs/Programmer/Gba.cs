@@ -1,10 +1,11 @@
 // Stand-in for the programmer (a device), not part of the program: the GBA commands.
 // The inserted cartridge is a GBA game: the cartridge image is its ROM (or, on a GBA Blaster, its
-// flash) and the save image its save memory. With GBA_CART=blaster in the environment the cartridge
-// is a rewritable GBA Blaster: its flash answers the id read with a Blaster's flash id and its save
-// memory is SRAM. Else it is a mask-ROM game, whose ROM answers the id read with its first bytes,
-// and whose save flash, if any, follows from the save image's size: 64 KB a 512 Kbit flash, 128 KB
-// a 1 Mbit flash (two 64 KB banks); other sizes are SRAM or an EEPROM.
+// flash) and the save image its save memory. With GBA_CART=blaster in the environment (for example
+// GBA_CART=blaster stubs/programmer.sh mini game.gba game.sav) the cartridge is a rewritable GBA
+// Blaster: its flash answers the id read with a Blaster's flash id and its save memory is SRAM.
+// Else it is a mask-ROM game, whose ROM answers the id read with its first bytes, and whose save
+// flash, if any, follows from the save image's size: 64 KB a 512 Kbit flash, 128 KB a 1 Mbit flash
+// (two 64 KB banks); other sizes are SRAM or an EEPROM.
 // As on the cartridge's bus: ROM reads past the image read 0xFF; save reads take the 16 address bits
 // of the 64 KB save window, in the selected flash bank; an EEPROM ignores the address bits beyond its
 // size, so a read past its end starts it again. The Mini's acknowledge byte ('k') after a block
