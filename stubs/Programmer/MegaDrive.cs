@@ -7,12 +7,12 @@
 //   the ROM; they start as the identity.
 // - getSegaInfo answers the ROM size that the header gives, idSramMD the SRAM size (the save
 //   image's length, 0 when there is none), both as decimal text ending in "/n".
-// - The board answers the flash id commands as a rewritable Blaster does (see BoardId), unless a
-//   file named like the cartridge image with ".id" added lies beside it: then the board answers
-//   that file's bytes (a board of another kind, or a game's ROM). The erases fill the ROM with
-//   0xFF and writes go into it at the offsets the commands carry.
+// - A Blaster: an image of exactly 4 MB or 32 MB is a rewritable board with flash of that size and
+//   answers the id read with its id (00 01 10 7E, a board that takes the slow erase; 00 01 22 7E,
+//   one that takes the sector erase). Any other image is a game's ROM, where the id read gives the
+//   ROM's first four bytes. The erases fill the ROM with 0xFF and writes go into it at the offsets
+//   the commands carry.
 using System;
-using System.IO;
 
 namespace ProgrammerStandIn
 {
@@ -56,7 +56,8 @@ namespace ProgrammerStandIn
             On("dumpSramMD", () => SendFrom(save, ReadNumber(), 512));
             // The whole SRAM; the Mini sends it in 512-byte blocks and waits for one byte after each.
             On("writeSegaSRAM", () => WriteSave(0, TakeBlocks(save.Length, 512)));
-            On("idSegaBlaster", () => SendBoardId(new byte[] { 0x00, 0x01, 0x22, 0x7E }));
+            On("idSegaBlaster", () => SendFlashId(cart.Length == 0x400000 ? new byte[] { 0x00, 0x01, 0x10, 0x7E }
+                : cart.Length == 0x2000000 ? new byte[] { 0x00, 0x01, 0x22, 0x7E } : null));
             // Byte count: erases that much of the ROM from its start; answers 1.
             On("eraseSector_MD", () =>
             {
@@ -107,15 +108,17 @@ namespace ProgrammerStandIn
             return data;
         }
 
-        /// <summary>
-        /// Answers a flash id command: the bytes of the file beside the cartridge image named like
-        /// it with ".id" added when there is one, else blaster, the id of the Blaster modelled.
-        /// </summary>
-        private void SendBoardId(byte[] blaster)
+        /// <summary>Answers a flash id read: a Blaster's flash its id, a game's ROM (id null) its first four bytes.</summary>
+        private void SendFlashId(byte[] id)
         {
-            string path = cartPath + ".id";
-            byte[] id = File.Exists(path) ? File.ReadAllBytes(path) : blaster;
-            Send(id, 0, id.Length);
+            if (id == null)
+            {
+                SendFrom(cart, 0, 4);
+            }
+            else
+            {
+                Send(id, 0, id.Length);
+            }
         }
     }
 }

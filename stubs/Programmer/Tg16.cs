@@ -5,10 +5,11 @@
 //   address space: a card of 384 KB has its first 256 KB at $00000 and $40000 and its last
 //   128 KB four times from $80000, one of 768 KB its first 512 KB at $00000 and its last 256 KB
 //   twice from $80000; a card of another size repeats every size bytes.
-// - The Turbo Blaster answers the flash id commands with its flash's id (see SendBoardId in
-//   MegaDrive.cs for a board of another kind), a card write to $195555 selects the 512 KB bank
-//   that the flash writes go to (the other card writes are the flash's unlock cycles, taken and
-//   dropped), the erase fills the ROM with 0xFF and answers 1, and a flash write takes an offset
+// - A Blaster: an image of exactly 2 MB is a Turbo Blaster and answers the id read with
+//   01 7E 22 01, one of exactly 1 MB a Blaster of the older kind with 80 1A 00 00. Any other image
+//   is a game's HuCard, where the id read gives its first four bytes.
+// - On a Blaster a card write to $195555 selects the 512 KB bank that the flash writes go to (the
+//   other card writes are the flash's unlock cycles, taken and dropped), the erase fills the ROM with 0xFF and answers 1, and a flash write takes an offset
 //   in the bank, a length and the data, which the swapped write stores with each byte's bits in
 //   reverse order. The Mini answers one byte after each flash write.
 namespace ProgrammerStandIn
@@ -41,7 +42,8 @@ namespace ProgrammerStandIn
                     tgBank = value;
                 }
             });
-            On("idTGBlaster", () => SendBoardId(new byte[] { 0x01, 0x7E, 0x22, 0x01 }));
+            On("idTGBlaster", () => SendFlashId(cart.Length == 0x200000 ? new byte[] { 0x01, 0x7E, 0x22, 0x01 }
+                : cart.Length == 0x100000 ? new byte[] { 0x80, 0x1A, 0x00, 0x00 } : null));
             On("eraseTG16", () =>
             {
                 Erase(ref cart, 0, cart.Length, cartPath);

@@ -17,6 +17,8 @@ namespace RetroBlaster.Tests
         {
             byte[] rom = new byte[size];
             new Random(size).NextBytes(rom);
+            // The initial stack pointer, which a game's ROM answers to the flash id read.
+            new byte[] { 0x00, 0xFF, 0xFE, 0x00 }.CopyTo(rom, 0);
             System.Text.Encoding.ASCII.GetBytes("SEGA MEGA DRIVE ").CopyTo(rom, 0x100);
             Enumerable.Reverse(BitConverter.GetBytes(reportedSize - 1)).ToArray().CopyTo(rom, 0x1A4);
             rom[0x1B0] = 0x20;
@@ -137,7 +139,7 @@ namespace RetroBlaster.Tests
 
         /// <summary>
         /// The Mini writes 2048-byte blocks and a size that is no multiple of 1 KB is padded with
-        /// 0xFF to 512 KB; the 2.0 writes 128 KB blocks.
+        /// 0xFF to 512 KB; the 2.0 writes 128 KB blocks. The stand-in's 4 MB image is a Blaster.
         /// </summary>
         [Theory]
         [InlineData("mini", 0x40200, 0x80000)]
@@ -146,7 +148,7 @@ namespace RetroBlaster.Tests
         {
             byte[] game = Rom(size, size);
             byte[] expected = game.Concat(Enumerable.Repeat((byte)0xFF, written - size)).ToArray();
-            using (var standIn = new StandIn(model, Enumerable.Repeat((byte)0x5A, 0x100000).ToArray()))
+            using (var standIn = new StandIn(model, Enumerable.Repeat((byte)0x5A, 0x400000).ToArray()))
             using (var form = Start(standIn, "game.md"))
             {
                 form.Set("segagame", game);
@@ -166,8 +168,6 @@ namespace RetroBlaster.Tests
             using (var standIn = new StandIn("2.0", board))
             using (var form = Start(standIn, "game.md"))
             {
-                // A game's ROM answers the id command with its first bytes.
-                File.WriteAllBytes(standIn.CartPath + ".id", new byte[] { 0x00, 0xFF, 0xFE, 0x00 });
                 form.Set("segagame", Rom(0x20000, 0x20000));
                 form.Work("writeRomBackground_DoWork");
 

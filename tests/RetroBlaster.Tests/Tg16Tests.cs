@@ -67,9 +67,9 @@ namespace RetroBlaster.Tests
         }
 
         /// <summary>
-        /// The Turbo Blaster takes 1.5 MB in 512 KB banks: 256 KB six times; 384 KB as its first
-        /// 256 KB twice and its last 128 KB eight times. The other Blaster (id 80 1A) takes 1 MB in
-        /// the model's blocks, the Mini's acknowledged: 512 KB twice, with Bit Swap region patched.
+        /// The Turbo Blaster (the stand-in's 2 MB image) takes 1.5 MB in 512 KB banks: 256 KB six
+        /// times; 384 KB as its first 256 KB twice and its last 128 KB eight times. The older Blaster
+        /// (its 1 MB image, id 80 1A) takes 1 MB in the model's blocks, the Mini's acknowledged: 512 KB twice, with Bit Swap region patched.
         /// Bit Swap sends the swapped write, which the Blaster stores bit-reversed.
         /// </summary>
         [Theory]
@@ -89,35 +89,32 @@ namespace RetroBlaster.Tests
                 sent[0x105] = sent[0x80105] = 0x80;
             }
             byte[] expected = bitSwap ? Reversed(sent) : sent;
-            using (var standIn = new StandIn(model, Enumerable.Repeat((byte)0x5A, 0x40000).ToArray()))
+            using (var standIn = new StandIn(model, Enumerable.Repeat((byte)0x5A, otherBlaster ? 0x100000 : 0x200000).ToArray()))
             using (var form = Start("game.pce", "isTG16"))
             {
-                if (otherBlaster)
-                {
-                    File.WriteAllBytes(standIn.CartPath + ".id", new byte[] { 0x80, 0x1A, 0x00, 0x00 });
-                }
                 form.Get<CheckBox>("TG_BITSWAP").Checked = bitSwap;
                 form.Set("tg16game", game);
                 form.Work("writeRomBackground_DoWork");
 
                 Assert.Contains("Finished writing 'game.pce'", form.Status());
                 AssertFinished(form);
-                for (int i = 0; i < 50 && !standIn.Cart.SequenceEqual(expected); i++)
+                for (int i = 0; i < 50 && !standIn.Cart.Take(expected.Length).SequenceEqual(expected); i++)
                 {
                     System.Threading.Thread.Sleep(100);
                 }
-                Assert.Equal(expected, standIn.Cart);
+                Assert.Equal(expected, standIn.Cart.Take(expected.Length));
             }
         }
 
         [Fact]
         public void RefusesACardThatIsNoBlaster()
         {
+            // A game's HuCard answers the id read with its first bytes.
             byte[] card = Card(0x40000);
+            new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.CopyTo(card, 0);
             using (var standIn = new StandIn("2.0", card))
             using (var form = Start("game.pce", "isTG16"))
             {
-                File.WriteAllBytes(standIn.CartPath + ".id", new byte[] { 0xFF, 0xFF, 0xFF, 0xFF });
                 form.Set("tg16game", Card(0x20000));
                 form.Work("writeRomBackground_DoWork");
 
