@@ -56,10 +56,10 @@ namespace ProgrammerStandIn
             // A count of 8-byte EEPROM blocks, then count * 8 bytes in 512-byte parts.
             On("dumpN64BlasterEEPROM", DumpEeprom);
             On("dumpN64EEPROM", DumpEeprom);
-            // The FlashRAM's type: 0x02 for the one read in 128-byte pages at 16-bit addresses.
+            // The FlashRAM's type: 0x02, the one read in 128-byte pages at 16-bit addresses (the
+            // other type's dumpN64FlashRAMOther is not played).
             On("getN64FlashRAMType", () => SendByte(0x02));
             On("dumpN64FlashRAM", () => SendBlock(SaveBytes(ReadNumber() * 2, 128)));
-            On("dumpN64FlashRAMOther", () => SendBlock(SaveBytes(ReadNumber(), 512)));
             // The Mini: a length, then 512-byte packets, each answered. The 2.0: the 32 KB SRAM.
             On("writeN64SRAM", () => WriteSavePackets(mini ? ReadNumber() : 0x8000, 512));
             // The Mini: 128-byte packets, each answered. The 2.0: the 128 KB at once.
