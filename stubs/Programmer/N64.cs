@@ -9,10 +9,8 @@
 // the Blaster's flash (manufacturer 01, device words 227E 2223 2201) "01", "7E", "2301"; the
 // GameShark's "0808". A mask ROM or a flash at another address takes no id sequence, so the same
 // reads return the bytes that the bus holds there.
-// The bytes that follow setupSoftSerialN64 (the N64 Blaster's setup: CIC, region, EEPROM size;
-// on the Mini also other boards' setup bytes) are kept in the order they come in a file beside
-// the cartridge image, CARTRIDGE_IMAGE.setup. This handler takes the place of NesWrite.cs's one,
-// which drops them.
+// The bytes that follow setupSoftSerialN64 (the N64 Blaster's setup: CIC, region, EEPROM size)
+// are kept in the order they come in CARTRIDGE_IMAGE.config, by the handler in NesWrite.cs.
 using System;
 using System.IO;
 
@@ -106,15 +104,6 @@ namespace ProgrammerStandIn
                 else
                 {
                     WriteBlasterChunk();
-                }
-            });
-            // One setup byte follows.
-            On("setupSoftSerialN64", () =>
-            {
-                byte[] setup = { (byte)ReadByte() };
-                using (FileStream file = new FileStream(cartPath + ".setup", FileMode.Append))
-                {
-                    file.Write(setup, 0, 1);
                 }
             });
             On("idGameSharkN64", () => SendText(n64Board == "gameshark"

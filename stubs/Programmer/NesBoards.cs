@@ -6,7 +6,8 @@
 // answers 1; a write fills a flash from its start, and what goes past its end is dropped.
 // The board's flash id is the first byte of the file CART.flashid beside the image when there is
 // one (a board that is not a Blaster), else 0xB6, a Blaster's flash. The configuration byte that
-// the board takes through soft serial is kept in the file CART.config, the last one taken.
+// the board takes through soft serial is kept in the file CART.config, each in the order taken
+// (the N64 Blaster's setup bytes too).
 using System.IO;
 
 namespace ProgrammerStandIn
@@ -15,7 +16,13 @@ namespace ProgrammerStandIn
     {
         private int FlashId => File.Exists(cartPath + ".flashid") ? File.ReadAllBytes(cartPath + ".flashid")[0] : 0xB6;
 
-        private void Configure(int value) => File.WriteAllBytes(cartPath + ".config", new[] { (byte)value });
+        private void Configure(int value)
+        {
+            using (FileStream file = new FileStream(cartPath + ".config", FileMode.Append))
+            {
+                file.WriteByte((byte)value);
+            }
+        }
 
         private void AddNesBoards()
         {

@@ -201,7 +201,7 @@ namespace RetroBlaster.Tests
 
         private static byte[] SetupOf(StandIn standIn)
         {
-            string file = standIn.CartPath + ".setup";
+            string file = standIn.CartPath + ".config";
             Settle(() => File.Exists(file) && new FileInfo(file).Length >= 15);
             return File.ReadAllBytes(file);
         }
@@ -283,7 +283,7 @@ namespace RetroBlaster.Tests
                 Assert.StartsWith(message, form.Status());
                 AssertFinished(form, flag);
                 Assert.Equal(cart, standIn.Cart);
-                Assert.False(File.Exists(standIn.CartPath + ".setup"));
+                Assert.False(File.Exists(standIn.CartPath + ".config"));
             }
         }
 
