@@ -21,6 +21,9 @@ namespace ProgrammerStandIn
         private readonly bool mini;
         private readonly string cartPath;
         private readonly string savePath;
+        // The kind of board inserted, where a console has more than one: the optional fourth
+        // argument (N64.cs and Gba.cs say which words they take), else null.
+        private readonly string board;
         private byte[] cart;
         private byte[] save;
 
@@ -28,15 +31,16 @@ namespace ProgrammerStandIn
         {
             if (args.Length < 3)
             {
-                Console.Error.WriteLine("usage: Programmer mini|2.0 CARTRIDGE_IMAGE SAVE_IMAGE");
+                Console.Error.WriteLine("usage: Programmer mini|2.0 CARTRIDGE_IMAGE SAVE_IMAGE [BOARD]");
                 return 2;
             }
-            new Device(args[0].ToLowerInvariant() == "mini", args[1], args[2]).Run();
+            new Device(args[0].ToLowerInvariant() == "mini", args[1], args[2], args.Length > 3 ? args[3].ToLowerInvariant() : null).Run();
             return 0;
         }
 
-        private Device(bool mini, string cartPath, string savePath)
+        private Device(bool mini, string cartPath, string savePath, string board)
         {
+            this.board = board;
             this.mini = mini;
             this.cartPath = cartPath;
             this.savePath = savePath;

@@ -1,7 +1,7 @@
 // Stand-in for the programmer (a device), not part of the program: the GBA commands.
 // The inserted cartridge is a GBA game: the cartridge image is its ROM (or, on a GBA Blaster, its
-// flash) and the save image its save memory. With GBA_CART=blaster in the environment (for example
-// GBA_CART=blaster stubs/programmer.sh mini game.gba game.sav) the cartridge is a rewritable GBA
+// flash) and the save image its save memory. With the board argument "blaster" (for example
+// stubs/programmer.sh mini game.gba game.sav blaster) the cartridge is a rewritable GBA
 // Blaster: its flash answers the id read with a Blaster's flash id and its save memory is SRAM.
 // Else it is a mask-ROM game, whose ROM answers the id read with its first bytes, and whose save
 // flash, if any, follows from the save image's size: 64 KB a 512 Kbit flash, 128 KB a 1 Mbit flash
@@ -17,7 +17,7 @@ namespace ProgrammerStandIn
     internal partial class Device
     {
         private const int GbaSaveWindow = 0x10000;
-        private readonly bool gbaBlaster = Environment.GetEnvironmentVariable("GBA_CART") == "blaster";
+        private bool gbaBlaster => board == "blaster";
         private int gbaFlashBank;
 
         private void AddGba()

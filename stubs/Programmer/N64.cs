@@ -23,8 +23,7 @@ namespace ProgrammerStandIn
 
         private void AddN64()
         {
-            string[] args = Environment.GetCommandLineArgs();
-            n64Board = args.Length > 4 ? args[4].ToLowerInvariant() : "blaster";
+            n64Board = board ?? "blaster";
             // The setups ready the programmer's lines and clock.
             On("setupN64", () => { });
             On("n64EnableBootloader", () => { });

@@ -42,18 +42,7 @@ namespace RetroBlaster.Tests
         }
 
         /// <summary>The stand-in with a GBA Blaster inserted.</summary>
-        private static StandIn Blaster(string model, byte[] cart, byte[] save)
-        {
-            Environment.SetEnvironmentVariable("GBA_CART", "blaster");
-            try
-            {
-                return new StandIn(model, cart, save);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("GBA_CART", null);
-            }
-        }
+        private static StandIn Blaster(string model, byte[] cart, byte[] save) => new StandIn(model, cart, save, "blaster");
 
         /// <summary>Does what the GBA click handlers do after their dialogs.</summary>
         private static RetroBlaster2._0._1.RetroBlaster Start(string flag, string file, byte[] data = null)

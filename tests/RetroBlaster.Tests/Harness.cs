@@ -20,7 +20,7 @@ namespace RetroBlaster.Tests
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "rbtest-" + Guid.NewGuid().ToString("N"));
         private readonly Process socat;
 
-        /// <param name="board">A fourth argument for the stand-in (the N64 board kind), or none.</param>
+        /// <param name="board">A fourth argument for the stand-in (the board kind), or none.</param>
         public StandIn(string model, byte[] cart = null, byte[] save = null, string board = null)
         {
             Directory.CreateDirectory(Folder);
