@@ -15,7 +15,12 @@ namespace ProgrammerStandIn
     {
         private int FlashId => File.Exists(cartPath + ".flashid") ? File.ReadAllBytes(cartPath + ".flashid")[0] : 0xB6;
 
-        private void Configure(int value) => File.WriteAllBytes(cartPath + ".config", new[] { (byte)value });
+        /// <summary>Keeps the byte whole at every moment (written apart, then moved in place).</summary>
+        private void Configure(int value)
+        {
+            File.WriteAllBytes(cartPath + ".config.new", new[] { (byte)value });
+            File.Move(cartPath + ".config.new", cartPath + ".config", true);
+        }
 
         private void AddNesBoards()
         {
