@@ -49,6 +49,7 @@ namespace ProgrammerStandIn
                 : "RetroBlaster 2.0 - Firmware version 2.20\r\n"));
             AddNes();
             AddNesWrite();
+            AddSnes();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>

@@ -1,12 +1,15 @@
 /* Stand-in support, not part of the program: a preload library that lets Mono's SerialPort open a
  * pseudo-terminal (the programmer's stand-in). A pty refuses the modem-line ioctls that Open() and
  * the DTR/RTS setters send; this answers them with success (no lines set) where the real call
- * fails with ENOTTY. Build: gcc -shared -fPIC -o libptyshim.so ptyshim.c -ldl */
+ * fails with ENOTTY. What the program has written has left it, as it has once a device's driver
+ * took it; on a pty it waits until the stand-in reads it, so an output flush (DiscardOutBuffer)
+ * leaves it there. Build: gcc -shared -fPIC -o libptyshim.so ptyshim.c -ldl */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
+#include <termios.h>
 
 int ioctl(int fd, unsigned long request, ...)
 {
@@ -25,4 +28,12 @@ int ioctl(int fd, unsigned long request, ...)
         return 0;
     }
     return result;
+}
+
+int tcflush(int fd, int queue)
+{
+    static int (*real_tcflush)(int, int);
+    if (!real_tcflush)
+        real_tcflush = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
+    return queue == TCOFLUSH ? 0 : real_tcflush(fd, queue);
 }
