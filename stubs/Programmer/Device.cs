@@ -60,6 +60,7 @@ namespace ProgrammerStandIn
             AddMegaDrive();
             AddTg16();
             AddGba();
+            AddSnes();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>
