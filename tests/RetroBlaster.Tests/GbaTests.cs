@@ -57,13 +57,6 @@ namespace RetroBlaster.Tests
             return form;
         }
 
-        private static void AssertFinished(RetroBlaster2._0._1.RetroBlaster form, string flag)
-        {
-            Assert.False(form.Get<SerialPort>("myport").IsOpen);
-            Assert.False(form.Get<bool>("busy"));
-            Assert.False(form.Get<bool>(flag));
-        }
-
         /// <summary>
         /// The port closes as soon as the last bytes are sent; gives the stand-in up to 5 s to take
         /// them into its image, then reads it.
@@ -102,7 +95,7 @@ namespace RetroBlaster.Tests
                 Assert.Contains("Dumping " + mb + "MB ROM...", form.Status());
                 Assert.Contains("Dump of 'game.gba' completed successfully!", form.Status());
                 Assert.Equal(rom, File.ReadAllBytes(standIn.OutFile("game.gba")));
-                AssertFinished(form, "isGBA");
+                form.AssertFinished("isGBA");
             }
         }
 
@@ -148,7 +141,7 @@ namespace RetroBlaster.Tests
 
                 Assert.Contains("Finished writing 'game.gba'", form.Status());
                 Assert.Equal(sites.Count > 0, form.Status().StartsWith("Converting from EEPROM to SRAM done!"));
-                AssertFinished(form, "isGBA");
+                form.AssertFinished("isGBA");
                 byte[] written = form.Get<byte[]>("gameboygame");
                 Assert.Equal(written, Taken(() => standIn.Cart, written));
                 // The conversion changes the game at its save-type strings and nowhere else.
@@ -170,7 +163,7 @@ namespace RetroBlaster.Tests
                 form.Work("writeRomBackground_DoWork");
 
                 Assert.Equal("GBA Blaster not recognized. Normal game carts cannot be rewritten!" + Environment.NewLine + "Error code: 2E00EA", form.Status());
-                AssertFinished(form, "isGBA");
+                form.AssertFinished("isGBA");
                 Assert.Equal(rom, standIn.Cart);
             }
         }
@@ -197,7 +190,7 @@ namespace RetroBlaster.Tests
                 Assert.StartsWith(dumping, form.Status());
                 Assert.Contains(" dump of '" + name + "' completed successfully!", form.Status());
                 Assert.Equal(save, File.ReadAllBytes(standIn.OutFile(name)));
-                AssertFinished(form, flag);
+                form.AssertFinished(flag);
             }
         }
 
@@ -219,7 +212,7 @@ namespace RetroBlaster.Tests
                 form.Work("writeSaveBackground_DoWork");
 
                 Assert.Contains("Finished writing 'game.sav'", form.Status());
-                AssertFinished(form, flag);
+                form.AssertFinished(flag);
                 byte[] expected = file.Concat(Enumerable.Repeat((byte)0xFF, chip - size)).ToArray();
                 Assert.Equal(expected, Taken(() => standIn.Save, expected));
             }

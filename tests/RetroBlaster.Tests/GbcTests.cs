@@ -54,22 +54,6 @@ namespace RetroBlaster.Tests
             return form;
         }
 
-        private static void AssertFinished(RetroBlaster2._0._1.RetroBlaster form)
-        {
-            Assert.False(form.Get<SerialPort>("myport").IsOpen);
-            Assert.False(form.Get<bool>("busy"));
-            Assert.False(form.Get<bool>("isGBC"));
-        }
-
-        /// <summary>The port closes as soon as the last bytes are sent; gives the stand-in up to 5 s.</summary>
-        private static void WaitFor(Func<bool> written)
-        {
-            for (int tries = 50; tries > 0 && !written(); tries--)
-            {
-                System.Threading.Thread.Sleep(100);
-            }
-        }
-
         /// <summary>Dumps the cart in the stand-in as dumpROM_GBC_Click starts it; gives the file.</summary>
         private static byte[] DumpRom(string model, byte[] rom)
         {
@@ -79,7 +63,7 @@ namespace RetroBlaster.Tests
                 form.Work("dumpRomBackground_DoWork");
 
                 Assert.Contains("completed successfully", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isGBC");
                 return File.ReadAllBytes(standIn.OutFile("game.gb"));
             }
         }
@@ -116,7 +100,7 @@ namespace RetroBlaster.Tests
                 form.Work("dumpSaveBackground_DoWork");
 
                 Assert.Contains("completed successfully", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isGBC");
                 Assert.Equal(save, File.ReadAllBytes(standIn.OutFile("game.sav")));
             }
         }
@@ -134,8 +118,8 @@ namespace RetroBlaster.Tests
                 form.Work("writeSaveBackground_DoWork");
 
                 Assert.Contains("Write completed successfully!", form.Status());
-                AssertFinished(form);
-                WaitFor(() => standIn.Save.SequenceEqual(save));
+                form.AssertFinished("isGBC");
+                StandIn.Settle(() => standIn.Save.SequenceEqual(save));
                 Assert.Equal(save, standIn.Save);
             }
         }
@@ -153,8 +137,8 @@ namespace RetroBlaster.Tests
                 form.Work("writeRomBackground_DoWork");
 
                 Assert.Contains("Finished writing 'game.gbc'", form.Status());
-                AssertFinished(form);
-                WaitFor(() => standIn.Cart.Take(game.Length).SequenceEqual(game));
+                form.AssertFinished("isGBC");
+                StandIn.Settle(() => standIn.Cart.Take(game.Length).SequenceEqual(game));
                 byte[] cart = standIn.Cart;
                 Assert.Equal(game, cart.Take(game.Length));
                 Assert.True(cart.Skip(game.Length).All(b => b == 0xFF), "erased after the game");
@@ -178,7 +162,7 @@ namespace RetroBlaster.Tests
 
                 Assert.Contains("This game is too large for this Blaster!", form.Status());
                 Assert.Contains("Game must be no larger than " + limit + " in size.", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isGBC");
                 Assert.Equal(blaster, standIn.Cart);
             }
         }
@@ -195,7 +179,7 @@ namespace RetroBlaster.Tests
 
                 Assert.Contains("GameBoy Blaster not recognized. Normal game carts cannot be rewritten!", form.Status());
                 Assert.Contains("Error code: 0 ", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isGBC");
                 Assert.Equal(rom, standIn.Cart);
             }
         }

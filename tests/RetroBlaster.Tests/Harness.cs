@@ -56,6 +56,29 @@ namespace RetroBlaster.Tests
         public byte[] Save => File.ReadAllBytes(SavePath);
         public string OutFile(string name) => Path.Combine(Folder, name);
 
+        /// <summary>
+        /// The port closes as soon as the last bytes are sent; gives the stand-in up to 10 s to
+        /// take them into its image (a read that meets the image while the stand-in rewrites it
+        /// counts as not done).
+        /// </summary>
+        public static void Settle(Func<bool> done)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    if (done())
+                    {
+                        return;
+                    }
+                }
+                catch (IOException)
+                {
+                }
+                Thread.Sleep(100);
+            }
+        }
+
         public void Dispose()
         {
             // SIGTERM, so that socat removes its link.
@@ -111,6 +134,17 @@ namespace RetroBlaster.Tests
         /// <summary>Runs a worker's DoWork handler on this thread, as the BackgroundWorker would.</summary>
         public static void Work(this RetroBlaster2._0._1.RetroBlaster form, string handler) =>
             form.Call(handler, null, new System.ComponentModel.DoWorkEventArgs(null));
+
+        /// <summary>Checks that a job ended as the code ends one: port closed, busy and the flags cleared.</summary>
+        public static void AssertFinished(this RetroBlaster2._0._1.RetroBlaster form, params string[] flags)
+        {
+            Assert.False(form.Get<System.IO.Ports.SerialPort>("myport").IsOpen);
+            Assert.False(form.Get<bool>("busy"));
+            foreach (string flag in flags)
+            {
+                Assert.False(form.Get<bool>(flag));
+            }
+        }
 
         public static string Status(this RetroBlaster2._0._1.RetroBlaster form) =>
             form.Get<TextBox>("textBox1").Text;

@@ -36,13 +36,6 @@ namespace RetroBlaster.Tests
             return form;
         }
 
-        private static void AssertFinished(RetroBlaster2._0._1.RetroBlaster form)
-        {
-            Assert.False(form.Get<SerialPort>("myport").IsOpen);
-            Assert.False(form.Get<bool>("busy"));
-            Assert.False(form.Get<bool>("isSegaMD"));
-        }
-
         /// <summary>Dumps the ROM as dumpMD_Click's worker does and checks the file.</summary>
         private static void AssertDumps(string model, byte[] rom, int expected, bool manual, params string[] answers)
         {
@@ -54,20 +47,8 @@ namespace RetroBlaster.Tests
                 form.Work("dumpRomBackground_DoWork");
 
                 Assert.Contains("completed successfully", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isSegaMD");
                 Assert.Equal(rom.Take(expected), File.ReadAllBytes(standIn.OutFile("game.md")));
-            }
-        }
-
-        /// <summary>
-        /// The port closes as soon as the last bytes are sent; gives the stand-in up to 5 s to
-        /// take them into its image.
-        /// </summary>
-        private static void Settle(Func<bool> done)
-        {
-            for (int i = 0; i < 50 && !done(); i++)
-            {
-                System.Threading.Thread.Sleep(100);
             }
         }
 
@@ -111,7 +92,7 @@ namespace RetroBlaster.Tests
                 form.Work("dumpSaveBackground_DoWork");
 
                 Assert.Contains("completed successfully", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isSegaMD");
                 // The file holds each SRAM byte twice, as writeSegaMDSave reads it back.
                 Assert.Equal(sram.SelectMany(b => new[] { b, b }), File.ReadAllBytes(standIn.OutFile("game.srm")));
             }
@@ -131,8 +112,8 @@ namespace RetroBlaster.Tests
                 form.Work("writeSaveBackground_DoWork");
 
                 Assert.Contains("Write completed successfully!", form.Status());
-                AssertFinished(form);
-                Settle(() => standIn.Save.SequenceEqual(sram));
+                form.AssertFinished("isSegaMD");
+                StandIn.Settle(() => standIn.Save.SequenceEqual(sram));
                 Assert.Equal(sram, standIn.Save);
             }
         }
@@ -155,8 +136,8 @@ namespace RetroBlaster.Tests
                 form.Work("writeRomBackground_DoWork");
 
                 Assert.Contains("Finished writing 'game.md'", form.Status());
-                AssertFinished(form);
-                Settle(() => standIn.Cart.Take(written).SequenceEqual(expected));
+                form.AssertFinished("isSegaMD");
+                StandIn.Settle(() => standIn.Cart.Take(written).SequenceEqual(expected));
                 Assert.Equal(expected, standIn.Cart.Take(written));
             }
         }
@@ -173,7 +154,7 @@ namespace RetroBlaster.Tests
 
                 Assert.StartsWith("Sega Blaster not recognized. Normal game carts cannot be rewritten!", form.Status());
                 Assert.Contains("Error code: FE0", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isSegaMD");
                 Assert.Equal(board, standIn.Cart);
             }
         }

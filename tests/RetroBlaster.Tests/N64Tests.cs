@@ -69,22 +69,6 @@ namespace RetroBlaster.Tests
             return form;
         }
 
-        private static void AssertFinished(RetroBlaster2._0._1.RetroBlaster form, string flag)
-        {
-            Assert.False(form.Get<SerialPort>("myport").IsOpen);
-            Assert.False(form.Get<bool>("busy"));
-            Assert.False(form.Get<bool>(flag));
-        }
-
-        /// <summary>Gives the stand-in up to 10 s to take the last bytes sent before the port closed.</summary>
-        private static void Settle(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-            {
-                System.Threading.Thread.Sleep(100);
-            }
-        }
-
         [Theory]
         [InlineData("mini", "game.z64")]
         [InlineData("2.0", "game.n64")]
@@ -99,7 +83,7 @@ namespace RetroBlaster.Tests
                 form.Work("dumpRomBackground_DoWork");
 
                 Assert.Contains("completed successfully", form.Status());
-                AssertFinished(form, "isN64ROM");
+                form.AssertFinished("isN64ROM");
                 byte[] listed = game.Take(8 * 1024 * 1024).ToArray();
                 Assert.Equal(name.Contains(".n64") ? PairSwapped(listed) : listed, File.ReadAllBytes(standIn.OutFile(name)));
             }
@@ -132,7 +116,7 @@ namespace RetroBlaster.Tests
                 form.Work(DumpWorker(flag));
 
                 Assert.Contains("completed successfully", form.Status());
-                AssertFinished(form, flag);
+                form.AssertFinished(flag);
                 Assert.Equal((flag == "isN64ROM" ? game : save).Take(length), File.ReadAllBytes(standIn.OutFile("dump")));
                 Assert.Equal(box == null, dialogs.Shown.Any(m => m.StartsWith("Game header not recognized")));
             }
@@ -157,7 +141,7 @@ namespace RetroBlaster.Tests
                 form.Work(DumpWorker(flag));
 
                 Assert.Equal(new[] { message }, dialogs.Shown);
-                AssertFinished(form, flag);
+                form.AssertFinished(flag);
                 Assert.False(File.Exists(standIn.OutFile("dump")));
             }
         }
@@ -180,7 +164,7 @@ namespace RetroBlaster.Tests
                     form.Work("dumpSaveBackground_DoWork");
 
                     Assert.Contains("completed successfully", form.Status());
-                    AssertFinished(form, flag);
+                    form.AssertFinished(flag);
                     Assert.Equal(save, File.ReadAllBytes(standIn.OutFile("dump")));
                 }
                 using (var form = StartWrite(flag, written))
@@ -188,8 +172,8 @@ namespace RetroBlaster.Tests
                     form.Work("writeSaveBackground_DoWork");
 
                     Assert.Contains("Write completed successfully!", form.Status());
-                    AssertFinished(form, flag);
-                    Settle(() => standIn.Save.SequenceEqual(written));
+                    form.AssertFinished(flag);
+                    StandIn.Settle(() => standIn.Save.SequenceEqual(written));
                     Assert.Equal(written, standIn.Save);
                 }
             }
@@ -202,7 +186,7 @@ namespace RetroBlaster.Tests
         private static byte[] SetupOf(StandIn standIn)
         {
             string file = standIn.CartPath + ".config";
-            Settle(() => File.Exists(file) && new FileInfo(file).Length >= 15);
+            StandIn.Settle(() => File.Exists(file) && new FileInfo(file).Length >= 15);
             return File.ReadAllBytes(file);
         }
 
@@ -230,9 +214,9 @@ namespace RetroBlaster.Tests
                 form.Work("writeRomBackground_DoWork");
 
                 Assert.Contains("Finished writing", form.Status());
-                AssertFinished(form, "isN64Blaster");
+                form.AssertFinished("isN64Blaster");
                 Assert.Equal(Setup(0x65, 0x01, 0x10), SetupOf(standIn));
-                Settle(() => standIn.Cart.SequenceEqual(game));
+                StandIn.Settle(() => standIn.Cart.SequenceEqual(game));
                 Assert.Equal(game, standIn.Cart);
             }
         }
@@ -281,7 +265,7 @@ namespace RetroBlaster.Tests
                 form.Work("writeRomBackground_DoWork");
 
                 Assert.StartsWith(message, form.Status());
-                AssertFinished(form, flag);
+                form.AssertFinished(flag);
                 Assert.Equal(cart, standIn.Cart);
                 Assert.False(File.Exists(standIn.CartPath + ".config"));
             }
@@ -300,7 +284,7 @@ namespace RetroBlaster.Tests
                 form.Work("dumpRomBackground_DoWork");
 
                 Assert.Contains("completed successfully", form.Status());
-                AssertFinished(form, "isN64GameShark");
+                form.AssertFinished("isN64GameShark");
                 Assert.Equal(firmware, File.ReadAllBytes(standIn.OutFile("gs.bin")));
             }
         }
@@ -320,8 +304,8 @@ namespace RetroBlaster.Tests
                 form.Work("writeRomBackground_DoWork");
 
                 Assert.Contains("Finished writing", form.Status());
-                AssertFinished(form, "isN64GameShark");
-                Settle(() => standIn.Cart.SequenceEqual(firmware));
+                form.AssertFinished("isN64GameShark");
+                StandIn.Settle(() => standIn.Cart.SequenceEqual(firmware));
                 Assert.Equal(firmware, standIn.Cart);
             }
         }

@@ -55,10 +55,7 @@ namespace RetroBlaster.Tests
         /// <summary>The port closes as soon as the last bytes are sent; gives the stand-in up to 5 s.</summary>
         private static void Settle(StandIn standIn, byte[] expected)
         {
-            for (int i = 0; i < 50 && !standIn.Save.SequenceEqual(expected); i++)
-            {
-                System.Threading.Thread.Sleep(100);
-            }
+            StandIn.Settle(() => standIn.Save.SequenceEqual(expected));
             Assert.Equal(expected, standIn.Save);
         }
 

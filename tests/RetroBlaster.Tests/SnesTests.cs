@@ -49,35 +49,6 @@ namespace RetroBlaster.Tests
             return form;
         }
 
-        private static void AssertFinished(RetroBlaster2._0._1.RetroBlaster form)
-        {
-            Assert.False(form.Get<SerialPort>("myport").IsOpen);
-            Assert.False(form.Get<bool>("busy"));
-            Assert.False(form.Get<bool>("isSNES"));
-        }
-
-        /// <summary>
-        /// Gives the stand-in up to 5 s to take the last bytes into its image; a read that meets
-        /// the image while the stand-in rewrites it counts as not done.
-        /// </summary>
-        private static void Settle(Func<bool> done)
-        {
-            for (int i = 0; i < 50; i++)
-            {
-                try
-                {
-                    if (done())
-                    {
-                        return;
-                    }
-                }
-                catch (IOException)
-                {
-                }
-                System.Threading.Thread.Sleep(100);
-            }
-        }
-
         /// <summary>
         /// Runs a dump worker against the stand-in, with Manual Dump Size ticked when there are
         /// answers for its input boxes; gives the file made (null if none), the status text and the
@@ -92,7 +63,7 @@ namespace RetroBlaster.Tests
                 form.Get<CheckBox>("snesManualDump").Checked = answers.Length > 0;
                 form.Work(worker);
 
-                AssertFinished(form);
+                form.AssertFinished("isSNES");
                 string file = standIn.OutFile("dump.bin");
                 return (File.Exists(file) ? File.ReadAllBytes(file) : null, form.Status(), dialogs.Shown.ToArray());
             }
@@ -165,8 +136,8 @@ namespace RetroBlaster.Tests
                 form.Work("writeSaveBackground_DoWork");
 
                 Assert.Contains("Finished writing 'game.srm'", form.Status());
-                AssertFinished(form);
-                Settle(() => standIn.Save.SequenceEqual(save));
+                form.AssertFinished("isSNES");
+                StandIn.Settle(() => standIn.Save.SequenceEqual(save));
                 Assert.Equal(save, standIn.Save);
             }
         }
@@ -182,7 +153,7 @@ namespace RetroBlaster.Tests
 
                 Assert.Contains("SRAM size mismatch", form.Status());
                 Assert.Contains("expecting a save file that is 8KB", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isSNES");
                 Assert.Equal(new byte[8192], standIn.Save);
             }
         }
@@ -250,9 +221,9 @@ namespace RetroBlaster.Tests
                 }
 
                 Assert.Contains("Finished writing 'game.smc'", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isSNES");
                 byte[] expected = game.Concat(Enumerable.Repeat((byte)0xFF, board.Length - game.Length)).ToArray();
-                Settle(() => standIn.Cart.SequenceEqual(expected));
+                StandIn.Settle(() => standIn.Cart.SequenceEqual(expected));
                 Assert.Equal(expected, standIn.Cart);
             }
         }
@@ -269,7 +240,7 @@ namespace RetroBlaster.Tests
 
                 Assert.Contains("SNES Blaster not recognized. Normal game carts cannot be rewritten!", form.Status());
                 Assert.Contains("Error code: " + string.Join(" ", rom.Take(4).Select(b => b.ToString("X"))), form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isSNES");
                 Assert.Equal(rom, standIn.Cart);
             }
         }

@@ -34,14 +34,6 @@ namespace RetroBlaster.Tests
             return form;
         }
 
-        private static void AssertFinished(RetroBlaster2._0._1.RetroBlaster form)
-        {
-            Assert.False(form.Get<SerialPort>("myport").IsOpen);
-            Assert.False(form.Get<bool>("busy"));
-            Assert.False(form.Get<bool>("isTG16"));
-            Assert.False(form.Get<bool>("isPCE"));
-        }
-
         /// <summary>
         /// The size comes from the mirrors the card shows: 256 KB repeats at $40000 and $80000,
         /// 384 KB repeats its first 256 KB but not at $80000, 512 KB repeats at $80000, 1 MB only
@@ -61,7 +53,7 @@ namespace RetroBlaster.Tests
                 form.Work("dumpRomBackground_DoWork");
 
                 Assert.Contains("completed successfully", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isTG16", "isPCE");
                 Assert.Equal(flag == "isTG16" ? Reversed(card) : card, File.ReadAllBytes(standIn.OutFile("game.pce")));
             }
         }
@@ -97,7 +89,7 @@ namespace RetroBlaster.Tests
                 form.Work("writeRomBackground_DoWork");
 
                 Assert.Contains("Finished writing 'game.pce'", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isTG16", "isPCE");
                 for (int i = 0; i < 50 && !standIn.Cart.Take(expected.Length).SequenceEqual(expected); i++)
                 {
                     System.Threading.Thread.Sleep(100);
@@ -120,7 +112,7 @@ namespace RetroBlaster.Tests
 
                 Assert.StartsWith("Turbo Blaster not recognized. Normal HuCards cannot be rewritten!", form.Status());
                 Assert.Contains("Error code: FFFFFFFF", form.Status());
-                AssertFinished(form);
+                form.AssertFinished("isTG16", "isPCE");
                 Assert.Equal(card, standIn.Cart);
             }
         }
