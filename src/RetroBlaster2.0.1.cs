@@ -358,6 +358,7 @@ namespace RetroBlaster2._0._1
 			if (autoUpdate)
 			{
 				this.autocheckForUpdatesToolStripMenuItem.Checked = true;
+				this.CheckForUpdates();
 			}
 			else
 			{
@@ -375,7 +376,7 @@ namespace RetroBlaster2._0._1
 				if (flag)
 				{
 					string input = Regex.Match(this.currentFirmware, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
-					string empotyString = await httpClient.GetStringAsync("https://updates.example/wp-content/uploads/firmversion.txt");
+					string empotyString = await httpClient.GetStringAsync(Settings.Default.updateServer + "firmversion.txt");
 					string newestFwString = Regex.Match(empotyString, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
 					double currentFW = Convert.ToDouble(input);
 					bool flag2 = Convert.ToDouble(newestFwString) > currentFW;
@@ -410,7 +411,7 @@ namespace RetroBlaster2._0._1
 								httpClient.Dispose();
 								return;
 							}
-							HttpResponseMessage response = await httpClient.GetAsync("https://updates.example/wp-content/uploads/fwupdate.bin");
+							HttpResponseMessage response = await httpClient.GetAsync(Settings.Default.updateServer + "fwupdate.bin");
 							using (FileStream fs = new FileStream(this.filePath, FileMode.Append, System.IO.FileAccess.Write))
 							{
 								await response.Content.CopyToAsync(fs);
@@ -422,7 +423,7 @@ namespace RetroBlaster2._0._1
 				}
 				else
 				{
-					string ver = await httpClient.GetStringAsync("https://updates.example/wp-content/uploads/softversion.txt");
+					string ver = await httpClient.GetStringAsync(Settings.Default.updateServer + "softversion.txt");
 					int currentVersion = Convert.ToInt16(this.softwareNumber);
 					int newestVersion = Convert.ToInt16(ver);
 					bool flag6 = newestVersion > currentVersion;
@@ -456,7 +457,7 @@ namespace RetroBlaster2._0._1
 								httpClient.Dispose();
 								return;
 							}
-							HttpResponseMessage response2 = await httpClient.GetAsync("https://updates.example/wp-content/uploads/update.zip");
+							HttpResponseMessage response2 = await httpClient.GetAsync(Settings.Default.updateServer + "update.zip");
 							using (FileStream fs2 = new FileStream(this.filePath, FileMode.Append, System.IO.FileAccess.Write))
 							{
 								await response2.Content.CopyToAsync(fs2);

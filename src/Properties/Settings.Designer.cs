@@ -93,5 +93,14 @@ namespace RetroBlaster2._0._1.Properties {
                 this["autoUpdate"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://updates.example/wp-content/uploads/")]
+        public string updateServer {
+            get {
+                return ((string)(this["updateServer"]));
+            }
+        }
     }
 }

@@ -45,10 +45,11 @@ namespace ProgrammerStandIn
             input = Console.OpenStandardInput();
             output = Console.OpenStandardOutput();
             On("firmwareCheck", () => SendText(mini
-                ? "RetroBlaster Mini - Firmware version 1.10\r\n"
+                ? "RetroBlaster Mini - Firmware version " + firmwareVersion + "\r\n"
                 : "RetroBlaster 2.0 - Firmware version 2.20\r\n"));
             AddNes();
             AddNesWrite();
+            AddFirmware();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>
