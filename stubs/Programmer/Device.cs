@@ -49,7 +49,7 @@ namespace ProgrammerStandIn
             input = Console.OpenStandardInput();
             output = Console.OpenStandardOutput();
             On("firmwareCheck", () => SendText(mini
-                ? "RetroBlaster Mini - Firmware version 1.10\r\n"
+                ? "RetroBlaster Mini - Firmware version " + firmwareVersion + "\r\n"
                 : "RetroBlaster 2.0 - Firmware version 2.20\r\n"));
             AddNes();
             AddNesWrite();
@@ -61,6 +61,7 @@ namespace ProgrammerStandIn
             AddTg16();
             AddGba();
             AddSnes();
+            AddFirmware();
         }
 
         /// <summary>Block size of the model's reads and writes.</summary>
