@@ -22,7 +22,16 @@ namespace ProgrammerStandIn
 
         private void Bootloader()
         {
-            ReadByte(); // 0xFA
+            // 0xFF alone (a byte that other jobs send too) is no command: the byte after it is one.
+            int next = ReadByte();
+            if (next != 0xFA)
+            {
+                if (handlers.TryGetValue((byte)next, out Action handler))
+                {
+                    handler();
+                }
+                return;
+            }
             while (true)
             {
                 int command = ReadByte();

@@ -97,14 +97,18 @@ namespace RetroBlaster.Tests
         private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
         /// <summary>
-        /// A new form, loaded. It checks for updates at start only when autoUpdate is set, and it
-        /// asks the update server's stand-in that UpdateTests starts on 127.0.0.1, never the real one.
+        /// A new form, loaded. It checks for updates at start only when autoUpdate is set (null: as
+        /// the saved setting says), and it asks the update server's stand-in that UpdateTests
+        /// starts on 127.0.0.1, never the real one.
         /// </summary>
-        public static RetroBlaster2._0._1.RetroBlaster New(bool autoUpdate = false)
+        public static RetroBlaster2._0._1.RetroBlaster New(bool? autoUpdate = false)
         {
             var settings = (System.Configuration.ApplicationSettingsBase)typeof(RetroBlaster2._0._1.RetroBlaster).Assembly
                 .GetType("RetroBlaster2._0._1.Properties.Settings").GetProperty("Default").GetValue(null);
-            settings["autoUpdate"] = autoUpdate;
+            if (autoUpdate.HasValue)
+            {
+                settings["autoUpdate"] = autoUpdate.Value;
+            }
             settings["updateServer"] = "http://127.0.0.1:48217/";
             var form = new RetroBlaster2._0._1.RetroBlaster();
             form.CreateControl();

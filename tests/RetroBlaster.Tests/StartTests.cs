@@ -28,7 +28,7 @@ namespace RetroBlaster.Tests
         public void WhatOneFormLeavesOnClosingTheNextShows()
         {
             Leave(4, true, true, false);
-            using (var form = FormAccess.New())
+            using (var form = FormAccess.New(null))
             {
                 form.Show();
                 Assert.Equal(8, form.Get<TabControl>("tabControl1").TabCount);
