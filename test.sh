@@ -4,4 +4,4 @@
 set -e
 cd "$(dirname "$0")"
 gcc -shared -fPIC -o stubs/ptyshim/libptyshim.so stubs/ptyshim/ptyshim.c -ldl
-LD_PRELOAD="$PWD/stubs/ptyshim/libptyshim.so" MONO_IOMAP=all xvfb-run -a dotnet test tests/RetroBlaster.Tests "$@"
+LD_PRELOAD="$PWD/stubs/ptyshim/libptyshim.so" MONO_IOMAP=all ALSA_CONFIG_PATH="$PWD/stubs/alsa/asound.conf" xvfb-run -a dotnet test tests/RetroBlaster.Tests "$@"

@@ -202,7 +202,7 @@ namespace RetroBlaster.Tests
             }
         }
 
-        [Fact(Skip = "Unverified: a run together with ConnectionTests and StartTests hung; see the issue 18 report")]
+        [Fact]
         public void UpdateCheckOnAMiniSavesTheNewFirmwareAndWritesIt()
         {
             using (new UpdateServer())
@@ -250,7 +250,7 @@ namespace RetroBlaster.Tests
             }
         }
 
-        [Theory(Skip = "Unverified: a run together with ConnectionTests and StartTests hung; see the issue 18 report")]
+        [Theory]
         [InlineData(true)]
         [InlineData(false)]
         public void AutoUpdateChecksAtStartOnlyWhenTicked(bool ticked)
