@@ -53,6 +53,17 @@ namespace RetroBlaster2._0._1
         }
 
         /// <summary>
+        /// Starts the generic NES SRAM write, as in NES_MMC4_Save_write: the Mini takes command 0x84,
+        /// the other model writeGenericNesSram, then the start and end addresses 0x6000 and 0x8000.
+        /// </summary>
+        private void StartGenericNesSramWrite()
+        {
+            SendUSBCommand(isMini ? new byte[] { 0x84 } : writeGenericNesSram);
+            myport.Write("24576n");
+            myport.Write("32768n");
+        }
+
+        /// <summary>
         /// Writes an 8 KB MMC1 save to the PRG-RAM at 0x6000-0x7FFF. The MMC1 is first loaded so
         /// that the RAM is enabled. isNES and busy are cleared and the port closed on every path.
         /// </summary>
@@ -96,18 +107,7 @@ namespace RetroBlaster2._0._1
                         nesCommand(0xA000, 0);
                     }
 
-                    // As in NES_MMC4_Save_write: the Mini takes command 0x84, the other model
-                    // writeGenericNesSram, then the start and end addresses 0x6000 and 0x8000.
-                    if (isMini)
-                    {
-                        SerialWriteByte(0x84);
-                    }
-                    else
-                    {
-                        myport.Write(writeGenericNesSram, 0, 1);
-                    }
-                    myport.Write("24576n");
-                    myport.Write("32768n");
+                    StartGenericNesSramWrite();
 
                     for (int offset = 0; offset < nesgame.Length; offset += chunkSize)
                     {

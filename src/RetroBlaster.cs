@@ -212,10 +212,7 @@ namespace RetroBlaster2._0._1
                 for (int bank = 0; bank < config.PrgRamKb / 8; bank++)
                 {
                     BankScriptEngine.ExecutePhase(BankScriptEngine.Phase.Ram, bank, 0, script, WriteMapper);
-                    // The generic NES SRAM write: command, start and end address, the bytes.
-                    SendUSBCommand(isMini ? new byte[] { 0x84 } : writeGenericNesSram);
-                    myport.Write("24576n");
-                    myport.Write("32768n");
+                    StartGenericNesSramWrite();
                     myport.Write(nesgame, bank * 8192, 8192);
                 }
                 BankScriptEngine.ExecutePhase(BankScriptEngine.Phase.Finish, 0, 0, script, WriteMapper);
