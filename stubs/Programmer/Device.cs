@@ -22,7 +22,7 @@ namespace ProgrammerStandIn
         private readonly string cartPath;
         private readonly string savePath;
         // The kind of board inserted, where a console has more than one: the optional fourth
-        // argument (N64.cs and Gba.cs say which words they take), else null.
+        // argument (N64.cs, Gba.cs, Snes.cs and Gbc.cs say which words they take), else null.
         private readonly string board;
         private byte[] cart;
         private byte[] save;

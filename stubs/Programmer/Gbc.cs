@@ -8,7 +8,8 @@
 // A Blaster: an image of exactly 1 MB, 4 MB or 8 MB is a rewritable board with flash of that size,
 // and answers the flash id read with its id (C2 00 01 00, 01 00 04 00, 01 00 10 00). Any other
 // image is an ordinary cart, where the id read gives the ROM's first four bytes. The erase fills
-// the image with 0xFF; written banks go to the image at their offset.
+// the image with 0xFF (with the board argument "erasefail" it fails: it answers 0 and leaves the
+// image as it was); written banks go to the image at their offset.
 using System;
 
 namespace ProgrammerStandIn
@@ -118,6 +119,11 @@ namespace ProgrammerStandIn
             });
             On("eraseGBC", () =>
             {
+                if (board == "erasefail")
+                {
+                    SendByte(0x00);
+                    return;
+                }
                 Erase(ref cart, 0, cart.Length, cartPath);
                 SendByte(0x01);
             });

@@ -11,7 +11,8 @@
 // 01 7E 10 00 (64 Mbit), the erase fills the image with 0xFF and writes go into the image at the
 // flash address the command carries. With the board argument "retail" it is a plain game cartridge
 // (mask ROM): the id
-// read gets its first four bytes. The setup, reset and /ROMSEL lines, register writes (no
+// read gets its first four bytes. With "erasefail" the Blaster's erase fails: it answers 0 and
+// leaves the flash as it was. The setup, reset and /ROMSEL lines, register writes (no
 // coprocessor is modelled) and the Blaster's mapper configuration bytes (soft serial) change nothing.
 using System.IO;
 
@@ -73,6 +74,11 @@ namespace ProgrammerStandIn
             });
             On("eraseSNES", () =>
             {
+                if (board == "erasefail")
+                {
+                    SendByte(0x00);
+                    return;
+                }
                 Erase(ref cart, 0, cart.Length, cartPath);
                 SendByte(0x01);
             });
