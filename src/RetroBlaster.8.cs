@@ -55,17 +55,16 @@ namespace RetroBlaster2._0._1
                 string whatBankMapping = Microsoft.VisualBasic.Interaction.InputBox("H for HiROM/ExHiROM, L for LoROM", "ROM Mapping", "", -1, -1);
                 string romSize = Microsoft.VisualBasic.Interaction.InputBox("Enter the ROM size in KB (e.g, DKC3 is 4096 KB).", "ROM Size", "", -1, -1);
 
-                // Blank input is treated like a failed header read, so nothing is dumped and the
-                // port is still closed.
-                if (string.IsNullOrEmpty(whatBankMapping) || string.IsNullOrEmpty(romSize))
+                // Blank input, or a size that is not a whole number a short holds (the size is
+                // narrowed to a short below), is treated like a failed header read, so nothing is
+                // dumped and the port is still closed.
+                if (string.IsNullOrEmpty(whatBankMapping) || string.IsNullOrEmpty(romSize) || !short.TryParse(romSize, out _))
                 {
                     is0kRAM = true;
                     MessageBox.Show("Input boxes cannot be left blank.");
                 }
                 else
                 {
-                    // Convert.ToInt32 throws on text that is not an integer, so non-numeric input
-                    // ends the method here.
                     numByte = System.Convert.ToInt32(romSize);
 
                     // HiROM sizes above 4096 KB and below 8192 KB use the bank-192 loop. Sizes
@@ -267,10 +266,11 @@ namespace RetroBlaster2._0._1
                             myport.Write(initialBankNumber + "n");
                             int i1 = bytesPerSerialRead;
                             // The progress bar is updated on the UI thread asynchronously. The
-                            // lambda captures the loop variables, so it may show a later value
-                            // than this block.
+                            // lambda takes a copy of this block's offset, because the loop
+                            // variables move on (past the maximum after the last block).
+                            int progress = i2 + i;
                             progressBar1.BeginInvoke((Action) (() =>
-                                progressBar1.Value = (i2 + i))
+                                progressBar1.Value = progress)
                             );
                             // The loop polls until a whole block has arrived, so the Read that
                             // follows gets the full block. It never times out if the device stops
@@ -317,7 +317,8 @@ namespace RetroBlaster2._0._1
                                 myport.Write(j + "n");
 
                                 int i1 = bytesPerSerialRead;
-                                progressBar1.BeginInvoke((Action)(() => progressBar1.Value = (i2 + inc)));
+                                int progress = i2 + inc;
+                                progressBar1.BeginInvoke((Action)(() => progressBar1.Value = progress));
                                 do
                                 {
                                     Thread.Sleep(1);
@@ -371,7 +372,8 @@ namespace RetroBlaster2._0._1
                             myport.Write(i + "n");
                             myport.Write(inc + "n");
                             int i1 = bytesPerSerialRead;
-                            progressBar1.BeginInvoke((Action)(() => progressBar1.Value = (i2 + i - 32768)));
+                            int progress = i2 + i - 32768;
+                            progressBar1.BeginInvoke((Action)(() => progressBar1.Value = progress));
                             do
                             {
                                 Thread.Sleep(1);
@@ -418,7 +420,8 @@ namespace RetroBlaster2._0._1
                             myport.Write(i + "n");
                             myport.Write(initialBankNumber + "n");
                             int i1 = bytesPerSerialRead;
-                            progressBar1.BeginInvoke((Action)(() => progressBar1.Value = (i2 + i)));
+                            int progress = i2 + i;
+                            progressBar1.BeginInvoke((Action)(() => progressBar1.Value = progress));
                             do
                             {
                                 Thread.Sleep(1);
@@ -452,8 +455,9 @@ namespace RetroBlaster2._0._1
                             myport.Write(i + "n");
                             myport.Write(initialBankNumber + "n");
                             int i1 = bytesPerSerialRead;
+                            int progress = i2 + i;
                             progressBar1.BeginInvoke((Action) (() =>
-                                progressBar1.Value = (i2 + i))
+                                progressBar1.Value = progress)
                             );
                             do
                             {
@@ -488,8 +492,9 @@ namespace RetroBlaster2._0._1
                             myport.Write(i + "n");
                             myport.Write(initialBankNumber + "n");
                             int i1 = bytesPerSerialRead;
+                            int progress = (i2 + i) - 32768;
                             progressBar1.BeginInvoke((Action) (() =>
-                                progressBar1.Value = ((i2 + i) - 32768))
+                                progressBar1.Value = progress)
                             );
                             do
                             {

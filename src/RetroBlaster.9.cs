@@ -657,9 +657,9 @@ namespace RetroBlaster2._0._1
 
                     // JICs a ROM file doesn't use the standard header positions
                     string hMsgbox = Microsoft.VisualBasic.Interaction.InputBox("Manually set mapper type?" + " Y for yes, N for no.", "Set mapper?", String.Empty);
-                    // An empty or cancelled answer sets the error, and the process stops before
-                    // anything is written.
-                    if (String.IsNullOrEmpty(hMsgbox))
+                    // An empty or cancelled answer, or one that is neither Y nor N, sets the
+                    // error, and the process stops before anything is written.
+                    if (String.IsNullOrEmpty(hMsgbox) || !(hMsgbox == "N" || hMsgbox == "n" || hMsgbox == "y" || hMsgbox == "Y"))
                     {
                         error = true;
                         MessageBox.Show("An entry must be made. Cancelled process.");
@@ -818,8 +818,8 @@ namespace RetroBlaster2._0._1
                     AppendText(Environment.NewLine);
                     AppendText("Erasing Blaster...");
                     myport.Write(eraseSNES, 0, 1);
-                    // A reply of 1 means the erase succeeded. A failure is only printed, and
-                    // writing still goes ahead.
+                    // A reply of 1 means the erase succeeded. A failure sets the error, so
+                    // nothing is written and no success is reported.
                     if (myport.ReadChar() == 1)
                     {
                         AppendText("OK!");
@@ -827,13 +827,14 @@ namespace RetroBlaster2._0._1
                     else
                     {
                         AppendText("FAIL!");
+                        error = true;
                     }
 
                     AppendText(Environment.NewLine);
                     AppendText("Writing Blaster...");
                     myport.DiscardOutBuffer();
 
-                    if (isMini)
+                    if (isMini && !error)
                     {
                         // The mini's firmware version is the first decimal number found in
                         // currentFirmware, parsed with the invariant culture. Versions above 1.04
@@ -880,7 +881,7 @@ namespace RetroBlaster2._0._1
                             myport.ReadChar();
                         }
                     }
-                    else if (isSOX)
+                    else if (isSOX && !error)
                     {
                         // This path has the same framing as the general one below. It is kept
                         // separate for the Star Ocean Expanded hack.
@@ -926,7 +927,7 @@ namespace RetroBlaster2._0._1
                             }
                         }
                     }
-                    else
+                    else if (!error)
                     {
                         // Each chunk is framed as a write command, then the address, then the
                         // chunk length as decimal text ending in "n", then the raw bytes.
@@ -1313,11 +1314,14 @@ namespace RetroBlaster2._0._1
 
                     // Success is reported once the data and config bytes are sent. The board gives
                     // no verification of either.
-                    AppendText("OK!");
-                    AppendText(Environment.NewLine);
-                    AppendText("Write completed successfully!");
-                    AppendText(Environment.NewLine);
-                    AppendText("Finished writing '" + fileName + "'");
+                    if (!error)
+                    {
+                        AppendText("OK!");
+                        AppendText(Environment.NewLine);
+                        AppendText("Write completed successfully!");
+                        AppendText(Environment.NewLine);
+                        AppendText("Finished writing '" + fileName + "'");
+                    }
                     myport.Close();
 
                     sW.Stop();

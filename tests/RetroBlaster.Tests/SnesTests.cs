@@ -104,10 +104,14 @@ namespace RetroBlaster.Tests
             Assert.Equal(game, dump.File);
         }
 
-        [Fact]
-        public void ManualDumpWithABlankAnswerEndsTheJob()
+        /// <summary>A size left blank, not a number, or more KB than a short holds.</summary>
+        [Theory]
+        [InlineData("")]
+        [InlineData("4 MB")]
+        [InlineData("40000")]
+        public void ManualDumpWithABlankOrUnusableSizeEndsTheJob(string size)
         {
-            var dump = Dump("2.0", Game(false, 32, 5), null, "dumpRomBackground_DoWork", "L", "");
+            var dump = Dump("2.0", Game(false, 32, 5), null, "dumpRomBackground_DoWork", "L", size);
             Assert.Equal(new[] { "Input boxes cannot be left blank." }, dump.Shown);
             Assert.Null(dump.File);
         }
@@ -242,6 +246,30 @@ namespace RetroBlaster.Tests
                 Assert.Contains("Error code: " + string.Join(" ", rom.Take(4).Select(b => b.ToString("X"))), form.Status());
                 form.AssertFinished("isSNES");
                 Assert.Equal(rom, standIn.Cart);
+            }
+        }
+
+        /// <summary>
+        /// A Blaster whose erase fails, and a game whose header is not recognized when the mapper
+        /// question gets an answer other than Y or N: nothing is written and no success is shown.
+        /// </summary>
+        [Theory]
+        [InlineData("erasefail", 0x21, "", "Erasing Blaster...FAIL!")]
+        [InlineData(null, 0x99, "X", "An entry must be made. Cancelled process.")]
+        public void WritesNothingAfterAFailedEraseOrAnAnswerOtherThanYOrN(string board, int map, string answer, string message)
+        {
+            byte[] blaster = Enumerable.Repeat((byte)0x5A, 0x40000).ToArray();
+            using (var standIn = new StandIn("2.0", blaster, null, board))
+            using (var form = Start("game.sfc"))
+            using (var dialogs = new Dialogs(answer))
+            {
+                form.Set("snesgame", Game(map == 0x21, 64, 6, 0, map));
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Contains(message, form.Status() + string.Join(" ", dialogs.Shown));
+                Assert.DoesNotContain("successfully", form.Status());
+                form.AssertFinished("isSNES");
+                Assert.Equal(blaster, standIn.Cart);
             }
         }
     }
