@@ -160,6 +160,14 @@ namespace RetroBlaster2._0._1
                 }
             }
 
+            // A size exponent above 14 (a dirty or unseated cart reads 0xFF) gives more KB than
+            // Convert.ToInt16 below holds, so it is taken as a read error.
+            if (!abort && sOffset > short.MaxValue)
+            {
+                SetText("Cart read error.");
+                abort = true;
+            }
+
             if (!abort)
             {
                 // The reset line is driven high again and both buffers are cleared, so the chunk
@@ -168,8 +176,6 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
 
-                // Convert.ToInt16 throws OverflowException for values above 32767. That means the
-                // size exponent must be 14 or less here.
                 int i = Convert.ToInt16(sOffset);
 
                 int sSize = i * 1024;
@@ -566,9 +572,10 @@ namespace RetroBlaster2._0._1
             else
             {
                 // HiROM headers sit at 0xFFC0 and LoROM headers at 0x7FC0 in the file. The
-                // D5/D6/D8 bytes are read from both places to decide which layout applies.
-                bankSize = snesgame[0xFFD5];
-                mapperByte = snesgame[0xFFD6];
+                // D5/D6/D8 bytes are read from both places to decide which layout applies. A
+                // 32 KB file ends before 0xFFC0, so its HiROM bytes count as 0.
+                bankSize = snesgame.Length > 0xFFD6 ? snesgame[0xFFD5] : (byte)0;
+                mapperByte = snesgame.Length > 0xFFD6 ? snesgame[0xFFD6] : (byte)0;
                 loBankSize = snesgame[0x7FD5];
 
                 // The HiROM check runs first. A file is HiROM only when 0xFFD5 is one of these

@@ -116,6 +116,14 @@ namespace RetroBlaster.Tests
             Assert.Null(dump.File);
         }
 
+        [Fact]
+        public void SramDumpOfACartThatReadsFFIsAReadError()
+        {
+            var dump = Dump("2.0", Enumerable.Repeat((byte)0xFF, 0x10000).ToArray(), null, "dumpSaveBackground_DoWork");
+            Assert.Contains("Cart read error.", dump.Status);
+            Assert.Null(dump.File);
+        }
+
         [Theory]
         [InlineData("2.0", false, 1)]
         [InlineData("mini", true, 3)]
@@ -206,13 +214,15 @@ namespace RetroBlaster.Tests
             }
         }
 
+        /// <summary>HiROM games, and a 32 KB LoROM game (its file ends before the HiROM header).</summary>
         [Theory]
         [InlineData("2.0", false, 64)]
         [InlineData("mini", true, 64)]
         [InlineData("2.0", true, 128)]
+        [InlineData("mini", false, 32)]
         public void WritesTheGameWithOrWithoutItsCopierHeader(string model, bool copierHeader, int kb)
         {
-            byte[] game = Game(true, kb, kb == 64 ? 6 : 7, 3);
+            byte[] game = Game(kb > 32, kb, kb == 32 ? 5 : kb == 64 ? 6 : 7, 3);
             byte[] board = Enumerable.Repeat((byte)0x5A, 0x40000).ToArray();
             using (var standIn = new StandIn(model, board))
             using (var form = FormAccess.New())
