@@ -120,7 +120,8 @@ namespace RetroBlaster2._0._1
 
                     myport.Write(eraseGBC, 0, 1);
                     // The erase command blocks until the board answers; a reply of 1 means
-                    // success. Writing still goes ahead after a failed erase.
+                    // success. A failed erase sets platformerror, so nothing is written and no
+                    // success is reported.
                     if (myport.ReadChar() == 1)
                     {
                         AppendText(System.Environment.NewLine);
@@ -130,6 +131,7 @@ namespace RetroBlaster2._0._1
                     {
                         AppendText(System.Environment.NewLine);
                         AppendText("Erase Failed");
+                        platformerror = true;
                     }
                 
 
@@ -147,7 +149,7 @@ namespace RetroBlaster2._0._1
                 progressBar1.BeginInvoke((Action)(() =>
                 progressBar1.Value = 0));
 
-                if (isMini)  // is 1 mb
+                if (isMini && !platformerror)  // is 1 mb
                 {
                     myport.Write(writeGBC_unlocked, 0, 1);
                     // The 1MB board takes the whole length once, as ASCII decimal text ending in
@@ -176,7 +178,7 @@ namespace RetroBlaster2._0._1
 
 
                 }
-                else //is more than 1mb
+                else if (!platformerror) //is more than 1mb
                 {
                     // On the larger boards every 16384-byte bank gets its own write command
                     // followed by its bank index as ASCII text ending in 'n', for example "3n" for
@@ -194,10 +196,13 @@ namespace RetroBlaster2._0._1
                     }
                 }
                 //finish altering the GUI
+                if (!platformerror)
+                {
                     AppendText(System.Environment.NewLine);
                     AppendText("Write completed successfully!");
                     AppendText(System.Environment.NewLine);
                     AppendText("Finished writing '" + fileName + "'");
+                }
 
                 // The 1MB board is told to drop to 3V before the port closes; the larger boards
                 // get no such command. Every exit path in these methods does the same.
@@ -420,8 +425,12 @@ namespace RetroBlaster2._0._1
                                 myport.Write(romSwitch + "n");
                                 int size = chunk;
 
+                                // A copy of this block's offset: fullFile and incoming move on
+                                // (past the bar's maximum after the last block) before the UI
+                                // thread runs the update.
+                                int progress = fullFile + incoming;
                                 progressBar1.BeginInvoke((Action)(() =>
-                                progressBar1.Value = fullFile + incoming));
+                                progressBar1.Value = progress));
 
                                 while (myport.BytesToRead < chunk)
                                 {
@@ -447,8 +456,9 @@ namespace RetroBlaster2._0._1
                                 int size = chunk;
 
 
+                                int progress = fullFile + incoming;
                                 progressBar1.BeginInvoke((Action)(() =>
-                                progressBar1.Value = fullFile + incoming));
+                                progressBar1.Value = progress));
 
                                 while (myport.BytesToRead < chunk)
                                 {
@@ -581,6 +591,10 @@ namespace RetroBlaster2._0._1
                     {
                         SerialWriteByte(0x9C);
                         needsRumble = 1;
+                    }
+                    else
+                    {
+                        SerialWriteByte(0x9E);
                     }
                 }
                 else
@@ -841,7 +855,8 @@ namespace RetroBlaster2._0._1
             }
 
             // The non-short-circuit & evaluates both sides, which is harmless here. Files smaller
-            // than the SRAM are accepted and write only their own length.
+            // than the SRAM are accepted and write only their own length (on the 1MB board, to the
+            // end of their last 512-byte block).
             if (!platformerror & (gameboygame.Length) > sizeOfSram)//if save file is too big
             {
                 SetText("Save file too large for this game's SRAM requirements. Cart reports " + sizeOfSram + " bytes needed, but your selected file requires " + gameboygame.Length + " bytes. Aborting.");
@@ -861,6 +876,13 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.BaseStream.Flush();
 
+                // The 1MB board takes whole 512-byte blocks, so a file whose length is not a
+                // multiple of 512 is padded with zeros to the end of its last block.
+                if (isMini)
+                {
+                    Array.Resize(ref gameboygame, (gameboygame.Length + 511) / 512 * 512);
+                }
+
                 progressBar1.BeginInvoke((Action)(() =>
                     progressBar1.Maximum = gameboygame.Length));
 
@@ -868,9 +890,7 @@ namespace RetroBlaster2._0._1
 
                 if (isMini)
                 {
-                    // The 1MB board takes 512-byte blocks and replies after each one. A file
-                    // length that is not a multiple of 512 makes the last Write go past the end of
-                    // the array and throw.
+                    // The 1MB board takes 512-byte blocks and replies after each one.
                     for (int j = 0; j < gameboygame.Length; j = j + 512)
                     {
                         myport.Write(gameboygame, j, 512);

@@ -91,6 +91,7 @@ namespace RetroBlaster.Tests
         [Theory]
         [InlineData("mini", 0x03, 0x02, 0x2000)]
         [InlineData("2.0", 0x06, 0x00, 0x200)]
+        [InlineData("2.0", 0xFC, 0x01, 0x800)]
         public void DumpsSram(string model, int type, int ramByte, int size)
         {
             byte[] save = Bytes(size, size);
@@ -105,12 +106,15 @@ namespace RetroBlaster.Tests
             }
         }
 
+        /// <summary>A file of length bytes; the Mini pads its last 512-byte block with zeros.</summary>
         [Theory]
-        [InlineData("mini", 0x03, 0x02, 0x2000)]
-        [InlineData("2.0", 0x1B, 0x01, 0x800)]
-        public void WritesSram(string model, int type, int ramByte, int size)
+        [InlineData("mini", 0x03, 0x02, 0x2000, 0x2000)]
+        [InlineData("2.0", 0x1B, 0x01, 0x800, 0x800)]
+        [InlineData("mini", 0x1B, 0x01, 0x800, 0x7F0)]
+        public void WritesSram(string model, int type, int ramByte, int size, int length)
         {
-            byte[] save = Bytes(size, size + 1);
+            byte[] save = Bytes(length, size + 1);
+            byte[] expected = save.Concat(new byte[size - length]).ToArray();
             using (var standIn = new StandIn(model, Rom(type, 0x01, ramByte, 0x10000), new byte[size]))
             using (var form = Start("game.sav"))
             {
@@ -119,8 +123,8 @@ namespace RetroBlaster.Tests
 
                 Assert.Contains("Write completed successfully!", form.Status());
                 form.AssertFinished("isGBC");
-                StandIn.Settle(() => standIn.Save.SequenceEqual(save));
-                Assert.Equal(save, standIn.Save);
+                StandIn.Settle(() => standIn.Save.SequenceEqual(expected));
+                Assert.Equal(expected, standIn.Save);
             }
         }
 
@@ -162,6 +166,23 @@ namespace RetroBlaster.Tests
 
                 Assert.Contains("This game is too large for this Blaster!", form.Status());
                 Assert.Contains("Game must be no larger than " + limit + " in size.", form.Status());
+                form.AssertFinished("isGBC");
+                Assert.Equal(blaster, standIn.Cart);
+            }
+        }
+
+        [Fact]
+        public void WritesNothingWhenTheEraseFails()
+        {
+            byte[] blaster = Filled(0x100000, 0x5A);
+            using (var standIn = new StandIn("mini", blaster, null, "erasefail"))
+            using (var form = Start("game.gbc"))
+            {
+                form.Set("gameboygame", Rom(0x1B, 0x00, 0x00, 0x8000));
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Contains("Erase Failed", form.Status());
+                Assert.DoesNotContain("successfully", form.Status());
                 form.AssertFinished("isGBC");
                 Assert.Equal(blaster, standIn.Cart);
             }
