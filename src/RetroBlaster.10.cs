@@ -296,7 +296,7 @@ namespace RetroBlaster2._0._1
 
                 // The second header byte is mapped straight to a ROM size in bytes (0x00 gives
                 // 32KB, and each step doubles, up to 4MB for 0x07). Any other value leaves the
-                // size at 0, so an empty buffer and an empty dump follow.
+                // size at 0, so an empty buffer and an empty dump follow, reported as failed.
                 switch (idread_2)
                 {
                     case 0x00:
@@ -497,7 +497,7 @@ namespace RetroBlaster2._0._1
 
                 // The check only compares the file length with the expected size. It says nothing
                 // about whether the contents are correct.
-                if (new FileInfo(filePath).Length != gameFileSize)
+                if (gameFileSize == 0 || new FileInfo(filePath).Length != gameFileSize)
                 {
                     AppendText(System.Environment.NewLine);
                     AppendText("Dump failed! File is the wrong size.");

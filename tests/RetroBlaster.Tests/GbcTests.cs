@@ -172,6 +172,19 @@ namespace RetroBlaster.Tests
         }
 
         [Fact]
+        public void RomDumpOfACartThatReadsFFFails()
+        {
+            using (var standIn = new StandIn("2.0", Filled(0x8000, 0xFF)))
+            using (var form = Start(standIn.OutFile("game.gb"), true))
+            {
+                form.Work("dumpRomBackground_DoWork");
+
+                Assert.Contains("Dump failed!", form.Status());
+                form.AssertFinished("isGBC");
+            }
+        }
+
+        [Fact]
         public void WritesNothingWhenTheEraseFails()
         {
             byte[] blaster = Filled(0x100000, 0x5A);
