@@ -82,8 +82,8 @@ namespace RetroBlaster2._0._1
                     if (isMini == true)
                     {
                         // The Mini needs an acknowledge after each block before it sends the next
-                        // one. Here it is the byte 0x01; the other methods send "k".
-                        SerialWriteByte(0x01);
+                        // one.
+                        myport.Write("k");
                     }
                 }
 
@@ -131,9 +131,10 @@ namespace RetroBlaster2._0._1
                 {
                     MessageBox.Show("Game header not recognized. Need to manually enter EEPROM size.");
                     // An empty entry or Cancel in the InputBox returns an empty string, which
-                    // cancels. Any other text goes on to Convert.ToInt16 further down.
+                    // cancels, as does text that is no Int16. Any other text goes on to
+                    // Convert.ToInt16 further down.
                     EEPROMSize = Microsoft.VisualBasic.Interaction.InputBox("Please enter a '4' for 4K EEPROM size, or '16' for 16K EEPROM size.", "EEPROM Size", "", -1, -1);
-                    if (string.IsNullOrEmpty(EEPROMSize))
+                    if (string.IsNullOrEmpty(EEPROMSize) || !short.TryParse(EEPROMSize, out _))
                     {
                         MessageBox.Show("You need to enter a EEPROM size.");
                         cancelsave = true;
@@ -143,7 +144,7 @@ namespace RetroBlaster2._0._1
             else
             {
                 EEPROMSize = Microsoft.VisualBasic.Interaction.InputBox("Please enter a '4' for 4K EEPROM size, or '16' for 16K EEPROM size.", "EEPROM Size", "", -1, -1);
-                if (string.IsNullOrEmpty(EEPROMSize))
+                if (string.IsNullOrEmpty(EEPROMSize) || !short.TryParse(EEPROMSize, out _))
                 {
                     MessageBox.Show("You need to enter a EEPROM size.");
                     cancelsave = true;
@@ -163,8 +164,6 @@ namespace RetroBlaster2._0._1
 
                 SetText("Dumping " + EEPROMSize + "K EEPROM, please wait...");
                 int incoming = 0;
-                // Convert.ToInt16 throws FormatException on non-numeric input and
-                // OverflowException above 32767. Nothing here catches either.
                 int eeproKBSize = Convert.ToInt16(EEPROMSize);
                 int eepromsize = eeproKBSize * 1024;
                 // eep_pages is the number of 8-byte pages and also the number of bytes read and
@@ -719,14 +718,12 @@ namespace RetroBlaster2._0._1
             if (manulN64ROMsize.Checked == true)
             {
                 sizeInMegs = Microsoft.VisualBasic.Interaction.InputBox("Please enter the size of the game being dumped in Megabytes (MB).", "ROM Size", "", -1, -1);
-                if (string.IsNullOrEmpty(sizeInMegs))
+                if (string.IsNullOrEmpty(sizeInMegs) || !short.TryParse(sizeInMegs, out short megs) || megs < 1 || megs > 2047)
                 {
                     cancelsave = true;
                 }
                 else
                 {
-                    // Convert.ToInt16 throws on non-numeric input. A value of 2048 or more makes
-                    // the size * 1024 * 1024 products below overflow int.
                     dumpsize = Convert.ToInt16(sizeInMegs);
                 }
             }
@@ -781,7 +778,7 @@ namespace RetroBlaster2._0._1
                 {
                     MessageBox.Show("Game header not recognized. Need to manually enter ROM size.");
                     sizeInMegs = Microsoft.VisualBasic.Interaction.InputBox("Please enter the size of the game being dumped in Megabytes (MB).", "ROM Size", "", -1, -1);
-                    if (string.IsNullOrEmpty(sizeInMegs))
+                    if (string.IsNullOrEmpty(sizeInMegs) || !short.TryParse(sizeInMegs, out short megs) || megs < 1 || megs > 2047)
                     {
                         cancelsave = true;
                     }
@@ -922,7 +919,8 @@ namespace RetroBlaster2._0._1
             }
             else
             {
-                // Reached only when the size prompt came back empty.
+                // Reached when the size prompt came back empty, or with no whole number of 1 to 2047
+                // MB (the most whose size * 1024 * 1024 fits an int).
                 MessageBox.Show("Must enter a dump size first.");
                 myport.Close();
             }

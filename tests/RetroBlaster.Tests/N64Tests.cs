@@ -128,10 +128,15 @@ namespace RetroBlaster.Tests
         [InlineData("isN64FlashRAM", "2.0", "NDOE", null, "This game uses 16K EEPROM saves. Please use the 'Dump EEPROM' button.")]
         // Manual ROM Dump ticked and no size typed.
         [InlineData("isN64ROM", "mini", "NSME", "manulN64ROMsize", "Must enter a dump size first.")]
-        public void RefusesDump(string flag, string model, string id, string box, string message)
+        // Manual Save Dump or Manual ROM Dump ticked and a size typed that is no number, or one
+        // whose megabytes do not fit an int of bytes.
+        [InlineData("isN64EEPROM", "2.0", "NSME", "manualN64SaveType", "You need to enter a EEPROM size.", "four")]
+        [InlineData("isN64ROM", "mini", "NSME", "manulN64ROMsize", "Must enter a dump size first.", "eight")]
+        [InlineData("isN64ROM", "2.0", "NSME", "manulN64ROMsize", "Must enter a dump size first.", "2048")]
+        public void RefusesDump(string flag, string model, string id, string box, string message, string answer = "")
         {
             using (var standIn = new StandIn(model, Game(id, 4096), Random(0x20000, 6), "retail"))
-            using (var dialogs = new Dialogs(""))
+            using (var dialogs = new Dialogs(answer))
             using (var form = StartDump(flag, standIn.OutFile("dump")))
             {
                 if (box != null)
