@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using System.Diagnostics;
@@ -171,6 +172,10 @@ namespace RetroBlaster2._0._1
 
                 if (error == false)
                 {
+                    // The Mini takes the image in whole 256-byte packets and the swap takes whole
+                    // pairs, so an image of another length is filled out with the 0xFF bytes that
+                    // the erased flash holds.
+                    n64game = n64game.Concat(Enumerable.Repeat((byte)0xFF, (256 - n64game.Length % 256) % 256)).ToArray();
                     // The first byte of the image decides its byte order. 0x37 means every byte
                     // pair is swapped into swapped[], 0x80 means the image is used as is, and
                     // anything else is rejected.
@@ -252,8 +257,7 @@ namespace RetroBlaster2._0._1
                             // bytes. For example, the packet at byte offset 512 is sent with
                             // "256n".
                             RetroBlaster.myport.Write(i / 2 + "n");
-                            // Always sends 256 bytes. An image whose length is not a multiple of
-                            // 256 would run past the end of the array on the last packet.
+                            // Always sends 256 bytes; the image was filled out to whole packets.
                             RetroBlaster.myport.Write(endian ? n64game : swapped, i, 256);
                             progressBar1.BeginInvoke((Action)(() =>
                             {
@@ -1298,10 +1302,10 @@ namespace RetroBlaster2._0._1
                     }
                 }
 
-                // Any bytes still queued for sending are dropped before the port is closed.
-                if (RetroBlaster.myport.BytesToWrite > 0)
+                // Any bytes still queued for sending go out before the port is closed.
+                while (RetroBlaster.myport.BytesToWrite > 0)
                 {
-                    RetroBlaster.myport.DiscardOutBuffer();
+                    Thread.Sleep(1);
                 }
 
                 AppendText(Environment.NewLine);

@@ -295,11 +295,14 @@ namespace RetroBlaster.Tests
         }
 
         [Theory]
-        [InlineData("mini", true)]
-        [InlineData("2.0", false)]
-        public void WritesGameShark(string model, bool pairSwapped)
+        [InlineData("mini", true, 0x40000)]
+        [InlineData("2.0", false, 0x40000)]
+        // A firmware file that is not a whole number of the Mini's 256-byte packets; the flash
+        // past its end stays erased.
+        [InlineData("mini", true, 1000)]
+        public void WritesGameShark(string model, bool pairSwapped, int length)
         {
-            byte[] firmware = Random(0x40000, 12);
+            byte[] firmware = Random(length, 12);
             firmware[0] = 0x80;
             firmware[1] = 0x37;
             using (var standIn = new StandIn(model, Random(0x40000, 13), null, "gameshark"))
@@ -310,8 +313,9 @@ namespace RetroBlaster.Tests
 
                 Assert.Contains("Finished writing", form.Status());
                 form.AssertFinished("isN64GameShark");
-                StandIn.Settle(() => standIn.Cart.SequenceEqual(firmware));
-                Assert.Equal(firmware, standIn.Cart);
+                byte[] flash = firmware.Concat(Enumerable.Repeat((byte)0xFF, 0x40000 - length)).ToArray();
+                StandIn.Settle(() => standIn.Cart.SequenceEqual(flash));
+                Assert.Equal(flash, standIn.Cart);
             }
         }
     }
