@@ -128,10 +128,15 @@ namespace RetroBlaster.Tests
         [InlineData("isN64FlashRAM", "2.0", "NDOE", null, "This game uses 16K EEPROM saves. Please use the 'Dump EEPROM' button.")]
         // Manual ROM Dump ticked and no size typed.
         [InlineData("isN64ROM", "mini", "NSME", "manulN64ROMsize", "Must enter a dump size first.")]
-        public void RefusesDump(string flag, string model, string id, string box, string message)
+        // Manual Save Dump or Manual ROM Dump ticked and a size typed that is no number, or one
+        // whose megabytes do not fit an int of bytes.
+        [InlineData("isN64EEPROM", "2.0", "NSME", "manualN64SaveType", "You need to enter a EEPROM size.", "four")]
+        [InlineData("isN64ROM", "mini", "NSME", "manulN64ROMsize", "Must enter a dump size first.", "eight")]
+        [InlineData("isN64ROM", "2.0", "NSME", "manulN64ROMsize", "Must enter a dump size first.", "2048")]
+        public void RefusesDump(string flag, string model, string id, string box, string message, string answer = "")
         {
             using (var standIn = new StandIn(model, Game(id, 4096), Random(0x20000, 6), "retail"))
-            using (var dialogs = new Dialogs(""))
+            using (var dialogs = new Dialogs(answer))
             using (var form = StartDump(flag, standIn.OutFile("dump")))
             {
                 if (box != null)
@@ -290,11 +295,14 @@ namespace RetroBlaster.Tests
         }
 
         [Theory]
-        [InlineData("mini", true)]
-        [InlineData("2.0", false)]
-        public void WritesGameShark(string model, bool pairSwapped)
+        [InlineData("mini", true, 0x40000)]
+        [InlineData("2.0", false, 0x40000)]
+        // A firmware file that is not a whole number of the Mini's 256-byte packets; the flash
+        // past its end stays erased.
+        [InlineData("mini", true, 1000)]
+        public void WritesGameShark(string model, bool pairSwapped, int length)
         {
-            byte[] firmware = Random(0x40000, 12);
+            byte[] firmware = Random(length, 12);
             firmware[0] = 0x80;
             firmware[1] = 0x37;
             using (var standIn = new StandIn(model, Random(0x40000, 13), null, "gameshark"))
@@ -305,8 +313,9 @@ namespace RetroBlaster.Tests
 
                 Assert.Contains("Finished writing", form.Status());
                 form.AssertFinished("isN64GameShark");
-                StandIn.Settle(() => standIn.Cart.SequenceEqual(firmware));
-                Assert.Equal(firmware, standIn.Cart);
+                byte[] flash = firmware.Concat(Enumerable.Repeat((byte)0xFF, 0x40000 - length)).ToArray();
+                StandIn.Settle(() => standIn.Cart.SequenceEqual(flash));
+                Assert.Equal(flash, standIn.Cart);
             }
         }
     }
