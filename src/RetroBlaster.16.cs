@@ -387,9 +387,10 @@ namespace RetroBlaster2._0._1
 
                         string errorMessage = "Failed to connect to RetroBlaster. Please reboot RetroBlaster (unplug/plug in USB cable), reboot this software, and then try again.";
 
-                        // A file with no ASCII text "Firmware version" anywhere in it is rejected
-                        // before the port is touched.
-                        if (!ourFile.Contains(searchFor))
+                        // A file with no ASCII text "Firmware version" anywhere in it, or larger
+                        // than the 229376 bytes updateFirmware can send, is rejected before the
+                        // port is touched.
+                        if (!ourFile.Contains(searchFor) || n64game.Length > 229376)
                         {
                             errorMessage = "This file doesn't appear to be a valid RetroBlaster update file.";
                             portBug = true;
@@ -821,6 +822,7 @@ namespace RetroBlaster2._0._1
                         catch (TimeoutException)
                         {
                             portBug = true;
+                            myport.Close();
                             break;
                         }
                     }
@@ -911,6 +913,7 @@ namespace RetroBlaster2._0._1
                             AppendText("Reboot your RetroBlaster, reboot this software, verify your update file was official, and try to update again.");
                             AppendText(System.Environment.NewLine);
                             AppendText("Contact TalreLia support for assistance if issue persists.");
+                            myport.Close(); // Close to release COM port handle
                         }
                     }
                     else
@@ -964,12 +967,12 @@ namespace RetroBlaster2._0._1
 
         /// <summary>
         /// Returns the first offset at or after index where the whole pattern matches, or -1. The
-        /// last start tried is AllBytes.Length - searchByteArray.Length - 2. For example, with 10
-        /// bytes and a 3-byte pattern, starts up to 5 are tried.
+        /// last start tried is AllBytes.Length - searchByteArray.Length. For example, with 10
+        /// bytes and a 3-byte pattern, starts up to 7 are tried.
         /// </summary>
         int CheckForIndexOf(int index, byte[] AllBytes, byte[] searchByteArray)
         {
-            for (int i = index; i <= AllBytes.Length - 1 - searchByteArray.Length - 1; i++)
+            for (int i = index; i <= AllBytes.Length - searchByteArray.Length; i++)
             {
                 for (int j = 0; j <= searchByteArray.Length - 1; j++)
                 {
