@@ -381,8 +381,8 @@ namespace RetroBlaster2._0._1
 					string input = Regex.Match(this.currentFirmware, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
 					string empotyString = await httpClient.GetStringAsync(Settings.Default.updateServer + "firmversion.txt");
 					string newestFwString = Regex.Match(empotyString, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
-					double currentFW = Convert.ToDouble(input);
-					bool flag2 = Convert.ToDouble(newestFwString) > currentFW;
+					double currentFW = Convert.ToDouble(input, System.Globalization.CultureInfo.InvariantCulture);
+					bool flag2 = Convert.ToDouble(newestFwString, System.Globalization.CultureInfo.InvariantCulture) > currentFW;
 					if (flag2)
 					{
 						this.miniUpdate = false;
@@ -390,7 +390,7 @@ namespace RetroBlaster2._0._1
 						if (flag3)
 						{
 							SaveFileDialog s1 = new SaveFileDialog();
-							s1.FileName = "RetroBlaster_Mini_fw" + empotyString + ".bin";
+							s1.FileName = "RetroBlaster_Mini_fw" + newestFwString + ".bin";
 							s1.InitialDirectory = "C:/";
 							s1.Filter = "Binary files |*.bin";
 							s1.FilterIndex = 1;
@@ -415,10 +415,12 @@ namespace RetroBlaster2._0._1
 								return;
 							}
 							HttpResponseMessage response = await httpClient.GetAsync(Settings.Default.updateServer + "fwupdate.bin");
+							response.EnsureSuccessStatusCode();
 							using (FileStream fs = new FileStream(this.filePath, FileMode.Append, System.IO.FileAccess.Write))
 							{
 								await response.Content.CopyToAsync(fs);
 							}
+							response.Dispose();
 							this.updateFirmwareToolStripMenuItem.PerformClick();
 							return;
 						}
@@ -461,10 +463,12 @@ namespace RetroBlaster2._0._1
 								return;
 							}
 							HttpResponseMessage response2 = await httpClient.GetAsync(Settings.Default.updateServer + "update.zip");
+							response2.EnsureSuccessStatusCode();
 							using (FileStream fs2 = new FileStream(this.filePath, FileMode.Append, System.IO.FileAccess.Write))
 							{
 								await response2.Content.CopyToAsync(fs2);
 							}
+							response2.Dispose();
 							MessageBox.Show("Download complete! Please unzip and launch the new software. This application will now close.");
 							Application.Exit();
 							return;
@@ -476,6 +480,10 @@ namespace RetroBlaster2._0._1
 			catch
 			{
 				MessageBox.Show("Unable to reach server to check for updates.");
+				httpClient.Dispose();
+			}
+			finally
+			{
 				httpClient.Dispose();
 			}
 		}
