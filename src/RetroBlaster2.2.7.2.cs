@@ -544,10 +544,9 @@ namespace RetroBlaster2._0._1 {
                 // device is refused.
                 string[] ports = SerialPort.GetPortNames();
                 foreach (string port in ports) {
-                    // Contains is an ordinal, case-sensitive substring match, which is why the
-                    // prompt asks for capitals. "com3" never matches "COM3". "COM1" also matches a
-                    // listed "COM10".
-                    if (port.Contains(d)) {
+                    // An exact, case-sensitive match, which is why the prompt asks for capitals.
+                    // "com3" never matches "COM3", and "COM1" never matches a listed "COM10".
+                    if (port == d) {
                         comInUse = true;
                         break;
                     }
