@@ -721,7 +721,15 @@ namespace RetroBlaster2._0._1
             // Wait for the ID reply before the blocking ReadByte.
             Thread.Sleep(1500);
 
-            int id = myport.ReadByte();
+            int id = 0;
+            try
+            {
+                id = myport.ReadByte();
+            }
+            catch (TimeoutException)
+            {
+                // No answer within the read timeout leaves 0, which no Blaster answers.
+            }
             string hex = id.ToString("X");
 
             if (hex != "B6" && hex != "B5" && hex != "B7" && hex != "D7" && hex != "20" && hex != "A4")
@@ -747,6 +755,10 @@ namespace RetroBlaster2._0._1
                     else
                     {
                         AppendText("Failed!");
+                        busy = false;
+                        myport.Close();
+                        isNES = false;
+                        return;
                     }
                 }
 
@@ -774,9 +786,9 @@ namespace RetroBlaster2._0._1
                     usbChunk = 512;
 
                 var buffer = new byte[524288];
-                // The PRG is copied in repeatedly to fill 512 KB. 32 KB fits 16 times. Only the
-                // first chunksize bytes of buffer are sent, so the mirrored copies are not used by
-                // the write loops.
+                // The PRG is copied in repeatedly to fill 512 KB. 32 KB fits 16 times. The whole
+                // buffer is sent, so every bank the game may select, the fixed top bank too,
+                // holds its data.
                 for (int index = 0; index < buffer.Length / chunksize; index++)
                 {
                     System.Array.ConstrainedCopy(nesgame, 16, buffer, index * chunksize, chunksize);
@@ -789,10 +801,10 @@ namespace RetroBlaster2._0._1
                         SendUSBCommand(writemap30);
                         // The mini reader acknowledges each 2048-byte block before the next one is
                         // sent. The other reader is streamed without any acknowledgement.
-                        for (i = 0; i < chunksize; i += usbChunk)
+                        for (i = 0; i < buffer.Length; i += usbChunk)
                         {
-                            // chunksize must be a multiple of usbChunk, or the last Write runs
-                            // past the data. A multiple of 16384 always is.
+                            // 512 KB is a multiple of usbChunk, so the last Write stays inside
+                            // the buffer.
                             myport.Write(buffer, i, usbChunk);
                             progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = i; }));
                             myport.ReadChar();
@@ -804,7 +816,7 @@ namespace RetroBlaster2._0._1
                     {
                         progressBar1.BeginInvoke(new Action(() => { progressBar1.Maximum = 524288; }));
                         SendUSBCommand(writemap30);
-                        for (i = 0; i < chunksize; i += usbChunk)
+                        for (i = 0; i < buffer.Length; i += usbChunk)
                         {
                             myport.Write(buffer, i, usbChunk);
                             progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = i; }));

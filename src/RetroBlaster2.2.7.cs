@@ -17,7 +17,7 @@ namespace RetroBlaster2._0._1
         {
             // The 30-second timeouts cover the erase step below, where the reply byte arrives only
             // after the whole chip is erased. Any read or write that exceeds them raises
-            // TimeoutException, which the erase and write blocks catch.
+            // TimeoutException, which the ID read and the erase and write blocks catch.
             myport.ReadTimeout = 30000;
             myport.WriteTimeout = 30000;
 
@@ -82,11 +82,20 @@ namespace RetroBlaster2._0._1
                 // Stale bytes are dropped so the next byte read is the reply to the ID request.
                 // The one-second waits give the board time to settle and answer.
                 myport.DiscardOutBuffer();
+                myport.DiscardInBuffer();
                 myport.Write(idPRG_NROM, 0, 1);
 
                 Thread.Sleep(1000);
 
-                int flashID = myport.ReadByte();
+                int flashID = 0;
+                try
+                {
+                    flashID = myport.ReadByte();
+                }
+                catch (TimeoutException)
+                {
+                    // No answer within the read timeout leaves 0, which no Blaster answers.
+                }
                 String flashValue = flashID.ToString("X");
                 // Only these flash chip IDs count as a rewritable cartridge. Any other ID,
                 // including a plain game cartridge, aborts before erasing. The ID is compared as

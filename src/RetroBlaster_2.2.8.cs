@@ -62,7 +62,15 @@ namespace RetroBlaster2._0._1
             // Gowin board, and anything else takes the non-Gowin mapper list.
             myport.Write("0n");
             myport.Write("512n");
-            int reader = myport.ReadByte();
+            int reader = 0;
+            try
+            {
+                reader = myport.ReadByte();
+            }
+            catch (System.TimeoutException)
+            {
+                // No answer within the read timeout leaves 0: no Gowin board.
+            }
             // Drains the rest of the read reply so later ReadByte/ReadChar calls see only the
             // answers to later commands.
             while (myport.BytesToRead > 0)
@@ -366,7 +374,15 @@ namespace RetroBlaster2._0._1
 
 
                 System.Threading.Thread.Sleep(1000);
-                int tempresp = myport.ReadByte(); //also NWC flasher returns 0xB5 during ID mod
+                int tempresp = 0;
+                try
+                {
+                    tempresp = myport.ReadByte(); //also NWC flasher returns 0xB5 during ID mod
+                }
+                catch (System.TimeoutException)
+                {
+                    // No answer within the read timeout leaves 0, which no Blaster answers.
+                }
 
                 string tempval = tempresp.ToString("X");
 
@@ -532,172 +548,224 @@ namespace RetroBlaster2._0._1
                         AppendText(Environment.NewLine);
                         AppendText("Writing Blaster (config set to mapper " + originalMapper + ")...");
 
-                        if (isGowin)
-                        { //NWC
-                            if (nesgame[5] == 0)
-                            { //Only PRG-ROM
-                                // The PRG data is repeated to fill the whole 512 KB buffer. For
-                                // example, 128 KB of PRG is copied 4 times. This relies on prgsize
-                                // being a nonzero power of two up to the buffer size: a prgsize of
-                                // 0 divides by zero, and a size that does not divide the buffer
-                                // leaves the tail zero.
-                                byte[] prgArray = new byte[524288];
-                                for (int i = 0; i < (prgArray.Length / prgsize); i++)
-                                {
-                                    Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
-                                }
-
-                                myport.Write(writeGowinBlaster, 0, 1);
-                                // The bank count argument is the buffer size over 32 KB. For
-                                // example, 524288 / 0x8000 gives "16n".
-                                myport.Write(((prgArray.Length / 0x8000).ToString() + "n"));
-                                progressBar1.BeginInvoke(new System.Action(() =>
-                                {
-                                    progressBar1.Maximum = (prgArray.Length);
-                                }));
-                                for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
-                                {
-                                    myport.Write(prgArray, (int)loc, chunkSize);
-                                    // The lambda captures the loop variable loc, which is declared
-                                    // in the for statement and shared across iterations. When the
-                                    // UI thread runs it, loc may already have moved ahead, so the
-                                    // bar can show a later value or the end value.
-                                    progressBar1.BeginInvoke(new System.Action(() =>
-                                    {
-                                        progressBar1.Value = loc;
-                                    }));
-
-                                    // The Mini acknowledges each chunk with a byte. Reading it
-                                    // here paces the sender, so the next chunk goes out only after
-                                    // the board has taken the last one.
-                                    if (isMini)
-                                    {
-                                        myport.ReadChar();
-                                    }
-                                }
-                            }
-                            else
-                            {
-                                byte[] prgArray = new byte[524288];
-                                for (int i = 0; i < (prgArray.Length / prgsize); i++)
-                                {
-                                    Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
-                                }
-
-                                byte[] chrArray = new byte[524288];
-                                for (int i = 0; i < (chrArray.Length / chrsize); i++)
-                                {
-                                    Array.ConstrainedCopy(nesgame, 16 + prgsize, chrArray, (i * chrsize), chrsize);
-                                }
-                                progressBar1.BeginInvoke(new System.Action(() =>
-                                {
-                                    progressBar1.Maximum = (prgArray.Length + chrArray.Length);
-                                }));
-
-                                //CHR ROM write
-                                myport.Write(writemmclitev2chr, 0, 1);
-                                // For CHR, the bank count is the buffer size over 8 KB. For
-                                // example, 524288 / 0x2000 gives "64n".
-                                myport.Write((chrArray.Length / 0x2000).ToString() + "n");
-
-                                for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
-                                {
-                                    myport.Write(chrArray, (int)loc, chunkSize);
-                                    progressBar1.BeginInvoke(new System.Action(() =>
-                                    {
-                                        progressBar1.Value = loc;
-                                    }));
-                                    if (isMini)
-                                    {
-                                        myport.ReadChar();
-                                    }
-                                }
-
-                                // Only the output buffer is cleared between the CHR and PRG
-                                // writes.
-                                myport.DiscardOutBuffer();
-
-                                //PRG ROM write
-                                myport.Write(writeGowinBlaster, 0, 1);
-                                myport.Write(((prgArray.Length / 0x8000).ToString() + "n"));
-
-                                for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
-                                {
-                                    myport.Write(prgArray, (int)loc, chunkSize);
-                                    progressBar1.BeginInvoke(new System.Action(() =>
-                                    {
-                                        progressBar1.Value = loc + (chrArray.Length);
-                                    }));
-                                    if (isMini)
-                                    {
-                                        myport.ReadChar();
-                                    }
-                                }
-                            }
-
-                            // After writing, the Gowin board gets a final config: 144 for mapper 9
-                            // or 145 for mapper 10. For mapper 31, it gets 160 to 163 depending on
-                            // whether CHR is present and whether header byte 6 is 0xF0.
-                            if (originalMapper == 9 || originalMapper == 10)
-                            {
-                                if (originalMapper == 9)
-                                {
-                                    newConfig = 144;
-                                }
-                                else
-                                {
-                                    newConfig = 145;
-                                }
-
-                                updateMapper(newConfig, 0x05);
-                            }
-
-                            else if (originalMapper == 31)
-                            { //NROM-128 based
-                                if (nesgame[5] == 0)
-                                { //PRG only
-                                    if (nesgame[6] == 0xF0)
-                                    { //Ignore WRAM as default setting for NWC goes to NROM-256. WRAM is unecessary it seems for Gowin flashers.
-                                        newConfig = 162;
-                                    }
-                                    else
-                                    {
-                                        newConfig = 163;
-                                    }
-                                }
-                                else
-                                { //PRG and CHR
-                                    if (nesgame[6] == 0xF0)
-                                    {
-                                        newConfig = 160;
-                                    }
-                                    else
-                                    {
-                                        newConfig = 161;
-                                    }
-
-                                }
-                                updateMapper(newConfig, 0x05);
-                            }
-                        }
-                        else if (nesgame[5] == 0)
+                        try
                         {
-                            //only PRG
-                            if (originalMapper == 1)
-                            {
-                                byte[] prgArray = new byte[524288];
-                                for (int i = 0; i < (prgArray.Length / prgsize); i++)
+                            if (isGowin)
+                            { //NWC
+                                if (nesgame[5] == 0)
+                                { //Only PRG-ROM
+                                    // The PRG data is repeated to fill the whole 512 KB buffer. For
+                                    // example, 128 KB of PRG is copied 4 times. This relies on prgsize
+                                    // being a nonzero power of two up to the buffer size: a prgsize of
+                                    // 0 divides by zero, and a size that does not divide the buffer
+                                    // leaves the tail zero.
+                                    byte[] prgArray = new byte[524288];
+                                    for (int i = 0; i < (prgArray.Length / prgsize); i++)
+                                    {
+                                        Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
+                                    }
+
+                                    myport.Write(writeGowinBlaster, 0, 1);
+                                    // The bank count argument is the buffer size over 32 KB. For
+                                    // example, 524288 / 0x8000 gives "16n".
+                                    myport.Write(((prgArray.Length / 0x8000).ToString() + "n"));
+                                    progressBar1.BeginInvoke(new System.Action(() =>
+                                    {
+                                        progressBar1.Maximum = (prgArray.Length);
+                                    }));
+                                    for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
+                                    {
+                                        myport.Write(prgArray, (int)loc, chunkSize);
+                                        // The lambda captures the loop variable loc, which is declared
+                                        // in the for statement and shared across iterations. When the
+                                        // UI thread runs it, loc may already have moved ahead, so the
+                                        // bar can show a later value or the end value.
+                                        progressBar1.BeginInvoke(new System.Action(() =>
+                                        {
+                                            progressBar1.Value = loc;
+                                        }));
+
+                                        // The Mini acknowledges each chunk with a byte. Reading it
+                                        // here paces the sender, so the next chunk goes out only after
+                                        // the board has taken the last one.
+                                        if (isMini)
+                                        {
+                                            myport.ReadChar();
+                                        }
+                                    }
+                                }
+                                else
                                 {
-                                    Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
+                                    byte[] prgArray = new byte[524288];
+                                    for (int i = 0; i < (prgArray.Length / prgsize); i++)
+                                    {
+                                        Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
+                                    }
+
+                                    byte[] chrArray = new byte[524288];
+                                    for (int i = 0; i < (chrArray.Length / chrsize); i++)
+                                    {
+                                        Array.ConstrainedCopy(nesgame, 16 + prgsize, chrArray, (i * chrsize), chrsize);
+                                    }
+                                    progressBar1.BeginInvoke(new System.Action(() =>
+                                    {
+                                        progressBar1.Maximum = (prgArray.Length + chrArray.Length);
+                                    }));
+
+                                    //CHR ROM write
+                                    myport.Write(writemmclitev2chr, 0, 1);
+                                    // For CHR, the bank count is the buffer size over 8 KB. For
+                                    // example, 524288 / 0x2000 gives "64n".
+                                    myport.Write((chrArray.Length / 0x2000).ToString() + "n");
+
+                                    for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
+                                    {
+                                        myport.Write(chrArray, (int)loc, chunkSize);
+                                        progressBar1.BeginInvoke(new System.Action(() =>
+                                        {
+                                            progressBar1.Value = loc;
+                                        }));
+                                        if (isMini)
+                                        {
+                                            myport.ReadChar();
+                                        }
+                                    }
+
+                                    // Only the output buffer is cleared between the CHR and PRG
+                                    // writes.
+                                    myport.DiscardOutBuffer();
+
+                                    //PRG ROM write
+                                    myport.Write(writeGowinBlaster, 0, 1);
+                                    myport.Write(((prgArray.Length / 0x8000).ToString() + "n"));
+
+                                    for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
+                                    {
+                                        myport.Write(prgArray, (int)loc, chunkSize);
+                                        progressBar1.BeginInvoke(new System.Action(() =>
+                                        {
+                                            progressBar1.Value = loc + (chrArray.Length);
+                                        }));
+                                        if (isMini)
+                                        {
+                                            myport.ReadChar();
+                                        }
+                                    }
                                 }
 
-                                // MMC1 PRG above 256 KB uses the SXROM write with "32n" and the
-                                // full 512 KB buffer. Otherwise only the first 256 KB is sent with
-                                // "8n".
-                                if (prgsize > 262144)
+                                // After writing, the Gowin board gets a final config: 144 for mapper 9
+                                // or 145 for mapper 10. For mapper 31, it gets 160 to 163 depending on
+                                // whether CHR is present and whether header byte 6 is 0xF0.
+                                if (originalMapper == 9 || originalMapper == 10)
                                 {
-                                    myport.Write(writeMMC1_SXROM_PRG, 0, 1);
-                                    myport.Write("32n");
+                                    if (originalMapper == 9)
+                                    {
+                                        newConfig = 144;
+                                    }
+                                    else
+                                    {
+                                        newConfig = 145;
+                                    }
+
+                                    updateMapper(newConfig, 0x05);
+                                }
+
+                                else if (originalMapper == 31)
+                                { //NROM-128 based
+                                    if (nesgame[5] == 0)
+                                    { //PRG only
+                                        if (nesgame[6] == 0xF0)
+                                        { //Ignore WRAM as default setting for NWC goes to NROM-256. WRAM is unecessary it seems for Gowin flashers.
+                                            newConfig = 162;
+                                        }
+                                        else
+                                        {
+                                            newConfig = 163;
+                                        }
+                                    }
+                                    else
+                                    { //PRG and CHR
+                                        if (nesgame[6] == 0xF0)
+                                        {
+                                            newConfig = 160;
+                                        }
+                                        else
+                                        {
+                                            newConfig = 161;
+                                        }
+
+                                    }
+                                    updateMapper(newConfig, 0x05);
+                                }
+                            }
+                            else if (nesgame[5] == 0)
+                            {
+                                //only PRG
+                                if (originalMapper == 1)
+                                {
+                                    byte[] prgArray = new byte[524288];
+                                    for (int i = 0; i < (prgArray.Length / prgsize); i++)
+                                    {
+                                        Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
+                                    }
+
+                                    // MMC1 PRG above 256 KB uses the SXROM write with "32n" and the
+                                    // full 512 KB buffer. Otherwise only the first 256 KB is sent with
+                                    // "8n".
+                                    if (prgsize > 262144)
+                                    {
+                                        myport.Write(writeMMC1_SXROM_PRG, 0, 1);
+                                        myport.Write("32n");
+                                        progressBar1.BeginInvoke(new System.Action(() =>
+                                        {
+                                            progressBar1.Maximum = (prgArray.Length);
+                                        }));
+                                        for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
+                                        {
+                                            myport.Write(prgArray, (int)loc, chunkSize);
+                                            progressBar1.BeginInvoke(new System.Action(() =>
+                                            {
+                                                progressBar1.Value = loc;
+                                            }));
+                                            if (isMini)
+                                            {
+                                                myport.ReadChar();
+                                            }
+                                        }
+                                    }
+                                    else
+                                    {
+
+                                        myport.Write(writePRG_MMC1, 0, 1);
+                                        myport.Write("8n");
+                                        progressBar1.BeginInvoke(new System.Action(() =>
+                                        {
+                                            progressBar1.Maximum = (262144);
+                                        }));
+                                        for (int loc = 0; loc < (262144); loc += chunkSize)
+                                        {
+                                            myport.Write(prgArray, (int)loc, chunkSize);
+                                            progressBar1.BeginInvoke(new System.Action(() =>
+                                            {
+                                                progressBar1.Value = loc;
+                                            }));
+                                            if (isMini)
+                                            {
+                                                myport.ReadChar();
+                                            }
+                                        }
+                                    }
+                                }
+                                else if (originalMapper == 4 || originalMapper == 6)
+                                {
+                                    byte[] prgArray = new byte[524288];
+                                    for (int i = 0; i < (prgArray.Length / prgsize); i++)
+                                    {
+                                        Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
+                                    }
+
+                                    myport.Write(writePRG_MMC3, 0, 1);
+                                    myport.Write("64n");
                                     progressBar1.BeginInvoke(new System.Action(() =>
                                     {
                                         progressBar1.Maximum = (prgArray.Length);
@@ -714,17 +782,31 @@ namespace RetroBlaster2._0._1
                                             myport.ReadChar();
                                         }
                                     }
-                                }
-                                else
-                                {
 
-                                    myport.Write(writePRG_MMC1, 0, 1);
-                                    myport.Write("8n");
+                                }
+                                else if (originalMapper == 9 || originalMapper == 10)
+                                { //PRG only
+
+                                    // Mappers 9 and 10 need CHR data, so a header with zero CHR units
+                                    // stops here. The erase has already run at this point.
+                                    endthis = true;
+                                    SetText("MMC2 and MMC4 games use CHR-ROM, but the header on the game you selected says no CHR-ROM. Aborting.");
+                                }
+                                else if (originalMapper == 31)
+                                {
+                                    byte[] prgArray = new byte[524288];
+                                    for (int i = 0; i < (prgArray.Length / prgsize); i++)
+                                    {
+                                        Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
+                                    }
+
+                                    myport.Write(writeMMCBlasterLite_PRG, 0, 1);
+                                    myport.Write("16n");
                                     progressBar1.BeginInvoke(new System.Action(() =>
                                     {
-                                        progressBar1.Maximum = (262144);
+                                        progressBar1.Maximum = (prgArray.Length);
                                     }));
-                                    for (int loc = 0; loc < (262144); loc += chunkSize)
+                                    for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
                                     {
                                         myport.Write(prgArray, (int)loc, chunkSize);
                                         progressBar1.BeginInvoke(new System.Action(() =>
@@ -736,108 +818,160 @@ namespace RetroBlaster2._0._1
                                             myport.ReadChar();
                                         }
                                     }
-                                }
-                            }
-                            else if (originalMapper == 4)
-                            {
-                                byte[] prgArray = new byte[524288];
-                                for (int i = 0; i < (prgArray.Length / prgsize); i++)
-                                {
-                                    Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
-                                }
+                                    myport.DiscardOutBuffer();
+                                    myport.DiscardInBuffer();
 
-                                myport.Write(writePRG_MMC3, 0, 1);
-                                myport.Write("64n");
-                                progressBar1.BeginInvoke(new System.Action(() =>
-                                {
-                                    progressBar1.Maximum = (prgArray.Length);
-                                }));
-                                for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
-                                {
-                                    myport.Write(prgArray, (int)loc, chunkSize);
-                                    progressBar1.BeginInvoke(new System.Action(() =>
+                                    if (nesgame[6] == 0xF0)
                                     {
-                                        progressBar1.Value = loc;
-                                    }));
-                                    if (isMini)
-                                    {
-                                        myport.ReadChar();
+                                        newConfig = 162;
                                     }
-                                }
-
-                            }
-                            else if (originalMapper == 9 || originalMapper == 10)
-                            { //PRG only
-
-                                // Mappers 9 and 10 need CHR data, so a header with zero CHR units
-                                // stops here. The erase has already run at this point.
-                                endthis = true;
-                                SetText("MMC2 and MMC4 games use CHR-ROM, but the header on the game you selected says no CHR-ROM. Aborting.");
-                            }
-                            else if (originalMapper == 31)
-                            {
-                                byte[] prgArray = new byte[524288];
-                                for (int i = 0; i < (prgArray.Length / prgsize); i++)
-                                {
-                                    Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
-                                }
-
-                                myport.Write(writeMMCBlasterLite_PRG, 0, 1);
-                                myport.Write("16n");
-                                progressBar1.BeginInvoke(new System.Action(() =>
-                                {
-                                    progressBar1.Maximum = (prgArray.Length);
-                                }));
-                                for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
-                                {
-                                    myport.Write(prgArray, (int)loc, chunkSize);
-                                    progressBar1.BeginInvoke(new System.Action(() =>
+                                    else
                                     {
-                                        progressBar1.Value = loc;
-                                    }));
-                                    if (isMini)
-                                    {
-                                        myport.ReadChar();
+                                        newConfig = 163;
                                     }
-                                }
-                                myport.DiscardOutBuffer();
-                                myport.DiscardInBuffer();
-
-                                if (nesgame[6] == 0xF0)
-                                {
-                                    newConfig = 162;
+                                    updateMapper(newConfig, 0x05);
                                 }
                                 else
                                 {
-                                    newConfig = 163;
+                                    endthis = true;
+                                    SetText("This mapper isn't supported.");
                                 }
-                                updateMapper(newConfig, 0x05);
                             }
                             else
                             {
-                                endthis = true;
-                                SetText("This mapper isn't supported.");
-                            }
-                        }
-                        else
-                        {
-                            //PRG + CHR
-                            if (originalMapper == 1)
-                            {
+                                //PRG + CHR
+                                if (originalMapper == 1)
+                                {
 
-                                // MMC1 with CHR is limited to 256 KB of PRG. A larger header stops
-                                // after the erase, without writing.
-                                if (prgsize > 262144)
-                                {
-                                    endthis = true;
-                                    SetText("PRG size too large, cannot have more than 256KB of PRG when using CHR-ROM. Might be header error. Contact TalreLia for support.");
+                                    // MMC1 with CHR is limited to 256 KB of PRG. A larger header stops
+                                    // after the erase, without writing.
+                                    if (prgsize > 262144)
+                                    {
+                                        endthis = true;
+                                        SetText("PRG size too large, cannot have more than 256KB of PRG when using CHR-ROM. Might be header error. Contact TalreLia for support.");
+                                    }
+                                    else
+                                    {
+                                        // The copy count is fixed by buffer size here, 256 KB for PRG
+                                        // and 128 KB for CHR. If prgsize or chrsize is larger than its
+                                        // buffer, the loop copies nothing and the buffer is written as
+                                        // zeros.
+                                        byte[] prgArray = new byte[262144];
+                                        for (int i = 0; i < (prgArray.Length / prgsize); i++)
+                                        {
+                                            Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
+                                        }
+
+                                        byte[] chrArray = new byte[131072];
+                                        for (int i = 0; i < (chrArray.Length / chrsize); i++)
+                                        {
+                                            Array.ConstrainedCopy(nesgame, 16 + prgsize, chrArray, (i * chrsize), chrsize);
+                                        }
+
+                                        progressBar1.BeginInvoke(new System.Action(() =>
+                                        {
+                                            progressBar1.Maximum = (prgArray.Length + chrArray.Length);
+                                        }));
+
+                                        // No bank count argument is sent after writeCHR_MMC1, unlike
+                                        // the PRG write that follows it.
+                                        myport.Write(writeCHR_MMC1, 0, 1);
+
+                                        for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
+                                        {
+                                            myport.Write(chrArray, (int)loc, chunkSize);
+                                            progressBar1.BeginInvoke(new System.Action(() =>
+                                            {
+                                                progressBar1.Value = loc;
+                                            }));
+                                            if (isMini)
+                                            {
+                                                myport.ReadChar();
+                                            }
+                                        }
+                                        myport.DiscardOutBuffer();
+
+                                        myport.Write(writePRG_MMC1, 0, 1);
+                                        myport.Write("8n");
+
+                                        for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
+                                        {
+                                            myport.Write(prgArray, (int)loc, chunkSize);
+                                            progressBar1.BeginInvoke(new System.Action(() =>
+                                            {
+                                                progressBar1.Value = loc + (chrArray.Length);
+                                            }));
+                                            if (isMini)
+                                            {
+                                                myport.ReadChar();
+                                            }
+                                        }
+                                    }
+                                    myport.DiscardOutBuffer();
+                                    myport.DiscardInBuffer();
                                 }
-                                else
+
+
+                                ///end mapper 1
+
+
+                                else if (originalMapper == 4 || originalMapper == 6)
                                 {
-                                    // The copy count is fixed by buffer size here, 256 KB for PRG
-                                    // and 128 KB for CHR. If prgsize or chrsize is larger than its
-                                    // buffer, the loop copies nothing and the buffer is written as
-                                    // zeros.
+                                    byte[] prgArray = new byte[524288];
+                                    for (int i = 0; i < (prgArray.Length / prgsize); i++)
+                                    {
+                                        Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
+                                    }
+
+                                    byte[] chrArray = new byte[262144];
+                                    for (int i = 0; i < (chrArray.Length / chrsize); i++)
+                                    {
+                                        Array.ConstrainedCopy(nesgame, 16 + prgsize, chrArray, (i * chrsize), chrsize);
+                                    }
+
+                                    progressBar1.BeginInvoke(new System.Action(() =>
+                                    {
+                                        progressBar1.Maximum = (prgArray.Length + chrArray.Length);
+                                    }));
+
+                                    myport.Write(writeCHR_MMC3, 0, 1);
+
+                                    for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
+                                    {
+                                        myport.Write(chrArray, (int)loc, chunkSize);
+                                        progressBar1.BeginInvoke(new System.Action(() =>
+                                        {
+                                            progressBar1.Value = loc;
+                                        }));
+                                        if (isMini)
+                                        {
+                                            myport.ReadChar();
+                                        }
+                                    }
+
+                                    myport.Write(writePRG_MMC3, 0, 1);
+                                    myport.Write("64n");
+
+                                    for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
+                                    {
+                                        myport.Write(prgArray, (int)loc, chunkSize);
+                                        progressBar1.BeginInvoke(new System.Action(() =>
+                                        {
+                                            progressBar1.Value = loc + (chrArray.Length);
+                                        }));
+                                        if (isMini)
+                                        {
+                                            myport.ReadChar();
+                                        }
+                                    }
+
+                                    myport.DiscardOutBuffer();
+                                    myport.DiscardInBuffer();
+
+                                }
+                                else if (originalMapper == 9 || originalMapper == 10)
+                                {
+
                                     byte[] prgArray = new byte[262144];
                                     for (int i = 0; i < (prgArray.Length / prgsize); i++)
                                     {
@@ -855,199 +989,9 @@ namespace RetroBlaster2._0._1
                                         progressBar1.Maximum = (prgArray.Length + chrArray.Length);
                                     }));
 
-                                    // No bank count argument is sent after writeCHR_MMC1, unlike
-                                    // the PRG write that follows it.
-                                    myport.Write(writeCHR_MMC1, 0, 1);
-
-                                    for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
-                                    {
-                                        myport.Write(chrArray, (int)loc, chunkSize);
-                                        progressBar1.BeginInvoke(new System.Action(() =>
-                                        {
-                                            progressBar1.Value = loc;
-                                        }));
-                                        if (isMini)
-                                        {
-                                            myport.ReadChar();
-                                        }
-                                    }
-                                    myport.DiscardOutBuffer();
-
-                                    myport.Write(writePRG_MMC1, 0, 1);
-                                    myport.Write("8n");
-
-                                    for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
-                                    {
-                                        myport.Write(prgArray, (int)loc, chunkSize);
-                                        progressBar1.BeginInvoke(new System.Action(() =>
-                                        {
-                                            progressBar1.Value = loc + (chrArray.Length);
-                                        }));
-                                        if (isMini)
-                                        {
-                                            myport.ReadChar();
-                                        }
-                                    }
-                                }
-                                myport.DiscardOutBuffer();
-                                myport.DiscardInBuffer();
-                            }
-
-
-                            ///end mapper 1
-
-
-                            else if (originalMapper == 4)
-                            {
-                                byte[] prgArray = new byte[524288];
-                                for (int i = 0; i < (prgArray.Length / prgsize); i++)
-                                {
-                                    Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
-                                }
-
-                                byte[] chrArray = new byte[262144];
-                                for (int i = 0; i < (chrArray.Length / chrsize); i++)
-                                {
-                                    Array.ConstrainedCopy(nesgame, 16 + prgsize, chrArray, (i * chrsize), chrsize);
-                                }
-
-                                progressBar1.BeginInvoke(new System.Action(() =>
-                                {
-                                    progressBar1.Maximum = (prgArray.Length + chrArray.Length);
-                                }));
-
-                                myport.Write(writeCHR_MMC3, 0, 1);
-
-                                for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
-                                {
-                                    myport.Write(chrArray, (int)loc, chunkSize);
-                                    progressBar1.BeginInvoke(new System.Action(() =>
-                                    {
-                                        progressBar1.Value = loc;
-                                    }));
-                                    if (isMini)
-                                    {
-                                        myport.ReadChar();
-                                    }
-                                }
-
-                                myport.Write(writePRG_MMC3, 0, 1);
-                                myport.Write("64n");
-
-                                for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
-                                {
-                                    myport.Write(prgArray, (int)loc, chunkSize);
-                                    progressBar1.BeginInvoke(new System.Action(() =>
-                                    {
-                                        progressBar1.Value = loc + (chrArray.Length);
-                                    }));
-                                    if (isMini)
-                                    {
-                                        myport.ReadChar();
-                                    }
-                                }
-
-                                myport.DiscardOutBuffer();
-                                myport.DiscardInBuffer();
-
-                            }
-                            else if (originalMapper == 9 || originalMapper == 10)
-                            {
-
-                                byte[] prgArray = new byte[262144];
-                                for (int i = 0; i < (prgArray.Length / prgsize); i++)
-                                {
-                                    Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
-                                }
-
-                                byte[] chrArray = new byte[131072];
-                                for (int i = 0; i < (chrArray.Length / chrsize); i++)
-                                {
-                                    Array.ConstrainedCopy(nesgame, 16 + prgsize, chrArray, (i * chrsize), chrsize);
-                                }
-
-                                progressBar1.BeginInvoke(new System.Action(() =>
-                                {
-                                    progressBar1.Maximum = (prgArray.Length + chrArray.Length);
-                                }));
-
-                                // MMC2/MMC4 boards take PRG first and then CHR, the reverse of the
-                                // other boards. The progress bar offsets follow that order.
-                                myport.Write(writePrgMMC4, 0, 1);
-                                myport.Write("16n");
-
-                                for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
-                                {
-                                    myport.Write(prgArray, (int)loc, chunkSize);
-                                    progressBar1.BeginInvoke(new System.Action(() =>
-                                    {
-                                        progressBar1.Value = loc;
-                                    }));
-                                    if (isMini)
-                                    {
-                                        myport.ReadChar();
-                                    }
-                                }
-
-                                myport.DiscardOutBuffer();
-                                myport.DiscardInBuffer();
-
-                                myport.Write(writeChrMMC4, 0, 1);
-
-                                for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
-                                {
-                                    myport.Write(chrArray, (int)loc, chunkSize);
-                                    progressBar1.BeginInvoke(new System.Action(() =>
-                                    {
-                                        progressBar1.Value = loc + (prgArray.Length);
-                                    }));
-                                    if (isMini)
-                                    {
-                                        myport.ReadChar();
-                                    }
-                                }
-                                myport.DiscardOutBuffer();
-                                myport.DiscardInBuffer();
-                                if (originalMapper == 9)
-                                {
-                                    newConfig = 144;
-                                }
-                                else
-                                {
-                                    newConfig = 145;
-                                }
-
-                                updateMapper(newConfig, 0x05);
-
-                            }
-                            else if (originalMapper == 31)
-                            {
-                                // Mapper 31 takes at most one 8 KB CHR bank, so a larger CHR size
-                                // stops here after the erase. For example, chrsize 16384 is
-                                // reported as 16KB.
-                                if (chrsize > 0x2000)
-                                {
-                                    endthis = true;
-                                    SetText("Only 8KB of CHR-ROM can be used on this mapper. Your file asks for " + (chrsize / 0x400) + "KB.");
-                                }
-                                else
-                                {
-                                    byte[] prgArray = new byte[524288];
-                                    for (int i = 0; i < (prgArray.Length / prgsize); i++)
-                                    {
-                                        Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
-                                    }
-                                    byte[] chrArray = new byte[8192];
-                                    for (int i = 0; i < (chrArray.Length / chrsize); i++)
-                                    {
-                                        Array.ConstrainedCopy(nesgame, 16 + prgsize, chrArray, (i * chrsize), chrsize);
-                                    }
-
-                                    progressBar1.BeginInvoke(new System.Action(() =>
-                                    {
-                                        progressBar1.Maximum = (prgArray.Length + chrArray.Length);
-                                    }));
-                                    myport.Write(writeMMCBlasterLite_PRG, 0, 1);
+                                    // MMC2/MMC4 boards take PRG first and then CHR, the reverse of the
+                                    // other boards. The progress bar offsets follow that order.
+                                    myport.Write(writePrgMMC4, 0, 1);
                                     myport.Write("16n");
 
                                     for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
@@ -1062,8 +1006,12 @@ namespace RetroBlaster2._0._1
                                             myport.ReadChar();
                                         }
                                     }
-                                    myport.Write(writeMMCBlasterLite_CHR, 0, 1);
-                                    myport.Write("1n");
+
+                                    myport.DiscardOutBuffer();
+                                    myport.DiscardInBuffer();
+
+                                    myport.Write(writeChrMMC4, 0, 1);
+
                                     for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
                                     {
                                         myport.Write(chrArray, (int)loc, chunkSize);
@@ -1078,23 +1026,104 @@ namespace RetroBlaster2._0._1
                                     }
                                     myport.DiscardOutBuffer();
                                     myport.DiscardInBuffer();
-                                    //0xF0 is added to this 0A header if it's NROM-256 or can't be determined
-                                    if (nesgame[6] == 0xF0)
+                                    if (originalMapper == 9)
                                     {
-                                        newConfig = 160;
+                                        newConfig = 144;
                                     }
                                     else
                                     {
-                                        newConfig = 161;
+                                        newConfig = 145;
                                     }
+
                                     updateMapper(newConfig, 0x05);
+
+                                }
+                                else if (originalMapper == 31)
+                                {
+                                    // Mapper 31 takes at most one 8 KB CHR bank, so a larger CHR size
+                                    // stops here after the erase. For example, chrsize 16384 is
+                                    // reported as 16KB.
+                                    if (chrsize > 0x2000)
+                                    {
+                                        endthis = true;
+                                        SetText("Only 8KB of CHR-ROM can be used on this mapper. Your file asks for " + (chrsize / 0x400) + "KB.");
+                                    }
+                                    else
+                                    {
+                                        byte[] prgArray = new byte[524288];
+                                        for (int i = 0; i < (prgArray.Length / prgsize); i++)
+                                        {
+                                            Array.ConstrainedCopy(nesgame, 16, prgArray, (i * prgsize), prgsize);
+                                        }
+                                        byte[] chrArray = new byte[8192];
+                                        for (int i = 0; i < (chrArray.Length / chrsize); i++)
+                                        {
+                                            Array.ConstrainedCopy(nesgame, 16 + prgsize, chrArray, (i * chrsize), chrsize);
+                                        }
+
+                                        progressBar1.BeginInvoke(new System.Action(() =>
+                                        {
+                                            progressBar1.Maximum = (prgArray.Length + chrArray.Length);
+                                        }));
+                                        myport.Write(writeMMCBlasterLite_PRG, 0, 1);
+                                        myport.Write("16n");
+
+                                        for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
+                                        {
+                                            myport.Write(prgArray, (int)loc, chunkSize);
+                                            progressBar1.BeginInvoke(new System.Action(() =>
+                                            {
+                                                progressBar1.Value = loc;
+                                            }));
+                                            if (isMini)
+                                            {
+                                                myport.ReadChar();
+                                            }
+                                        }
+                                        myport.Write(writeMMCBlasterLite_CHR, 0, 1);
+                                        myport.Write("1n");
+                                        for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
+                                        {
+                                            myport.Write(chrArray, (int)loc, chunkSize);
+                                            progressBar1.BeginInvoke(new System.Action(() =>
+                                            {
+                                                progressBar1.Value = loc + (prgArray.Length);
+                                            }));
+                                            if (isMini)
+                                            {
+                                                myport.ReadChar();
+                                            }
+                                        }
+                                        myport.DiscardOutBuffer();
+                                        myport.DiscardInBuffer();
+                                        //0xF0 is added to this 0A header if it's NROM-256 or can't be determined
+                                        if (nesgame[6] == 0xF0)
+                                        {
+                                            newConfig = 160;
+                                        }
+                                        else
+                                        {
+                                            newConfig = 161;
+                                        }
+                                        updateMapper(newConfig, 0x05);
+                                    }
+                                }
+                                else
+                                {
+                                    endthis = true;
+                                    SetText("This mapper isn't supported.");
                                 }
                             }
-                            else
-                            {
-                                endthis = true;
-                                SetText("This mapper isn't supported.");
-                            }
+                        }
+                        catch (System.TimeoutException)
+                        {
+                            SetText("Write timed out!");
+                            AppendText(Environment.NewLine);
+                            AppendText("Reboot your RetroBlaster and try again. Contact TalreLia support if error persists.");
+                            AppendText(Environment.NewLine);
+                            AppendText(Environment.NewLine);
+                            AppendText("To reboot your RetroBlaster, unplug USB then plug it back in again.");
+                            endthis = true;
                         }
 
 

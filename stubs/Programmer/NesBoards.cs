@@ -4,17 +4,17 @@
 // The board is the cartridge image as in NesWrite.cs: an iNES header giving the sizes of the PRG
 // and CHR flash, then the PRG flash, then the CHR flash. An erase fills a flash with 0xFF and
 // answers 1; a write fills a flash from its start, and what goes past its end is dropped.
-// The board's flash id is the first byte of the file CART.flashid beside the image when there is
-// one (a board that is not a Blaster), else 0xB6, a Blaster's flash. The configuration byte that
-// the board takes through soft serial is kept in the file CART.config, each in the order taken
-// (the N64 Blaster's setup bytes too).
+// The board's flash id is the bytes of the file CART.flashid beside the image when there is one
+// (a board that is not a Blaster; empty, a board that answers none), else 0xB6, a Blaster's flash.
+// The configuration byte that the board takes through soft serial is kept in the file CART.config,
+// each in the order taken (the N64 Blaster's setup bytes too).
 using System.IO;
 
 namespace ProgrammerStandIn
 {
     internal partial class Device
     {
-        private int FlashId => File.Exists(cartPath + ".flashid") ? File.ReadAllBytes(cartPath + ".flashid")[0] : 0xB6;
+        private byte[] FlashId => File.Exists(cartPath + ".flashid") ? File.ReadAllBytes(cartPath + ".flashid") : new byte[] { 0xB6 };
 
         private void Configure(int value)
         {
@@ -28,9 +28,9 @@ namespace ProgrammerStandIn
         {
             // The Mini's serial line to the cartridge: nothing follows, nothing is answered.
             On("enableUART1", () => { });
-            On("idPRG_MMC1", () => SendByte(FlashId));
-            On("idPRG_MMC3", () => SendByte(FlashId));
-            On("idmap30", () => SendByte(FlashId));
+            On("idPRG_MMC1", () => SendFlashId(FlashId));
+            On("idPRG_MMC3", () => SendFlashId(FlashId));
+            On("idmap30", () => SendFlashId(FlashId));
             On("erasePRG_MMC1", () => EraseBoard(false));
             On("erasePRG_MMC3", () => EraseBoard(false));
             On("erasePRG_AxROM", () => EraseBoard(false));

@@ -16,7 +16,7 @@ namespace ProgrammerStandIn
             On("setupSoftSerialN64", () => Configure(ReadByte()));
             On("setupSoftSerialNES", () => Configure(ReadByte()));
             // The board's flash id (NesBoards.cs).
-            On("idPRG_NROM", () => SendByte(FlashId));
+            On("idPRG_NROM", () => SendFlashId(FlashId));
             // Mini only, raw byte 0x4B (no table entry) and "0n" before the erase: one byte back.
             handlers[0x4B] = () =>
             {
