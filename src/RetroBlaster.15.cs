@@ -193,10 +193,9 @@ namespace RetroBlaster2._0._1
                             {
                                 // The +8 skips the eight checksum characters, so the entry text
                                 // starts right after the checksum. The window is 200 - 8 - 1 = 191
-                                // characters. Substring throws unless at least 199 characters
-                                // follow the checksum's position in the file.
+                                // characters, or up to the end of the text for an entry near it.
                                 int start = file_nes_crc.IndexOf(dumpedChecksum)+8;
-                                int end = file_nes_crc.IndexOf(dumpedChecksum) + 200;
+                                int end = Math.Min(file_nes_crc.IndexOf(dumpedChecksum) + 200, file_nes_crc.Length + 1);
                                 string whole_entry = file_nes_crc.Substring(start, end - start - 1);
 
 
@@ -279,10 +278,9 @@ namespace RetroBlaster2._0._1
                             else if (crc_external.Contains(dumpedChecksum) & (!dumpedChecksum.Equals("F154670A")))
                             {
                                 // This uses the same entry format and offsets as the built-in
-                                // database, so the same 199-character rule applies to the external
-                                // file.
+                                // database, so the same window applies to the external file.
                                 int start = crc_external.IndexOf(dumpedChecksum) + 8;
-                                int end = crc_external.IndexOf(dumpedChecksum) + 200;
+                                int end = Math.Min(crc_external.IndexOf(dumpedChecksum) + 200, crc_external.Length + 1);
                                 string whole_entry = crc_external.Substring(start, end - start - 1);
 
 

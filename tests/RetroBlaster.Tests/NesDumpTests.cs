@@ -20,7 +20,7 @@ namespace RetroBlaster.Tests
             return image;
         }
 
-        private static string Crc(byte[] data, int offset, int count)
+        internal static string Crc(byte[] data, int offset, int count)
         {
             using (var crc = new RetroBlaster2._0._1.checksum32())
             {

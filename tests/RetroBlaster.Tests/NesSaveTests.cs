@@ -37,11 +37,16 @@ namespace RetroBlaster.Tests
 
         /// <summary>
         /// Picks the drop-down entry and clicks Dump SRAM or Write SRAM, answering the file dialog
-        /// with file. The worker that the handler starts does nothing; the test runs its DoWork.
+        /// with file (Auto Detect looks the cartridge up in db). The worker that the handler starts
+        /// does nothing; the test runs its DoWork.
         /// </summary>
-        private static RetroBlaster2._0._1.RetroBlaster Click(string handler, string entry, string file)
+        private static RetroBlaster2._0._1.RetroBlaster Click(string handler, string entry, string file, string db = null)
         {
             var form = FormAccess.New();
+            if (db != null)
+            {
+                form.Set("nesExternalDBPath", db);
+            }
             form.Get<ComboBox>("nesType").SelectedItem = entry;
             form.Set("dumpSaveBackground", new BackgroundWorker());
             form.Set("writeSaveBackground", new BackgroundWorker());
@@ -110,6 +115,30 @@ namespace RetroBlaster.Tests
                 {
                     form.Work("writeSaveBackground_DoWork");
 
+                    Assert.Contains("Finished writing 'game.sav'", form.Status());
+                    AssertEnded(form);
+                    Settle(standIn, sram);
+                }
+            }
+        }
+
+        [Fact]
+        public void AutoDetectFindsTheLastEntryOfTheDatabaseAndWritesTheSave()
+        {
+            // The sample is the first 4 KB at $8000 after the setup writes: PRG bank 0. Its entry
+            // ends the database, with nothing after it.
+            byte[] cart = Cart(4);
+            Bytes(32768, 10).CopyTo(cart, 16);
+            byte[] sram = Bytes(8192, 11);
+            using (var standIn = new StandIn("2.0", cart, new byte[8192]))
+            {
+                File.WriteAllBytes(standIn.OutFile("game.sav"), sram);
+                File.WriteAllText(standIn.OutFile("nesdb.txt"), NesDumpTests.Crc(cart, 16, 4096) + "<4>32768!8192~0@1#=Test Game;");
+                using (var form = Click("writeSRAM_NES_Click", "Auto Detect", standIn.OutFile("game.sav"), standIn.OutFile("nesdb.txt")))
+                {
+                    form.Work("writeSaveBackground_DoWork");
+
+                    Assert.Equal(4, form.Get<int>("mapperSelected"));
                     Assert.Contains("Finished writing 'game.sav'", form.Status());
                     AssertEnded(form);
                     Settle(standIn, sram);
