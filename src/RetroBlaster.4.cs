@@ -37,6 +37,12 @@ namespace RetroBlaster2._0._1
                     RetroBlaster.myport.Close();
                     MessageBox.Show("Input boxes cannot be left blank.");
                 }
+                else if (!short.TryParse(userInput, out short kb) || (kb != 8 && kb != 16 && kb != 32))
+                {
+                    failedFlag = true;
+                    RetroBlaster.myport.Close();
+                    SetText("SRAM size error.");
+                }
             }
 
             if (!failedFlag)
@@ -46,8 +52,7 @@ namespace RetroBlaster2._0._1
 
                 int sramSize;
                 int numInput;
-                // Convert.ToInt16 throws on text that is not a whole number and on values outside
-                // the Int16 range, so only a numeric entry gets past this point.
+                // The check above lets only 8, 16 or 32 get past this point.
                 numInput = Convert.ToInt16(userInput);
                 // The entry is taken as KBytes. For example, 8 gives 8192 bytes, 16 gives 16384
                 // and 32 gives 32768, and only those three sizes produce a dump command below.

@@ -176,10 +176,8 @@ namespace RetroBlaster2._0._1
                 sw.Start();
 
                 //make sure selected file is valid
-                if ((nesgame.Length % 8192) != 0)
+                if (nesgame.Length != 8192)
                 {
-                    // The check only requires a multiple of 8192, so a 16384-byte file passes and
-                    // is sent in full.
                     MessageBox.Show("The selected save is an invalid file size. Size must be 8192 KBytes");
                     exit = true;
                 }

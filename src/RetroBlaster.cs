@@ -12,7 +12,7 @@ namespace RetroBlaster2._0._1
         /// <summary>
         /// Reads the cartridge's PRG-RAM through the user's banking script and appends it to
         /// filePath. The enable argument is never read. isNES and busy are cleared on every path
-        /// that reaches the end, but the script-error path returns before that.
+        /// that reaches the end, and by the script-error path before it returns.
         /// </summary>
         private void NES_CUSTOM_SRAM_DUMP(bool enable)
         {
