@@ -42,7 +42,7 @@ namespace RetroBlaster2._0._1
                 string idreturn2 = id2.ToString("X");
                 string idreturn3 = id3.ToString("X");
                 string idreturn4 = id4.ToString("X");
-                if ((idreturn1 != "C2" && idreturn2 != "7E") || (idreturn1 != "1" && idreturn2 != "7E"))
+                if ((idreturn1 != "C2" && idreturn1 != "1") || idreturn2 != "7E")
                 {
                     SetText("GBA Blaster not recognized. Normal game carts cannot be rewritten!");
                     AppendText(Environment.NewLine);
@@ -184,18 +184,33 @@ namespace RetroBlaster2._0._1
                                 case (int)GBASignature.EEPROM_V124:
                                     match1 = Search(padded ? paddedROM : gameboygame, matchA);
                                     match2 = Search(padded ? paddedROM : gameboygame, matchB);
+                                    if ((match1 == -1) || (match2 == -1))
+                                    {
+                                        error = true;
+                                        break;
+                                    }
                                     Array.ConstrainedCopy(saveA1, 0, padded ? paddedROM : gameboygame, match1, saveA1.Length);
                                     Array.ConstrainedCopy(saveA2, 0, padded ? paddedROM : gameboygame, match2, saveA2.Length);
                                     break;
                                 case (int)GBASignature.EEPROM_V126:
                                     match1 = Search(padded ? paddedROM : gameboygame, matchA);
                                     match2 = Search(padded ? paddedROM : gameboygame, matchC1);
+                                    if ((match1 == -1) || (match2 == -1))
+                                    {
+                                        error = true;
+                                        break;
+                                    }
                                     Array.ConstrainedCopy(saveA1, 0, padded ? paddedROM : gameboygame, match1, saveA1.Length);
                                     Array.ConstrainedCopy(saveA2, 0, padded ? paddedROM : gameboygame, match2, saveA2.Length);
                                     break;
                                 case (int)GBASignature.EEPROM_V30:
                                     match1 = Search(padded ? paddedROM : gameboygame, matchA);
                                     match2 = Search(padded ? paddedROM : gameboygame, matchC2);
+                                    if ((match1 == -1) || (match2 == -1))
+                                    {
+                                        error = true;
+                                        break;
+                                    }
                                     Array.ConstrainedCopy(saveA1, 0, padded ? paddedROM : gameboygame, match1, saveA1.Length);
                                     Array.ConstrainedCopy(saveA2, 0, padded ? paddedROM : gameboygame, match2, saveA2.Length);
                                     break;
@@ -244,6 +259,11 @@ namespace RetroBlaster2._0._1
                                     byte[] addFunction1 = new byte[] { 0x00, 0x48, 0x00, 0x47, reindexbyte1, reindexbyte2, reindexbyte3, 0x08 };
                                     byte[] addFunction2 = new byte[] { 0x27, 0xe0, 0xe0, 0x20, 0x00, 0x05, 0x01, 0x88 };
                                     byte[] addFunction3 = new byte[] { 0x39, 0x68, 0x27, 0x48, 0x81, 0x42, 0x23, 0xd0, 0x89, 0x1c, 0x08, 0x88, 0x01, 0x28, 0x02, 0xd1, 0x24, 0x48, 0x78, 0x60, 0x33, 0xe0, 0x00, 0x23, 0x00, 0x22, 0x89, 0x1c, 0x10, 0xb4, 0x01, 0x24, 0x08, 0x68, 0x20, 0x40, 0x5b, 0x00, 0x03, 0x43, 0x89, 0x1c, 0x52, 0x1c, 0x06, 0x2a, 0xf7, 0xd1, 0x10, 0xbc, 0x39, 0x60, 0xdb, 0x01, 0x02, 0x20, 00, 0x02, 0x1b, 0x18, 0x0e, 0x20, 00, 0x06, 0x1b, 0x18, 0x7b, 0x60, 0x39, 0x1c, 0x08, 0x31, 0x08, 0x88, 0x09, 0x38, 0x08, 0x80, 0x16, 0xe0, 0x15, 0x49, 0x00, 0x23, 0x00, 0x22, 0x10, 0xb4, 0x01, 0x24, 0x08, 0x68, 0x20, 0x40, 0x5b, 0x00, 0x03, 0x43, 0x89, 0x1c, 0x52, 0x1c, 0x06, 0x2a, 0xf7, 0xd1, 0x10, 0xbc, 0xdb, 0x01, 0x02, 0x20, 00, 0x02, 0x1b, 0x18, 0x0e, 0x20, 00, 0x06, 0x1b, 0x18, 0x08, 0x3b, 0x3b, 0x60, 0x0b, 0x48, 0x39, 0x68, 0x01, 0x60, 0x0a, 0x48, 0x79, 0x68, 0x01, 0x60, 0x0a, 0x48, 0x39, 0x1c, 0x08, 0x31, 0x0a, 0x88, 0x80, 0x21, 0x09, 0x06, 0x0a, 0x43, 0x02, 0x60, 0x07, 0x48, 00, 0x47, 00, 00, 00, 00, 00, 0x0d, 00, 00, 00, 0x0e, 0x04, 00, 00, 0x0e, 0xd4, 00, 00, 0x04, 0xd8, 00, 00, 0x04, 0xdc, 00, 00, 0x04, reindexbyte4, reindexbyte5, reindexbyte6, 0x08 };
+                                    if ((match1 == -1) || (match2 == -1) || (placement + addFunction3.Length > size))
+                                    {
+                                        error = true;
+                                        break;
+                                    }
                                     // addFunction1 overwrites the matchD site and addFunction2 the
                                     // matchG site. addFunction3 is written last, into the free
                                     // space at placement.
@@ -496,8 +516,9 @@ namespace RetroBlaster2._0._1
                             myport.Write("0n"); //Start at 0 to write
                             myport.Write((padded ? paddedROM.Length : gameboygame.Length) + "n");
                             // The loop advances by length bytes. A padded image is always a whole
-                            // number of 262144-byte blocks, so the last block is never short.
-                            for (int len = 0; len < (padded ? paddedROM.Length : gameboygame.Length); len += length)
+                            // number of 262144-byte blocks, so the last block is never short. After
+                            // a write error it takes one more pass, even past the last block.
+                            for (int len = 0; breakerror || len < (padded ? paddedROM.Length : gameboygame.Length); len += length)
                             {
                                 if (breakerror == false)
                                 {
@@ -535,10 +556,14 @@ namespace RetroBlaster2._0._1
                                 {
                                     // After a write error, error is set so no success message or
                                     // sound follows. The port is drained with ReadExisting before
-                                    // it is closed.
+                                    // it is closed, when anything is waiting: under Mono a
+                                    // ReadExisting with nothing to read waits out the read timeout.
                                     error = true;
                                     stopWatch.Stop();
-                                    myport.ReadExisting();
+                                    if (myport.BytesToRead > 0)
+                                    {
+                                        myport.ReadExisting();
+                                    }
                                     myport.Close();
                                     break;
                                 }
@@ -569,6 +594,7 @@ namespace RetroBlaster2._0._1
                         }
                         else
                         {
+                            SetText("Converting to SRAM failed! This game's save type cannot be converted.");
                             myport.Close();
                         }
                     }

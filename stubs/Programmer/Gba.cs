@@ -3,6 +3,8 @@
 // flash) and the save image its save memory. With the board argument "blaster" (for example
 // stubs/programmer.sh mini game.gba game.sav blaster) the cartridge is a rewritable GBA
 // Blaster: its flash answers the id read with a Blaster's flash id and its save memory is SRAM.
+// The board argument "failing" is a GBA Blaster whose flash fails a write: the Mini answers the
+// first block of a write with two error bytes besides its acknowledge.
 // Else it is a mask-ROM game, whose ROM answers the id read with its first bytes, and whose save
 // flash, if any, follows from the save image's size: 64 KB a 512 Kbit flash, 128 KB a 1 Mbit flash
 // (two 64 KB banks); other sizes are SRAM or an EEPROM.
@@ -17,7 +19,7 @@ namespace ProgrammerStandIn
     internal partial class Device
     {
         private const int GbaSaveWindow = 0x10000;
-        private bool gbaBlaster => board == "blaster";
+        private bool gbaBlaster => board == "blaster" || board == "failing";
         private int gbaFlashBank;
 
         private void AddGba()
@@ -112,7 +114,7 @@ namespace ProgrammerStandIn
             for (int got = 0; got < length; got += blockSize)
             {
                 ReadBlock(blockSize).CopyTo(data, got);
-                SendByte(0x01);
+                Send(new byte[] { 0x01, 0x00, 0x00 }, 0, got == 0 && board == "failing" ? 3 : 1);
                 output.Flush();
             }
             Array.Resize(ref data, length);

@@ -153,6 +153,47 @@ namespace RetroBlaster.Tests
             }
         }
 
+        [Theory]
+        // EEPROM types whose patch sites are not all there: the first string alone (type 4), or
+        // the SDK strings with the second (type 1) but not the first.
+        [InlineData("A")]
+        [InlineData("Repeat Es B")]
+        // Type 4 on a ROM whose data runs to its end, with no room for the added routine.
+        [InlineData("Repeat Es")]
+        public void RefusesEepromGameItCannotConvert(string strings)
+        {
+            byte[] rom = Rom(0x20000, "ZZZE");
+            string[] names = strings.Split(' ');
+            for (int i = 0; i < names.Length; i++)
+            {
+                SaveStrings[names[i]].CopyTo(rom, 0x1000 * (i + 1));
+            }
+            byte[] cart = Enumerable.Repeat((byte)0x5A, 0x20000).ToArray();
+            using (var standIn = Blaster("2.0", cart, null))
+            using (var form = Start("isGBA", "game.gba", rom))
+            {
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Equal("Converting to SRAM failed! This game's save type cannot be converted.", form.Status());
+                form.AssertFinished("isGBA");
+                Assert.Equal(cart, standIn.Cart);
+            }
+        }
+
+        [Fact]
+        public void ReportsMiniWriteErrorInLastBlock()
+        {
+            // A 128 KB game goes in one block, which is also the last.
+            using (var standIn = new StandIn("mini", new byte[0x20000], null, "failing"))
+            using (var form = Start("isGBA", "game.gba", Rom(0x20000, "ZZZE")))
+            {
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Equal("Write error! Reboot your RetroBlaster, reseat your GBA Blaster and try again.", form.Status());
+                form.AssertFinished("isGBA");
+            }
+        }
+
         [Fact]
         public void RefusesBoardThatIsNotABlaster()
         {
