@@ -56,7 +56,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                 String f1s = f1r.ToString("X");
                 String f2s = f2r.ToString("X");
 
-                if ((s1s != "C2" && s2s != "7E") || (s1s != "1" && s2s != "7E"))
+                if ((s1s != "C2" && s1s != "1") || s2s != "7E")
                 {
                     isBlaster = false;
                 }
@@ -73,7 +73,8 @@ namespace RetroBlaster2._0._1 // 2.2.7
                 Stopwatch stopWatch = new Stopwatch();
                 stopWatch.Start();
 
-                if (isBlaster)
+                // Only a size accepted below blanks the Blaster: a refused file keeps the old save.
+                if (isBlaster && (fileSize == 512 | fileSize == 8192 | fileSize == 32768 | fileSize == 65536))
                 {
                     // Builds a 64KB buffer filled with 0xFF. It is written over the whole Blaster
                     // save area before the real save, so a smaller save leaves no old data behind.
@@ -731,7 +732,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
 
                     // This is the same two-byte ID test as in write_GBA_SRAM. Here the Blaster
                     // branch stops the write instead of enabling it.
-                    if ((s1s != "C2" && s2s != "7E") || (s1s != "1" && s2s != "7E"))
+                    if ((s1s != "C2" && s1s != "1") || s2s != "7E")
                     {
                         abort = false;
                     }
@@ -876,7 +877,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
             String f1s = f1r.ToString("X");
             String f2s = f2r.ToString("X");
 
-            if ((s1s != "C2" && s2s != "7E") || (s1s != "1" && s2s != "7E"))
+            if ((s1s != "C2" && s1s != "1") || s2s != "7E")
             {
                 abort = false;
             }
@@ -1178,11 +1179,11 @@ namespace RetroBlaster2._0._1 // 2.2.7
 
             if (manualGBAROMsize.Checked)
             {
-                // An empty or cancelled input stops the dump. Any other text is later passed to
-                // Convert.ToInt16, which throws an exception if the text is not a whole number.
+                // An empty or cancelled input, or text that Convert.ToInt16 below cannot take as a
+                // whole number, stops the dump.
                 saftermathString = Microsoft.VisualBasic.Interaction.InputBox("Please enter the size of the game being dumped in Megabytes (MB). See User Guide for more info.", "Rom Size", "", -1, -1);
 
-                if (String.IsNullOrEmpty(saftermathString))
+                if (String.IsNullOrEmpty(saftermathString) || !Int16.TryParse(saftermathString, out _))
                 {
                     abort = true;
                     SetText("No file size entered.");

@@ -195,6 +195,23 @@ namespace RetroBlaster.Tests
         }
 
         [Fact]
+        public void RefusesManualRomSizeThatIsNoNumber()
+        {
+            using (var standIn = new StandIn("mini"))
+            using (var form = Start("isGBA", standIn.OutFile("game.gba")))
+            using (var dialogs = new Dialogs("one"))
+            {
+                form.Get<CheckBox>("manualGBAROMsize").Checked = true;
+                form.Work("dumpRomBackground_DoWork");
+
+                Assert.Equal("No file size entered.", form.Status());
+                Assert.Equal(new[] { "Please enter a dump size first." }, dialogs.Shown);
+                Assert.False(File.Exists(standIn.OutFile("game.gba")));
+                form.AssertFinished("isGBA");
+            }
+        }
+
+        [Fact]
         public void RefusesBoardThatIsNotABlaster()
         {
             byte[] rom = Rom(0x20000, "ZZZE");
@@ -256,6 +273,27 @@ namespace RetroBlaster.Tests
                 form.AssertFinished(flag);
                 byte[] expected = file.Concat(Enumerable.Repeat((byte)0xFF, chip - size)).ToArray();
                 Assert.Equal(expected, Taken(() => standIn.Save, expected));
+            }
+        }
+
+        [Theory]
+        // A Blaster's Write Save with a file of a size it refuses keeps the save it holds.
+        [InlineData(1000, "File size invalid, possibly corrupt save file. Cancelled.")]
+        [InlineData(0x20000, "Cannot write saves larger than 64KB to GBA Blaster.")]
+        public void BlasterKeepsSaveOnRefusedFile(int size, string refused)
+        {
+            byte[] old = Bytes(0x10000, 1);
+            using (var standIn = Blaster("2.0", null, old))
+            using (var form = Start("isGBA", "game.sav", Bytes(size, size)))
+            {
+                form.Work("writeSaveBackground_DoWork");
+
+                Assert.Equal(refused, form.Status());
+                form.AssertFinished("isGBA");
+                // The stand-in answers the firmware check only after it has taken all that came
+                // before, so the save it holds then is final.
+                form.Call("AutodetectRetroBlaster");
+                Assert.Equal(old, standIn.Save);
             }
         }
     }
