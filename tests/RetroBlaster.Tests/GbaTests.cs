@@ -153,6 +153,64 @@ namespace RetroBlaster.Tests
             }
         }
 
+        [Theory]
+        // EEPROM types whose patch sites are not all there: the first string alone (type 4), or
+        // the SDK strings with the second (type 1) but not the first.
+        [InlineData("A")]
+        [InlineData("Repeat Es B")]
+        // Type 4 on a ROM whose data runs to its end, with no room for the added routine.
+        [InlineData("Repeat Es")]
+        public void RefusesEepromGameItCannotConvert(string strings)
+        {
+            byte[] rom = Rom(0x20000, "ZZZE");
+            string[] names = strings.Split(' ');
+            for (int i = 0; i < names.Length; i++)
+            {
+                SaveStrings[names[i]].CopyTo(rom, 0x1000 * (i + 1));
+            }
+            byte[] cart = Enumerable.Repeat((byte)0x5A, 0x20000).ToArray();
+            using (var standIn = Blaster("2.0", cart, null))
+            using (var form = Start("isGBA", "game.gba", rom))
+            {
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Equal("Converting to SRAM failed! This game's save type cannot be converted.", form.Status());
+                form.AssertFinished("isGBA");
+                Assert.Equal(cart, standIn.Cart);
+            }
+        }
+
+        [Fact]
+        public void ReportsMiniWriteErrorInLastBlock()
+        {
+            // A 128 KB game goes in one block, which is also the last.
+            using (var standIn = new StandIn("mini", new byte[0x20000], null, "failing"))
+            using (var form = Start("isGBA", "game.gba", Rom(0x20000, "ZZZE")))
+            {
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Equal("Write error! Reboot your RetroBlaster, reseat your GBA Blaster and try again.", form.Status());
+                form.AssertFinished("isGBA");
+            }
+        }
+
+        [Fact]
+        public void RefusesManualRomSizeThatIsNoNumber()
+        {
+            using (var standIn = new StandIn("mini"))
+            using (var form = Start("isGBA", standIn.OutFile("game.gba")))
+            using (var dialogs = new Dialogs("one"))
+            {
+                form.Get<CheckBox>("manualGBAROMsize").Checked = true;
+                form.Work("dumpRomBackground_DoWork");
+
+                Assert.Equal("No file size entered.", form.Status());
+                Assert.Equal(new[] { "Please enter a dump size first." }, dialogs.Shown);
+                Assert.False(File.Exists(standIn.OutFile("game.gba")));
+                form.AssertFinished("isGBA");
+            }
+        }
+
         [Fact]
         public void RefusesBoardThatIsNotABlaster()
         {
@@ -215,6 +273,27 @@ namespace RetroBlaster.Tests
                 form.AssertFinished(flag);
                 byte[] expected = file.Concat(Enumerable.Repeat((byte)0xFF, chip - size)).ToArray();
                 Assert.Equal(expected, Taken(() => standIn.Save, expected));
+            }
+        }
+
+        [Theory]
+        // A Blaster's Write Save with a file of a size it refuses keeps the save it holds.
+        [InlineData(1000, "File size invalid, possibly corrupt save file. Cancelled.")]
+        [InlineData(0x20000, "Cannot write saves larger than 64KB to GBA Blaster.")]
+        public void BlasterKeepsSaveOnRefusedFile(int size, string refused)
+        {
+            byte[] old = Bytes(0x10000, 1);
+            using (var standIn = Blaster("2.0", null, old))
+            using (var form = Start("isGBA", "game.sav", Bytes(size, size)))
+            {
+                form.Work("writeSaveBackground_DoWork");
+
+                Assert.Equal(refused, form.Status());
+                form.AssertFinished("isGBA");
+                // The stand-in answers the firmware check only after it has taken all that came
+                // before, so the save it holds then is final.
+                form.Call("AutodetectRetroBlaster");
+                Assert.Equal(old, standIn.Save);
             }
         }
     }
