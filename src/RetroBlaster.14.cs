@@ -107,7 +107,9 @@ namespace RetroBlaster2._0._1
                     int padsize = 0; //The size we want the game to be.
                     int padamount = 0;
                     // ** - Padding macronix 16mbit - **
-                    if (segagame.Length % 1024 == 0)
+                    // An image of whole write blocks (2KB on the mini, 128KB on the other) is
+                    // written as it is; any other size is padded below.
+                    if (segagame.Length % (isMini ? 2048 : 0x20000) == 0)
                     {
                         padded = false;
                         // Only manufacturer IDs 22 and 23 accept images above 16MB, both here and
@@ -155,6 +157,7 @@ namespace RetroBlaster2._0._1
                         }
                         else
                         {
+                            padsize = segagame.Length; //Too large: left unpadded for the size error.
                             err = true;
                         }
 
@@ -186,29 +189,6 @@ namespace RetroBlaster2._0._1
 
                         int step = 128 * 1024;   // 128KB
 
-                        SetText("Erasing Blaster...");
-                        // IDs 10 and 1A use a slow full erase that takes no size. The others get a
-                        // sector erase followed by the byte count, sent as decimal text ending in
-                        // 'n'.
-                        if (man == "10" || man == "1A")
-                        {
-                            myport.Write(eraseSlowly_MD, 0, 1);
-                        }
-                        else
-                        {
-                            myport.Write(eraseSector_MD, 0, 1);
-                            myport.Write(padded ? paddedROM.Length + "n" : segagame.Length + "n");
-                        }
-                        // The device answers the erase with a single char, and a value of 1 means
-                        // success. A failure is only reported; the write still goes ahead.
-                        if (myport.ReadChar() == 1)
-                        {
-                            AppendText("OK!");
-                        }
-                        else
-                        {
-                            AppendText("FAILED!");
-                        }
                         bool tooLarge = false;
                         // ID 10 is limited to 4MB (0x400000), checked against the padded length
                         // when padding was applied.
@@ -223,6 +203,33 @@ namespace RetroBlaster2._0._1
                         }
                         if (!tooLarge)
                         {
+                            SetText("Erasing Blaster...");
+                            // IDs 10 and 1A use a slow full erase that takes no size. The others get
+                            // a sector erase followed by the byte count, sent as decimal text ending
+                            // in 'n'.
+                            if (man == "10" || man == "1A")
+                            {
+                                myport.Write(eraseSlowly_MD, 0, 1);
+                            }
+                            else
+                            {
+                                myport.Write(eraseSector_MD, 0, 1);
+                                myport.Write(padded ? paddedROM.Length + "n" : segagame.Length + "n");
+                            }
+                            // The device answers the erase with a single char, and a value of 1
+                            // means success. A failure ends the job before anything is written.
+                            if (myport.ReadChar() == 1)
+                            {
+                                AppendText("OK!");
+                            }
+                            else
+                            {
+                                AppendText("FAILED!");
+                                myport.Close();
+                                busy = false;
+                                isSegaMD = false;
+                                return;
+                            }
                             AppendText(Environment.NewLine);
                             AppendText("Writing Blaster...");
 
@@ -753,9 +760,8 @@ namespace RetroBlaster2._0._1
                     SetText("Game doesn't use SRAM!");
                 }
             }
-            // Convert.ToInt16 limits the reported size to 32767. Text that is not a number throws
-            // here, even after the "0" error.
-            int size = Convert.ToInt16(sramSize_fromD);
+            // Text that is not a number throws here, even after the "0" error.
+            int size = Convert.ToInt32(sramSize_fromD);
 
             sramSize = size;
             // A reported size of 512 is refused for writing.
@@ -859,7 +865,7 @@ namespace RetroBlaster2._0._1
                 err = true;
                 SetText("This game doesn't appear to use SRAM!");
             }
-            int size = Convert.ToInt16(sramSize_fromD);
+            int size = Convert.ToInt32(sramSize_fromD);
 
             int sramSize = size;
             if (sramSize == 512)

@@ -119,12 +119,14 @@ namespace RetroBlaster.Tests
         }
 
         /// <summary>
-        /// The Mini writes 2048-byte blocks and a size that is no multiple of 1 KB is padded with
-        /// 0xFF to 512 KB; the 2.0 writes 128 KB blocks. The stand-in's 4 MB image is a Blaster.
+        /// The Mini writes 2048-byte blocks, the 2.0 128 KB blocks; a size that is no whole number
+        /// of the model's blocks is padded with 0xFF to 512 KB. The stand-in's 4 MB image is a Blaster.
         /// </summary>
         [Theory]
         [InlineData("mini", 0x40200, 0x80000)]
+        [InlineData("mini", 0x20400, 0x80000)]
         [InlineData("2.0", 0x40000, 0x40000)]
+        [InlineData("2.0", 0x20400, 0x80000)]
         public void WritesRomToTheBlaster(string model, int size, int written)
         {
             byte[] game = Rom(size, size);
@@ -139,6 +141,23 @@ namespace RetroBlaster.Tests
                 form.AssertFinished("isSegaMD");
                 StandIn.Settle(() => standIn.Cart.Take(written).SequenceEqual(expected));
                 Assert.Equal(expected, standIn.Cart.Take(written));
+            }
+        }
+
+        /// <summary>The stand-in's 4 MB Blaster (id 10) takes no game over 4 MB, and keeps what it holds.</summary>
+        [Fact]
+        public void RefusesAGameTooLargeForTheBlasterBeforeErasing()
+        {
+            byte[] board = Enumerable.Repeat((byte)0x5A, 0x400000).ToArray();
+            using (var standIn = new StandIn("2.0", board))
+            using (var form = Start(standIn, "game.md"))
+            {
+                form.Set("segagame", Rom(0x420000, 0x420000));
+                form.Work("writeRomBackground_DoWork");
+
+                Assert.Contains("Game is too large for this Blaster!", form.Status());
+                form.AssertFinished("isSegaMD");
+                Assert.Equal(board, standIn.Cart);
             }
         }
 
