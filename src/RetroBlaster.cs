@@ -271,7 +271,7 @@ namespace RetroBlaster2._0._1
                 {
                     isTBlaster = true;
                 }
-                else if (IdA != "80" && IdB != "1A" && IdB != "6B")  //added 80-1A combination for some turbografx games
+                else if (!(IdA == "80" && IdB == "1A") && IdB != "6B")  //added 80-1A combination for some turbografx games
                 {
                     SetText("Turbo Blaster not recognized. Normal HuCards cannot be rewritten!");
                     AppendText(Environment.NewLine);
@@ -375,7 +375,7 @@ namespace RetroBlaster2._0._1
                             SetText("Erasing cart, please wait...");
                             myport.Write(eraseTG16, 0, 1);
                             // ReadChar blocks for the erase status. A value of 1 means success,
-                            // but a failure is only reported and writing continues anyway.
+                            // and a failure ends the job before anything is written.
                             int status = myport.ReadChar();
 
                             if (status == 1)
@@ -387,6 +387,10 @@ namespace RetroBlaster2._0._1
                             {
                                 AppendText(Environment.NewLine);
                                 AppendText("Erase Failed");
+                                myport.Close();
+                                isTG16 = false;
+                                busy = false;
+                                return;
                             }
 
                             AppendText(Environment.NewLine);
@@ -541,6 +545,10 @@ namespace RetroBlaster2._0._1
                             {
                                 AppendText(Environment.NewLine);
                                 AppendText("Erase Failed");
+                                myport.Close();
+                                isTG16 = false;
+                                busy = false;
+                                return;
                             }
 
                             AppendText(Environment.NewLine);
@@ -594,13 +602,12 @@ namespace RetroBlaster2._0._1
                                 progressBar1.BeginInvoke((Action)(() => progressBar1.Maximum = isMirrored ? tg16gamemirrored.Length : tg16game.Length));
                                 progressBar1.BeginInvoke((Action)(() => progressBar1.Value = 0));
 
-                                // Unlike the swapped branch, this path sends the real offset and
-                                // length, and it never changes bank. isMirrored is always false
-                                // here.
+                                // As in the swapped branch, each 512 KB bank is written at offset 0
+                                // of the bank window. isMirrored is always false here.
                                 for (int k = 0; k < (isMirrored ? tg16gamemirrored.Length : tg16game.Length); k += opBuffer)
                                 {
                                     progressBar1.BeginInvoke((Action)(() => progressBar1.Value = k));
-                                    myport.Write(k + "n");
+                                    myport.Write("0n");
                                     myport.Write(opBuffer + "n");
 
                                     if (isMirrored)
@@ -610,6 +617,10 @@ namespace RetroBlaster2._0._1
 
                                     if (curBlock < (isMirrored ? tg16gamemirrored.Length : tg16game.Length) / opBuffer)
                                     {
+                                        bankTG16 += 1;
+                                        myport.Write(changeBankTG16, 0, 1);
+                                        myport.Write("1660245n");
+                                        myport.Write(bankTG16 + "n");
                                         myport.Write(writeTGBlaster, 0, 1);
                                         curBlock += 1;
                                     }
@@ -709,6 +720,10 @@ namespace RetroBlaster2._0._1
                             else
                             {
                                 AppendText("Failed!");
+                                myport.Close();
+                                isTG16 = false;
+                                busy = false;
+                                return;
                             }
                             myport.DiscardOutBuffer();
 

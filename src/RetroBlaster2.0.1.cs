@@ -861,9 +861,10 @@ namespace RetroBlaster2._0._1
 									RetroBlaster.myport.Write(readDistance.ToString() + "n");
 								}
 								int readLen3 = testByteLength;
+								int progress = readDistance + loopingBank;
 								this.progressBar1.BeginInvoke(new Action(delegate
 								{
-									this.progressBar1.Value = readDistance + loopingBank;
+									this.progressBar1.Value = progress;
 								}));
 								do
 								{

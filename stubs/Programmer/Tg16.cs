@@ -11,7 +11,8 @@
 // - On a Blaster a card write to $195555 selects the 512 KB bank that the flash writes go to (the
 //   other card writes are the flash's unlock cycles, taken and dropped), the erase fills the ROM with 0xFF and answers 1, and a flash write takes an offset
 //   in the bank, a length and the data, which the swapped write stores with each byte's bits in
-//   reverse order. The Mini answers one byte after each flash write.
+//   reverse order. The Turbo Blaster's bank is a 512 KB window: an offset past it wraps within
+//   the bank. The Mini answers one byte after each flash write.
 namespace ProgrammerStandIn
 {
     internal partial class Device
@@ -82,7 +83,7 @@ namespace ProgrammerStandIn
                     data[i] = (byte)r;
                 }
             }
-            WriteCart(tgBank * 0x80000L + offset, data);
+            WriteCart(tgBank * 0x80000L + (cart.Length == 0x200000 ? offset % 0x80000 : offset), data);
             if (mini)
             {
                 SendByte(0x01);

@@ -60,7 +60,8 @@ namespace RetroBlaster.Tests
 
         /// <summary>
         /// The Turbo Blaster (the stand-in's 2 MB image) takes 1.5 MB in 512 KB banks: 256 KB six
-        /// times; 384 KB as its first 256 KB twice and its last 128 KB eight times. The older Blaster
+        /// times; 384 KB as its first 256 KB twice and its last 128 KB eight times; 1.5 MB as it is,
+        /// a 512 KB bank at a time. The older Blaster
         /// (its 1 MB image, id 80 1A) takes 1 MB in the model's blocks, the Mini's acknowledged: 512 KB twice, with Bit Swap region patched.
         /// Bit Swap sends the swapped write, which the Blaster stores bit-reversed.
         /// </summary>
@@ -68,12 +69,14 @@ namespace RetroBlaster.Tests
         [InlineData("2.0", 0x40000, false, false)]
         [InlineData("mini", 0x60000, true, false)]
         [InlineData("mini", 0x80000, true, true)]
+        [InlineData("2.0", 0x180000, false, false)]
         public void WritesTheTurboBlaster(string model, int size, bool bitSwap, bool otherBlaster)
         {
             byte[] game = Card(size);
             byte[] region = { 0xAD, 0x00, 0x10, 0x29, 0x40, 0x00 };
             region.CopyTo(game, 0x100);
-            byte[] sent = size == 0x40000 ? Repeat(game, 0, size, 6)
+            byte[] sent = size > 0x100000 ? game
+                : size == 0x40000 ? Repeat(game, 0, size, 6)
                 : size == 0x60000 ? Repeat(game, 0, 0x40000, 2).Concat(Repeat(game, 0x40000, 0x20000, 8)).ToArray()
                 : Repeat(game, 0, size, 2);
             if (otherBlaster)
