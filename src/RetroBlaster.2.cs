@@ -161,9 +161,8 @@ namespace RetroBlaster2._0._1
         InputBoxResult1 = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
         InputBoxResult2 = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
         InputBoxResult3 = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
-        // Non-numeric text passes this check and makes Convert.ToInt16 throw below. Values above
-        // 32767 overflow the same way.
-        if ((InputBoxResult1 == "" || InputBoxResult1 == null) | (InputBoxResult2 == "" || InputBoxResult2 == null) | (InputBoxResult3 == "" || InputBoxResult3 == null))
+        // A size that Convert.ToInt16 below cannot read (text, or above 32767) counts as blank.
+        if ((InputBoxResult1 == "" || InputBoxResult1 == null) | (InputBoxResult2 == "" || InputBoxResult2 == null) | (InputBoxResult3 == "" || InputBoxResult3 == null) | !short.TryParse(InputBoxResult1, out short _) | !short.TryParse(InputBoxResult2, out short _))
         {
           flag = true;
           RetroBlaster.myport.Close();
@@ -401,7 +400,7 @@ namespace RetroBlaster2._0._1
         InputBoxResult1 = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
         InputBoxResult2 = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
         InputBoxResult3 = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
-        if ((InputBoxResult1 == "" || InputBoxResult1 == null) | (InputBoxResult2 == "" || InputBoxResult2 == null) | (InputBoxResult3 == "" || InputBoxResult3 == null))
+        if ((InputBoxResult1 == "" || InputBoxResult1 == null) | (InputBoxResult2 == "" || InputBoxResult2 == null) | (InputBoxResult3 == "" || InputBoxResult3 == null) | !short.TryParse(InputBoxResult1, out short _) | !short.TryParse(InputBoxResult2, out short _))
         {
           flag = true;
           RetroBlaster.myport.Close();

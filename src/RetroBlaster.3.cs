@@ -42,7 +42,7 @@ namespace RetroBlaster2._0._1
                 chrsize = Interaction.InputBox("Please enter the CHR file size, in KBytes.", "CHR File Size");
                 srambacking = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving");
 
-                if (string.IsNullOrEmpty(prgsize) || string.IsNullOrEmpty(chrsize) || string.IsNullOrEmpty(srambacking))
+                if (string.IsNullOrEmpty(prgsize) || string.IsNullOrEmpty(chrsize) || string.IsNullOrEmpty(srambacking) || !short.TryParse(prgsize, out short _) || !short.TryParse(chrsize, out short _))
                 {
                     cancel = true;
                     myport.Close();
@@ -70,8 +70,7 @@ namespace RetroBlaster2._0._1
                 }
                 else
                 {
-                    // Non-numeric input throws here, after the input boxes have already been
-                    // accepted.
+                    // The input boxes were checked to hold numbers that Convert.ToInt16 takes.
                     chrsizekb = Convert.ToInt16(chrsize);
                     prgsizekb = Convert.ToInt16(prgsize);
                 }
@@ -431,7 +430,7 @@ namespace RetroBlaster2._0._1
                 chrsize = Interaction.InputBox("Please enter the CHR file size, in KBytes.", "CHR File Size");
                 srambacking = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving");
 
-                if (string.IsNullOrEmpty(prgsize) || string.IsNullOrEmpty(chrsize) || string.IsNullOrEmpty(srambacking))
+                if (string.IsNullOrEmpty(prgsize) || string.IsNullOrEmpty(chrsize) || string.IsNullOrEmpty(srambacking) || !short.TryParse(prgsize, out short _) || !short.TryParse(chrsize, out short _))
                 {
                     cancel = true;
                     myport.Close();

@@ -896,7 +896,7 @@ namespace RetroBlaster2._0._1
 
                 // Blank or cancelled prompts skip the dump. Only the port is closed and the flags
                 // are cleared.
-                if (string.IsNullOrEmpty(questionanswer) || string.IsNullOrEmpty(questionanswer2) || string.IsNullOrEmpty(questionanswer3))
+                if (string.IsNullOrEmpty(questionanswer) || string.IsNullOrEmpty(questionanswer2) || string.IsNullOrEmpty(questionanswer3) || !short.TryParse(questionanswer, out short _) || !short.TryParse(questionanswer2, out short _))
                 {
                     exit = true;
                     MessageBox.Show("Input boxes cannot be left blank.");
@@ -907,7 +907,7 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
 
-                // Sizes are in KB. Convert.ToInt16 throws on text that is not a number.
+                // Sizes are in KB, checked above to be numbers that Convert.ToInt16 takes.
                 int chrsize = (gameFound) ? CHRSIZE / 1024 : Convert.ToInt16(questionanswer2);
                 int prgsize = (gameFound) ? PRGSIZE / 1024 : Convert.ToInt16(questionanswer);
                 byte einesbitsix = 0;

@@ -25,7 +25,7 @@ namespace RetroBlaster2._0._1
 
                 // Any blank box, including a cancelled one (InputBox returns empty), skips the
                 // dump and closes the port.
-                if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(chrInput) || string.IsNullOrEmpty(mirInput))
+                if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(chrInput) || string.IsNullOrEmpty(mirInput) || !short.TryParse(prgInput, out short _) || !short.TryParse(chrInput, out short _))
                 {
                     errorTrue = true;
                     myport.Close();
@@ -39,9 +39,8 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
 
-                // Sizes are in KB. Convert.ToInt16 throws on non-numeric text. A value such as 24
-                // gives prgnum 1, since the header counts whole 16 KB units while the read covers
-                // all 24 KB.
+                // Sizes are in KB, checked above to be numbers. A value such as 24 gives prgnum 1,
+                // since the header counts whole 16 KB units while the read covers all 24 KB.
                 int chrprgsize = gameFound == false ? Convert.ToInt16(chrInput) : CHRSIZE / 1024;
                 int prgsize = gameFound == false ? Convert.ToInt16(prgInput) : PRGSIZE / 1024;
                 int prgnum = prgsize / 16;
@@ -291,7 +290,7 @@ namespace RetroBlaster2._0._1
                 chrInput = Interaction.InputBox("Please enter the CHR file size, in KBytes.", "CHR File Size", "", -1, -1);
                 mirInput = Interaction.InputBox("Please enter the mirroring type. Enter V for Vertical, or H for Horizontal mirroring.", "Mirroring type", "", -1, -1);
 
-                if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(chrInput) || string.IsNullOrEmpty(mirInput))
+                if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(chrInput) || string.IsNullOrEmpty(mirInput) || !short.TryParse(prgInput, out short _) || !short.TryParse(chrInput, out short _))
                 {
                     errorTrue = true;
                 }
@@ -607,7 +606,7 @@ namespace RetroBlaster2._0._1
                 prgInput = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
                 chrInput = Interaction.InputBox("Please enter the CHR file size, in KBytes.", "CHR File Size", "", -1, -1);
                 mirInput = Interaction.InputBox("Please enter the mirroring type. Enter V for Vertical, or H for Horizontal mirroring.", "Mirroring type", "", -1, -1);
-                if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(chrInput) || string.IsNullOrEmpty(mirInput))
+                if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(chrInput) || string.IsNullOrEmpty(mirInput) || !short.TryParse(prgInput, out short _) || !short.TryParse(chrInput, out short _))
                 {
                     errorTrue = true;
                     myport.Close();
@@ -929,11 +928,10 @@ namespace RetroBlaster2._0._1
                 prgInput = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
                 mirInput = Interaction.InputBox("Please enter the mirroring type. Enter V for Vertical, or H for Horizontal mirroring.", "Mirroring type", "", -1, -1);
                 quattroInput = Interaction.InputBox("Is this a Quattro game? Y for Yes, N for No.", "Is Quattro type?", "", -1, -1);
-                if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(mirInput) || string.IsNullOrEmpty(quattroInput))
+                if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(mirInput) || string.IsNullOrEmpty(quattroInput) || !short.TryParse(prgInput, out short _))
                 {
                     errorTrue = true;
-                    // Blank input aborts the dump. It is checked for emptiness only, so
-                    // non-numeric sizes still reach the conversions.
+                    // Blank input, or a size that is not a number, aborts the dump.
                     MessageBox.Show("Input boxes cannot be left blank.");
                 }
 
@@ -944,8 +942,7 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
 
-                // Camerica has no CHR size. Convert.ToInt16 throws on non-numeric input, and
-                // Convert.ToByte throws if prgsize/16 is over 255.
+                // Camerica has no CHR size. Convert.ToByte throws if prgsize/16 is over 255.
                 int prgsize = gameFound == false ? Convert.ToInt16(prgInput) : PRGSIZE / 1024;
                 int prgnum = prgsize / 16;
                 byte mirroringSet = 0x00;

@@ -418,7 +418,7 @@ namespace RetroBlaster2._0._1
                 prgfileSize = Microsoft.VisualBasic.Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
                 mirroringType = Microsoft.VisualBasic.Interaction.InputBox("Please enter the mirroring type. Enter V for Vertical, or H for Horizontal mirroring.", "Mirroring type", "", -1, -1);
 
-                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(mirroringType))
+                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(mirroringType) || !short.TryParse(prgfileSize, out short _))
                 {
                     invalidData = true;
                     myport.Close();
@@ -431,9 +431,9 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
 
-                // The size is in KB. Convert.ToInt16 throws FormatException on non-numeric input,
-                // and Convert.ToByte throws OverflowException if prgByte exceeds 255. prgByte
-                // counts 16 KB units, so 128 KB gives 8.
+                // The size is in KB, checked above to be a number. Convert.ToByte throws
+                // OverflowException if prgByte exceeds 255. prgByte counts 16 KB units, so 128 KB
+                // gives 8.
                 int prgSize = gameFound ? PRGSIZE / 1024 : Convert.ToInt16(prgfileSize);
                 int prgByte = prgSize / 16;
                 byte mirrorVal = 0x0;
@@ -646,7 +646,7 @@ namespace RetroBlaster2._0._1
                 // Answers other than "4", V or v are treated as horizontal mirroring.
                 mirroringType = Microsoft.VisualBasic.Interaction.InputBox("Please enter the mirroring type used. 4 for 4-screen, V for vertical, H for horizontal.", "Mirroring", "", -1, -1);
 
-                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(chrfileSize) || string.IsNullOrEmpty(mirroringType))
+                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(chrfileSize) || string.IsNullOrEmpty(mirroringType) || !short.TryParse(prgfileSize, out short _) || !short.TryParse(chrfileSize, out short _))
                 {
                     invalidData = true;
                     myport.Close();
@@ -898,7 +898,7 @@ namespace RetroBlaster2._0._1
                 chrfileSize = Microsoft.VisualBasic.Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
                 sramYesNo = Microsoft.VisualBasic.Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
 
-                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(chrfileSize) || string.IsNullOrEmpty(sramYesNo))
+                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(chrfileSize) || string.IsNullOrEmpty(sramYesNo) || !short.TryParse(prgfileSize, out short _) || !short.TryParse(chrfileSize, out short _))
                 {
                     invalidData = true;
                     myport.Close();

@@ -161,6 +161,38 @@ namespace RetroBlaster.Tests
         }
 
         [Theory]
+        [InlineData(25, "128 KB", "128")]
+        [InlineData(25, "128", "128K")]
+        [InlineData(4, "256KB", "128")]
+        [InlineData(22, "128", "128 KB")]
+        [InlineData(0, "32 KB", "8")]
+        [InlineData(11, "64K", "32")]
+        [InlineData(66, "64", "16 KB")]
+        [InlineData(71, "128K", "V")]
+        [InlineData(34, "128K", "V")]
+        [InlineData(206, "128", "64K")]
+        [InlineData(5, "512K", "512")]
+        public void ANonNumericSizeEndsTheJobAndClosesThePort(int mapper, string prgKb, string second)
+        {
+            // The size boxes take kilobytes as a number: a unit typed after it ends the job as a
+            // blank box does.
+            using (var standIn = new StandIn("2.0", Image(0, 32, 8)))
+            using (var form = FormAccess.New())
+            using (new Dialogs(prgKb, second, "N"))
+            {
+                form.Connect();
+                form.Set("busy", true);
+                form.Set("filePath", standIn.OutFile("dump.nes"));
+                form.Set("mapperSelected", mapper);
+                form.Set("gameFound", false);
+                form.Set("isNES", true);
+                form.Work("dumpRomBackground_DoWork");
+                Assert.False(File.Exists(standIn.OutFile("dump.nes")));
+                form.AssertFinished("isNES");
+            }
+        }
+
+        [Theory]
         [InlineData("mini")]
         [InlineData("2.0")]
         public void NromDumpsPrgAndChr(string model) => Dump(model, Image(0, 32, 8, true), 0, true);
