@@ -859,20 +859,23 @@ namespace RetroBlaster2._0._1
                 {
 
                     // Header byte 6 for mapper 30 (low nibble 0xE) is 0xE3 for vertical plus
-                    // battery and 0xEB for four-screen. Every other answer, H and 0 included,
-                    // gives 0xE8.
+                    // battery, 0xE2 for horizontal plus battery and 0xEB for four-screen. Every
+                    // other answer, 0 included, gives 0xE8 (bit 3 alone: one-screen).
                     if (mirroring == "V" || mirroring == "v")
                         mappernum = 0xE3;
+                    else if (mirroring == "H" || mirroring == "h")
+                        mappernum = 0xE2;
                     else if (mirroring == "4")
                         mappernum = 0xEB;
                     else
                         mappernum = 0xE8;
                 }
                 else {
+                    // The database knows vertical (1) and horizontal (0).
                     if (MIRROR == 1)
                         mappernum = 0xE3;
                     else
-                        mappernum = 0xE8;
+                        mappernum = 0xE2;
                 }
 
                 byte[] NESHeaderNew = new byte[] { (byte)'N', (byte)'E', (byte)'S', (byte)0x1a, prgBanksOut, 0x00, mappernum, 0x10,

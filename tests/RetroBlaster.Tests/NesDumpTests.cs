@@ -240,7 +240,7 @@ namespace RetroBlaster.Tests
         [InlineData("2.0", 30, 128, 0)]
         public void OtherDiscreteAndMmcBoardsDump(string model, int mapper, int prgKb, int chrKb)
         {
-            // Only the mapper is checked in byte 6 here (mapper 30 sets its four-screen bit).
+            // Only the mapper is checked in byte 6 here (mapper 30 sets its battery bit).
             Dump(model, Image(mapper, prgKb, chrKb), mapper, true, false);
         }
 
@@ -308,6 +308,19 @@ namespace RetroBlaster.Tests
                 image[6] |= 0x02;
             }
             Dump(model, image, 22, found, false, Header(image), found ? new string[0] : new[] { "128", "128", "N" });
+        }
+
+        [Theory]
+        [InlineData(true, 128)]
+        [InlineData(false, 512)]
+        public void NesMakerHorizontalMirroringSetsTheHorizontalHeader(bool found, int prgKb)
+        {
+            // Horizontal from the database, or H typed (the unknown game is read as 512 KB):
+            // mapper 30 with battery, bit 0 clear and not the one-screen bit 3.
+            byte[] image = Image(30, prgKb, 0);
+            byte[] header = Header(image);
+            header[6] = 0xE2;
+            Dump("mini", image, 30, found, false, header, "H");
         }
 
         [Theory]
