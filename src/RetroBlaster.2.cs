@@ -82,7 +82,7 @@ namespace RetroBlaster2._0._1
               RetroBlaster.myport.Write(Convert.ToString(32768) + "n");
               int size = num2;
               // The progress value is the absolute buffer offset, matching a Maximum of length1.
-              this.progressBar1.BeginInvoke((Delegate) new Action(() => this.progressBar1.Value = (num7 + num4 + num6)));
+              this.progressBar1.BeginInvoke((Delegate) new Action<int>(value => this.progressBar1.Value = value), (object) (num7 + num4 + num6));
               // Polls until a whole chunk is buffered so the Read below returns the full size. The
               // loop has no timeout, so a reader that stops sending hangs this thread.
               do
@@ -237,7 +237,7 @@ namespace RetroBlaster2._0._1
             RetroBlaster.myport.Write(this.dumpCamerica, 0, 1);
             RetroBlaster.myport.Write(Convert.ToString(num9) + "n");
             length3 = num1;
-            this.progressBar1.BeginInvoke((Delegate) new Action(() => this.progressBar1.Value = (fullFile1 + num9)));
+            this.progressBar1.BeginInvoke((Delegate) new Action<int>(value => this.progressBar1.Value = value), (object) (fullFile1 + num9));
             do
             {
               Thread.Sleep(1);
@@ -329,7 +329,7 @@ namespace RetroBlaster2._0._1
             if (this.isMini)
               RetroBlaster.myport.Write(Convert.ToString(num9 + 512) + "n");
             int size = 512;
-            this.progressBar1.BeginInvoke((Delegate) new Action(() => this.progressBar1.Value = (length1 + fullFile2 + num9)));
+            this.progressBar1.BeginInvoke((Delegate) new Action<int>(value => this.progressBar1.Value = value), (object) (length1 + fullFile2 + num9));
             do
             {
               Thread.Sleep(1);
@@ -467,7 +467,7 @@ namespace RetroBlaster2._0._1
             RetroBlaster.myport.Write(this.dumpCamerica, 0, 1);
             RetroBlaster.myport.Write(Convert.ToString(num9) + "n");
             length3 = num1;
-            this.progressBar1.BeginInvoke((Delegate) new Action(() => this.progressBar1.Value = (fullFile1 + num9)));
+            this.progressBar1.BeginInvoke((Delegate) new Action<int>(value => this.progressBar1.Value = value), (object) (fullFile1 + num9));
             do
             {
               Thread.Sleep(1);
@@ -549,7 +549,7 @@ namespace RetroBlaster2._0._1
             if (this.isMini)
               RetroBlaster.myport.Write(Convert.ToString(num9 + 512) + "n");
             int size = 512;
-            this.progressBar1.BeginInvoke((Delegate) new Action(() => this.progressBar1.Value = (length1 + fullFile2 + num9)));
+            this.progressBar1.BeginInvoke((Delegate) new Action<int>(value => this.progressBar1.Value = value), (object) (length1 + fullFile2 + num9));
             do
             {
               Thread.Sleep(1);

@@ -167,10 +167,9 @@ namespace RetroBlaster2._0._1
                         myport.Write(dumpCamerica, 0, 1);
                         myport.Write(incoming + "n");
                         i = readSize;
-                        // The lambda captures index and incoming by reference, so the value shown
-                        // is whatever they hold when the UI thread runs it. This only affects the
-                        // progress display.
-                        progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = index + incoming; }));
+                        // The position goes as an argument, so the UI thread shows it as it is now,
+                        // not as index and incoming stand when it runs the update.
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), index + incoming);
                         // Busy-wait until a whole block is buffered, so the following Read returns
                         // all readSize bytes in one call. If the reader stops sending, this never
                         // ends.
@@ -338,7 +337,7 @@ namespace RetroBlaster2._0._1
                         i = 512;
                         // Progress continues from the end of PRG, so the bar's maximum covers both
                         // stages.
-                        progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = prgfileSize + FullFile + incoming; }));
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), prgfileSize + FullFile + incoming);
                         do
                         {
                             Thread.Sleep(1);
@@ -525,7 +524,7 @@ namespace RetroBlaster2._0._1
                         myport.Write(dumpCamerica, 0, 1);
                         myport.Write(incoming + "n");
                         i = readSize;
-                        progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = index + incoming; }));
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), index + incoming);
                         do
                         {
                             Thread.Sleep(1);
@@ -642,7 +641,7 @@ namespace RetroBlaster2._0._1
                         if (isMini)
                             myport.Write((incoming + 512) + "n");
                         i = 512;
-                        progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = prgfileSize + FullFile + incoming; }));
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), prgfileSize + FullFile + incoming);
                         do
                         {
                             Thread.Sleep(1);
@@ -920,7 +919,7 @@ namespace RetroBlaster2._0._1
                         myport.Write(incoming + "n");
                         myport.Write(currentPage + "n");
                         int i = readSize;
-                        progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = index + incoming; }));
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), index + incoming);
 
                         do
                         {

@@ -1013,10 +1013,10 @@ namespace RetroBlaster2._0._1
 
                             k = packetsize;
 
-                            progressBar1.BeginInvoke((Action)(() =>
+                            progressBar1.BeginInvoke((Action<int>)(value =>
                             {
-                                progressBar1.Value = fullFile + incoming;
-                            }));
+                                progressBar1.Value = value;
+                            }), fullFile + incoming);
 
                             do
                             {
@@ -1054,10 +1054,10 @@ namespace RetroBlaster2._0._1
 
                             k = packetsize;
 
-                            progressBar1.BeginInvoke((Action)(() =>
+                            progressBar1.BeginInvoke((Action<int>)(value =>
                             {
-                                progressBar1.Value = prgfileSize + fullFile + incoming;
-                            }));
+                                progressBar1.Value = value;
+                            }), prgfileSize + fullFile + incoming);
 
                             do
                             {
@@ -1159,10 +1159,10 @@ namespace RetroBlaster2._0._1
 
                             k = packetsize;
 
-                            progressBar1.BeginInvoke((Action)(() =>
+                            progressBar1.BeginInvoke((Action<int>)(value =>
                             {
-                                progressBar1.Value = fullFile + incoming;
-                            }));
+                                progressBar1.Value = value;
+                            }), fullFile + incoming);
 
                             do
                             {

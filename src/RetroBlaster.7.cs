@@ -195,7 +195,7 @@ namespace RetroBlaster2._0._1
                         int workingBuffSize = bufferSize;
 
                         //update the progress bar
-                        progressBar1.BeginInvoke(new Action(() => progressBar1.Value = prgfileSize + fullFile + incoming));
+                        progressBar1.BeginInvoke(new Action<int>(value => progressBar1.Value = value), prgfileSize + fullFile + incoming);
 
                         do
                         {
@@ -455,7 +455,7 @@ namespace RetroBlaster2._0._1
                         int workingBuffSize = bufferSize;
 
                         //update the progress bar
-                        progressBar1.BeginInvoke(new Action(() => progressBar1.Value = fullFile + incoming));
+                        progressBar1.BeginInvoke(new Action<int>(value => progressBar1.Value = value), fullFile + incoming);
 
                         do
                         {
@@ -513,7 +513,7 @@ namespace RetroBlaster2._0._1
                         int workingBuffSize = bufferSize;
 
                         //update the progress bar
-                        progressBar1.BeginInvoke(new Action(() => progressBar1.Value = (prgfileSize + fullFile + incoming)));
+                        progressBar1.BeginInvoke(new Action<int>(value => progressBar1.Value = value), (prgfileSize + fullFile + incoming));
 
                         do
                         {
@@ -781,7 +781,7 @@ namespace RetroBlaster2._0._1
                         int workingBuffSize = bufferSize;
 
                         //update the progress bar
-                        progressBar1.BeginInvoke(new Action(() => progressBar1.Value = fullFile + incoming));
+                        progressBar1.BeginInvoke(new Action<int>(value => progressBar1.Value = value), fullFile + incoming);
 
                         do
                         {
@@ -838,7 +838,7 @@ namespace RetroBlaster2._0._1
                         int workingBuffSize = bufferSize;
 
                         //update the progress bar
-                        progressBar1.BeginInvoke(new Action(() => progressBar1.Value = prgfileSize + fullFile + incoming));
+                        progressBar1.BeginInvoke(new Action<int>(value => progressBar1.Value = value), prgfileSize + fullFile + incoming);
 
                         do
                         {
@@ -1153,7 +1153,7 @@ namespace RetroBlaster2._0._1
                             int workingBuffSize = bufferSize;
 
                             //update the progress bar
-                            progressBar1.BeginInvoke(new Action(() => progressBar1.Value = fullFile + incoming));
+                            progressBar1.BeginInvoke(new Action<int>(value => progressBar1.Value = value), fullFile + incoming);
 
                             do
                             {
@@ -1209,7 +1209,7 @@ namespace RetroBlaster2._0._1
                             int workingBuffSize = bufferSize;
 
                             //update the progress bar
-                            progressBar1.BeginInvoke(new Action(() => progressBar1.Value = (fullFile + incoming)));
+                            progressBar1.BeginInvoke(new Action<int>(value => progressBar1.Value = value), (fullFile + incoming));
 
                             do
                             {

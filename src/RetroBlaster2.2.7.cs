@@ -557,9 +557,9 @@ namespace RetroBlaster2._0._1
                         myport.Write(string.Concat(incoming, "n"));
 
                         int bytesToRead = chunkSize;
-                        // A lambda captures variables, not their values. The bar therefore shows
-                        // whatever fullFile + incoming hold when the UI thread runs the update.
-                        progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = (fullFile + incoming)));
+                        // The position goes as an argument: a lambda would capture fullFile and
+                        // incoming, past the bar's end by the time a late update runs.
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (fullFile + incoming));
 
                         do
                         {
@@ -747,7 +747,7 @@ namespace RetroBlaster2._0._1
                         myport.Write(string.Concat(incoming, "n"));
 
                         int bytesToRead = chunkSize;
-                        progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = (fullFile + incoming)));
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (fullFile + incoming));
 
                         do
                         {
@@ -812,7 +812,7 @@ namespace RetroBlaster2._0._1
                         }
 
                         int bytesToRead = 0x200;
-                        progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = (prgfileSize2 + fullFile + incoming)));
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (prgfileSize2 + fullFile + incoming));
 
                         do
                         {
@@ -996,7 +996,7 @@ namespace RetroBlaster2._0._1
                         myport.Write(string.Concat(incoming, "n"));
 
                         int bytesToRead = chunkSize;
-                        progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = (fullFile + incoming))); //Prog bar update
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (fullFile + incoming)); //Prog bar update
 
                         do
                         {
@@ -1081,7 +1081,7 @@ namespace RetroBlaster2._0._1
                         }
 
                         int bytesToRead = 0x200;
-                        progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = (prgfileSize2 + fullFile + incoming)));
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (prgfileSize2 + fullFile + incoming));
 
                         do
                         {
