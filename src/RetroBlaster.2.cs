@@ -82,7 +82,7 @@ namespace RetroBlaster2._0._1
               RetroBlaster.myport.Write(Convert.ToString(32768) + "n");
               int size = num2;
               // The progress value is the absolute buffer offset, matching a Maximum of length1.
-              this.progressBar1.BeginInvoke((Delegate) new Action(() => this.progressBar1.Value = (num7 + num4 + num6)));
+              this.progressBar1.BeginInvoke((Delegate) new Action<int>(value => this.progressBar1.Value = value), (object) (num7 + num4 + num6));
               // Polls until a whole chunk is buffered so the Read below returns the full size. The
               // loop has no timeout, so a reader that stops sending hangs this thread.
               do
@@ -161,9 +161,8 @@ namespace RetroBlaster2._0._1
         InputBoxResult1 = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
         InputBoxResult2 = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
         InputBoxResult3 = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
-        // Non-numeric text passes this check and makes Convert.ToInt16 throw below. Values above
-        // 32767 overflow the same way.
-        if ((InputBoxResult1 == "" || InputBoxResult1 == null) | (InputBoxResult2 == "" || InputBoxResult2 == null) | (InputBoxResult3 == "" || InputBoxResult3 == null))
+        // A size that Convert.ToInt16 below cannot read (text, or above 32767) counts as blank.
+        if ((InputBoxResult1 == "" || InputBoxResult1 == null) | (InputBoxResult2 == "" || InputBoxResult2 == null) | (InputBoxResult3 == "" || InputBoxResult3 == null) | !short.TryParse(InputBoxResult1, out short _) | !short.TryParse(InputBoxResult2, out short _))
         {
           flag = true;
           RetroBlaster.myport.Close();
@@ -238,7 +237,7 @@ namespace RetroBlaster2._0._1
             RetroBlaster.myport.Write(this.dumpCamerica, 0, 1);
             RetroBlaster.myport.Write(Convert.ToString(num9) + "n");
             length3 = num1;
-            this.progressBar1.BeginInvoke((Delegate) new Action(() => this.progressBar1.Value = (fullFile1 + num9)));
+            this.progressBar1.BeginInvoke((Delegate) new Action<int>(value => this.progressBar1.Value = value), (object) (fullFile1 + num9));
             do
             {
               Thread.Sleep(1);
@@ -330,7 +329,7 @@ namespace RetroBlaster2._0._1
             if (this.isMini)
               RetroBlaster.myport.Write(Convert.ToString(num9 + 512) + "n");
             int size = 512;
-            this.progressBar1.BeginInvoke((Delegate) new Action(() => this.progressBar1.Value = (length1 + fullFile2 + num9)));
+            this.progressBar1.BeginInvoke((Delegate) new Action<int>(value => this.progressBar1.Value = value), (object) (length1 + fullFile2 + num9));
             do
             {
               Thread.Sleep(1);
@@ -401,7 +400,7 @@ namespace RetroBlaster2._0._1
         InputBoxResult1 = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
         InputBoxResult2 = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
         InputBoxResult3 = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
-        if ((InputBoxResult1 == "" || InputBoxResult1 == null) | (InputBoxResult2 == "" || InputBoxResult2 == null) | (InputBoxResult3 == "" || InputBoxResult3 == null))
+        if ((InputBoxResult1 == "" || InputBoxResult1 == null) | (InputBoxResult2 == "" || InputBoxResult2 == null) | (InputBoxResult3 == "" || InputBoxResult3 == null) | !short.TryParse(InputBoxResult1, out short _) | !short.TryParse(InputBoxResult2, out short _))
         {
           flag = true;
           RetroBlaster.myport.Close();
@@ -468,7 +467,7 @@ namespace RetroBlaster2._0._1
             RetroBlaster.myport.Write(this.dumpCamerica, 0, 1);
             RetroBlaster.myport.Write(Convert.ToString(num9) + "n");
             length3 = num1;
-            this.progressBar1.BeginInvoke((Delegate) new Action(() => this.progressBar1.Value = (fullFile1 + num9)));
+            this.progressBar1.BeginInvoke((Delegate) new Action<int>(value => this.progressBar1.Value = value), (object) (fullFile1 + num9));
             do
             {
               Thread.Sleep(1);
@@ -550,7 +549,7 @@ namespace RetroBlaster2._0._1
             if (this.isMini)
               RetroBlaster.myport.Write(Convert.ToString(num9 + 512) + "n");
             int size = 512;
-            this.progressBar1.BeginInvoke((Delegate) new Action(() => this.progressBar1.Value = (length1 + fullFile2 + num9)));
+            this.progressBar1.BeginInvoke((Delegate) new Action<int>(value => this.progressBar1.Value = value), (object) (length1 + fullFile2 + num9));
             do
             {
               Thread.Sleep(1);

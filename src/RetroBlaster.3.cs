@@ -42,7 +42,7 @@ namespace RetroBlaster2._0._1
                 chrsize = Interaction.InputBox("Please enter the CHR file size, in KBytes.", "CHR File Size");
                 srambacking = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving");
 
-                if (string.IsNullOrEmpty(prgsize) || string.IsNullOrEmpty(chrsize) || string.IsNullOrEmpty(srambacking))
+                if (string.IsNullOrEmpty(prgsize) || string.IsNullOrEmpty(chrsize) || string.IsNullOrEmpty(srambacking) || !short.TryParse(prgsize, out short _) || !short.TryParse(chrsize, out short _))
                 {
                     cancel = true;
                     myport.Close();
@@ -70,8 +70,7 @@ namespace RetroBlaster2._0._1
                 }
                 else
                 {
-                    // Non-numeric input throws here, after the input boxes have already been
-                    // accepted.
+                    // The input boxes were checked to hold numbers that Convert.ToInt16 takes.
                     chrsizekb = Convert.ToInt16(chrsize);
                     prgsizekb = Convert.ToInt16(prgsize);
                 }
@@ -168,10 +167,9 @@ namespace RetroBlaster2._0._1
                         myport.Write(dumpCamerica, 0, 1);
                         myport.Write(incoming + "n");
                         i = readSize;
-                        // The lambda captures index and incoming by reference, so the value shown
-                        // is whatever they hold when the UI thread runs it. This only affects the
-                        // progress display.
-                        progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = index + incoming; }));
+                        // The position goes as an argument, so the UI thread shows it as it is now,
+                        // not as index and incoming stand when it runs the update.
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), index + incoming);
                         // Busy-wait until a whole block is buffered, so the following Read returns
                         // all readSize bytes in one call. If the reader stops sending, this never
                         // ends.
@@ -339,7 +337,7 @@ namespace RetroBlaster2._0._1
                         i = 512;
                         // Progress continues from the end of PRG, so the bar's maximum covers both
                         // stages.
-                        progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = prgfileSize + FullFile + incoming; }));
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), prgfileSize + FullFile + incoming);
                         do
                         {
                             Thread.Sleep(1);
@@ -431,7 +429,7 @@ namespace RetroBlaster2._0._1
                 chrsize = Interaction.InputBox("Please enter the CHR file size, in KBytes.", "CHR File Size");
                 srambacking = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving");
 
-                if (string.IsNullOrEmpty(prgsize) || string.IsNullOrEmpty(chrsize) || string.IsNullOrEmpty(srambacking))
+                if (string.IsNullOrEmpty(prgsize) || string.IsNullOrEmpty(chrsize) || string.IsNullOrEmpty(srambacking) || !short.TryParse(prgsize, out short _) || !short.TryParse(chrsize, out short _))
                 {
                     cancel = true;
                     myport.Close();
@@ -526,7 +524,7 @@ namespace RetroBlaster2._0._1
                         myport.Write(dumpCamerica, 0, 1);
                         myport.Write(incoming + "n");
                         i = readSize;
-                        progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = index + incoming; }));
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), index + incoming);
                         do
                         {
                             Thread.Sleep(1);
@@ -643,7 +641,7 @@ namespace RetroBlaster2._0._1
                         if (isMini)
                             myport.Write((incoming + 512) + "n");
                         i = 512;
-                        progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = prgfileSize + FullFile + incoming; }));
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), prgfileSize + FullFile + incoming);
                         do
                         {
                             Thread.Sleep(1);
@@ -872,20 +870,23 @@ namespace RetroBlaster2._0._1
                 {
 
                     // Header byte 6 for mapper 30 (low nibble 0xE) is 0xE3 for vertical plus
-                    // battery and 0xEB for four-screen. Every other answer, H and 0 included,
-                    // gives 0xE8.
+                    // battery, 0xE2 for horizontal plus battery and 0xEB for four-screen. Every
+                    // other answer, 0 included, gives 0xE8 (bit 3 alone: one-screen).
                     if (mirroring == "V" || mirroring == "v")
                         mappernum = 0xE3;
+                    else if (mirroring == "H" || mirroring == "h")
+                        mappernum = 0xE2;
                     else if (mirroring == "4")
                         mappernum = 0xEB;
                     else
                         mappernum = 0xE8;
                 }
                 else {
+                    // The database knows vertical (1) and horizontal (0).
                     if (MIRROR == 1)
                         mappernum = 0xE3;
                     else
-                        mappernum = 0xE8;
+                        mappernum = 0xE2;
                 }
 
                 byte[] NESHeaderNew = new byte[] { (byte)'N', (byte)'E', (byte)'S', (byte)0x1a, prgBanksOut, 0x00, mappernum, 0x10,
@@ -930,7 +931,7 @@ namespace RetroBlaster2._0._1
                         myport.Write(incoming + "n");
                         myport.Write(currentPage + "n");
                         int i = readSize;
-                        progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = index + incoming; }));
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), index + incoming);
 
                         do
                         {

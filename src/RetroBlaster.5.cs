@@ -894,7 +894,7 @@ namespace RetroBlaster2._0._1
 
                 // Blank or cancelled prompts skip the dump. Only the port is closed and the flags
                 // are cleared.
-                if (string.IsNullOrEmpty(questionanswer) || string.IsNullOrEmpty(questionanswer2) || string.IsNullOrEmpty(questionanswer3))
+                if (string.IsNullOrEmpty(questionanswer) || string.IsNullOrEmpty(questionanswer2) || string.IsNullOrEmpty(questionanswer3) || !short.TryParse(questionanswer, out short _) || !short.TryParse(questionanswer2, out short _))
                 {
                     exit = true;
                     MessageBox.Show("Input boxes cannot be left blank.");
@@ -905,7 +905,7 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
 
-                // Sizes are in KB. Convert.ToInt16 throws on text that is not a number.
+                // Sizes are in KB, checked above to be numbers that Convert.ToInt16 takes.
                 int chrsize = (gameFound) ? CHRSIZE / 1024 : Convert.ToInt16(questionanswer2);
                 int prgsize = (gameFound) ? PRGSIZE / 1024 : Convert.ToInt16(questionanswer);
                 byte einesbitsix = 0;
@@ -1011,10 +1011,10 @@ namespace RetroBlaster2._0._1
 
                             k = packetsize;
 
-                            progressBar1.BeginInvoke((Action)(() =>
+                            progressBar1.BeginInvoke((Action<int>)(value =>
                             {
-                                progressBar1.Value = fullFile + incoming;
-                            }));
+                                progressBar1.Value = value;
+                            }), fullFile + incoming);
 
                             do
                             {
@@ -1052,10 +1052,10 @@ namespace RetroBlaster2._0._1
 
                             k = packetsize;
 
-                            progressBar1.BeginInvoke((Action)(() =>
+                            progressBar1.BeginInvoke((Action<int>)(value =>
                             {
-                                progressBar1.Value = prgfileSize + fullFile + incoming;
-                            }));
+                                progressBar1.Value = value;
+                            }), prgfileSize + fullFile + incoming);
 
                             do
                             {
@@ -1157,10 +1157,10 @@ namespace RetroBlaster2._0._1
 
                             k = packetsize;
 
-                            progressBar1.BeginInvoke((Action)(() =>
+                            progressBar1.BeginInvoke((Action<int>)(value =>
                             {
-                                progressBar1.Value = fullFile + incoming;
-                            }));
+                                progressBar1.Value = value;
+                            }), fullFile + incoming);
 
                             do
                             {

@@ -427,7 +427,7 @@ namespace RetroBlaster2._0._1
                 prgfileSize = Microsoft.VisualBasic.Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
                 mirroringType = Microsoft.VisualBasic.Interaction.InputBox("Please enter the mirroring type. Enter V for Vertical, or H for Horizontal mirroring.", "Mirroring type", "", -1, -1);
 
-                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(mirroringType))
+                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(mirroringType) || !short.TryParse(prgfileSize, out short _))
                 {
                     invalidData = true;
                     myport.Close();
@@ -440,9 +440,9 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
 
-                // The size is in KB. Convert.ToInt16 throws FormatException on non-numeric input,
-                // and Convert.ToByte throws OverflowException if prgByte exceeds 255. prgByte
-                // counts 16 KB units, so 128 KB gives 8.
+                // The size is in KB, checked above to be a number. Convert.ToByte throws
+                // OverflowException if prgByte exceeds 255. prgByte counts 16 KB units, so 128 KB
+                // gives 8.
                 int prgSize = gameFound ? PRGSIZE / 1024 : Convert.ToInt16(prgfileSize);
                 int prgByte = prgSize / 16;
                 byte mirrorVal = 0x0;
@@ -566,9 +566,9 @@ namespace RetroBlaster2._0._1
                         myport.Write(string.Concat(incoming, "n"));
 
                         int bytesToRead = chunkSize;
-                        // A lambda captures variables, not their values. The bar therefore shows
-                        // whatever fullFile + incoming hold when the UI thread runs the update.
-                        progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = (fullFile + incoming)));
+                        // The position goes as an argument: a lambda would capture fullFile and
+                        // incoming, past the bar's end by the time a late update runs.
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (fullFile + incoming));
 
                         do
                         {
@@ -655,7 +655,7 @@ namespace RetroBlaster2._0._1
                 // Answers other than "4", V or v are treated as horizontal mirroring.
                 mirroringType = Microsoft.VisualBasic.Interaction.InputBox("Please enter the mirroring type used. 4 for 4-screen, V for vertical, H for horizontal.", "Mirroring", "", -1, -1);
 
-                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(chrfileSize) || string.IsNullOrEmpty(mirroringType))
+                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(chrfileSize) || string.IsNullOrEmpty(mirroringType) || !short.TryParse(prgfileSize, out short _) || !short.TryParse(chrfileSize, out short _))
                 {
                     invalidData = true;
                     myport.Close();
@@ -756,7 +756,7 @@ namespace RetroBlaster2._0._1
                         myport.Write(string.Concat(incoming, "n"));
 
                         int bytesToRead = chunkSize;
-                        progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = (fullFile + incoming)));
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (fullFile + incoming));
 
                         do
                         {
@@ -821,7 +821,7 @@ namespace RetroBlaster2._0._1
                         }
 
                         int bytesToRead = 0x200;
-                        progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = (prgfileSize2 + fullFile + incoming)));
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (prgfileSize2 + fullFile + incoming));
 
                         do
                         {
@@ -907,7 +907,7 @@ namespace RetroBlaster2._0._1
                 chrfileSize = Microsoft.VisualBasic.Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
                 sramYesNo = Microsoft.VisualBasic.Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
 
-                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(chrfileSize) || string.IsNullOrEmpty(sramYesNo))
+                if (string.IsNullOrEmpty(prgfileSize) || string.IsNullOrEmpty(chrfileSize) || string.IsNullOrEmpty(sramYesNo) || !short.TryParse(prgfileSize, out short _) || !short.TryParse(chrfileSize, out short _))
                 {
                     invalidData = true;
                     myport.Close();
@@ -1005,7 +1005,7 @@ namespace RetroBlaster2._0._1
                         myport.Write(string.Concat(incoming, "n"));
 
                         int bytesToRead = chunkSize;
-                        progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = (fullFile + incoming))); //Prog bar update
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (fullFile + incoming)); //Prog bar update
 
                         do
                         {
@@ -1090,7 +1090,7 @@ namespace RetroBlaster2._0._1
                         }
 
                         int bytesToRead = 0x200;
-                        progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = (prgfileSize2 + fullFile + incoming)));
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (prgfileSize2 + fullFile + incoming));
 
                         do
                         {

@@ -161,6 +161,38 @@ namespace RetroBlaster.Tests
         }
 
         [Theory]
+        [InlineData(25, "128 KB", "128")]
+        [InlineData(25, "128", "128K")]
+        [InlineData(4, "256KB", "128")]
+        [InlineData(22, "128", "128 KB")]
+        [InlineData(0, "32 KB", "8")]
+        [InlineData(11, "64K", "32")]
+        [InlineData(66, "64", "16 KB")]
+        [InlineData(71, "128K", "V")]
+        [InlineData(34, "128K", "V")]
+        [InlineData(206, "128", "64K")]
+        [InlineData(5, "512K", "512")]
+        public void ANonNumericSizeEndsTheJobAndClosesThePort(int mapper, string prgKb, string second)
+        {
+            // The size boxes take kilobytes as a number: a unit typed after it ends the job as a
+            // blank box does.
+            using (var standIn = new StandIn("2.0", Image(0, 32, 8)))
+            using (var form = FormAccess.New())
+            using (new Dialogs(prgKb, second, "N"))
+            {
+                form.Connect();
+                form.Set("busy", true);
+                form.Set("filePath", standIn.OutFile("dump.nes"));
+                form.Set("mapperSelected", mapper);
+                form.Set("gameFound", false);
+                form.Set("isNES", true);
+                form.Work("dumpRomBackground_DoWork");
+                Assert.False(File.Exists(standIn.OutFile("dump.nes")));
+                form.AssertFinished("isNES");
+            }
+        }
+
+        [Theory]
         [InlineData("mini")]
         [InlineData("2.0")]
         public void NromDumpsPrgAndChr(string model) => Dump(model, Image(0, 32, 8, true), 0, true);
@@ -208,7 +240,7 @@ namespace RetroBlaster.Tests
         [InlineData("2.0", 30, 128, 0)]
         public void OtherDiscreteAndMmcBoardsDump(string model, int mapper, int prgKb, int chrKb)
         {
-            // Only the mapper is checked in byte 6 here (mapper 30 sets its four-screen bit).
+            // Only the mapper is checked in byte 6 here (mapper 30 sets its battery bit).
             Dump(model, Image(mapper, prgKb, chrKb), mapper, true, false);
         }
 
@@ -276,6 +308,19 @@ namespace RetroBlaster.Tests
                 image[6] |= 0x02;
             }
             Dump(model, image, 22, found, false, Header(image), found ? new string[0] : new[] { "128", "128", "N" });
+        }
+
+        [Theory]
+        [InlineData(true, 128)]
+        [InlineData(false, 512)]
+        public void NesMakerHorizontalMirroringSetsTheHorizontalHeader(bool found, int prgKb)
+        {
+            // Horizontal from the database, or H typed (the unknown game is read as 512 KB):
+            // mapper 30 with battery, bit 0 clear and not the one-screen bit 3.
+            byte[] image = Image(30, prgKb, 0);
+            byte[] header = Header(image);
+            header[6] = 0xE2;
+            Dump("mini", image, 30, found, false, header, "H");
         }
 
         [Theory]
