@@ -154,8 +154,10 @@ namespace RetroBlaster2._0._1
                 return si;
             }
 
-            // 3. Simple binary: "<token> <op> <0xNN>"
-            if (parts.Length == 3)
+            // 3. Simple binary: "<token> <op> <0xNN>". A constant on the left, a bank on the right
+            // or a bracketed value goes on to the general form below.
+            if (parts.Length == 3 && parts[0] != "(" && !parts[0].StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                && parts[2].ToUpperInvariant() != "PRG_BANK" && parts[2].ToUpperInvariant() != "CHR_BANK")
             {
                 string left = parts[0].ToUpperInvariant();
                 string opToken = parts[1];

@@ -45,6 +45,10 @@ namespace RetroBlaster.Tests
         [InlineData("WRITE $8000 0x80 | PRG_BANK << 0x01", 3, 0, 0x86)]
         [InlineData("WRITE $8000 0x0F & CHR_BANK | 0x40", 0, 0x35, 0x45)]
         [InlineData("WRITE $8000 PRG_BANK >> 0x01 >> 0x01", 8, 0, 0x02)]
+        [InlineData("WRITE $8000 0x80 | PRG_BANK", 3, 0, 0x83)]
+        [InlineData("WRITE $8000 PRG_BANK | CHR_BANK", 1, 6, 0x07)]
+        [InlineData("WRITE $8000 (CHR_BANK)", 0, 9, 0x09)]
+        [InlineData("WRITE $8000 0x80 >> 0x02", 0, 0, 0x20)]
         public void EachValueFormGivesItsByteForTheBank(string line, int prgBank, int chrBank, int expected)
         {
             Assert.Equal(new[] { "8000=" + expected.ToString("X2") }, Run("PRG:\n" + line, "Prg", prgBank, chrBank));
