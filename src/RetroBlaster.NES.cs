@@ -332,7 +332,7 @@ namespace RetroBlaster2._0._1
                             // characters (200 - 8 - 1). Its fields come in the order
                             // <mapper>prg!chr~ram@mirror#...=name;.
                             int fromcheck = db.IndexOf(checksum) + 8;
-                            int tocheck = db.IndexOf(checksum) + 200;
+                            int tocheck = Math.Min(db.IndexOf(checksum) + 200, db.Length + 1);
                             string data = db.Substring(fromcheck, tocheck - fromcheck - 1);
                             // Each length is the next separator's index minus the fields already
                             // taken. Example: for "<4>128!128~1@0#...", the mapper starts at 1
@@ -381,9 +381,8 @@ namespace RetroBlaster2._0._1
                             }
                             else if ((an == 21) || (an == 22) || (an == 23) || (an == 25))
                             {
-                                // Mappers 21, 22, 23 and 25 go to 25 or 22 only for the titles
-                                // listed. For any other title mapperSelected is not set in this
-                                // branch and keeps its previous value.
+                                // Mappers 21, 22, 23 and 25 go to 25 or 22 by the titles listed,
+                                // any other title by its mapper (see the last branch).
                                 if ((igName == "Wai Wai World 2 - SOS!! Paseri Jou") || (igName == "Bio Miracle Bokutte Upa") || (igName == "Gradius II") || (igName == "Ganbare Goemon Gaiden 2 - Tenka no Zaihou") || (igName == "Teenage Mutant Ninja Turtles") || (igName == "Akumajou Special - Boku Dracula-kun") || (igName == "Tiny Toon Adventures"))
                                 {
                                     //VRC4
@@ -393,6 +392,13 @@ namespace RetroBlaster2._0._1
                                 {
                                     //VRC2
                                     mapperSelected = 22;
+                                }
+                                else
+                                {
+                                    // Mapper 22 is VRC2. The VRC4 dump's default CHR register
+                                    // ($B001) fits mapper 23's wiring, the VRC2 dump's ($B00A)
+                                    // that of mappers 21 and 25.
+                                    mapperSelected = (an == 23) ? 25 : 22;
                                 }
                             }
                             else
@@ -437,7 +443,7 @@ namespace RetroBlaster2._0._1
                             // Same parsing as the built-in table. Records in the external file
                             // must use the same layout and the 8-character offset.
                             int fromcheck = db2.IndexOf(checksum) + 8;
-                            int tocheck = db2.IndexOf(checksum) + 200;
+                            int tocheck = Math.Min(db2.IndexOf(checksum) + 200, db2.Length + 1);
                             string data = db2.Substring(fromcheck, tocheck - fromcheck - 1);
                             string igMap = data.Substring(data.IndexOf("<") + 1, data.IndexOf(">") - 1);
                             string igPRG = data.Substring(data.IndexOf(">") + 1, data.IndexOf("!") - igMap.Length - 2);
@@ -484,6 +490,10 @@ namespace RetroBlaster2._0._1
                                 {
                                     //VRC2
                                     mapperSelected = 22;
+                                }
+                                else
+                                {
+                                    mapperSelected = (an == 23) ? 25 : 22;
                                 }
                             }
                             else
@@ -811,7 +821,7 @@ namespace RetroBlaster2._0._1
                         if (db.Contains(checksum) && (checksum != "F154670A"))
                         {
                             int fromcheck = db.IndexOf(checksum) + 8;
-                            int tocheck = db.IndexOf(checksum) + 200;
+                            int tocheck = Math.Min(db.IndexOf(checksum) + 200, db.Length + 1);
                             string data = db.Substring(fromcheck, tocheck - fromcheck - 1);
                             string igMap = data.Substring(data.IndexOf("<") + 1, data.IndexOf(">") - 1);
                             string igPRG = data.Substring(data.IndexOf(">") + 1, data.IndexOf("!") - igMap.Length - 2);
@@ -865,7 +875,7 @@ namespace RetroBlaster2._0._1
                         else if (db2.Contains(checksum) && (checksum != "F154670A"))
                         {
                             int fromcheck = db2.IndexOf(checksum) + 8;
-                            int tocheck = db2.IndexOf(checksum) + 200;
+                            int tocheck = Math.Min(db2.IndexOf(checksum) + 200, db2.Length + 1);
                             string data = db2.Substring(fromcheck, tocheck - fromcheck - 1);
                             string igMap = data.Substring(data.IndexOf("<") + 1, data.IndexOf(">") - 1);
                             string igPRG = data.Substring(data.IndexOf(">") + 1, data.IndexOf("!") - igMap.Length - 2);

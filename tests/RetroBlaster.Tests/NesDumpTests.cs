@@ -118,6 +118,32 @@ namespace RetroBlaster.Tests
             }
         }
 
+        [Theory]
+        [InlineData(21)]
+        [InlineData(23)]
+        [InlineData(25)]
+        public void AutoDetectDumpsAVrcTitleOffTheNameListsByItsMapper(int mapper)
+        {
+            byte[] image = Image(mapper, 16, 32);
+            image[17] = 1;
+            using (var standIn = new StandIn("2.0", image))
+            using (var form = FormAccess.New())
+            using (new SaveAs(standIn.OutFile("game.nes")))
+            {
+                // The entry ends the file, and mapperSelected is an earlier job's.
+                string db = standIn.OutFile("nesdb.txt");
+                File.WriteAllText(db, Crc(image, 16, 4096) + "<" + mapper + ">16384!32768~0@0#=Unlisted Game;");
+                form.Set("nesExternalDBPath", db);
+                form.Set("mapperSelected", 4);
+                form.Get<ComboBox>("nesType").SelectedItem = "Auto Detect";
+                form.Set("dumpRomBackground", new System.ComponentModel.BackgroundWorker());
+                form.Call("dumpROM_NES_Click", null, EventArgs.Empty);
+                form.Work("dumpRomBackground_DoWork");
+                AssertDumped(form, standIn.OutFile("game.nes"), image, mapper);
+                Assert.Equal(image[6], File.ReadAllBytes(standIn.OutFile("game.nes"))[6]);
+            }
+        }
+
         [Fact]
         public void AutoDetectOfAnUnlistedGameSaysUnknownAndClosesThePort()
         {
