@@ -284,7 +284,7 @@ namespace RetroBlaster2._0._1
                 {
                     sizeinputX = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
 
-                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(hassram))
+                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(hassram) || !short.TryParse(sizeinputX, out _))
                     {
                         cancelled2 = true;
                         RetroBlaster.myport.Close();
@@ -297,7 +297,6 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.DiscardOutBuffer();
 
                 // A known game supplies its size in bytes, otherwise the typed value is in KB.
-                // Non-numeric input throws here.
                 int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(sizeinputX));
                 int combinedprg = ((PRGSIZE / 16));
                 byte byteflag6 = 0x00;
@@ -419,7 +418,7 @@ namespace RetroBlaster2._0._1
                     sizeinputY = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
                     hassram = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
 
-                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(sizeinputY) || string.IsNullOrEmpty(hassram))
+                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(sizeinputY) || string.IsNullOrEmpty(hassram) || !short.TryParse(sizeinputX, out _) || !short.TryParse(sizeinputY, out _))
                     {
                         cancelled2 = true;
                         RetroBlaster.myport.Close();
@@ -589,7 +588,7 @@ namespace RetroBlaster2._0._1
                     sizeinputY = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
                     hassram = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
 
-                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(sizeinputY) || string.IsNullOrEmpty(hassram))
+                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(sizeinputY) || string.IsNullOrEmpty(hassram) || !short.TryParse(sizeinputX, out _) || !short.TryParse(sizeinputY, out _))
                     {
                         cancelled2 = true;
                         RetroBlaster.myport.Close();

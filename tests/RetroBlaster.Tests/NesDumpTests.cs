@@ -165,17 +165,21 @@ namespace RetroBlaster.Tests
             }
         }
 
-        [Fact]
-        public void ABlankAnswerEndsTheJobAndClosesThePort()
+        [Theory]
+        [InlineData(0, ",,")]
+        [InlineData(163, "16K")]
+        [InlineData(69, "16K,8,N")]
+        [InlineData(19, "16,8 KB,N")]
+        public void ABlankOrNonNumericAnswerEndsTheJobAndClosesThePort(int mapper, string answers)
         {
             using (var standIn = new StandIn("2.0", Image(0, 32, 8)))
             using (var form = FormAccess.New())
-            using (new Dialogs("", "", ""))
+            using (new Dialogs(answers.Split(',')))
             {
                 form.Connect();
                 form.Set("busy", true);
                 form.Set("filePath", standIn.OutFile("dump.nes"));
-                form.Set("mapperSelected", 0);
+                form.Set("mapperSelected", mapper);
                 form.Set("gameFound", false);
                 form.Set("isNES", true);
                 form.Work("dumpRomBackground_DoWork");
