@@ -395,8 +395,8 @@ namespace RetroBlaster2._0._1
         }
 
         /// <summary>
-        /// Dumps a mapper 69 board. The header's 0x50/0x40 flags give mapper 0x45 = 69 with
-        /// horizontal mirroring.
+        /// Dumps a mapper 69 board. The header's 0x50 (0x52 with battery)/0x40 flags give mapper
+        /// 0x45 = 69 with horizontal mirroring.
         /// </summary>
         private void NES_MAP69_dump(bool enable)
         {
@@ -436,7 +436,9 @@ namespace RetroBlaster2._0._1
                 int combinedchr = ((CHRSIZE / 8));
                 byte prgByte1 = Convert.ToByte(combinedprg);
                 byte chrByte1 = Convert.ToByte(combinedchr);
-                byte[] nesheader = { 0x4E, 0x45, 0x53, 0x1A, prgByte1, chrByte1, 0x50, 0x40, 0, 0, 0, 0, 0, 0, 0, 0 };
+                // Flags 6 is 0x52 with battery RAM and 0x50 without, as for mapper 19 below.
+                byte byteflag6 = (gameFound ? HASRAM == 1 : (hassram == "y" | hassram == "Y")) ? (byte)0x52 : (byte)0x50;
+                byte[] nesheader = { 0x4E, 0x45, 0x53, 0x1A, prgByte1, chrByte1, byteflag6, 0x40, 0, 0, 0, 0, 0, 0, 0, 0 };
 
                 FileStream outputstream = new FileStream(filePath, FileMode.Append, FileAccess.Write);
                 outputstream.Write(nesheader, 0, nesheader.Length);

@@ -271,6 +271,16 @@ namespace RetroBlaster.Tests
         }
 
         [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Mapper69KeepsTheBatteryInItsHeader(bool found)
+        {
+            byte[] image = Image(69, 16, 8);
+            image[6] |= 0x02;
+            Dump("2.0", image, 69, found, false, Header(image), found ? new string[0] : new[] { "16", "8", "Y" });
+        }
+
+        [Theory]
         [InlineData("2.0", 21, 165, true)]
         [InlineData("mini", 21, 32, false)]
         [InlineData("2.0", 23, 0, true)]
