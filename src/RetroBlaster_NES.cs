@@ -284,7 +284,7 @@ namespace RetroBlaster2._0._1
                 {
                     sizeinputX = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
 
-                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(hassram))
+                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(hassram) || !short.TryParse(sizeinputX, out _))
                     {
                         cancelled2 = true;
                         RetroBlaster.myport.Close();
@@ -297,7 +297,6 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.DiscardOutBuffer();
 
                 // A known game supplies its size in bytes, otherwise the typed value is in KB.
-                // Non-numeric input throws here.
                 int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(sizeinputX));
                 int combinedprg = ((PRGSIZE / 16));
                 byte byteflag6 = 0x00;
@@ -396,8 +395,8 @@ namespace RetroBlaster2._0._1
         }
 
         /// <summary>
-        /// Dumps a mapper 69 board. The header's 0x50/0x40 flags give mapper 0x45 = 69 with
-        /// horizontal mirroring.
+        /// Dumps a mapper 69 board. The header's 0x50 (0x52 with battery)/0x40 flags give mapper
+        /// 0x45 = 69 with horizontal mirroring.
         /// </summary>
         private void NES_MAP69_dump(bool enable)
         {
@@ -419,7 +418,7 @@ namespace RetroBlaster2._0._1
                     sizeinputY = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
                     hassram = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
 
-                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(sizeinputY) || string.IsNullOrEmpty(hassram))
+                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(sizeinputY) || string.IsNullOrEmpty(hassram) || !short.TryParse(sizeinputX, out _) || !short.TryParse(sizeinputY, out _))
                     {
                         cancelled2 = true;
                         RetroBlaster.myport.Close();
@@ -437,7 +436,9 @@ namespace RetroBlaster2._0._1
                 int combinedchr = ((CHRSIZE / 8));
                 byte prgByte1 = Convert.ToByte(combinedprg);
                 byte chrByte1 = Convert.ToByte(combinedchr);
-                byte[] nesheader = { 0x4E, 0x45, 0x53, 0x1A, prgByte1, chrByte1, 0x50, 0x40, 0, 0, 0, 0, 0, 0, 0, 0 };
+                // Flags 6 is 0x52 with battery RAM and 0x50 without, as for mapper 19 below.
+                byte byteflag6 = (gameFound ? HASRAM == 1 : (hassram == "y" | hassram == "Y")) ? (byte)0x52 : (byte)0x50;
+                byte[] nesheader = { 0x4E, 0x45, 0x53, 0x1A, prgByte1, chrByte1, byteflag6, 0x40, 0, 0, 0, 0, 0, 0, 0, 0 };
 
                 FileStream outputstream = new FileStream(filePath, FileMode.Append, FileAccess.Write);
                 outputstream.Write(nesheader, 0, nesheader.Length);
@@ -589,7 +590,7 @@ namespace RetroBlaster2._0._1
                     sizeinputY = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
                     hassram = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
 
-                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(sizeinputY) || string.IsNullOrEmpty(hassram))
+                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(sizeinputY) || string.IsNullOrEmpty(hassram) || !short.TryParse(sizeinputX, out _) || !short.TryParse(sizeinputY, out _))
                     {
                         cancelled2 = true;
                         RetroBlaster.myport.Close();

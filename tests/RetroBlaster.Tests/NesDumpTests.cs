@@ -118,6 +118,32 @@ namespace RetroBlaster.Tests
             }
         }
 
+        [Theory]
+        [InlineData(21)]
+        [InlineData(23)]
+        [InlineData(25)]
+        public void AutoDetectDumpsAVrcTitleOffTheNameListsByItsMapper(int mapper)
+        {
+            byte[] image = Image(mapper, 16, 32);
+            image[17] = 1;
+            using (var standIn = new StandIn("2.0", image))
+            using (var form = FormAccess.New())
+            using (new SaveAs(standIn.OutFile("game.nes")))
+            {
+                // The entry ends the file, and mapperSelected is an earlier job's.
+                string db = standIn.OutFile("nesdb.txt");
+                File.WriteAllText(db, Crc(image, 16, 4096) + "<" + mapper + ">16384!32768~0@0#=Unlisted Game;");
+                form.Set("nesExternalDBPath", db);
+                form.Set("mapperSelected", 4);
+                form.Get<ComboBox>("nesType").SelectedItem = "Auto Detect";
+                form.Set("dumpRomBackground", new System.ComponentModel.BackgroundWorker());
+                form.Call("dumpROM_NES_Click", null, EventArgs.Empty);
+                form.Work("dumpRomBackground_DoWork");
+                AssertDumped(form, standIn.OutFile("game.nes"), image, mapper);
+                Assert.Equal(image[6], File.ReadAllBytes(standIn.OutFile("game.nes"))[6]);
+            }
+        }
+
         [Fact]
         public void AutoDetectOfAnUnlistedGameSaysUnknownAndClosesThePort()
         {
@@ -139,17 +165,21 @@ namespace RetroBlaster.Tests
             }
         }
 
-        [Fact]
-        public void ABlankAnswerEndsTheJobAndClosesThePort()
+        [Theory]
+        [InlineData(0, ",,")]
+        [InlineData(163, "16K")]
+        [InlineData(69, "16K,8,N")]
+        [InlineData(19, "16,8 KB,N")]
+        public void ABlankOrNonNumericAnswerEndsTheJobAndClosesThePort(int mapper, string answers)
         {
             using (var standIn = new StandIn("2.0", Image(0, 32, 8)))
             using (var form = FormAccess.New())
-            using (new Dialogs("", "", ""))
+            using (new Dialogs(answers.Split(',')))
             {
                 form.Connect();
                 form.Set("busy", true);
                 form.Set("filePath", standIn.OutFile("dump.nes"));
-                form.Set("mapperSelected", 0);
+                form.Set("mapperSelected", mapper);
                 form.Set("gameFound", false);
                 form.Set("isNES", true);
                 form.Work("dumpRomBackground_DoWork");
@@ -270,6 +300,16 @@ namespace RetroBlaster.Tests
                 image[6] |= (byte)(mapper == 5 ? 0x03 : 0x02);
             }
             Dump(model, image, mapper == 26 ? 24 : mapper, true, false, Header(image));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Mapper69KeepsTheBatteryInItsHeader(bool found)
+        {
+            byte[] image = Image(69, 16, 8);
+            image[6] |= 0x02;
+            Dump("2.0", image, 69, found, false, Header(image), found ? new string[0] : new[] { "16", "8", "Y" });
         }
 
         [Theory]
