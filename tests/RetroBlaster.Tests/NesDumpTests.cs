@@ -170,6 +170,17 @@ namespace RetroBlaster.Tests
         [InlineData(163, "16K")]
         [InlineData(69, "16K,8,N")]
         [InlineData(19, "16,8 KB,N")]
+        [InlineData(25, "128 KB,128,N")]
+        [InlineData(25, "128,128K,N")]
+        [InlineData(4, "256KB,128,N")]
+        [InlineData(22, "128,128 KB,N")]
+        [InlineData(0, "32 KB,8,N")]
+        [InlineData(11, "64K,32,N")]
+        [InlineData(66, "64,16 KB,N")]
+        [InlineData(71, "128K,V,N")]
+        [InlineData(34, "128K,V,N")]
+        [InlineData(206, "128,64K,N")]
+        [InlineData(5, "512K,512,N")]
         public void ABlankOrNonNumericAnswerEndsTheJobAndClosesThePort(int mapper, string answers)
         {
             using (var standIn = new StandIn("2.0", Image(0, 32, 8)))
@@ -187,38 +198,6 @@ namespace RetroBlaster.Tests
                 Assert.False(form.Get<SerialPort>("myport").IsOpen);
                 Assert.False(form.Get<bool>("busy"));
                 Assert.False(form.Get<bool>("isNES"));
-            }
-        }
-
-        [Theory]
-        [InlineData(25, "128 KB", "128")]
-        [InlineData(25, "128", "128K")]
-        [InlineData(4, "256KB", "128")]
-        [InlineData(22, "128", "128 KB")]
-        [InlineData(0, "32 KB", "8")]
-        [InlineData(11, "64K", "32")]
-        [InlineData(66, "64", "16 KB")]
-        [InlineData(71, "128K", "V")]
-        [InlineData(34, "128K", "V")]
-        [InlineData(206, "128", "64K")]
-        [InlineData(5, "512K", "512")]
-        public void ANonNumericSizeEndsTheJobAndClosesThePort(int mapper, string prgKb, string second)
-        {
-            // The size boxes take kilobytes as a number: a unit typed after it ends the job as a
-            // blank box does.
-            using (var standIn = new StandIn("2.0", Image(0, 32, 8)))
-            using (var form = FormAccess.New())
-            using (new Dialogs(prgKb, second, "N"))
-            {
-                form.Connect();
-                form.Set("busy", true);
-                form.Set("filePath", standIn.OutFile("dump.nes"));
-                form.Set("mapperSelected", mapper);
-                form.Set("gameFound", false);
-                form.Set("isNES", true);
-                form.Work("dumpRomBackground_DoWork");
-                Assert.False(File.Exists(standIn.OutFile("dump.nes")));
-                form.AssertFinished("isNES");
             }
         }
 
