@@ -410,12 +410,15 @@ namespace RetroBlaster.Tests
             }
         }
 
-        [Fact]
-        public void CustomWithAScriptErrorSaysSoAndEndsTheJob()
+        [Theory]
+        [InlineData("PRG:\nBOGUS $8000 0x00\n")]
+        // Parsed, but its expression fails when evaluated: ended before the dump starts.
+        [InlineData("PRG:\nWRITE $8000 (PRG_BNK & 0x1F)\n")]
+        public void CustomWithAScriptErrorSaysSoAndEndsTheJob(string script)
         {
             using (new StandIn("2.0", Image(1, 32, 8)))
             using (var form = FormAccess.New())
-            using (new ConfigAnswer(32, 8, 16, 4, 1, "PRG:\nBOGUS $8000 0x00\n"))
+            using (new ConfigAnswer(32, 8, 16, 4, 1, script))
             using (var dialogs = new Dialogs())
             {
                 form.Connect();

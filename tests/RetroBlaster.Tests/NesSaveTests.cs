@@ -185,16 +185,19 @@ namespace RetroBlaster.Tests
         }
 
         [Theory]
-        [InlineData("dumpSRAM_NES_Click", "dumpSaveBackground_DoWork")]
-        [InlineData("writeSRAM_NES_Click", "writeSaveBackground_DoWork")]
-        public void CustomWithAScriptErrorSaysSoAndEndsTheJob(string handler, string work)
+        [InlineData("dumpSRAM_NES_Click", "dumpSaveBackground_DoWork", "RAM:\nBOGUS $5113 PRG_BANK\n")]
+        [InlineData("writeSRAM_NES_Click", "writeSaveBackground_DoWork", "RAM:\nBOGUS $5113 PRG_BANK\n")]
+        // Parsed, but its expression fails when evaluated: ended before the first bank.
+        [InlineData("dumpSRAM_NES_Click", "dumpSaveBackground_DoWork", "RAM:\nWRITE $5113 (PRG_BANK & 0x03\n")]
+        [InlineData("writeSRAM_NES_Click", "writeSaveBackground_DoWork", "RAM:\nWRITE $5113 PRG_BANK 0x01\n")]
+        public void CustomWithAScriptErrorSaysSoAndEndsTheJob(string handler, string work, string script)
         {
             byte[] sram = Bytes(8192, 7);
             using (var standIn = new StandIn("2.0", Cart(5), sram))
             {
                 WriteSavForWrite(handler, standIn);
                 using (var form = Click(handler, "Custom", standIn.OutFile("game.sav")))
-                using (new NesDumpTests.ConfigAnswer(32, 8, 32, 8, 5, "RAM:\nBOGUS $5113 PRG_BANK\n", 8))
+                using (new NesDumpTests.ConfigAnswer(32, 8, 32, 8, 5, script, 8))
                 using (var dialogs = new Dialogs())
                 {
                     form.Work(work);
