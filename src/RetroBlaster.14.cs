@@ -439,14 +439,15 @@ namespace RetroBlaster2._0._1
                 if (overrideDumpSize.Checked == true)
                 {
                     string sourceNumber = (Microsoft.VisualBasic.Interaction.InputBox("Please enter the size of the game being dumped in KiloBytes (KB).", "Rom Size", "", -1, -1));
-                    if (string.IsNullOrEmpty(sourceNumber))
+                    // A blank box, or text that is not a number, ends the job with the port closed.
+                    if (string.IsNullOrEmpty(sourceNumber) || !int.TryParse(sourceNumber, out int _))
                     {
                         err = true;
+                        myport.Close();
                     }
                     else
                     {
-                        // The user enters kilobytes, so 2048 becomes 2097152 bytes. Text that is
-                        // not a number makes Convert.ToInt32 throw.
+                        // The user enters kilobytes, so 2048 becomes 2097152 bytes.
                         romsize = Convert.ToInt32(sourceNumber) * 1024;
                     }
                 }

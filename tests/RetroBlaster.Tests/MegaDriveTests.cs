@@ -61,17 +61,20 @@ namespace RetroBlaster.Tests
         [Fact]
         public void DumpsTheTypedSizeWithManualDumpSize() => AssertDumps("2.0", Rom(0x40000, 0x40000), 0x8000, true, "32");
 
-        [Fact]
-        public void ABlankManualSizeEndsTheJobWithoutAFile()
+        [Theory]
+        [InlineData("")]
+        [InlineData("2048KB")]
+        public void ABlankManualSizeEndsTheJobWithoutAFile(string answer)
         {
             using (var standIn = new StandIn("mini", Rom(0x40000, 0x40000)))
             using (var form = Start(standIn, standIn.OutFile("game.md")))
-            using (new Dialogs(""))
+            using (new Dialogs(answer))
             {
                 form.Get<CheckBox>("overrideDumpSize").Checked = true;
                 form.Work("dumpRomBackground_DoWork");
 
                 Assert.False(File.Exists(standIn.OutFile("game.md")));
+                Assert.False(form.Get<System.IO.Ports.SerialPort>("myport").IsOpen);
                 Assert.False(form.Get<bool>("busy"));
                 Assert.False(form.Get<bool>("isSegaMD"));
             }
