@@ -255,6 +255,16 @@ namespace RetroBlaster2._0._1
 
 
         /// <summary>
+        /// An expression is checked only when it is evaluated, so a job evaluates the phases it
+        /// runs once with bank 0 and no writes, before any serial traffic: a bad one throws here.
+        /// </summary>
+        public static void CheckPhases(IEnumerable<ScriptInstruction> instructions, params Phase[] phases)
+        {
+            foreach (var phase in phases)
+                ExecutePhase(phase, 0, 0, instructions, (addr, val) => { });
+        }
+
+        /// <summary>
         /// Runs only the instructions of the given phase, in script order.
         /// </summary>
         public static void ExecutePhase(Phase phase,

@@ -53,11 +53,9 @@ namespace RetroBlaster2._0._1
             try
             {
                 // Parsing happens before any serial traffic, so a bad script never leaves the
-                // mapper half-configured. An expression is checked only when it is evaluated, so
-                // the phases this dump runs are evaluated once here too, with bank 0 and no writes.
+                // mapper half-configured.
                 prgScript = BankScriptEngine.Parse(config.MapperScript);
-                foreach (var phase in new[] { BankScriptEngine.Phase.Init, BankScriptEngine.Phase.Ram, BankScriptEngine.Phase.Finish })
-                    BankScriptEngine.ExecutePhase(phase, 0, 0, prgScript, (addr, val) => { });
+                BankScriptEngine.CheckPhases(prgScript, BankScriptEngine.Phase.Init, BankScriptEngine.Phase.Ram, BankScriptEngine.Phase.Finish);
             }
             catch (Exception ex)
             {
@@ -194,10 +192,7 @@ namespace RetroBlaster2._0._1
             try
             {
                 script = BankScriptEngine.Parse(config.MapperScript);
-                // An expression is checked only when it is evaluated, so the phases this write
-                // runs are evaluated once here, with bank 0 and no writes, before any bank is written.
-                foreach (var phase in new[] { BankScriptEngine.Phase.Init, BankScriptEngine.Phase.Ram, BankScriptEngine.Phase.Finish })
-                    BankScriptEngine.ExecutePhase(phase, 0, 0, script, (addr, val) => { });
+                BankScriptEngine.CheckPhases(script, BankScriptEngine.Phase.Init, BankScriptEngine.Phase.Ram, BankScriptEngine.Phase.Finish);
             }
             catch (Exception ex)
             {

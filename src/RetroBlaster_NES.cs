@@ -55,14 +55,11 @@ namespace RetroBlaster2._0._1
 
             List<BankScriptEngine.ScriptInstruction> scriptProgram;
 
-            // A parse error ends the job here, with the flags cleared and the port closed. An
-            // expression is checked only when it is evaluated, so the phases this dump runs are
-            // evaluated once here too, with bank 0 and no writes, before the file is opened.
+            // A parse or expression error ends the job here, with the flags cleared and the port closed.
             try
             {
                 scriptProgram = BankScriptEngine.Parse(cfg.MapperScript);
-                foreach (var phase in new[] { BankScriptEngine.Phase.Init, BankScriptEngine.Phase.Prg, BankScriptEngine.Phase.Chr })
-                    BankScriptEngine.ExecutePhase(phase, 0, 0, scriptProgram, (addr, val) => { });
+                BankScriptEngine.CheckPhases(scriptProgram, BankScriptEngine.Phase.Init, BankScriptEngine.Phase.Prg, BankScriptEngine.Phase.Chr);
             }
 
             catch (Exception ex) { MessageBox.Show("Script error:\n\n" + ex.Message); isNES = false; busy = false; RetroBlaster.myport.Close(); return; }
