@@ -31,7 +31,7 @@ namespace RetroBlaster2._0._1
             writeSXROM_MMC1_lo, writeTGBlaster, writeTGBlasterSwapped;
 
         /// <summary>
-        /// Gives every command field its byte, the GB/GBC ones of RetroBlaster.10.cs among them.
+        /// Gives every command field its byte, the GB/GBC ones of RetroBlaster.GBC.cs among them.
         /// </summary>
         private void SetCommandBytes()
         {
