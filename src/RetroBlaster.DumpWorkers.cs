@@ -8,25 +8,21 @@ namespace RetroBlaster2._0._1
 	{
 		private void dumpRomBackground_DoWork(object sender, DoWorkEventArgs e)
 		{
-			bool flag = this.isN64ROM;
-			if (flag)
+			if (this.isN64ROM)
 			{
 				this.dumpN64ROM(true);
 			}
 			else
 			{
-				bool flag2 = this.isN64GameShark;
-				if (flag2)
+				if (this.isN64GameShark)
 				{
 					this.dumpN64GameShark(true);
 				}
 				else
 				{
-					bool flag3 = this.isNES;
-					if (flag3)
+					if (this.isNES)
 					{
-						int num = this.mapperSelected;
-						switch (num)
+						switch (this.mapperSelected)
 						{
 						case 0:
 							this.NES_NROM_Dump(true);
@@ -133,25 +129,21 @@ namespace RetroBlaster2._0._1
 
 		private void dumpSaveBackground_DoWork(object sender, DoWorkEventArgs e)
 		{
-			bool flag = this.isN64SRAM;
-			if (flag)
+			if (this.isN64SRAM)
 			{
 				this.dumpN64SRAMSave(true);
 			}
 			else
 			{
-				bool flag2 = this.isN64EEPROM;
-				if (flag2)
+				if (this.isN64EEPROM)
 				{
 					this.dumpN64EEPROMSave(true);
 				}
 				else
 				{
-					bool flag3 = this.isNES;
-					if (flag3)
+					if (this.isNES)
 					{
-						int num = this.mapperSelected;
-						switch (num)
+						switch (this.mapperSelected)
 						{
 						case 1:
 							this.NES_MMC1_Save_dump(true);
