@@ -374,25 +374,25 @@ namespace RetroBlaster2._0._1
 
 
                 System.Threading.Thread.Sleep(1000);
-                int tempresp = 0;
+                int flashId = 0;
                 try
                 {
-                    tempresp = myport.ReadByte(); //also NWC flasher returns 0xB5 during ID mod
+                    flashId = myport.ReadByte(); //also NWC flasher returns 0xB5 during ID mod
                 }
                 catch (System.TimeoutException)
                 {
                     // No answer within the read timeout leaves 0, which no Blaster answers.
                 }
 
-                string tempval = tempresp.ToString("X");
+                string flashIdHex = flashId.ToString("X");
 
                 // Only the listed flash ID bytes are accepted. Any other reply stops the write
                 // before erasing, and the received ID is shown to the user.
-                if (tempval != "B6" && tempval != "B5" && tempval != "B7" && tempval != "D7" && tempval != "20" && tempval != "A4" && tempval != "5B")
+                if (flashIdHex != "B6" && flashIdHex != "B5" && flashIdHex != "B7" && flashIdHex != "D7" && flashIdHex != "20" && flashIdHex != "A4" && flashIdHex != "5B")
                 { //0xB6 is NWC 32KB Flasher ID. Discrete 0xB5 is 8KB flasher. MMC1 RetroBlaster is 0xD7.
                     SetText("NES Blaster not recognized. Make sure you selected a game that uses the same mapper as your NES MMC Blaster does!");
                     AppendText(Environment.NewLine);
-                    AppendText("Flash ID: " + tempval);
+                    AppendText("Flash ID: " + flashIdHex);
                     endthis = true;
                 }
 
@@ -575,7 +575,7 @@ namespace RetroBlaster2._0._1
                                     }));
                                     for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
                                     {
-                                        myport.Write(prgArray, (int)loc, chunkSize);
+                                        myport.Write(prgArray, loc, chunkSize);
                                         // The lambda captures the loop variable loc, which is declared
                                         // in the for statement and shared across iterations. When the
                                         // UI thread runs it, loc may already have moved ahead, so the
@@ -620,7 +620,7 @@ namespace RetroBlaster2._0._1
 
                                     for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
                                     {
-                                        myport.Write(chrArray, (int)loc, chunkSize);
+                                        myport.Write(chrArray, loc, chunkSize);
                                         progressBar1.BeginInvoke(new System.Action(() =>
                                         {
                                             progressBar1.Value = loc;
@@ -641,7 +641,7 @@ namespace RetroBlaster2._0._1
 
                                     for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
                                     {
-                                        myport.Write(prgArray, (int)loc, chunkSize);
+                                        myport.Write(prgArray, loc, chunkSize);
                                         progressBar1.BeginInvoke(new System.Action(() =>
                                         {
                                             progressBar1.Value = loc + (chrArray.Length);
@@ -722,7 +722,7 @@ namespace RetroBlaster2._0._1
                                         }));
                                         for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
                                         {
-                                            myport.Write(prgArray, (int)loc, chunkSize);
+                                            myport.Write(prgArray, loc, chunkSize);
                                             progressBar1.BeginInvoke(new System.Action(() =>
                                             {
                                                 progressBar1.Value = loc;
@@ -744,7 +744,7 @@ namespace RetroBlaster2._0._1
                                         }));
                                         for (int loc = 0; loc < (262144); loc += chunkSize)
                                         {
-                                            myport.Write(prgArray, (int)loc, chunkSize);
+                                            myport.Write(prgArray, loc, chunkSize);
                                             progressBar1.BeginInvoke(new System.Action(() =>
                                             {
                                                 progressBar1.Value = loc;
@@ -772,7 +772,7 @@ namespace RetroBlaster2._0._1
                                     }));
                                     for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
                                     {
-                                        myport.Write(prgArray, (int)loc, chunkSize);
+                                        myport.Write(prgArray, loc, chunkSize);
                                         progressBar1.BeginInvoke(new System.Action(() =>
                                         {
                                             progressBar1.Value = loc;
@@ -808,7 +808,7 @@ namespace RetroBlaster2._0._1
                                     }));
                                     for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
                                     {
-                                        myport.Write(prgArray, (int)loc, chunkSize);
+                                        myport.Write(prgArray, loc, chunkSize);
                                         progressBar1.BeginInvoke(new System.Action(() =>
                                         {
                                             progressBar1.Value = loc;
@@ -879,7 +879,7 @@ namespace RetroBlaster2._0._1
 
                                         for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
                                         {
-                                            myport.Write(chrArray, (int)loc, chunkSize);
+                                            myport.Write(chrArray, loc, chunkSize);
                                             progressBar1.BeginInvoke(new System.Action(() =>
                                             {
                                                 progressBar1.Value = loc;
@@ -896,7 +896,7 @@ namespace RetroBlaster2._0._1
 
                                         for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
                                         {
-                                            myport.Write(prgArray, (int)loc, chunkSize);
+                                            myport.Write(prgArray, loc, chunkSize);
                                             progressBar1.BeginInvoke(new System.Action(() =>
                                             {
                                                 progressBar1.Value = loc + (chrArray.Length);
@@ -938,7 +938,7 @@ namespace RetroBlaster2._0._1
 
                                     for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
                                     {
-                                        myport.Write(chrArray, (int)loc, chunkSize);
+                                        myport.Write(chrArray, loc, chunkSize);
                                         progressBar1.BeginInvoke(new System.Action(() =>
                                         {
                                             progressBar1.Value = loc;
@@ -954,7 +954,7 @@ namespace RetroBlaster2._0._1
 
                                     for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
                                     {
-                                        myport.Write(prgArray, (int)loc, chunkSize);
+                                        myport.Write(prgArray, loc, chunkSize);
                                         progressBar1.BeginInvoke(new System.Action(() =>
                                         {
                                             progressBar1.Value = loc + (chrArray.Length);
@@ -996,7 +996,7 @@ namespace RetroBlaster2._0._1
 
                                     for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
                                     {
-                                        myport.Write(prgArray, (int)loc, chunkSize);
+                                        myport.Write(prgArray, loc, chunkSize);
                                         progressBar1.BeginInvoke(new System.Action(() =>
                                         {
                                             progressBar1.Value = loc;
@@ -1014,7 +1014,7 @@ namespace RetroBlaster2._0._1
 
                                     for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
                                     {
-                                        myport.Write(chrArray, (int)loc, chunkSize);
+                                        myport.Write(chrArray, loc, chunkSize);
                                         progressBar1.BeginInvoke(new System.Action(() =>
                                         {
                                             progressBar1.Value = loc + (prgArray.Length);
@@ -1070,7 +1070,7 @@ namespace RetroBlaster2._0._1
 
                                         for (int loc = 0; loc < prgArray.Length; loc += chunkSize)
                                         {
-                                            myport.Write(prgArray, (int)loc, chunkSize);
+                                            myport.Write(prgArray, loc, chunkSize);
                                             progressBar1.BeginInvoke(new System.Action(() =>
                                             {
                                                 progressBar1.Value = loc;
@@ -1084,7 +1084,7 @@ namespace RetroBlaster2._0._1
                                         myport.Write("1n");
                                         for (int loc = 0; loc < chrArray.Length; loc += chunkSize)
                                         {
-                                            myport.Write(chrArray, (int)loc, chunkSize);
+                                            myport.Write(chrArray, loc, chunkSize);
                                             progressBar1.BeginInvoke(new System.Action(() =>
                                             {
                                                 progressBar1.Value = loc + (prgArray.Length);
