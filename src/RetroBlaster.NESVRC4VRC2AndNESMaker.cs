@@ -149,7 +149,6 @@ namespace RetroBlaster2._0._1
                 myport.Write(36872 + "n");
                 myport.Write("0" + "n");
 
-                int i;
                 // Each pass selects one 8 KB PRG page by writing currentPage to $8000 and then
                 // reads 8192 bytes from it. index is the byte offset in fullFile and advances by
                 // 8192 per page.
@@ -166,7 +165,6 @@ namespace RetroBlaster2._0._1
                     {
                         myport.Write(dumpCamerica, 0, 1);
                         myport.Write(incoming + "n");
-                        i = readSize;
                         // The position goes as an argument, so the UI thread shows it as it is now,
                         // not as index and incoming stand when it runs the update.
                         progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), index + incoming);
@@ -178,7 +176,7 @@ namespace RetroBlaster2._0._1
                             Thread.Sleep(1);
                         } while (myport.BytesToRead < readSize);
 
-                        myport.Read(fullFile, incoming + index, i);
+                        myport.Read(fullFile, incoming + index, readSize);
                         if (isMini)
                         {
                             // The mini reader waits for this acknowledgement before it sends the
@@ -273,11 +271,11 @@ namespace RetroBlaster2._0._1
                 }
 
 
-                int FullFile;
+                int chrOffset;
                 // CHR is read in 1 KB pages. The low 4 bits of the page number go to $B000
                 // (45056), and bits 4 to 7 go to the variant's second register. For example, page
                 // 37 writes 5 to $B000 and 2 to the high register.
-                for(FullFile = 0; FullFile < chrfileSize;)
+                for(chrOffset = 0; chrOffset < chrfileSize;)
                 {
                     myport.Write(writeBankNES, 0, 1);
                     myport.Write(45056 + "n");
@@ -334,15 +332,14 @@ namespace RetroBlaster2._0._1
                         myport.Write(incoming + "n");
                         if (isMini)
                             myport.Write((incoming + 512) + "n");
-                        i = 512;
                         // Progress continues from the end of PRG, so the bar's maximum covers both
                         // stages.
-                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), prgfileSize + FullFile + incoming);
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), prgfileSize + chrOffset + incoming);
                         do
                         {
                             Thread.Sleep(1);
                         } while (myport.BytesToRead < 512);
-                        myport.Read(fullFileCHR, incoming + FullFile, i);
+                        myport.Read(fullFileCHR, incoming + chrOffset, 512);
                         if (isMini)
                         {
                             SerialWriteByte(1);
@@ -351,7 +348,7 @@ namespace RetroBlaster2._0._1
                     }
                     currentPage += 1;
                     Thread.Sleep(1);
-                    FullFile += 1024;
+                    chrOffset += 1024;
                 }
                 dumpingNES.Write(fullFileCHR, 0, fullFileCHR.Length);
                 dumpingNES.Flush();
@@ -510,7 +507,6 @@ namespace RetroBlaster2._0._1
                 myport.Write(36872 + "n");
                 myport.Write("0" + "n");
 
-                int i;
                 for (int index = 0; index < prgfileSize;)
                 {
 
@@ -523,14 +519,13 @@ namespace RetroBlaster2._0._1
                     {
                         myport.Write(dumpCamerica, 0, 1);
                         myport.Write(incoming + "n");
-                        i = readSize;
                         progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), index + incoming);
                         do
                         {
                             Thread.Sleep(1);
                         } while (myport.BytesToRead < readSize);
 
-                        myport.Read(fullFile, incoming + index, i);
+                        myport.Read(fullFile, incoming + index, readSize);
                         if (isMini)
                         {
                             myport.Write("k");
@@ -598,8 +593,8 @@ namespace RetroBlaster2._0._1
                 }
 
 
-                int FullFile;
-                for (FullFile = 0; FullFile < chrfileSize;)
+                int chrOffset;
+                for (chrOffset = 0; chrOffset < chrfileSize;)
                 {
 
                     if (add)
@@ -640,14 +635,13 @@ namespace RetroBlaster2._0._1
                         myport.Write(incoming + "n");
                         if (isMini)
                             myport.Write((incoming + 512) + "n");
-                        i = 512;
-                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), prgfileSize + FullFile + incoming);
+                        progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), prgfileSize + chrOffset + incoming);
                         do
                         {
                             Thread.Sleep(1);
                         } while (myport.BytesToRead < 512);
 
-                        myport.Read(fullFileCHR, incoming + FullFile, i);
+                        myport.Read(fullFileCHR, incoming + chrOffset, 512);
                         if (isMini)
                         {
                             SerialWriteByte(1);
@@ -657,7 +651,7 @@ namespace RetroBlaster2._0._1
                     }
                     currentPage += 1;
                     Thread.Sleep(1);
-                    FullFile += 1024;
+                    chrOffset += 1024;
                 }
                 dumpingNES.Write(fullFileCHR, 0, fullFileCHR.Length);
                 dumpingNES.Flush();
@@ -930,14 +924,13 @@ namespace RetroBlaster2._0._1
                         myport.Write(readmap30, 0, 1);
                         myport.Write(incoming + "n");
                         myport.Write(currentPage + "n");
-                        int i = readSize;
                         progressBar1.BeginInvoke(new Action<int>(value => { progressBar1.Value = value; }), index + incoming);
 
                         do
                         {
                             Thread.Sleep(1);
                         } while (myport.BytesToRead < readSize);
-                        myport.Read(fullFile, incoming + index, i);
+                        myport.Read(fullFile, incoming + index, readSize);
                         if (isMini)
                         {
                             myport.Write("k");
