@@ -194,7 +194,7 @@ namespace RetroBlaster2._0._1
 						AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
 						stopwatch.Stop();
 						TimeSpan elapsed = stopwatch.Elapsed;
-						string s = string.Format("{1:00}:{2:00}.{3:00}", new object[]
+						string timeTaken = string.Format("{1:00}:{2:00}.{3:00}", new object[]
 						{
 							elapsed.Hours,
 							elapsed.Minutes,
@@ -202,7 +202,7 @@ namespace RetroBlaster2._0._1
 							elapsed.Milliseconds / 10
 						});
 						AppendText(Environment.NewLine);
-						AppendText("Elapsed Time: " + s);
+						AppendText("Elapsed Time: " + timeTaken);
 						RetroBlaster.myport.Close();
 					}
 					else
@@ -210,16 +210,16 @@ namespace RetroBlaster2._0._1
 						AppendText(Environment.NewLine);
 						AppendText("Dump of '" + this.fileName + "' completed successfully!");
 						stopwatch.Stop();
-						TimeSpan elapsed2 = stopwatch.Elapsed;
-						string s2 = string.Format("{1:00}:{2:00}.{3:00}", new object[]
+						TimeSpan elapsed = stopwatch.Elapsed;
+						string timeTaken = string.Format("{1:00}:{2:00}.{3:00}", new object[]
 						{
-							elapsed2.Hours,
-							elapsed2.Minutes,
-							elapsed2.Seconds,
-							elapsed2.Milliseconds / 10
+							elapsed.Hours,
+							elapsed.Minutes,
+							elapsed.Seconds,
+							elapsed.Milliseconds / 10
 						});
 						AppendText(Environment.NewLine);
-						AppendText("Elapsed Time: " + s2);
+						AppendText("Elapsed Time: " + timeTaken);
 						RetroBlaster.myport.Close();
 					}
 					if (!this.playsound.Checked)
@@ -315,8 +315,7 @@ namespace RetroBlaster2._0._1
 							{
 								this.progressBar1.Value = position;
 							}));
-							int previous = position;
-							position = previous + 1;
+							position = position + 1;
 						}
 					}
 					AppendText(Environment.NewLine);
@@ -326,7 +325,7 @@ namespace RetroBlaster2._0._1
 					RetroBlaster.myport.Close();
 					stopwatch.Stop();
 					TimeSpan elapsed = stopwatch.Elapsed;
-					string s = string.Format("{1:00}:{2:00}.{3:00}", new object[]
+					string timeTaken = string.Format("{1:00}:{2:00}.{3:00}", new object[]
 					{
 						elapsed.Hours,
 						elapsed.Minutes,
@@ -334,7 +333,7 @@ namespace RetroBlaster2._0._1
 						elapsed.Milliseconds / 10
 					});
 					AppendText(Environment.NewLine);
-					AppendText("Elapsed Time: " + s);
+					AppendText("Elapsed Time: " + timeTaken);
 					if (!this.playsound.Checked)
 					{
 						playSimpleSound();
@@ -460,7 +459,7 @@ namespace RetroBlaster2._0._1
 						AppendText(Environment.NewLine);
 						AppendText("Finished writing '" + this.fileName + "'");
 						TimeSpan elapsed = stopwatch.Elapsed;
-						string s = string.Format("{1:00}:{2:00}.{3:00}", new object[]
+						string timeTaken = string.Format("{1:00}:{2:00}.{3:00}", new object[]
 						{
 							elapsed.Hours,
 							elapsed.Minutes,
@@ -468,7 +467,7 @@ namespace RetroBlaster2._0._1
 							elapsed.Milliseconds / 10
 						});
 						AppendText(Environment.NewLine);
-						AppendText("Elapsed Time: " + s);
+						AppendText("Elapsed Time: " + timeTaken);
 						if (!this.playsound.Checked)
 						{
 							playSimpleSound();
@@ -676,7 +675,7 @@ namespace RetroBlaster2._0._1
 					AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
 					stopwatch.Stop();
 					TimeSpan elapsed = stopwatch.Elapsed;
-					string s = string.Format("{1:00}:{2:00}.{3:00}", new object[]
+					string timeTaken = string.Format("{1:00}:{2:00}.{3:00}", new object[]
 					{
 						elapsed.Hours,
 						elapsed.Minutes,
@@ -684,7 +683,7 @@ namespace RetroBlaster2._0._1
 						elapsed.Milliseconds / 10
 					});
 					AppendText(Environment.NewLine);
-					AppendText("Elapsed Time: " + s);
+					AppendText("Elapsed Time: " + timeTaken);
 					RetroBlaster.myport.Close();
 				}
 				else
@@ -692,16 +691,16 @@ namespace RetroBlaster2._0._1
 					AppendText(Environment.NewLine);
 					AppendText("Dump of '" + this.fileName + "' completed successfully!");
 					stopwatch.Stop();
-					TimeSpan elapsed2 = stopwatch.Elapsed;
-					string s2 = string.Format("{1:00}:{2:00}.{3:00}", new object[]
+					TimeSpan elapsed = stopwatch.Elapsed;
+					string timeTaken = string.Format("{1:00}:{2:00}.{3:00}", new object[]
 					{
-						elapsed2.Hours,
-						elapsed2.Minutes,
-						elapsed2.Seconds,
-						elapsed2.Milliseconds / 10
+						elapsed.Hours,
+						elapsed.Minutes,
+						elapsed.Seconds,
+						elapsed.Milliseconds / 10
 					});
 					AppendText(Environment.NewLine);
-					AppendText("Elapsed Time: " + s2);
+					AppendText("Elapsed Time: " + timeTaken);
 					RetroBlaster.myport.Close();
 				}
 			}
@@ -983,7 +982,7 @@ namespace RetroBlaster2._0._1
 						AppendText(Environment.NewLine);
 						AppendText("Finished writing '" + this.fileName + "'");
 						TimeSpan elapsed = stopwatch.Elapsed;
-						string s = string.Format("{1:00}:{2:00}.{3:00}", new object[]
+						string timeTaken = string.Format("{1:00}:{2:00}.{3:00}", new object[]
 						{
 							elapsed.Hours,
 							elapsed.Minutes,
@@ -991,7 +990,7 @@ namespace RetroBlaster2._0._1
 							elapsed.Milliseconds / 10
 						});
 						AppendText(Environment.NewLine);
-						AppendText("Elapsed Time: " + s);
+						AppendText("Elapsed Time: " + timeTaken);
 						if (!this.playsound.Checked)
 						{
 							playSimpleSound();
