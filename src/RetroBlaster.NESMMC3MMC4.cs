@@ -48,7 +48,7 @@ namespace RetroBlaster2._0._1
             System.Threading.Thread.Sleep(1000);
 
             int incoming = 0,
-                k = 0;
+                count = 0;
 
             byte[] prgram = new byte[sramSize];
 
@@ -85,7 +85,7 @@ namespace RetroBlaster2._0._1
                 myport.Write("" + incoming + "n");
 
                 //wait for data to be sent back
-                k = packetsize;
+                count = packetsize;
 
                 //let's also update the progress bar
                 progressBar1.BeginInvoke((Action)(() =>
@@ -105,7 +105,7 @@ namespace RetroBlaster2._0._1
 
                 // Turns the address into an offset in the buffer. Example: address 0x6800 goes to
                 // prgram[2048].
-                myport.Read(prgram, incoming - (0x6000), k);
+                myport.Read(prgram, incoming - (0x6000), count);
 
                 incoming += packetsize;
             }
@@ -882,19 +882,19 @@ namespace RetroBlaster2._0._1
         private void NES_MMC3_Dump(bool enable)
         {
             bool exit = false;
-            string questionanswer = "0";
-            string questionanswer2 = "0";
-            string questionanswer3 = "V";
+            string prgInput = "0";
+            string chrInput = "0";
+            string sramInput = "V";
 
             if (gameFound == false)
             {
-                questionanswer = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
-                questionanswer2 = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
-                questionanswer3 = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
+                prgInput = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
+                chrInput = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
+                sramInput = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
 
                 // Blank or cancelled prompts skip the dump. Only the port is closed and the flags
                 // are cleared.
-                if (string.IsNullOrEmpty(questionanswer) || string.IsNullOrEmpty(questionanswer2) || string.IsNullOrEmpty(questionanswer3) || !short.TryParse(questionanswer, out short _) || !short.TryParse(questionanswer2, out short _))
+                if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(chrInput) || string.IsNullOrEmpty(sramInput) || !short.TryParse(prgInput, out short _) || !short.TryParse(chrInput, out short _))
                 {
                     exit = true;
                     MessageBox.Show("Input boxes cannot be left blank.");
@@ -906,8 +906,8 @@ namespace RetroBlaster2._0._1
                 myport.DiscardOutBuffer();
 
                 // Sizes are in KB, checked above to be numbers that Convert.ToInt16 takes.
-                int chrsize = (gameFound) ? CHRSIZE / 1024 : Convert.ToInt16(questionanswer2);
-                int prgsize = (gameFound) ? PRGSIZE / 1024 : Convert.ToInt16(questionanswer);
+                int chrsize = (gameFound) ? CHRSIZE / 1024 : Convert.ToInt16(chrInput);
+                int prgsize = (gameFound) ? PRGSIZE / 1024 : Convert.ToInt16(prgInput);
                 byte einesbitsix = 0;
 
                 // The iNES header counts PRG in 16KB units and CHR in 8KB units. Example: 256KB
@@ -922,7 +922,7 @@ namespace RetroBlaster2._0._1
                 //SRAM yes or no for Bit 6
                 if (gameFound == false)
                 {
-                    if ((questionanswer3 == "Y") || (questionanswer3 == "y"))
+                    if ((sramInput == "Y") || (sramInput == "y"))
                     {
                         // 0x40 puts mapper low nibble 4 in byte 6, and 0x42 also sets bit 1, the
                         // battery-backed RAM flag. Only "Y" or "y" counts as yes.
@@ -976,7 +976,7 @@ namespace RetroBlaster2._0._1
                     System.Threading.Thread.Sleep(1000);
 
                     int incoming = 0,
-                        k = 0;
+                        count = 0;
 
                     //create two arrays
                     int prgfileSize = prgsize * 1024;
@@ -1009,7 +1009,7 @@ namespace RetroBlaster2._0._1
                             myport.Write("" + incoming + "n");
                             myport.Write("" + bank + "n");
 
-                            k = packetsize;
+                            count = packetsize;
 
                             progressBar1.BeginInvoke((Action<int>)(value =>
                             {
@@ -1023,7 +1023,7 @@ namespace RetroBlaster2._0._1
 
                             // incoming + fullFile is where the packet goes in the file. Example:
                             // bank 3 at offset 1024 lands at index 0x6000 + 1024.
-                            myport.Read(prg, incoming + fullFile, k);
+                            myport.Read(prg, incoming + fullFile, count);
                             if (isMini)
                             {
                                 // After each packet the Mini is sent a "k". The other device gets
@@ -1050,7 +1050,7 @@ namespace RetroBlaster2._0._1
                             myport.Write("" + incoming + "n");
                             myport.Write("" + bank + "n");
 
-                            k = packetsize;
+                            count = packetsize;
 
                             progressBar1.BeginInvoke((Action<int>)(value =>
                             {
@@ -1062,7 +1062,7 @@ namespace RetroBlaster2._0._1
                                 System.Threading.Thread.Sleep(1);
                             } while (myport.BytesToRead < packetsize);
 
-                            myport.Read(chr, incoming + fullFile, k);
+                            myport.Read(chr, incoming + fullFile, count);
                             if (isMini)
                             {
                                 myport.Write("k");
@@ -1127,8 +1127,8 @@ namespace RetroBlaster2._0._1
                     System.Threading.Thread.Sleep(1000);
 
                     int incoming = 0,
-                        j = 0,
-                        k = 0;
+                        bank = 0,
+                        count = 0;
 
                     //create one array
                     int prgfileSize = prgsize * 1024;
@@ -1146,16 +1146,16 @@ namespace RetroBlaster2._0._1
 
                     // This CHR-RAM path dumps PRG only, in the same 8KB-bank steps, and the file
                     // holds just the header and PRG.
-                    j = 0x00;
+                    bank = 0x00;
                     for (int fullFile = 0; fullFile < prgfileSize; fullFile += 0x2000)
                     {
                         for (incoming = 0; incoming < 0x2000; incoming += packetsize)
                         {
                             myport.Write(dumpMMC3_PRG, 0, 1);
                             myport.Write("" + incoming + "n");
-                            myport.Write("" + j + "n");
+                            myport.Write("" + bank + "n");
 
-                            k = packetsize;
+                            count = packetsize;
 
                             progressBar1.BeginInvoke((Action<int>)(value =>
                             {
@@ -1167,13 +1167,13 @@ namespace RetroBlaster2._0._1
                                 System.Threading.Thread.Sleep(1);
                             } while (myport.BytesToRead < packetsize);
 
-                            myport.Read(prg, incoming + fullFile, k);
+                            myport.Read(prg, incoming + fullFile, count);
                             if (isMini)
                             {
                                 myport.Write("k");
                             }
                         }
-                        j++;
+                        bank++;
                     }
                     fst.Write(prg, 0, prg.Length);
                     fst.Flush();
