@@ -354,8 +354,9 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.Write(setupNES, 0, 1);
                 System.Threading.Thread.Sleep(1000);
 
-                // i is never changed, so the two read addresses are fixed at 28672 and 29184.
-                int i = 0;
+                // addressOffset is never changed, so the two read addresses are fixed at 28672
+                // and 29184.
+                int addressOffset = 0;
                 byte[] sramFile;
                 byte[] sramTemp = new byte[sramSize];
 
@@ -377,7 +378,7 @@ namespace RetroBlaster2._0._1
                 // Read the first 512 bytes in first half of e000-ffff, M2 forced low
                 RetroBlaster.myport.Write(forceM2Low, 0, 1);//set M2 low so SRAM is accessible
                 RetroBlaster.myport.Write(readGenericNesSram, 0, 1);
-                RetroBlaster.myport.Write((i + 28672) + "n");
+                RetroBlaster.myport.Write((addressOffset + 28672) + "n");
                 do
                 {
                     System.Threading.Thread.Sleep(1);
@@ -392,7 +393,7 @@ namespace RetroBlaster2._0._1
                 //skip write enable and pass id detect
                 RetroBlaster.myport.Write(forceM2Low, 0, 1);//set M2 low so SRAM is accessible
                 RetroBlaster.myport.Write(readGenericNesSram, 0, 1);
-                RetroBlaster.myport.Write((i + 29184) + "n");
+                RetroBlaster.myport.Write((addressOffset + 29184) + "n");
                 do
                 {
                     System.Threading.Thread.Sleep(1);
@@ -976,12 +977,12 @@ namespace RetroBlaster2._0._1
 
                 prgsectionOffset = 0;
 
-                int counter;
-                int counter2;
-                // 45056 and 49152 (counter + 4096) both receive the same bank number for each 4 KB
-                // of CHR.
-                counter = 45056;
-                counter2 = 4072;
+                int chrBankRegister;
+                int latchAddress;
+                // 45056 and 49152 (chrBankRegister + 4096) both receive the same bank number for
+                // each 4 KB of CHR.
+                chrBankRegister = 45056;
+                latchAddress = 4072;
               
 
                 for (int fullFile = 0; fullFile < chrfileSizeB; fullFile += 4096)// actual code, added add amount
@@ -990,14 +991,14 @@ namespace RetroBlaster2._0._1
                     if (isMini == false)  //if rv4, it hasn't read before wrote
                     {
                         RetroBlaster.myport.Write(genericReadNES, 0, 1);//initial write-read cycle to rv4
-                        RetroBlaster.myport.Write(counter2 + "n");
+                        RetroBlaster.myport.Write(latchAddress + "n");
                     }   
 
                     RetroBlaster.myport.Write(writeBankNES, 0, 1);
-                    RetroBlaster.myport.Write(counter + "n");
+                    RetroBlaster.myport.Write(chrBankRegister + "n");
                     RetroBlaster.myport.Write(prgsectionOffset + "n");
                     RetroBlaster.myport.Write(writeBankNES, 0, 1);
-                    RetroBlaster.myport.Write((counter + 4096) + "n");
+                    RetroBlaster.myport.Write((chrBankRegister + 4096) + "n");
                     RetroBlaster.myport.Write(prgsectionOffset + "n");
 
                     // CHR blocks are always 512 bytes here, even on the Mini, whatever incoming is
@@ -1135,8 +1136,8 @@ namespace RetroBlaster2._0._1
             System.Threading.Thread.Sleep(1000);
             // The ID byte is compared as uppercase hex with no leading zero, so 0x20 is matched as
             // "20".
-            int i = RetroBlaster.myport.ReadByte();
-            string check = i.ToString("X");
+            int chipId = RetroBlaster.myport.ReadByte();
+            string check = chipId.ToString("X");
             if (check == "B6" || check == "B5" || check == "B7" || check == "D7" || check == "20" || check == "A4") // 04-07-23 flash B5, bexiga B7, 512kb B6, 512dehw D7, 4M 20
             {
                 while (!failedFlag)
