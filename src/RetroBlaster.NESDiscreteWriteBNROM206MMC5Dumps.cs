@@ -479,9 +479,9 @@ namespace RetroBlaster2._0._1
 
                 // The file is opened in append mode. Anything already in the file stays in front
                 // of the dump, and the size check at the end then reports a failure.
-                FileStream fs2 = new FileStream(this.filePath, FileMode.Append, FileAccess.Write);
-                fs2.Write(nesHeader, 0, nesHeader.Length);
-                fs2.Flush();
+                FileStream fs = new FileStream(this.filePath, FileMode.Append, FileAccess.Write);
+                fs.Write(nesHeader, 0, nesHeader.Length);
+                fs.Flush();
                 byte[] romfile = new byte[2048];
 
                 // On the Mini, the first 2 KB of the cartridge at $8000 is read once. This data is
@@ -531,10 +531,10 @@ namespace RetroBlaster2._0._1
                 System.Threading.Thread.Sleep(1000);
 
                 int incoming = 0;
-                int prgfileSize2 = prgSize * 1024;
-                byte[] fullRom = new byte[prgfileSize2];
+                int prgByteCount = prgSize * 1024;
+                byte[] fullRom = new byte[prgByteCount];
 
-                progressBar1.BeginInvoke(new System.Action(() => progressBar1.Maximum = prgfileSize2));
+                progressBar1.BeginInvoke(new System.Action(() => progressBar1.Maximum = prgByteCount));
                 progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = 0));
 
                 int currentPRGBank = 0;
@@ -542,7 +542,7 @@ namespace RetroBlaster2._0._1
                 // Each pass selects one 32 KB PRG bank and reads it in chunkSize pieces. The PRG
                 // size is expected to be a multiple of 32 KB. Any other size makes the last Read
                 // run past the end of fullRom.
-                for (int fullFile = 0; fullFile < prgfileSize2;)
+                for (int fullFile = 0; fullFile < prgByteCount;)
                 {
                     myport.Write(writeBankNES, 0, 1);
                     if (isMini)
@@ -588,10 +588,10 @@ namespace RetroBlaster2._0._1
                     fullFile += 0x8000;
                 }
 
-                fs2.Write(fullRom, 0, fullRom.Length);
-                fs2.Flush();
+                fs.Write(fullRom, 0, fullRom.Length);
+                fs.Flush();
 
-                fs2.Close();
+                fs.Close();
 
                 AppendText("done!");
                 // The three-second wait comes before the file length is read for the check below.
@@ -599,7 +599,7 @@ namespace RetroBlaster2._0._1
 
                 // The check passes only when the file holds exactly the header plus the PRG data.
                 // A wrong size entered for PRG, or an appended file, shows up here as a failure.
-                if (new System.IO.FileInfo(this.filePath).Length != (prgfileSize2 + 16))
+                if (new System.IO.FileInfo(this.filePath).Length != (prgByteCount + 16))
                 {
                     AppendText(Environment.NewLine);
                     AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
@@ -712,9 +712,9 @@ namespace RetroBlaster2._0._1
 
                 byte[] nesHeader = new byte[] { 0x4E, 0x45, 0x53, 0x1A, prgVal, chrVal, mirrorVal, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 }; //Create NES header
 
-                FileStream fs2 = new FileStream(this.filePath, FileMode.Append, FileAccess.Write);
-                fs2.Write(nesHeader, 0, nesHeader.Length);
-                fs2.Flush();
+                FileStream fs = new FileStream(this.filePath, FileMode.Append, FileAccess.Write);
+                fs.Write(nesHeader, 0, nesHeader.Length);
+                fs.Flush();
 
                 Stopwatch stopWatch = new Stopwatch();
                 stopWatch.Start(); //Start stopwatch
@@ -726,19 +726,19 @@ namespace RetroBlaster2._0._1
                 int incoming = 0;
                 int chunkSize = isMini ? 2048 : 512; //Buffer data while writing
 
-                int prgfileSize2 = prgSize * 1024;
-                int chrfileSize2 = chrSize * 1024;
-                byte[] prgArray = new byte[prgfileSize2];
-                byte[] chrArray = new byte[chrfileSize2];
+                int prgByteCount = prgSize * 1024;
+                int chrByteCount = chrSize * 1024;
+                byte[] prgArray = new byte[prgByteCount];
+                byte[] chrArray = new byte[chrByteCount];
 
-                progressBar1.BeginInvoke(new System.Action(() => progressBar1.Maximum = prgfileSize2 + chrfileSize2));
+                progressBar1.BeginInvoke(new System.Action(() => progressBar1.Maximum = prgByteCount + chrByteCount));
                 progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = 0));
 
                 int currentPRGBank = 0;
 
                 // Register 6 selects the 8 KB PRG bank, which is then read from 0x2000 bytes at
                 // offset 0. The PRG size is expected to be a multiple of 8 KB.
-                for (int fullFile = 0; fullFile < prgfileSize2;)
+                for (int fullFile = 0; fullFile < prgByteCount;)
                 {
                     myport.Write(writeBankNES, 0, 1);
                     myport.Write("32768n");
@@ -775,8 +775,8 @@ namespace RetroBlaster2._0._1
                     fullFile += 0x2000;
                 }
 
-                fs2.Write(prgArray, 0, prgArray.Length);
-                fs2.Flush();
+                fs.Write(prgArray, 0, prgArray.Length);
+                fs.Flush();
 
                 AppendText("done!");
 
@@ -789,7 +789,7 @@ namespace RetroBlaster2._0._1
                 // From here on, currentPRGBank counts 2 KB CHR steps, not PRG banks.
                 currentPRGBank = 0;
 
-                for (int fullFile = 0; fullFile < chrfileSize2;)
+                for (int fullFile = 0; fullFile < chrByteCount;)
                 {
                     myport.Write(writeBankNES, 0, 1);
                     myport.Write("32768n");
@@ -821,7 +821,7 @@ namespace RetroBlaster2._0._1
                         }
 
                         int bytesToRead = 0x200;
-                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (prgfileSize2 + fullFile + incoming));
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (prgByteCount + fullFile + incoming));
 
                         do
                         {
@@ -840,15 +840,15 @@ namespace RetroBlaster2._0._1
                     fullFile += 0x0800;
                 }
 
-                fs2.Write(chrArray, 0, chrArray.Length);
-                fs2.Flush();
+                fs.Write(chrArray, 0, chrArray.Length);
+                fs.Flush();
 
-                fs2.Close();
+                fs.Close();
                 AppendText("done!");
 
                 System.Threading.Thread.Sleep(3000);
 
-                if (new System.IO.FileInfo(this.filePath).Length != (prgfileSize2 + chrfileSize2 + 16))
+                if (new System.IO.FileInfo(this.filePath).Length != (prgByteCount + chrByteCount + 16))
                 {
                     AppendText(Environment.NewLine);
                     AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
@@ -955,9 +955,9 @@ namespace RetroBlaster2._0._1
 
                 byte[] nesHeader = new byte[] { 0x4E, 0x45, 0x53, 0x1A, prgVal, chrVal, sramVal, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 }; //Create NES header
 
-                FileStream fs2 = new FileStream(this.filePath, FileMode.Append, FileAccess.Write);
-                fs2.Write(nesHeader, 0, nesHeader.Length);
-                fs2.Flush();
+                FileStream fs = new FileStream(this.filePath, FileMode.Append, FileAccess.Write);
+                fs.Write(nesHeader, 0, nesHeader.Length);
+                fs.Flush();
 
                 Stopwatch stopWatch = new Stopwatch();
                 stopWatch.Start(); //Start stopwatch
@@ -969,12 +969,12 @@ namespace RetroBlaster2._0._1
 
                 int incoming = 0;
 
-                int prgfileSize2 = prgSize * 1024; //Bytes
-                int chrfileSize2 = chrSize * 1024; //Bytes
-                byte[] prgArray = new byte[prgfileSize2];
-                byte[] chrArray = new byte[chrfileSize2];
+                int prgByteCount = prgSize * 1024; //Bytes
+                int chrByteCount = chrSize * 1024; //Bytes
+                byte[] prgArray = new byte[prgByteCount];
+                byte[] chrArray = new byte[chrByteCount];
 
-                progressBar1.BeginInvoke(new System.Action(() => progressBar1.Maximum = prgfileSize2 + chrfileSize2));
+                progressBar1.BeginInvoke(new System.Action(() => progressBar1.Maximum = prgByteCount + chrByteCount));
                 progressBar1.BeginInvoke(new System.Action(() => progressBar1.Value = 0));
 
                 // PRG banks are numbered from 128 here. The first 8 KB bank is selected by writing
@@ -988,7 +988,7 @@ namespace RetroBlaster2._0._1
 
                 myport.Write(setupNES, 0, 1);
 
-                for (int fullFile = 0; fullFile < prgfileSize2;)
+                for (int fullFile = 0; fullFile < prgByteCount;)
                 {
                     myport.Write(writeBankNES, 0, 1);
                     // 20756 is 0x5114. Each pass writes the next bank number there and then reads
@@ -1026,8 +1026,8 @@ namespace RetroBlaster2._0._1
                     fullFile += 0x2000;
                 }
 
-                fs2.Write(prgArray, 0, prgArray.Length); //Write data to file
-                fs2.Flush();
+                fs.Write(prgArray, 0, prgArray.Length); //Write data to file
+                fs.Flush();
 
                 AppendText("done!");
 
@@ -1042,7 +1042,7 @@ namespace RetroBlaster2._0._1
 
                 currentPRGBank = 0;
 
-                for (int fullFile = 0; fullFile < chrfileSize2;)
+                for (int fullFile = 0; fullFile < chrByteCount;)
                 {
                     // Every 8 pages (64 KB), the next value from 0 to 3 is written to $5130.
                     // Beyond 32 pages (256 KB), $5130 keeps the value 3.
@@ -1090,7 +1090,7 @@ namespace RetroBlaster2._0._1
                         }
 
                         int bytesToRead = 0x200;
-                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (prgfileSize2 + fullFile + incoming));
+                        progressBar1.BeginInvoke(new System.Action<int>(value => progressBar1.Value = value), (prgByteCount + fullFile + incoming));
 
                         do
                         {
@@ -1110,16 +1110,16 @@ namespace RetroBlaster2._0._1
                     fullFile += 0x2000;
                 }
 
-                fs2.Write(chrArray, 0, chrArray.Length);
-                fs2.Flush();
+                fs.Write(chrArray, 0, chrArray.Length);
+                fs.Flush();
 
-                fs2.Close();
+                fs.Close();
 
                 AppendText("done!");
 
                 System.Threading.Thread.Sleep(3000);
 
-                if (new System.IO.FileInfo(this.filePath).Length != (prgfileSize2 + chrfileSize2 + 16))
+                if (new System.IO.FileInfo(this.filePath).Length != (prgByteCount + chrByteCount + 16))
                 {
                     AppendText(Environment.NewLine);
                     AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
@@ -1137,12 +1137,12 @@ namespace RetroBlaster2._0._1
                     AppendText(Environment.NewLine);
                     AppendText("Dump of '" + fileName + "' completed successfully!");
                     stopWatch.Stop();
-                    TimeSpan ts2 = stopWatch.Elapsed;
-                    string elapsedTime2 = String.Format("{1:00}:{2:00}.{3:00}",
-                        ts2.Hours, ts2.Minutes, ts2.Seconds,
-                        ts2.Milliseconds / 10);
+                    TimeSpan ts = stopWatch.Elapsed;
+                    string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}",
+                        ts.Hours, ts.Minutes, ts.Seconds,
+                        ts.Milliseconds / 10);
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + elapsedTime2);
+                    AppendText("Elapsed Time: " + elapsedTime);
 
                     // Unlike the other dumps, the sound plays here only when the size check
                     // passes.
