@@ -257,9 +257,9 @@ namespace RetroBlaster2._0._1
                 TimeSpan ts = stopWatch.Elapsed;
                 // Format index 0 is Hours but the pattern starts at {1}, so only minutes, seconds
                 // and hundredths appear; a 1h02m run shows as "02:..".
-                string test = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
+                string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
                 AppendText(Environment.NewLine);
-                AppendText("Elapsed Time: " + test);
+                AppendText("Elapsed Time: " + elapsedTime);
                 if (!playsound.Checked) { playSimpleSound(); }
                 RetroBlaster.myport.Close();
             }
@@ -273,24 +273,24 @@ namespace RetroBlaster2._0._1
         /// </summary>
         private void NES_MAP163_dump(bool enable)
         {
-            bool cancelled2 = false;
+            bool done = false;
 
-            string sizeinputX = "0";
+            string prgInput = "0";
 
             string hassram = "N";
 
             int chunkSize = (isMini ? 2048 : 512);
 
-            // The loop runs at most once; every path sets cancelled2 or breaks.
-            while (!cancelled2)
+            // The loop runs at most once; every path sets done or breaks.
+            while (!done)
             {
                 if (!gameFound)
                 {
-                    sizeinputX = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
+                    prgInput = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
 
-                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(hassram) || !short.TryParse(sizeinputX, out _))
+                    if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(hassram) || !short.TryParse(prgInput, out _))
                     {
-                        cancelled2 = true;
+                        done = true;
                         RetroBlaster.myport.Close();
                         MessageBox.Show("Input boxes cannot be left blank.");
                         break;
@@ -301,7 +301,7 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.DiscardOutBuffer();
 
                 // A known game supplies its size in bytes, otherwise the typed value is in KB.
-                int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(sizeinputX));
+                int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(prgInput));
                 int combinedprg = ((PRGSIZE / 16));
                 byte byteflag6 = 0x00;
                 byte prgByte1 = Convert.ToByte(combinedprg);
@@ -375,24 +375,24 @@ namespace RetroBlaster2._0._1
                     AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
                     stopWatch.Stop();
                     TimeSpan ts = stopWatch.Elapsed;
-                    string test = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
+                    string failTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + test);
+                    AppendText("Elapsed Time: " + failTime);
                     RetroBlaster.myport.Close();
-                    cancelled2 = true;
+                    done = true;
                     break;
                 }
 
                 AppendText(Environment.NewLine);
                 AppendText("Dump of '" + fileName + "' completed successfully!");
                 stopWatch.Stop();
-                TimeSpan ts2 = stopWatch.Elapsed;
-                string test2 = String.Format("{1:00}:{2:00}.{3:00}", ts2.Hours, ts2.Minutes, ts2.Seconds, ts2.Milliseconds / 10);
+                TimeSpan elapsed = stopWatch.Elapsed;
+                string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", elapsed.Hours, elapsed.Minutes, elapsed.Seconds, elapsed.Milliseconds / 10);
                 AppendText(Environment.NewLine);
-                AppendText("Elapsed Time: " + test2);
+                AppendText("Elapsed Time: " + elapsedTime);
                 if (!playsound.Checked) { playSimpleSound(); }
                 RetroBlaster.myport.Close();
-                cancelled2 = true;
+                done = true;
             }
             isNES = false;
             busy = false;
@@ -404,27 +404,27 @@ namespace RetroBlaster2._0._1
         /// </summary>
         private void NES_MAP69_dump(bool enable)
         {
-            bool cancelled2 = false;
+            bool done = false;
 
-            string sizeinputX = "0";
+            string prgInput = "0";
 
-            string sizeinputY = "0";
+            string chrInput = "0";
 
             string hassram = "N";
 
             int chunkSize = (isMini ? 2048 : 512);
 
-            while (!cancelled2)
+            while (!done)
             {
                 if (!gameFound)
                 {
-                    sizeinputX = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
-                    sizeinputY = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
+                    prgInput = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
+                    chrInput = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
                     hassram = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
 
-                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(sizeinputY) || string.IsNullOrEmpty(hassram) || !short.TryParse(sizeinputX, out _) || !short.TryParse(sizeinputY, out _))
+                    if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(chrInput) || string.IsNullOrEmpty(hassram) || !short.TryParse(prgInput, out _) || !short.TryParse(chrInput, out _))
                     {
-                        cancelled2 = true;
+                        done = true;
                         RetroBlaster.myport.Close();
                         MessageBox.Show("Input boxes cannot be left blank.");
                         break;
@@ -434,8 +434,8 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.DiscardInBuffer();
                 RetroBlaster.myport.DiscardOutBuffer();
 
-                int CHRSIZE = ((gameFound) ? this.CHRSIZE / 1024 : Convert.ToInt16(sizeinputY));
-                int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(sizeinputX));
+                int CHRSIZE = ((gameFound) ? this.CHRSIZE / 1024 : Convert.ToInt16(chrInput));
+                int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(prgInput));
                 int combinedprg = ((PRGSIZE / 16));
                 int combinedchr = ((CHRSIZE / 8));
                 byte prgByte1 = Convert.ToByte(combinedprg);
@@ -547,24 +547,24 @@ namespace RetroBlaster2._0._1
                     AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
                     stopWatch.Stop();
                     TimeSpan ts = stopWatch.Elapsed;
-                    string test = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
+                    string failTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + test);
+                    AppendText("Elapsed Time: " + failTime);
                     RetroBlaster.myport.Close();
-                    cancelled2 = true;
+                    done = true;
                     break;
                 }
 
                 AppendText(Environment.NewLine);
                 AppendText("Dump of '" + fileName + "' completed successfully!");
                 stopWatch.Stop();
-                TimeSpan ts2 = stopWatch.Elapsed;
-                string test2 = String.Format("{1:00}:{2:00}.{3:00}", ts2.Hours, ts2.Minutes, ts2.Seconds, ts2.Milliseconds / 10);
+                TimeSpan elapsed = stopWatch.Elapsed;
+                string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", elapsed.Hours, elapsed.Minutes, elapsed.Seconds, elapsed.Milliseconds / 10);
                 AppendText(Environment.NewLine);
-                AppendText("Elapsed Time: " + test2);
+                AppendText("Elapsed Time: " + elapsedTime);
                 if (!playsound.Checked) { playSimpleSound(); }
                 RetroBlaster.myport.Close();
-                cancelled2 = true;
+                done = true;
             }
             isNES = false;
             busy = false;
@@ -575,28 +575,28 @@ namespace RetroBlaster2._0._1
         /// </summary>
         private void NES_MAP19_dump(bool enable)
         {
-            bool cancelled2 = false;
+            bool done = false;
 
-            string sizeinputX = "0";
+            string prgInput = "0";
 
-            string sizeinputY = "0";
+            string chrInput = "0";
 
             string hassram = "N";
 
 
             int chunkSize = (isMini ? 2048 : 512);
 
-            while (!cancelled2)
+            while (!done)
             {
                 if (!gameFound)
                 {
-                    sizeinputX = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
-                    sizeinputY = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
+                    prgInput = Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
+                    chrInput = Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
                     hassram = Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
 
-                    if (string.IsNullOrEmpty(sizeinputX) || string.IsNullOrEmpty(sizeinputY) || string.IsNullOrEmpty(hassram) || !short.TryParse(sizeinputX, out _) || !short.TryParse(sizeinputY, out _))
+                    if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(chrInput) || string.IsNullOrEmpty(hassram) || !short.TryParse(prgInput, out _) || !short.TryParse(chrInput, out _))
                     {
-                        cancelled2 = true;
+                        done = true;
                         RetroBlaster.myport.Close();
                         MessageBox.Show("Input boxes cannot be left blank.");
                         break;
@@ -606,8 +606,8 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.DiscardInBuffer();
                 RetroBlaster.myport.DiscardOutBuffer();
 
-                int CHRSIZE = ((gameFound) ? this.CHRSIZE / 1024 : Convert.ToInt16(sizeinputY));
-                int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(sizeinputX));
+                int CHRSIZE = ((gameFound) ? this.CHRSIZE / 1024 : Convert.ToInt16(chrInput));
+                int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(prgInput));
                 int combinedprg = ((PRGSIZE / 16));
                 int combinedchr = ((CHRSIZE / 8));
                 byte byteflag6 = 0x00;
@@ -755,24 +755,24 @@ namespace RetroBlaster2._0._1
                     AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
                     stopWatch.Stop();
                     TimeSpan ts = stopWatch.Elapsed;
-                    string test = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
+                    string failTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + test);
+                    AppendText("Elapsed Time: " + failTime);
                     RetroBlaster.myport.Close();
-                    cancelled2 = true;
+                    done = true;
                     break;
                 }
 
                 AppendText(Environment.NewLine);
                 AppendText("Dump of '" + fileName + "' completed successfully!");
                 stopWatch.Stop();
-                TimeSpan ts2 = stopWatch.Elapsed;
-                string test2 = String.Format("{1:00}:{2:00}.{3:00}", ts2.Hours, ts2.Minutes, ts2.Seconds, ts2.Milliseconds / 10);
+                TimeSpan elapsed = stopWatch.Elapsed;
+                string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", elapsed.Hours, elapsed.Minutes, elapsed.Seconds, elapsed.Milliseconds / 10);
                 AppendText(Environment.NewLine);
-                AppendText("Elapsed Time: " + test2);
+                AppendText("Elapsed Time: " + elapsedTime);
                 if (!playsound.Checked) { playSimpleSound(); }
                 RetroBlaster.myport.Close();
-                cancelled2 = true;
+                done = true;
             }
             isNES = false;
             busy = false;
