@@ -274,7 +274,7 @@ namespace RetroBlaster2._0._1
                         int k = 0;
                         // The 4096-byte sample is the only input to the hash, so a change to its
                         // size or to the bank setup above changes every key.
-                        byte[] buffer_dum = new byte[4096];
+                        byte[] sample = new byte[4096];
                         for (k = 0; k < 4096; k = k + chunkSize)
                         {
                             // Each request sends the start offset as decimal text ending in "n",
@@ -291,7 +291,7 @@ namespace RetroBlaster2._0._1
                                 Thread.Sleep(1);
                             }
                             while (myport.BytesToRead < chunkSize);
-                            myport.Read(buffer_dum, k, size);
+                            myport.Read(sample, k, size);
                             
                             // The mini unit needs a byte of 1 after each chunk before it sends the
                             // next one.
@@ -308,8 +308,8 @@ namespace RetroBlaster2._0._1
                         {
                             // The hash bytes are turned into uppercase hex pairs, giving the text
                             // key that is searched for in the database.
-                            byte[] Bytes = csum.ComputeHash(buffer_dum);
-                            foreach (byte b in Bytes)
+                            byte[] hashBytes = csum.ComputeHash(sample);
+                            foreach (byte b in hashBytes)
                             {
                                 checksum += b.ToString("X2").ToUpper(); ;
                             }
@@ -317,12 +317,12 @@ namespace RetroBlaster2._0._1
 
                         //get database
                         string db = RetroBlaster2._0._1.Properties.Resources.nescrc32;
-                        string db2 = "";
-                        // The external table is optional. When the file is missing, db2 stays
+                        string externalDb = "";
+                        // The external table is optional. When the file is missing, externalDb stays
                         // empty and only the built-in table can match.
                         if (File.Exists(nesExternalDBPath))
                         {
-                            db2 = File.ReadAllText(nesExternalDBPath);
+                            externalDb = File.ReadAllText(nesExternalDBPath);
                         }
                         // The built-in table is searched first, so a checksum found in both uses
                         // the built-in entry. The key "F154670A" is never treated as a match.
@@ -355,16 +355,16 @@ namespace RetroBlaster2._0._1
                             MIRROR = Convert.ToInt32(igMir);
                             MAPPER = Convert.ToInt32(igMap);
 
-                            int an = Convert.ToInt32(igMap);
+                            int dbMapper = Convert.ToInt32(igMap);
                             // The database mapper number is not always what the dumper needs. Some
                             // games are redirected to another code by mapper number or by exact
                             // name.
-                            if ((an == 232) || (an == 71))
+                            if ((dbMapper == 232) || (dbMapper == 71))
                             {
                                 //Camerica
                                 mapperSelected = 71;
                             }
-                            else if ((an == 4) && (igName.Contains("StarTropics")))
+                            else if ((dbMapper == 4) && (igName.Contains("StarTropics")))
                             {
                                 //mmc6
                                 mapperSelected = 6;
@@ -379,7 +379,7 @@ namespace RetroBlaster2._0._1
                                 }
                                 mapperSelected = 206;
                             }
-                            else if ((an == 21) || (an == 22) || (an == 23) || (an == 25))
+                            else if ((dbMapper == 21) || (dbMapper == 22) || (dbMapper == 23) || (dbMapper == 25))
                             {
                                 // Mappers 21, 22, 23 and 25 go to 25 or 22 by the titles listed,
                                 // any other title by its mapper (see the last branch).
@@ -398,17 +398,17 @@ namespace RetroBlaster2._0._1
                                     // Mapper 22 is VRC2. The VRC4 dump's default CHR register
                                     // ($B001) fits mapper 23's wiring, the VRC2 dump's ($B00A)
                                     // that of mappers 21 and 25.
-                                    mapperSelected = (an == 23) ? 25 : 22;
+                                    mapperSelected = (dbMapper == 23) ? 25 : 22;
                                 }
                             }
                             else
                             {
-                                mapperSelected = an;
+                                mapperSelected = dbMapper;
                             }
 
-                            // Support is checked against the database mapper number an, not
+                            // Support is checked against the database mapper number dbMapper, not
                             // against the redirected mapperSelected.
-                            if (supportMappers.Contains(an))
+                            if (supportMappers.Contains(dbMapper))
                             {
                                 isNES = true;
                                 dumpRomBackground.RunWorkerAsync();
@@ -417,7 +417,7 @@ namespace RetroBlaster2._0._1
                             {
                                 // In the display, mirroring code 1 is shown as V and every other
                                 // code as H.
-                                int im = Convert.ToInt32(igMir);
+                                int mirrorCode = Convert.ToInt32(igMir);
 
                                 //display error
                                 SetText("Possible Mapper: " + igMap);
@@ -428,7 +428,7 @@ namespace RetroBlaster2._0._1
                                 AppendText(Environment.NewLine);
                                 AppendText("Possible WRAM usage : " + igRAM);
                                 AppendText(Environment.NewLine);
-                                AppendText("Possible Mirroring : " + (im == 1 ? "V" : "H"));
+                                AppendText("Possible Mirroring : " + (mirrorCode == 1 ? "V" : "H"));
                                 AppendText(Environment.NewLine);
                                 AppendText("Possible Name: " + igName);
                                 AppendText(Environment.NewLine);
@@ -438,13 +438,13 @@ namespace RetroBlaster2._0._1
                                 return;
                             }
                         }
-                        else if (db2.Contains(checksum) && (checksum != "F154670A"))
+                        else if (externalDb.Contains(checksum) && (checksum != "F154670A"))
                         {
                             // Same parsing as the built-in table. Records in the external file
                             // must use the same layout and the 8-character offset.
-                            int fromcheck = db2.IndexOf(checksum) + 8;
-                            int tocheck = Math.Min(db2.IndexOf(checksum) + 200, db2.Length + 1);
-                            string data = db2.Substring(fromcheck, tocheck - fromcheck - 1);
+                            int fromcheck = externalDb.IndexOf(checksum) + 8;
+                            int tocheck = Math.Min(externalDb.IndexOf(checksum) + 200, externalDb.Length + 1);
+                            string data = externalDb.Substring(fromcheck, tocheck - fromcheck - 1);
                             string igMap = data.Substring(data.IndexOf("<") + 1, data.IndexOf(">") - 1);
                             string igPRG = data.Substring(data.IndexOf(">") + 1, data.IndexOf("!") - igMap.Length - 2);
                             string igCHR = data.Substring(data.IndexOf("!") + 1, data.IndexOf("~") - igMap.Length - igPRG.Length - 3);
@@ -459,13 +459,13 @@ namespace RetroBlaster2._0._1
                             MIRROR = Convert.ToInt32(igMir);
                             MAPPER = Convert.ToInt32(igMap);
 
-                            int an = Convert.ToInt32(igMap);
-                            if ((an == 232) || (an == 71))
+                            int dbMapper = Convert.ToInt32(igMap);
+                            if ((dbMapper == 232) || (dbMapper == 71))
                             {
                                 //Camerica
                                 mapperSelected = 71;
                             }
-                            else if ((an == 4) && (igName.Contains("StarTropics")))
+                            else if ((dbMapper == 4) && (igName.Contains("StarTropics")))
                             {
                                 //mmc6
                                 mapperSelected = 6;
@@ -479,7 +479,7 @@ namespace RetroBlaster2._0._1
                                 }
                                 mapperSelected = 206;
                             }
-                            else if ((an == 21) || (an == 22) || (an == 23) || (an == 25))
+                            else if ((dbMapper == 21) || (dbMapper == 22) || (dbMapper == 23) || (dbMapper == 25))
                             {
                                 if ((igName == "Wai Wai World 2 - SOS!! Paseri Jou") || (igName == "Bio Miracle Bokutte Upa") || (igName == "Gradius II") || (igName == "Ganbare Goemon Gaiden 2 - Tenka no Zaihou") || (igName == "Teenage Mutant Ninja Turtles") || (igName == "Akumajou Special - Boku Dracula-kun") || (igName == "Tiny Toon Adventures"))
                                 {
@@ -493,23 +493,23 @@ namespace RetroBlaster2._0._1
                                 }
                                 else
                                 {
-                                    mapperSelected = (an == 23) ? 25 : 22;
+                                    mapperSelected = (dbMapper == 23) ? 25 : 22;
                                 }
                             }
                             else
                             {
-                                mapperSelected = an;
+                                mapperSelected = dbMapper;
                             }
 
                             //workaround for iNes number and reality
-                            if (an == 162)
+                            if (dbMapper == 162)
                             {
                                 mapperSelected = 163;
                             }
 
-                            // The test still uses an, so the 162 entry must itself be in
+                            // The test still uses dbMapper, so the 162 entry must itself be in
                             // supportMappers for the redirect to apply.
-                            if (supportMappers.Contains(an))
+                            if (supportMappers.Contains(dbMapper))
                             {
                                 isNES = true;
                                 dumpRomBackground.RunWorkerAsync();
@@ -520,7 +520,7 @@ namespace RetroBlaster2._0._1
                                 AppendText(Environment.NewLine);
                                 AppendText("If manually dumping, refer to RetroBlaster User Guide (link in Help menu).");
                                 AppendText(Environment.NewLine);
-                                AppendText("The game appears to use mapper " + an + ".");
+                                AppendText("The game appears to use mapper " + dbMapper + ".");
                                 busy = false;
                                 error = true;
                                 myport.Close();
@@ -778,7 +778,7 @@ namespace RetroBlaster2._0._1
                             chunkSize = 512;
                         }
                         int k = 0;
-                        byte[] buffer_dum = new byte[4096];
+                        byte[] sample = new byte[4096];
                         for (k = 0; k < 4096; k = k + chunkSize)
                         {
                             myport.Write(dumpCamerica, 0, 1);
@@ -791,7 +791,7 @@ namespace RetroBlaster2._0._1
                                 Thread.Sleep(1);
                             }
                             while (myport.BytesToRead < chunkSize);
-                            myport.Read(buffer_dum, k, size);
+                            myport.Read(sample, k, size);
 
                             if (isMini)
                             {
@@ -804,8 +804,8 @@ namespace RetroBlaster2._0._1
                         //calculate checksum
                         using (checksum32 csum = new checksum32())
                         {
-                            byte[] Bytes = csum.ComputeHash(buffer_dum);
-                            foreach (byte b in Bytes)
+                            byte[] hashBytes = csum.ComputeHash(sample);
+                            foreach (byte b in hashBytes)
                             {
                                 checksum += b.ToString("X2").ToUpper(); ;
                             }
@@ -813,10 +813,10 @@ namespace RetroBlaster2._0._1
 
                         //get database
                         string db = RetroBlaster2._0._1.Properties.Resources.nescrc32;
-                        string db2 = "";
+                        string externalDb = "";
                         if (File.Exists(nesExternalDBPath))
                         {
-                            db2 = File.ReadAllText(nesExternalDBPath);
+                            externalDb = File.ReadAllText(nesExternalDBPath);
                         }
                         if (db.Contains(checksum) && (checksum != "F154670A"))
                         {
@@ -833,17 +833,17 @@ namespace RetroBlaster2._0._1
                             gameFound = true;
                             MAPPER = Convert.ToInt32(igMap);
 
-                            int an = Convert.ToInt32(igMap);
+                            int dbMapper = Convert.ToInt32(igMap);
                             // For saves the StarTropics override applies whatever the database
                             // mapper is, and it happens before the support check so that code 6
                             // can pass.
                             if ((igName.Contains("StarTropics")))
                             {
                                 //mmc6
-                                an = 6;
+                                dbMapper = 6;
                             }
                             // Mapper 5 gets its own message before the general test rejects it.
-                            if (an == 5)
+                            if (dbMapper == 5)
                             {
                                 //sram mmc5 not supported
                                 SetText("MMC5 SRAM dumping not yet supported.");
@@ -853,7 +853,7 @@ namespace RetroBlaster2._0._1
                             }
                             // Only these mapper codes take part in save backup; every other code
                             // ends the job here.
-                            if ((an == 1) || (an == 4) || (an == 6) || (an == 10))
+                            if ((dbMapper == 1) || (dbMapper == 4) || (dbMapper == 6) || (dbMapper == 10))
                             {
                                 //continue
                             }
@@ -867,16 +867,16 @@ namespace RetroBlaster2._0._1
 
                             // Unlike the ROM dump, no VRC, 206 or 162 redirection happens here;
                             // the code passes straight through.
-                            mapperSelected = an;
+                            mapperSelected = dbMapper;
                             isNES = true;
                             dumpSaveBackground.RunWorkerAsync();
                             return;
                         }
-                        else if (db2.Contains(checksum) && (checksum != "F154670A"))
+                        else if (externalDb.Contains(checksum) && (checksum != "F154670A"))
                         {
-                            int fromcheck = db2.IndexOf(checksum) + 8;
-                            int tocheck = Math.Min(db2.IndexOf(checksum) + 200, db2.Length + 1);
-                            string data = db2.Substring(fromcheck, tocheck - fromcheck - 1);
+                            int fromcheck = externalDb.IndexOf(checksum) + 8;
+                            int tocheck = Math.Min(externalDb.IndexOf(checksum) + 200, externalDb.Length + 1);
+                            string data = externalDb.Substring(fromcheck, tocheck - fromcheck - 1);
                             string igMap = data.Substring(data.IndexOf("<") + 1, data.IndexOf(">") - 1);
                             string igPRG = data.Substring(data.IndexOf(">") + 1, data.IndexOf("!") - igMap.Length - 2);
                             string igCHR = data.Substring(data.IndexOf("!") + 1, data.IndexOf("~") - igMap.Length - igPRG.Length - 3);
@@ -887,13 +887,13 @@ namespace RetroBlaster2._0._1
                             gameFound = true;
                             MAPPER = Convert.ToInt32(igMap);
 
-                            int an = Convert.ToInt32(igMap);
+                            int dbMapper = Convert.ToInt32(igMap);
                             if ((igName.Contains("StarTropics")))
                             {
                                 //mmc6
-                                an = 6;
+                                dbMapper = 6;
                             }
-                            if (an == 5)
+                            if (dbMapper == 5)
                             {
                                 //sram mmc5 not supported
                                 SetText("MMC5 SRAM dumping not yet supported.");
@@ -901,7 +901,7 @@ namespace RetroBlaster2._0._1
                                 myport.Close();
                                 return;
                             }
-                            if ((an == 1) || (an == 4) || (an == 6) || (an == 10))
+                            if ((dbMapper == 1) || (dbMapper == 4) || (dbMapper == 6) || (dbMapper == 10))
                             {
                                 //continue
                             }
@@ -913,7 +913,7 @@ namespace RetroBlaster2._0._1
                                 return;
                             }
 
-                            mapperSelected = an;
+                            mapperSelected = dbMapper;
                             isNES = true;
                             dumpSaveBackground.RunWorkerAsync();
                             return;
