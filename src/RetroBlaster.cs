@@ -784,7 +784,7 @@ namespace RetroBlaster2._0._1
                                     if (isMini) { //Mini occasionally drops an incoming write. This ensures it's acknowladging the writes before continuing.
                                         // The acknowledgement is read and discarded. It only paces
                                         // the host so the Mini does not drop a chunk.
-                                        int status1 = myport.ReadChar();
+                                        int ack = myport.ReadChar();
                                     }                                    
 
                                     // The write command is re-sent before every chunk except the
@@ -819,7 +819,7 @@ namespace RetroBlaster2._0._1
                                         myport.Write(padROM, k, buffer);
 
                                     if (isMini){
-                                        int status1 = myport.ReadChar();
+                                        int ack = myport.ReadChar();
                                     }                                    
 
                                     if (curBlock < (isMirrored ? tg16gamemirrored.Length : padROM.Length) / buffer)
