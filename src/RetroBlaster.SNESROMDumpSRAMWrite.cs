@@ -102,7 +102,7 @@ namespace RetroBlaster2._0._1
                 bank80H = myport.ReadByte();
                 // The header byte is an exponent of the size in KB. For example, 12 gives 2^12 =
                 // 4096 KB, and 11 gives 2048 KB.
-                numByte = Math.Pow(2.0, (double) bank80H);
+                numByte = Math.Pow(2.0, bank80H);
                 // Any surplus reply bytes are discarded so the next ReadByte returns the next
                 // field, not leftover data.
                 myport.DiscardInBuffer();
@@ -193,7 +193,7 @@ namespace RetroBlaster2._0._1
 
                         // This is skipped when a failure was flagged above, so a rejected cart
                         // never reaches a read loop.
-                        if (!is0kRAM && (double)romType != 0)
+                        if (!is0kRAM && romType != 0)
                         {
                             is48To64MBit = true;
                         }
@@ -264,7 +264,6 @@ namespace RetroBlaster2._0._1
                             myport.Write(readSNESBanks, 0, 1);
                             myport.Write(i + "n");
                             myport.Write(initialBankNumber + "n");
-                            int i1 = bytesPerSerialRead;
                             // The progress bar is updated on the UI thread asynchronously. The
                             // lambda takes a copy of this block's offset, because the loop
                             // variables move on (past the maximum after the last block).
@@ -279,7 +278,7 @@ namespace RetroBlaster2._0._1
                             {
                                 Thread.Sleep(1);
                             } while (myport.BytesToRead < bytesPerSerialRead);
-                            myport.Read(toFile, i + i2, i1);
+                            myport.Read(toFile, i + i2, bytesPerSerialRead);
                             // On the mini, each block must be acknowledged before the device sends
                             // the next one.
                             if (isMini) // Clear the serial flag.
@@ -316,14 +315,13 @@ namespace RetroBlaster2._0._1
                                 myport.Write(i2 + "n");
                                 myport.Write(j + "n");
 
-                                int i1 = bytesPerSerialRead;
                                 int progress = i2 + inc;
                                 progressBar1.BeginInvoke((Action)(() => progressBar1.Value = progress));
                                 do
                                 {
                                     Thread.Sleep(1);
                                 } while (myport.BytesToRead < bytesPerSerialRead);
-                                myport.Read(toFile, i2 + inc, i1);
+                                myport.Read(toFile, i2 + inc, bytesPerSerialRead);
                                 if (isMini) // Clear the serial flag.
                                 {
                                     SerialWriteByte(1);
@@ -371,14 +369,13 @@ namespace RetroBlaster2._0._1
                             myport.Write(readSNESBanks, 0, 1);
                             myport.Write(i + "n");
                             myport.Write(inc + "n");
-                            int i1 = bytesPerSerialRead;
                             int progress = i2 + i - 32768;
                             progressBar1.BeginInvoke((Action)(() => progressBar1.Value = progress));
                             do
                             {
                                 Thread.Sleep(1);
                             } while (myport.BytesToRead < bytesPerSerialRead);
-                            myport.Read(toFile, (i - 32768) + i2, i1);
+                            myport.Read(toFile, (i - 32768) + i2, bytesPerSerialRead);
                             if (isMini) // Clear the serial flag.
                             {
                                 SerialWriteByte(1);
@@ -419,14 +416,13 @@ namespace RetroBlaster2._0._1
                             myport.Write(readSNESBanks, 0, 1);
                             myport.Write(i + "n");
                             myport.Write(initialBankNumber + "n");
-                            int i1 = bytesPerSerialRead;
                             int progress = i2 + i;
                             progressBar1.BeginInvoke((Action)(() => progressBar1.Value = progress));
                             do
                             {
                                 Thread.Sleep(1);
                             } while (myport.BytesToRead < bytesPerSerialRead);
-                            myport.Read(toFile, i + i2, i1);
+                            myport.Read(toFile, i + i2, bytesPerSerialRead);
                             if (isMini) // Clear the serial flag.
                             {
                                 SerialWriteByte(1);
@@ -454,7 +450,6 @@ namespace RetroBlaster2._0._1
                             myport.Write(readSNESBanks, 0, 1);
                             myport.Write(i + "n");
                             myport.Write(initialBankNumber + "n");
-                            int i1 = bytesPerSerialRead;
                             int progress = i2 + i;
                             progressBar1.BeginInvoke((Action) (() =>
                                 progressBar1.Value = progress)
@@ -463,7 +458,7 @@ namespace RetroBlaster2._0._1
                             {
                                 Thread.Sleep(1);
                             } while (myport.BytesToRead < bytesPerSerialRead);
-                            myport.Read(toFile, i + i2, i1);
+                            myport.Read(toFile, i + i2, bytesPerSerialRead);
                             if (isMini) // Clear the serial flag.
                             {
                                 myport.Write("k");
@@ -491,7 +486,6 @@ namespace RetroBlaster2._0._1
                             myport.Write(readSNESBanks, 0, 1);
                             myport.Write(i + "n");
                             myport.Write(initialBankNumber + "n");
-                            int i1 = bytesPerSerialRead;
                             int progress = (i2 + i) - 32768;
                             progressBar1.BeginInvoke((Action) (() =>
                                 progressBar1.Value = progress)
@@ -500,7 +494,7 @@ namespace RetroBlaster2._0._1
                             {
                                 Thread.Sleep(1);
                             } while (myport.BytesToRead < bytesPerSerialRead);
-                            myport.Read(toFile, (i - 32768) + i2, i1);
+                            myport.Read(toFile, (i - 32768) + i2, bytesPerSerialRead);
                             if (isMini) // Clear the serial flag.
                             {
                                 SerialWriteByte(1);
@@ -627,7 +621,7 @@ namespace RetroBlaster2._0._1
             headerChecksum = myport.ReadByte();
             // The byte read at 65496 sets the expected save size in KB as a power of two. For
             // example, 3 gives 8 KB. Some makeup values replace this with the byte read at 65469.
-            sramBankNumber = Math.Pow(2.0, (double)headerChecksum);
+            sramBankNumber = Math.Pow(2.0, headerChecksum);
             myport.DiscardInBuffer();
 
             // Determine what ROM is currently inserted cart.
@@ -667,7 +661,7 @@ namespace RetroBlaster2._0._1
             {
                 if (romMakeup == 19 || romMakeup == 20 || romMakeup == 21 || romMakeup == 26)
                 {
-                    sramBankNumber = Math.Pow(2.0, (double)romSize);
+                    sramBankNumber = Math.Pow(2.0, romSize);
                 }
                 else if (sramSize == 50)
                 {
@@ -702,7 +696,7 @@ namespace RetroBlaster2._0._1
                         emptySRAM = true;
                     }
 
-                    if (!emptySRAM && (double) sramSize != 0)
+                    if (!emptySRAM && sramSize != 0)
                     {
                         hasSRAM = true;
                     }
@@ -713,7 +707,7 @@ namespace RetroBlaster2._0._1
             {
                 // The save must match the expected size exactly. For example, an 8 KB game needs
                 // an 8192-byte file.
-                if (sramBankNumber * 1024 < (double) snesgame.Length || sramBankNumber * 1024 > (double) snesgame.Length)
+                if (sramBankNumber * 1024 < snesgame.Length || sramBankNumber * 1024 > snesgame.Length)
                 {
                     SetText("SRAM size mismatch. Make sure the save file you're writing is for the game you have inserted. If the issue persists, contact TalreLia support.");
                     AppendText(Environment.NewLine);
@@ -747,10 +741,10 @@ namespace RetroBlaster2._0._1
                     myport.Write(snesgame.Length + 11558912 + "n");
                     // Data is sent in 512-byte chunks. Write throws if the file length is not a
                     // multiple of 512, because the last chunk would run past the array.
-                    for (int i3 = 0; i3 < snesgame.Length; i3 += 512)
+                    for (int offset = 0; offset < snesgame.Length; offset += 512)
                     {
-                        myport.Write(snesgame, i3, 512);
-                        progressBar1.BeginInvoke((Action) (() => progressBar1.Value = i3));
+                        myport.Write(snesgame, offset, 512);
+                        progressBar1.BeginInvoke((Action) (() => progressBar1.Value = offset));
                         // On the mini, the loop waits for one reply character per chunk before
                         // sending the next chunk.
                         if (isMini) myport.ReadChar();
@@ -763,10 +757,10 @@ namespace RetroBlaster2._0._1
                     myport.Write(writeBytesSRAM_SNES, 0, 1);
                     myport.Write("3170304n");
                     myport.Write(snesgame.Length + 3170304 + "n");
-                    for (int i3 = 0; i3 < snesgame.Length; i3 += 512)
+                    for (int offset = 0; offset < snesgame.Length; offset += 512)
                     {
-                        myport.Write(snesgame, i3, 512);
-                        progressBar1.BeginInvoke((Action)(() => progressBar1.Value = i3));
+                        myport.Write(snesgame, offset, 512);
+                        progressBar1.BeginInvoke((Action)(() => progressBar1.Value = offset));
                         if (isMini) myport.ReadChar();
                     }
                 }
@@ -778,10 +772,10 @@ namespace RetroBlaster2._0._1
                     myport.Write("3170304n");
                     myport.Write(snesgame.Length + 3170304 + "n");
 
-                    for (int i3 = 0; i3 < snesgame.Length; i3 += 512)
+                    for (int offset = 0; offset < snesgame.Length; offset += 512)
                     {
-                        myport.Write(snesgame, i3, 512);
-                        progressBar1.BeginInvoke((Action) (() => progressBar1.Value = i3));
+                        myport.Write(snesgame, offset, 512);
+                        progressBar1.BeginInvoke((Action) (() => progressBar1.Value = offset));
                         if (isMini) myport.ReadChar();
                     }
                 }
@@ -793,10 +787,10 @@ namespace RetroBlaster2._0._1
                     myport.Write(writeBytesSRAM_SNES, 0, 1);
                     myport.Write("7340032n");
                     myport.Write(snesgame.Length + 7340032 + "n");
-                    for (int i3 = 0; i3 < snesgame.Length; i3 += 512)
+                    for (int offset = 0; offset < snesgame.Length; offset += 512)
                     {
-                        myport.Write(snesgame, i3, 512);
-                        progressBar1.BeginInvoke((Action) (() => progressBar1.Value = i3));
+                        myport.Write(snesgame, offset, 512);
+                        progressBar1.BeginInvoke((Action) (() => progressBar1.Value = offset));
                         if (isMini) myport.ReadChar();
                     }
                 }

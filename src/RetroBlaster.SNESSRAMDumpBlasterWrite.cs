@@ -44,7 +44,7 @@ namespace RetroBlaster2._0._1
             int system_data = 0;
             int SYSdata1 = 0;
             int SYSdata2 = 0;
-            int test_AddI = 0;
+            int sramSizeExponent = 0;
 
             myport.Write(resetHigh_SNES, 0, 1);
 
@@ -56,11 +56,11 @@ namespace RetroBlaster2._0._1
             // the bank, each number followed by "n".
             myport.Write("65496" + "n");
             myport.Write("0" + "n");
-            test_AddI = myport.ReadByte();
+            sramSizeExponent = myport.ReadByte();
 
             // The SRAM size in kilobytes is 2 raised to the header byte. For example, a byte of 3
             // gives 8, which becomes 8 * 1024 = 8192 bytes further down.
-            sOffset = Math.Pow(2, test_AddI);
+            sOffset = Math.Pow(2, sramSizeExponent);
 
             // Any stray bytes are dropped between header reads, so each ReadByte returns only the
             // reply to its own request.
@@ -142,7 +142,7 @@ namespace RetroBlaster2._0._1
                         abort = true;
                     }
 
-                    else if (test_AddI == resSRAM && resSRAM == cartData2 && resSRAM == SYSdata1)
+                    else if (sramSizeExponent == resSRAM && resSRAM == cartData2 && resSRAM == SYSdata1)
                     {
                         // abort if cart couldn't be properly read. Let's not dump any SA-1 SRAM for now.
                         SetText("Cart read error, or SA-1 SRAM dumping not yet supported.");
@@ -176,9 +176,9 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
 
-                int i = Convert.ToInt16(sOffset);
+                int sizeKb = Convert.ToInt16(sOffset);
 
-                int sSize = i * 1024;
+                int sSize = sizeKb * 1024;
                 Stopwatch sW = new Stopwatch();
 
                 // time it
@@ -208,7 +208,6 @@ namespace RetroBlaster2._0._1
                     {
                         myport.Write(readSNES, 0, 1);
                         myport.Write(fullFile + "n");
-                        int readBytesSNES = sChunk;
                         // update the progressBar               
                         progressBar1.BeginInvoke(new Action(() =>
                         {
@@ -223,7 +222,7 @@ namespace RetroBlaster2._0._1
                         } while (myport.BytesToRead < sChunk);
 
 
-                        myport.Read(saveArray, fullFile - 0xB0_0000, readBytesSNES);
+                        myport.Read(saveArray, fullFile - 0xB0_0000, sChunk);
 
                         // The mini device waits for a 0x01 acknowledgement after each chunk before
                         // it sends the next.
@@ -253,7 +252,6 @@ namespace RetroBlaster2._0._1
                     {
                         myport.Write(readSNES, 0, 1);
                         myport.Write(fullFile + "n");
-                        int readBytesSNES = sChunk;
                         // update the progressBar            
                         progressBar1.BeginInvoke(new Action(() =>
                         {
@@ -265,7 +263,7 @@ namespace RetroBlaster2._0._1
                         } while (myport.BytesToRead < sChunk);
 
 
-                        myport.Read(saveArray, fullFile - 0x30_0000, readBytesSNES);
+                        myport.Read(saveArray, fullFile - 0x30_0000, sChunk);
 
                         if (isMini)
                         {
@@ -302,7 +300,6 @@ namespace RetroBlaster2._0._1
                             myport.Write(readSNESBanks, 0, 1);
                             myport.Write(fullFile + "n");
                             myport.Write(bankByte + "n");
-                            int readBytesSNES = sChunk;
                             // update the progressBar               
                             progressBar1.BeginInvoke(new Action(() =>
                             {
@@ -314,7 +311,7 @@ namespace RetroBlaster2._0._1
                             } while (myport.BytesToRead < sChunk);
 
 
-                            myport.Read(saveArray, fullFile, readBytesSNES);
+                            myport.Read(saveArray, fullFile, sChunk);
 
                             if (isMini)
                             {
@@ -341,7 +338,6 @@ namespace RetroBlaster2._0._1
                         {
                             myport.Write(readSNES, 0, 1);
                             myport.Write(fullFile + "n");
-                            int readBytesSNES = sChunk;
                             // update the progressBar            
                             progressBar1.BeginInvoke(new Action(() =>
                             {
@@ -353,7 +349,7 @@ namespace RetroBlaster2._0._1
                             } while (myport.BytesToRead < sChunk);
 
 
-                            myport.Read(saveArray, fullFile - 0x30_0000, readBytesSNES);
+                            myport.Read(saveArray, fullFile - 0x30_0000, sChunk);
 
                             if (isMini)
                             {
@@ -379,7 +375,6 @@ namespace RetroBlaster2._0._1
                     {
                         myport.Write(readSNES, 0, 1);
                         myport.Write(fullFile + "n");
-                        int readBytesSNES = sChunk;
                         // update the progressBar            
                         progressBar1.BeginInvoke(new Action(() =>
                         {
@@ -391,7 +386,7 @@ namespace RetroBlaster2._0._1
                         } while (myport.BytesToRead < sChunk);
 
 
-                        myport.Read(saveArray, fullFile - 0x70_0000, readBytesSNES);
+                        myport.Read(saveArray, fullFile - 0x70_0000, sChunk);
 
                         if (isMini)
                         {
