@@ -585,8 +585,7 @@ namespace RetroBlaster2._0._1
                                 AppendText(Environment.NewLine);
                                 AppendText("Elapsed Time: " + elapsedTime);
                                 // The sound plays only when the playsound box is not checked.
-                                bool flag = !this.playsound.Checked;
-                                if (flag)
+                                if (!this.playsound.Checked)
                                 {
                                     playSimpleSound();
                                 }

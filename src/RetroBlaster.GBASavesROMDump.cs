@@ -96,7 +96,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                         for (int i = 0; i < 65536; i = i + 2048)
                         {
                             myport.Write(blank_full_bank, i, 2048);
-                            char idk = (char)myport.ReadChar();
+                            myport.ReadChar();
                         }
                     }
                     else
@@ -201,7 +201,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                                 System.Array.ConstrainedCopy(blankbyte, 0, blankbuffer, i, 1);
                             }
                             myport.Write(blankbuffer, 0, 2048);
-                            char idk = (char)myport.ReadChar();
+                            myport.ReadChar();
                         }
                         else
                         {
@@ -209,7 +209,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                             for (int i = 0; i < writeSize; i = i + 2048)
                             {
                                 myport.Write(gameboygame, i, 2048);
-                                char idk = (char)myport.ReadChar();
+                                myport.ReadChar();
                             }
                         }
                     }
@@ -407,7 +407,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                                 for (int i = 0; i < 65536; i = i + 2048)
                                 {
                                     myport.Write(gameboygame, i, 2048);
-                                    char idk = (char)myport.ReadChar();
+                                    myport.ReadChar();
                                 }
                             }
                             else
@@ -436,7 +436,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                                 for (int i = 65536; i < 131072; i = i + 2048)
                                 {
                                     myport.Write(gameboygame, i, 2048);
-                                    char idk = (char)myport.ReadChar();
+                                    myport.ReadChar();
                                 }
                             }
                             else
@@ -464,7 +464,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                                 for (int i = 0; i < 65536; i = i + 2048)
                                 {
                                     myport.Write(gameboygame, i, 2048);
-                                    char idk = (char)myport.ReadChar();
+                                    myport.ReadChar();
                                 }
                             }
                             else
@@ -608,7 +608,6 @@ namespace RetroBlaster2._0._1 // 2.2.7
                 {
                     myport.Write(dumpGBAFlash, 0, 1);
                     myport.Write(incoming + "n");
-                    var enviar = dumpIncrement;
 
                     progressBar1.BeginInvoke(
        (Action)(() =>
@@ -616,7 +615,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
            progressBar1.Value = incoming;
        }));
                     do { } while (myport.BytesToRead < dumpIncrement);
-                    myport.Read(incomingData, incoming, enviar); //512 lines
+                    myport.Read(incomingData, incoming, dumpIncrement); //512 lines
                     if (isMini == true)
                     {
                         myport.Write("k");
@@ -787,7 +786,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                         for (z = 0; z < gameboygame.Length; z = z + 512)
                         {
                             myport.Write(gameboygame, z, 512);
-                            char idk = (char)myport.ReadChar();
+                            myport.ReadChar();
                             progressBar1.BeginInvoke(
             (Action)(() =>
             {
@@ -899,10 +898,9 @@ namespace RetroBlaster2._0._1 // 2.2.7
                 byte[] incomingData = new byte[8192];
                 for (int i = 0; i < 8192; i = i + 512)
                 {
-                    int enviar = 512;
 
                     do { } while (myport.BytesToRead < 512);
-                    myport.Read(incomingData, i, enviar); //512 lines
+                    myport.Read(incomingData, i, 512); //512 lines
 
                     if (isMini == true)
                     {
@@ -976,7 +974,6 @@ namespace RetroBlaster2._0._1 // 2.2.7
                 incoming = 0;
                 while (incoming < dumpSize)
                 {
-                    var enviar = 512;
 
                     progressBar1.BeginInvoke(
             (Action)(() =>
@@ -985,7 +982,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
             }));
 
                     do { } while (myport.BytesToRead < 512);
-                    myport.Read(incomingData, incoming, enviar); //512 lines
+                    myport.Read(incomingData, incoming, 512); //512 lines
                     if (isMini == true)
                     {
                         myport.Write("k");
@@ -1092,7 +1089,6 @@ namespace RetroBlaster2._0._1 // 2.2.7
                 {
                     myport.Write(dumpGBASRAM, 0, 1);
                     myport.Write(incoming + "n");
-                    var buffer = incomingIncrement; // incoming write buffer size. // 2.2 - added chunk size increase to save dump
 
                     progressBar1.BeginInvoke(
                   (Action)(() =>
@@ -1107,7 +1103,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                         System.Threading.Thread.Sleep(1);
                     } while (myport.BytesToRead < incomingIncrement);
 
-                    myport.Read(incomingData, incoming, buffer); //512 lines
+                    myport.Read(incomingData, incoming, incomingIncrement); //512 lines
 
                     if (isMini == true)
                     {
@@ -1170,10 +1166,10 @@ namespace RetroBlaster2._0._1 // 2.2.7
         private void dump_GBA_ROM(bool enable)
         {
             bool abort = false;
-            bool saftermath = false;
+            bool sizeProbed = false;
 
-            string saftermathString = "";
-            int saftermathInt = 0;
+            string sizeMbText = "";
+            int sizeBytes = 0;
 
             int dumpIncrement = isMini ? 2048 : 512;
 
@@ -1181,9 +1177,9 @@ namespace RetroBlaster2._0._1 // 2.2.7
             {
                 // An empty or cancelled input, or text that Convert.ToInt16 below cannot take as a
                 // whole number, stops the dump.
-                saftermathString = Microsoft.VisualBasic.Interaction.InputBox("Please enter the size of the game being dumped in Megabytes (MB). See User Guide for more info.", "Rom Size", "", -1, -1);
+                sizeMbText = Microsoft.VisualBasic.Interaction.InputBox("Please enter the size of the game being dumped in Megabytes (MB). See User Guide for more info.", "Rom Size", "", -1, -1);
 
-                if (String.IsNullOrEmpty(saftermathString) || !Int16.TryParse(saftermathString, out _))
+                if (String.IsNullOrEmpty(sizeMbText) || !Int16.TryParse(sizeMbText, out _))
                 {
                     abort = true;
                     SetText("No file size entered.");
@@ -1207,10 +1203,9 @@ namespace RetroBlaster2._0._1 // 2.2.7
                 //write address
                 myport.Write(dumpGBAROM, 0, 1); //dump command
                 myport.Write("0" + "n"); // set address via serial to prepare for dump
-                var enviar = dumpIncrement; // incoming packet size
 
                 do { System.Threading.Thread.Sleep(1); } while (myport.BytesToRead < dumpIncrement);
-                myport.Read(checkBuffer, 0, enviar);
+                myport.Read(checkBuffer, 0, dumpIncrement);
 
                 if (isMini == true)
                 {
@@ -1219,19 +1214,19 @@ namespace RetroBlaster2._0._1 // 2.2.7
 
                 // Bytes 172 to 175 of the first chunk are read as a four-character ASCII code. The
                 // chunk must be at least 176 bytes, and both 512 and 2048 are.
-                byte[] sabyte = new byte[] { checkBuffer[172], checkBuffer[173], checkBuffer[174], checkBuffer[175] };
-                String sastring = System.Text.Encoding.ASCII.GetString(sabyte);
+                byte[] gameCodeBytes = new byte[] { checkBuffer[172], checkBuffer[173], checkBuffer[174], checkBuffer[175] };
+                String gameCode = System.Text.Encoding.ASCII.GetString(gameCodeBytes);
 
-                if (Properties.Resources.gba.Contains(sastring))
+                if (Properties.Resources.gba.Contains(gameCode))
                 {
                     // The code is looked up in the resource text. The two characters that start 5
                     // positions after the code are read as a number of MB. The substring length is
                     // end - start - 1 = 2. For example, "16" gives 16 * 1048576 = 16777216 bytes.
-                    int start = Properties.Resources.gba.IndexOf(sastring) + 5;
-                    int end = Properties.Resources.gba.IndexOf(sastring) + 8;
+                    int start = Properties.Resources.gba.IndexOf(gameCode) + 5;
+                    int end = Properties.Resources.gba.IndexOf(gameCode) + 8;
 
-                    saftermathString = Properties.Resources.gba.Substring(start, end - start - 1);
-                    saftermathInt = Convert.ToInt16(saftermathString) * (1024 * 1024);
+                    sizeMbText = Properties.Resources.gba.Substring(start, end - start - 1);
+                    sizeBytes = Convert.ToInt16(sizeMbText) * (1024 * 1024);
                 }
                 else
                 {
@@ -1245,22 +1240,21 @@ namespace RetroBlaster2._0._1 // 2.2.7
 
                             myport.Write(dumpGBAROM, 0, 1);
                             myport.Write(i.ToString() + "n");
-                            enviar = dumpIncrement; // read chunk size
 
                             do { System.Threading.Thread.Sleep(1); } while (myport.BytesToRead < dumpIncrement);
 
                             if (even_odd)
-                                myport.Read(evenNumberExample, 0, enviar);
+                                myport.Read(evenNumberExample, 0, dumpIncrement);
                             else
-                                myport.Read(oddNumberExample, 0, enviar);
+                                myport.Read(oddNumberExample, 0, dumpIncrement);
 
                             even_odd = !even_odd;
 
                             if (evenNumberExample.SequenceEqual(oddNumberExample))
                             {
-                                saftermathInt = i - (1048576);
+                                sizeBytes = i - (1048576);
 
-                                saftermath = true;
+                                sizeProbed = true;
                                 keepGoing = false;
                                 break;
                             }
@@ -1270,8 +1264,8 @@ namespace RetroBlaster2._0._1 // 2.2.7
                                 // has matched by then, the size is set to the 32MB maximum.
                                 if (i == 32505856)
                                 {
-                                    saftermathInt = 33554432; //32MB
-                                    saftermath = true;
+                                    sizeBytes = 33554432; //32MB
+                                    sizeProbed = true;
                                     keepGoing = false;
                                     break;
                                 }
@@ -1306,16 +1300,16 @@ namespace RetroBlaster2._0._1 // 2.2.7
 
                 int customDumpSize;
 
-                if (saftermath)
+                if (sizeProbed)
                 {
                     // The probed size is always a whole number of MB, so dividing by 1048576 loses
                     // nothing.
-                    customDumpSize = (saftermathInt / 1024 / 1024);
+                    customDumpSize = (sizeBytes / 1024 / 1024);
                 }
                 else
                 {
 
-                    customDumpSize = Convert.ToInt16(saftermathString);
+                    customDumpSize = Convert.ToInt16(sizeMbText);
                 }
 
 
@@ -1345,7 +1339,6 @@ namespace RetroBlaster2._0._1 // 2.2.7
                     // Each chunk is requested by its absolute byte offset, sent as decimal text
                     // ending in "n".
                     myport.Write(incoming.ToString() + "n");
-                    var enviar = dumpIncrement;
 
                     progressBar1.BeginInvoke(
               (Action)(() =>
@@ -1354,7 +1347,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
               }));
 
                     do { System.Threading.Thread.Sleep(1); } while (myport.BytesToRead < dumpIncrement);
-                    myport.Read(incomingData, incoming, enviar); //512 lines
+                    myport.Read(incomingData, incoming, dumpIncrement); //512 lines
 
                     if (isMini == true)
                     {

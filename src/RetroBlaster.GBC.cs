@@ -301,48 +301,48 @@ namespace RetroBlaster2._0._1
                 {
                     case 0x00:
                         {
-                            numOfBanks32KB = (int)(0x8000);//32KB 
+                            numOfBanks32KB = 0x8000;//32KB 
                         }
                         break;
 
                     case 0x01:
                         {
-                            numOfBanks32KB = (int)(0x10000);
+                            numOfBanks32KB = 0x10000;
                         }
                         break;
 
                     case 0x02:
                         {
-                            numOfBanks32KB = (int)(0x20000);
+                            numOfBanks32KB = 0x20000;
                         }
                         break;
 
                     case 0x03:
                         {
-                            numOfBanks32KB = (int)(0x40000);
+                            numOfBanks32KB = 0x40000;
                         }
                         break;
 
                     case 0x04:
                         {
-                            numOfBanks32KB = (int)(0x80000);
+                            numOfBanks32KB = 0x80000;
                         }
                         break;
 
                     case 0x05:
                         {
-                            numOfBanks32KB = (int)(0x100000);
+                            numOfBanks32KB = 0x100000;
                         }
                         break;
 
                     case 0x06:
                         {
-                            numOfBanks32KB = (int)(0x200000);
+                            numOfBanks32KB = 0x200000;
                         }
                         break;
 
                     case 0x07:
-                        numOfBanks32KB = (int)(0x400000);
+                        numOfBanks32KB = 0x400000;
                         break;
                 }
 
@@ -382,7 +382,6 @@ namespace RetroBlaster2._0._1
                     myport.Write(gameFileSize + "n");
                     for (int fullFile = 0; fullFile < gameFileSize;)
                     {
-                        int size = chunk;
 
                         progressBar1.BeginInvoke((Action)(() =>
                             progressBar1.Value = fullFile));
@@ -394,7 +393,7 @@ namespace RetroBlaster2._0._1
 
                         }
 
-                        myport.Read(gameData, fullFile, size);
+                        myport.Read(gameData, fullFile, chunk);
                         if (isMini)
                         {
                             myport.Write("k");
@@ -423,7 +422,6 @@ namespace RetroBlaster2._0._1
                                 myport.Write(dumpCartGBC, 0, 1);
                                 myport.Write(incoming + "n");
                                 myport.Write(romSwitch + "n");
-                                int size = chunk;
 
                                 // A copy of this block's offset: fullFile and incoming move on
                                 // (past the bar's maximum after the last block) before the UI
@@ -437,7 +435,7 @@ namespace RetroBlaster2._0._1
 
                                 }
 
-                                myport.Read(gameData, incoming + fullFile, size);
+                                myport.Read(gameData, incoming + fullFile, chunk);
                                 if (isMini)
                                 {
                                     myport.Write("k");
@@ -453,7 +451,6 @@ namespace RetroBlaster2._0._1
                                 myport.Write(dumpCartGBC, 0, 1);
                                 myport.Write((incoming + 16384) + "n");
                                 myport.Write(romSwitch + "n");
-                                int size = chunk;
 
 
                                 int progress = fullFile + incoming;
@@ -465,7 +462,7 @@ namespace RetroBlaster2._0._1
 
                                 }
 
-                                myport.Read(gameData, incoming + fullFile, size);
+                                myport.Read(gameData, incoming + fullFile, chunk);
                                 if (isMini)
                                 {
                                     myport.Write("k");
@@ -611,7 +608,7 @@ namespace RetroBlaster2._0._1
                         {
                             if (idr_1 == "6")
                             {
-                                sizeOfSram = (int)(0x200);//512bytes
+                                sizeOfSram = 0x200;//512bytes
                             }
                             else
                             {
@@ -623,24 +620,24 @@ namespace RetroBlaster2._0._1
 
                     case 0x01:
                         {
-                            sizeOfSram = (int)(0x800);//2KB
+                            sizeOfSram = 0x800;//2KB
                         }
                         break;
 
                     case 0x02:
                         {
-                            sizeOfSram = (int)(0x2000);//8KB
+                            sizeOfSram = 0x2000;//8KB
                         }
                         break;
 
                     case 0x03:
                         {
-                            sizeOfSram = (int)(0x8000);//32KB
+                            sizeOfSram = 0x8000;//32KB
                         }
                         break;
 
                     case 0x04:
-                        sizeOfSram = (int)(0x20000);//128KB
+                        sizeOfSram = 0x20000;//128KB
                         break;
                 }
 
@@ -663,7 +660,6 @@ namespace RetroBlaster2._0._1
                 myport.Write(dumpSramGBC, 0, 1);
                 for (int fullFile = 0; fullFile < sramFileSize;)
                 {
-                    int size = 64;
 
 
                     progressBar1.BeginInvoke((Action)(() =>
@@ -676,7 +672,7 @@ namespace RetroBlaster2._0._1
 
                     }
 
-                    myport.Read(sramData, fullFile, size);
+                    myport.Read(sramData, fullFile, 64);
                     if (isMini)
                     {
                         myport.Write("k");
@@ -802,7 +798,7 @@ namespace RetroBlaster2._0._1
                         {
                             if (idr_1 == "6")
                             {
-                                sizeOfSram = (int)(0x200);//512bytes
+                                sizeOfSram = 0x200;//512bytes
                             }
                             else
                             {
@@ -814,24 +810,24 @@ namespace RetroBlaster2._0._1
 
                     case 0x01:
                         {
-                            sizeOfSram = (int)(0x800);//2KB
+                            sizeOfSram = 0x800;//2KB
                         }
                         break;
 
                     case 0x02:
                         {
-                            sizeOfSram = (int)(0x2000);//8KB
+                            sizeOfSram = 0x2000;//8KB
                         }
                         break;
 
                     case 0x03:
                         {
-                            sizeOfSram = (int)(0x8000);//32KB
+                            sizeOfSram = 0x8000;//32KB
                         }
                         break;
 
                     case 0x04:
-                        sizeOfSram = (int)(0x20000);//128KB
+                        sizeOfSram = 0x20000;//128KB
                         break;
                 }
 
