@@ -107,10 +107,10 @@ namespace RetroBlaster2._0._1
                 AppendText(Environment.NewLine);
                 AppendText("Dump failed! Disconnect and reconnect the programmer, and try again.");
                 stopwatch.Stop();
-                TimeSpan elapsedTime1 = stopwatch.Elapsed;
-                string displayTime1 = String.Format("{1:00}:{2:00}.{3:00}", elapsedTime1.Hours, elapsedTime1.Minutes, elapsedTime1.Seconds, elapsedTime1.Milliseconds / 10);
+                TimeSpan elapsedTime = stopwatch.Elapsed;
+                string elapsedT = String.Format("{1:00}:{2:00}.{3:00}", elapsedTime.Hours, elapsedTime.Minutes, elapsedTime.Seconds, elapsedTime.Milliseconds / 10);
                 AppendText(Environment.NewLine);
-                AppendText("Elapsed Time: " + displayTime1);
+                AppendText("Elapsed Time: " + elapsedT);
 
                 RetroBlaster.myport.Close();
             }
@@ -179,10 +179,10 @@ namespace RetroBlaster2._0._1
                     // The first byte of the image decides its byte order. 0x37 means every byte
                     // pair is swapped into swapped[], 0x80 means the image is used as is, and
                     // anything else is rejected.
-                    byte firstByte1 = n64game[0];
+                    byte firstByte = n64game[0];
                     swapped = new byte[n64game.Length];
 
-                    if (firstByte1 == 0x37)
+                    if (firstByte == 0x37)
                     {
                         // Swaps each byte pair, so bytes 37 80 become 80 37. The endian flag ends
                         // up false, which selects swapped[] for every later write.
@@ -193,12 +193,12 @@ namespace RetroBlaster2._0._1
                             endian = false;
                         }
                     }
-                    else if (firstByte1 == 0x80)  // Do nothing since this is the proper endian
+                    else if (firstByte == 0x80)  // Do nothing since this is the proper endian
                     {
                     }
                     else
                     {
-                        SetText("Game header is showing as invalid. Error " + firstByte1.ToString("X"));
+                        SetText("Game header is showing as invalid. Error " + firstByte.ToString("X"));
                         error = true;
                     }
 
@@ -450,10 +450,10 @@ namespace RetroBlaster2._0._1
 
                 if (error == false)
                 {
-                    byte firstByte1 = n64game[0];
+                    byte firstByte = n64game[0];
                     swapped = new byte[n64game.Length];
 
-                    if (firstByte1 == 0x37)
+                    if (firstByte == 0x37)
                     {
                         for (int i = 0; i < n64game.Length; i += 2)
                         {
@@ -462,7 +462,7 @@ namespace RetroBlaster2._0._1
                             endian = false;
                         }
                     }
-                    else if (firstByte1 == 0x80)  // Do nothing since this is the proper endian
+                    else if (firstByte == 0x80)  // Do nothing since this is the proper endian
                     {
                     }
                     else
@@ -746,23 +746,23 @@ namespace RetroBlaster2._0._1
                         byte[] pdata = { 0x55 };
                         bool eepSize;
 
-                        byte byteFour, byte3, byte2, byte1, cictype;
+                        byte idFirstChar, idSecondChar, versionByte, regionCode, cictype;
                         byte regionBit ;
                         byte eepSizeManual = 0x62;
                         
                         if (endian)
                         {
-                            byteFour = n64game[60];
-                            byte3 = n64game[61];
-                            byte1 = n64game[62];
-                            byte2 = n64game[63];
+                            idFirstChar = n64game[60];
+                            idSecondChar = n64game[61];
+                            regionCode = n64game[62];
+                            versionByte = n64game[63];
                         }
                         else
                         {
-                            byteFour = swapped[60];
-                            byte3 = swapped[61];
-                            byte1 = swapped[62];
-                            byte2 = swapped[63];
+                            idFirstChar = swapped[60];
+                            idSecondChar = swapped[61];
+                            regionCode = swapped[62];
+                            versionByte = swapped[63];
                         }
 
                         // The force checkboxes override the header. PAL is checked before NTSC, so
@@ -775,7 +775,7 @@ namespace RetroBlaster2._0._1
                         {
                             regionBit = 0x00;
                         }
-                        else if (byte1 == 0x50)
+                        else if (regionCode == 0x50)
                         {
                             regionBit = 0x01;
                         }
@@ -786,7 +786,7 @@ namespace RetroBlaster2._0._1
                         
                         // Upper nibble of header byte 63. For example, a byte of 0x2C gives ext =
                         // 2, which selects the 16K EEPROM below.
-                        byte ext = (byte)((byte2 >> 4) & 0x0F);
+                        byte ext = (byte)((versionByte >> 4) & 0x0F);
 
                         // An empty, cancelled or unrecognised answer falls back to 4K. Only the
                         // exact text "16" selects 16K.
@@ -815,18 +815,18 @@ namespace RetroBlaster2._0._1
                             }
                         }
                         //the ordering of the or conditions is arbitrary
-                        else if (byteFour == 0x42 && byte3 == 0x37 ||
-                                byteFour == 0x46 && byte3 == 0x55 ||
-                                byteFour == 0x43 && byte3 == 0x57 ||
-                                byteFour == 0x44 && byte3 == 0x4F ||
-                                byteFour == 0x4D && byte3 == 0x58 ||
-                                byteFour == 0x4E && byte3 == 0x42 ||
-                                byteFour == 0x4D && byte3 == 0x56 ||
-                                byteFour == 0x4D && byte3 == 0x38 ||
-                                byteFour == 0x50 && byte3 == 0x44 ||
-                                byteFour == 0x52 && byte3 == 0x5A ||
-                                byteFour == 0x45 && byte3 == 0x50 ||
-                                byteFour == 0x59 && byte3 == 0x53)
+                        else if (idFirstChar == 0x42 && idSecondChar == 0x37 ||
+                                idFirstChar == 0x46 && idSecondChar == 0x55 ||
+                                idFirstChar == 0x43 && idSecondChar == 0x57 ||
+                                idFirstChar == 0x44 && idSecondChar == 0x4F ||
+                                idFirstChar == 0x4D && idSecondChar == 0x58 ||
+                                idFirstChar == 0x4E && idSecondChar == 0x42 ||
+                                idFirstChar == 0x4D && idSecondChar == 0x56 ||
+                                idFirstChar == 0x4D && idSecondChar == 0x38 ||
+                                idFirstChar == 0x50 && idSecondChar == 0x44 ||
+                                idFirstChar == 0x52 && idSecondChar == 0x5A ||
+                                idFirstChar == 0x45 && idSecondChar == 0x50 ||
+                                idFirstChar == 0x59 && idSecondChar == 0x53)
                         {
                             eepSize = true;
                         }
