@@ -24,7 +24,7 @@ namespace RetroBlaster2._0._1
         private void dumpN64EEPROMSave(bool enable)
         {
             int bufferSize = isMini ? 2048 : 512;
-            byte[] Buffer = new byte[bufferSize];
+            byte[] header = new byte[bufferSize];
             myport.Write(idN64Blaster, 0, 1);
             // The line terminator is the two characters '/' and 'n', not a newline. The device's
             // ID replies must end with exactly that pair, or ReadLine blocks.
@@ -77,7 +77,7 @@ namespace RetroBlaster2._0._1
                     }
                     while (myport.BytesToRead < bufferSize);
 
-                    myport.Read(Buffer, incoming, bytes);
+                    myport.Read(header, incoming, bytes);
 
                     if (isMini == true)
                     {
@@ -89,17 +89,17 @@ namespace RetroBlaster2._0._1
 
                 // Bytes 59 to 62 of the header form the four-character game ID used as the key
                 // into the n64ids table.
-                byte[] gameid = { (Buffer[59]), (Buffer[60]), (Buffer[61]), (Buffer[62]) };
-                string test = System.Text.Encoding.ASCII.GetString(gameid);
-                string text = Properties.Resources.n64ids;
+                byte[] gameid = { (header[59]), (header[60]), (header[61]), (header[62]) };
+                string gameIdText = System.Text.Encoding.ASCII.GetString(gameid);
+                string idTable = Properties.Resources.n64ids;
 
-                if (text.Contains(test))
+                if (idTable.Contains(gameIdText))
                 {
                     // In each n64ids entry, the save-type digit sits 8 characters after the start
                     // of the ID. Changing the table layout moves this offset and the ROM size
                     // offset together.
-                    int charLocation = text.IndexOf(test) + 8;
-                    string EEPROMid = text.Substring(charLocation, 1);
+                    int charLocation = idTable.IndexOf(gameIdText) + 8;
+                    string EEPROMid = idTable.Substring(charLocation, 1);
                     if (EEPROMid == "5")
                     {
                         EEPROMSize = "4";
@@ -320,7 +320,7 @@ namespace RetroBlaster2._0._1
         {
             bool cancelsave = false;
             int bufferSize = isMini ? 2048 : 512;
-            byte[] Buffer = new byte[bufferSize];
+            byte[] header = new byte[bufferSize];
 
             if (manualN64SaveType.Checked == false)
             {
@@ -346,7 +346,7 @@ namespace RetroBlaster2._0._1
                     }
                     while (myport.BytesToRead < bufferSize);
 
-                    myport.Read(Buffer, incoming, bytes);
+                    myport.Read(header, incoming, bytes);
 
                     if (isMini == true)
                     {
@@ -354,16 +354,16 @@ namespace RetroBlaster2._0._1
                     }
                 }
 
-                byte[] gameid = { (Buffer[59]), (Buffer[60]), (Buffer[61]), (Buffer[62]) };
-                string test = System.Text.Encoding.ASCII.GetString(gameid);
-                string text = Properties.Resources.n64ids;
+                byte[] gameid = { (header[59]), (header[60]), (header[61]), (header[62]) };
+                string gameIdText = System.Text.Encoding.ASCII.GetString(gameid);
+                string idTable = Properties.Resources.n64ids;
 
                 // An unknown game ID here does not prompt the user. It falls through and the SRAM
                 // dump still runs.
-                if (text.Contains(test))
+                if (idTable.Contains(gameIdText))
                 {
-                    int charLocation = text.IndexOf(test) + 8;
-                    string EEPROMid = text.Substring(charLocation, 1);
+                    int charLocation = idTable.IndexOf(gameIdText) + 8;
+                    string EEPROMid = idTable.Substring(charLocation, 1);
                     switch (EEPROMid)
                     {
                         case "0":
@@ -442,7 +442,7 @@ namespace RetroBlaster2._0._1
                 // The file is written only after all blocks arrive, so a hang in the wait loop
                 // leaves the file untouched.
                 FileStream output_file_stream = new FileStream(filePath, FileMode.Append, FileAccess.Write);
-                output_file_stream.Write(sramBuffer, 0, 32768);
+                output_file_stream.Write(sramBuffer, 0, fileSize);
                 output_file_stream.Flush();
                 output_file_stream.Close();
 
@@ -493,12 +493,11 @@ namespace RetroBlaster2._0._1
         private void dumpN64FlashRAMSave(bool enable)
         {
             bool cancelsave = false;
-            // Buffer holds the whole 131072-byte image. The lowercase buffer holds only the header
-            // block, and the two names differ only in case.
-            byte[] Buffer = new byte[131072];
+            // flashBuffer holds the whole 131072-byte image, and header holds only the header block.
+            byte[] flashBuffer = new byte[131072];
             int fileSize = 131072;
             int bufferSize = isMini ? 2048 : 512;
-            byte[] buffer = new byte[bufferSize];
+            byte[] header = new byte[bufferSize];
 
             if (manualN64SaveType.Checked == false)
             {
@@ -524,7 +523,7 @@ namespace RetroBlaster2._0._1
                     }
                     while (myport.BytesToRead < bufferSize);
 
-                    myport.Read(buffer, incoming, bytes);
+                    myport.Read(header, incoming, bytes);
 
                     if (isMini == true)
                     {
@@ -532,14 +531,14 @@ namespace RetroBlaster2._0._1
                     }
                 }
 
-                byte[] gameid = { (buffer[59]), (buffer[60]), (buffer[61]), (buffer[62]) };
-                string test = System.Text.Encoding.ASCII.GetString(gameid);
-                string text = Properties.Resources.n64ids;
+                byte[] gameid = { (header[59]), (header[60]), (header[61]), (header[62]) };
+                string gameIdText = System.Text.Encoding.ASCII.GetString(gameid);
+                string idTable = Properties.Resources.n64ids;
 
-                if (text.Contains(test))
+                if (idTable.Contains(gameIdText))
                 {
-                    int charLocation = text.IndexOf(test) + 8;
-                    string EEPROMid = text.Substring(charLocation, 1);
+                    int charLocation = idTable.IndexOf(gameIdText) + 8;
+                    string EEPROMid = idTable.Substring(charLocation, 1);
                     switch (EEPROMid)
                     {
                         case "0":
@@ -607,7 +606,7 @@ namespace RetroBlaster2._0._1
                             Thread.Sleep(1);
                         } while (myport.BytesToRead < 128);
 
-                        myport.Read(Buffer, incoming, bytes);
+                        myport.Read(flashBuffer, incoming, bytes);
 
                         if (isMini == true)
                         {
@@ -645,7 +644,7 @@ namespace RetroBlaster2._0._1
                             Thread.Sleep(1);
                         } while (myport.BytesToRead < 512);
 
-                        myport.Read(Buffer, incoming, bytes);
+                        myport.Read(flashBuffer, incoming, bytes);
 
                         if (isMini == true)
                         {
@@ -659,7 +658,7 @@ namespace RetroBlaster2._0._1
                 FileStream output_file_stream = new FileStream(filePath, FileMode.Append, FileAccess.Write);
                 // The full 131072 bytes are written on both paths. Both block sizes divide it
                 // exactly, so the buffer is always filled to the end.
-                output_file_stream.Write(Buffer, 0, 131072);
+                output_file_stream.Write(flashBuffer, 0, fileSize);
                 output_file_stream.Flush();
                 output_file_stream.Close();
 
@@ -710,7 +709,7 @@ namespace RetroBlaster2._0._1
         {
             bool cancelsave = false;
             int bufferSize = isMini ? 2048 : 512;
-            byte[] Buffer = new byte[bufferSize];
+            byte[] header = new byte[bufferSize];
             string sizeInMegs = "";
 
             int dumpsize = 0;
@@ -751,7 +750,7 @@ namespace RetroBlaster2._0._1
                     }
                     while (myport.BytesToRead < bufferSize);
 
-                    myport.Read(Buffer, incoming, bytes);
+                    myport.Read(header, incoming, bytes);
 
                     if (isMini == true)
                     {
@@ -759,19 +758,19 @@ namespace RetroBlaster2._0._1
                     }
                 }
 
-                byte[] gameid = { (Buffer[59]), (Buffer[60]), (Buffer[61]), (Buffer[62]) };
-                string test = System.Text.Encoding.ASCII.GetString(gameid);
-                string text = Properties.Resources.n64ids;
+                byte[] gameid = { (header[59]), (header[60]), (header[61]), (header[62]) };
+                string gameIdText = System.Text.Encoding.ASCII.GetString(gameid);
+                string idTable = Properties.Resources.n64ids;
 
 
-                if (text.Contains(test))
+                if (idTable.Contains(gameIdText))
                 {
                     // In each table entry, the ROM size in megabytes starts 5 characters after the
                     // ID. The substring length is (8 - 5) - 1 = 2, so it always takes two
                     // characters, such as "32" or "08".
-                    int charLocation_Start = text.IndexOf(test) + 5;
-                    int charLocation_End = text.IndexOf(test) + 8;
-                    sizeInMegs = text.Substring(charLocation_Start, ((charLocation_End - charLocation_Start) - 1));
+                    int charLocation_Start = idTable.IndexOf(gameIdText) + 5;
+                    int charLocation_End = idTable.IndexOf(gameIdText) + 8;
+                    sizeInMegs = idTable.Substring(charLocation_Start, ((charLocation_End - charLocation_Start) - 1));
                     dumpsize = Convert.ToInt16(sizeInMegs);
                 }
                 else
@@ -865,14 +864,14 @@ namespace RetroBlaster2._0._1
                 // megabytes and therefore even, so i + 1 never runs past the end.
                 if (little_endian == true)
                 {
-                    byte[] temp = new byte[romBuffer.Length];
+                    byte[] swappedRom = new byte[romBuffer.Length];
 
                     for (int i = 0; i < romBuffer.Length; i += 2)
                     {
-                        Array.ConstrainedCopy(romBuffer, i + 1, temp, i + 0, 1);
-                        Array.ConstrainedCopy(romBuffer, i + 0, temp, i + 1, 1);
+                        Array.ConstrainedCopy(romBuffer, i + 1, swappedRom, i + 0, 1);
+                        Array.ConstrainedCopy(romBuffer, i + 0, swappedRom, i + 1, 1);
                     }
-                    output_file_stream.Write(temp, 0, romBuffer.Length);
+                    output_file_stream.Write(swappedRom, 0, romBuffer.Length);
                 }
                 else
                 {
