@@ -323,17 +323,17 @@ namespace RetroBlaster2._0._1
                                     {
                                         byte[] mapped = { 0x55 }; //2MB+ mode
                                         myport.Write(mapped, 0, 1);
-                                        byte[] mapped2 = { 0xac }; //Write to port 4
+                                        byte[] portByte = { 0xac }; //Write to port 4
                                         myport.Write(isMini ? setupSoftSerialN64 : setupSoftSerial, 0, 1);
-                                        myport.Write(mapped2, 0, 1);
+                                        myport.Write(portByte, 0, 1);
                                     }
                                     else
                                     {
                                         byte[] mapped = { 0x55 };   //2MB+ mode
                                         myport.Write(mapped, 0, 1);
-                                        byte[] mapped2 = { 0xaa };   //Write to port 4
+                                        byte[] portByte = { 0xaa };   //Write to port 4
                                         myport.Write(isMini ? setupSoftSerialN64 : setupSoftSerial, 0, 1);
-                                        myport.Write(mapped2, 0, 1);
+                                        myport.Write(portByte, 0, 1);
                                     }
                                 }
                                 else if (segagame.Length <= 0x200000)
@@ -342,17 +342,17 @@ namespace RetroBlaster2._0._1
                                     {
                                         byte[] mapped = { 0x55 }; //2MB+ mode
                                         myport.Write(mapped, 0, 1);
-                                        byte[] mapped2 = { 0xab }; //Write to port 4
+                                        byte[] portByte = { 0xab }; //Write to port 4
                                         myport.Write(isMini ? setupSoftSerialN64 : setupSoftSerial, 0, 1);
-                                        myport.Write(mapped2, 0, 1);
+                                        myport.Write(portByte, 0, 1);
                                     }
                                     else
                                     {
                                         byte[] mapped = { 0x55 };   //2MB- mode
                                         myport.Write(mapped, 0, 1);
-                                        byte[] mapped2 = { 0xaa };   //Write to port 4
+                                        byte[] portByte = { 0xaa };   //Write to port 4
                                         myport.Write(isMini ? setupSoftSerialN64 : setupSoftSerial, 0, 1);
-                                        myport.Write(mapped2, 0, 1);
+                                        myport.Write(portByte, 0, 1);
                                     }
                                 }
                                 else if (segagame.Length > 0x400000)
@@ -365,9 +365,9 @@ namespace RetroBlaster2._0._1
                                     {
                                         byte[] mapped = { 0x55 };   //4MB+ Chip A mode
                                         myport.Write(mapped, 0, 1);
-                                        byte[] mapped2 = { 0xad };   //Write to port 5
+                                        byte[] portByte = { 0xad };   //Write to port 5
                                         myport.Write(isMini ? setupSoftSerialN64 : setupSoftSerial, 0, 1);
-                                        myport.Write(mapped2, 0, 1);
+                                        myport.Write(portByte, 0, 1);
                                     }
                                 }
                             }
@@ -430,7 +430,7 @@ namespace RetroBlaster2._0._1
             // sequence.
             myport.NewLine = "/n";
             Thread.Sleep(200);
-            string sramSize = myport.ReadLine();
+            string romSizeReply = myport.ReadLine();
             if (!err)
             {
                 myport.DiscardInBuffer();
@@ -455,7 +455,7 @@ namespace RetroBlaster2._0._1
                 {
                     // Without an override, the number the device returns after getSegaInfo is used
                     // as the ROM size in bytes.
-                    romsize = Convert.ToInt32(sramSize);
+                    romsize = Convert.ToInt32(romSizeReply);
                 }
 
                 bool overrideDumpSSF2 = false;
@@ -762,9 +762,8 @@ namespace RetroBlaster2._0._1
                 }
             }
             // Text that is not a number throws here, even after the "0" error.
-            int size = Convert.ToInt32(sramSize_fromD);
+            sramSize = Convert.ToInt32(sramSize_fromD);
 
-            sramSize = size;
             // A reported size of 512 is refused for writing.
             if (sramSize == 512)
             {
@@ -866,9 +865,8 @@ namespace RetroBlaster2._0._1
                 err = true;
                 SetText("This game doesn't appear to use SRAM!");
             }
-            int size = Convert.ToInt32(sramSize_fromD);
+            int sramSize = Convert.ToInt32(sramSize_fromD);
 
-            int sramSize = size;
             if (sramSize == 512)
             {
                 SetText("Dumping the saves from this game is not yet supported.");
@@ -919,12 +917,12 @@ namespace RetroBlaster2._0._1
 
                 // Each SRAM byte is expanded to a pair so the file matches the layout
                 // writeSegaMDSave reads from.
-                byte[] newtemp = new byte[sramSize * 2];
+                byte[] pairedSave = new byte[sramSize * 2];
                 int pos = 0;
                 // This first pass puts each byte into the odd positions.
                 for (int i = 0; i < (sramSize * 2); i += 2)
                 {
-                    Array.ConstrainedCopy(buffer, pos, newtemp, i + 1, 1);
+                    Array.ConstrainedCopy(buffer, pos, pairedSave, i + 1, 1);
                     pos += 1;
                 }
                 pos = 0;
@@ -932,11 +930,11 @@ namespace RetroBlaster2._0._1
                 // become b0,b0,b1,b1.
                 for (int i = 0; i < (sramSize * 2); i += 2)
                 {
-                    Array.ConstrainedCopy(buffer, pos, newtemp, i, 1);
+                    Array.ConstrainedCopy(buffer, pos, pairedSave, i, 1);
                     pos += 1;
                 }
 
-                fstream.Write(newtemp, 0, newtemp.Length);
+                fstream.Write(pairedSave, 0, pairedSave.Length);
 
                 fstream.Flush();
                 fstream.Close();
