@@ -748,7 +748,7 @@ namespace RetroBlaster2._0._1
 
                         byte idFirstChar, idSecondChar, versionByte, regionCode, cictype;
                         byte regionBit ;
-                        byte eepSizeManual = 0x62;
+                        byte cicByte = 0x62;
                         
                         if (endian)
                         {
@@ -842,37 +842,36 @@ namespace RetroBlaster2._0._1
 
                         
 
-                        // An empty or unknown answer falls back to the value 0x62. The variable
-                        // named eepSizeManual holds the CIC value, not an EEPROM size.
+                        // An empty or unknown answer falls back to the CIC value 0x62.
                         if (forceN64cic.Checked)
                         {
                             string input = Microsoft.VisualBasic.Interaction.InputBox("Enter retail CIC equivalent type - 6101,6102,6103,6105 or 6106", "CIC type", "6102");
                             if (string.IsNullOrEmpty(input))
                             {
                                 System.Windows.Forms.MessageBox.Show("Input boxes cannot be left blank. Defaulting to 6102 type (common for LibDragon games)");
-                                eepSizeManual = 0x62;
+                                cicByte = 0x62;
                             }
                             else
                             {
                                 switch (input)
                                 {
                                     case "6101":
-                                        eepSizeManual = 0x61;
+                                        cicByte = 0x61;
                                         break;
                                     case "6102":
-                                        eepSizeManual = 0x62;
+                                        cicByte = 0x62;
                                         break;
                                     case "6103":
-                                        eepSizeManual = 0x63;
+                                        cicByte = 0x63;
                                         break;
                                     case "6105":
-                                        eepSizeManual = 0x65;
+                                        cicByte = 0x65;
                                         break;
                                     case "6106":
-                                        eepSizeManual = 0x66;
+                                        cicByte = 0x66;
                                         break;
                                     default:
-                                        eepSizeManual = 0x62;
+                                        cicByte = 0x62;
                                         break;    
                                 }
                             }
@@ -881,54 +880,54 @@ namespace RetroBlaster2._0._1
                         {
                             if (cicTypes[0] == n64game[371] && n64game[372] == 0xAF)
                             {
-                                eepSizeManual = 0x61;//'a'
+                                cicByte = 0x61;//'a'
                             }
                             else if (cicTypes[1] == n64game[371] && n64game[372] == 0x00)
                             {
-                                eepSizeManual = 0x62;//'b'
+                                cicByte = 0x62;//'b'
                             }
                             else if (cicTypes[2] == n64game[371] && n64game[372] == 0x00)
                             {
-                                eepSizeManual = 0x63;//'c'
+                                cicByte = 0x63;//'c'
                             }
                             else if (cicTypes[3] == n64game[371] && n64game[372] == 0x3C)
                             {
-                                eepSizeManual = 0x65;//'e'
+                                cicByte = 0x65;//'e'
                             }
                             else if (cicTypes[4] == n64game[371] && n64game[372] == 0x00)
                             {
-                                eepSizeManual = 0x66;//'f'
+                                cicByte = 0x66;//'f'
                             }
                             else if (cicTypes[5] == n64game[371] && n64game[372] == 0x00)
                             {
-                                eepSizeManual = 0x67;//'g'
+                                cicByte = 0x67;//'g'
                             }
                         }
                         else
                         {
                             if (cicTypes[0] == swapped[371] && swapped[372] == 0xAF)
                             {
-                                eepSizeManual = 0x61;//'a'
+                                cicByte = 0x61;//'a'
                             }
                             else if (cicTypes[1] == swapped[371] && swapped[372] == 0x00)
                             {
-                                eepSizeManual = 0x62;//'b'
+                                cicByte = 0x62;//'b'
                             }
                             else if (cicTypes[2] == swapped[371] && swapped[372] == 0x00)
                             {
-                                eepSizeManual = 0x63;//'c'
+                                cicByte = 0x63;//'c'
                             }
                             else if (cicTypes[3] == swapped[371] && swapped[372] == 0x3C)
                             {
-                                eepSizeManual = 0x65;//'e'
+                                cicByte = 0x65;//'e'
                             }
                             else if (cicTypes[4] == swapped[371] && swapped[372] == 0x00)
                             {
-                                eepSizeManual = 0x66;//'f'
+                                cicByte = 0x66;//'f'
                             }
                             else if (cicTypes[5] == swapped[371] && swapped[372] == 0x00)
                             {
-                                eepSizeManual = 0x67;//'g'
+                                cicByte = 0x67;//'g'
                             }
                         }
 
@@ -936,7 +935,7 @@ namespace RetroBlaster2._0._1
 
                         AppendText(Environment.NewLine);
                         SetText("Configuring...");
-                        byte[] CIC = { eepSizeManual };
+                        byte[] CIC = { cicByte };
                         byte[] region = { regionBit };  //PAL - 0x01 - most common is NTSC
                         byte[] eepSizeSmall = { 0x04 }; //N64 4K EEPROM Size
                         byte[] eepSizeLarge = { 0x10 }; //N64 16K EEPROM Size
