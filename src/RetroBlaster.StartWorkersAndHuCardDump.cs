@@ -33,60 +33,57 @@ namespace RetroBlaster2._0._1
 
 		private void writeSaveBackground_DoWork(object sender, DoWorkEventArgs e)
 		{
-			bool flag = this.isN64SRAM;
-			if (flag)
+			if (this.isN64SRAM)
 			{
 				this.writeN64SRAMSave(true);
 			}
 			else
 			{
-				bool flag2 = this.isN64EEPROM;
-				if (flag2)
+				if (this.isN64EEPROM)
 				{
 					this.writeN64EEPROMSave(true);
 				}
 				else
 				{
-					bool flag3 = this.isNES;
-					if (flag3)
+					if (this.isNES)
 					{
-						int num = this.mapperSelected;
-						if (num <= 6)
+						int mapper = this.mapperSelected;
+						if (mapper <= 6)
 						{
-							if (num == 0)
+							if (mapper == 0)
 							{
 								MessageBox.Show("No SRAM to write - NROM doesn't use SRAM.");
 								this.busy = false;
 								return;
 							}
-							if (num == 1)
+							if (mapper == 1)
 							{
 								this.NES_MMC1_Save_Write(true);
 								return;
 							}
-							if (num == 2)
+							if (mapper == 2)
 							{
 								MessageBox.Show("No SRAM to write - UxROM doesn't use SRAM.");
 								this.busy = false;
 								return;
 							}
-							if (num == 3)
+							if (mapper == 3)
 							{
 								MessageBox.Show("No SRAM to write - CNROM doesn't use SRAM.");
 								this.busy = false;
 								return;
 							}
-							if (num == 4)
+							if (mapper == 4)
 							{
 								this.NES_MMC3_Save_Write(true);
 								return;
 							}
-							if (num == 5)
+							if (mapper == 5)
 							{
 								this.NES_MMC5_Save_write(true);
 								return;
 							}
-							if (num == 6)
+							if (mapper == 6)
 							{
 								this.NES_MMC6_Save_write(true);
 								return;
@@ -94,7 +91,7 @@ namespace RetroBlaster2._0._1
 						}
 						else
 						{
-							switch (num)
+							switch (mapper)
 							{
 							case 7:
 								MessageBox.Show("No SRAM to write - AxROM doesn't use SRAM.");
@@ -117,13 +114,13 @@ namespace RetroBlaster2._0._1
 								this.NES_CUSTOM_SRAM_WRITE(true);
 								return;
 							default:
-								if (num == 66)
+								if (mapper == 66)
 								{
 									MessageBox.Show("No SRAM to write - GNROM/MHROM doesn't use SRAM.");
 									this.busy = false;
 									return;
 								}
-								if (num == 71)
+								if (mapper == 71)
 								{
 									MessageBox.Show("No SRAM to write - Camerica/CodeMasters doesn't use SRAM.");
 									this.busy = false;
@@ -184,47 +181,44 @@ namespace RetroBlaster2._0._1
 
 		private void writeRomBackground_DoWork(object sender, DoWorkEventArgs e)
 		{
-			bool flag = this.isN64Blaster;
-			if (flag)
+			if (this.isN64Blaster)
 			{
 				this.writeN64Blaster2_0(true);
 			}
 			else
 			{
-				bool flag2 = this.isN64GameShark;
-				if (flag2)
+				if (this.isN64GameShark)
 				{
 					this.writeN64GameShark(true);
 				}
 				else
 				{
-					bool flag3 = this.isNES;
-					if (flag3)
+					if (this.isNES)
 					{
-						int num = this.mapperSelected;
-						if (num <= 6)
+						int mapper = this.mapperSelected;
+						if (mapper <= 6)
 						{
-							if (num == 0)
+							if (mapper == 0)
 							{
 								this.NES_NROM_Write(true);
 								return;
 							}
-							if (num == 1)
+							if (mapper == 1)
 							{
 								this.NES_MMC1_Write(true);
 								return;
 							}
-							if (num == 2)
+							if (mapper == 2)
 							{
 								this.NES_UxROM_Write(true);
 								return;
 							}
-							if (num == 3)
+							if (mapper == 3)
 							{
 								this.NES_CNROM_Write(true);
 								return;
 							}
-							if (num == 4)
+							if (mapper == 4)
 							{
 								this.NES_MMC3_Write(true);
 								return;
@@ -232,7 +226,7 @@ namespace RetroBlaster2._0._1
 						}
 						else
 						{
-							switch (num)
+							switch (mapper)
 							{
 							case 7:
 								this.NES_AxROM_Write(true);
@@ -246,7 +240,7 @@ namespace RetroBlaster2._0._1
 								this.NES_MMC4_Write(true);
 								return;
 							default:
-								switch (num)
+								switch (mapper)
 								{
 								case 30:
 									this.write_NESMAKER(true);
@@ -328,8 +322,7 @@ namespace RetroBlaster2._0._1
 		private void Form1_Load(object sender, EventArgs e)
 		{
 			this.tabControl1.SelectedIndex = Settings.Default.tabIndex;
-			bool playSoundbox = Settings.Default.playSoundbox;
-			if (playSoundbox)
+			if (Settings.Default.playSoundbox)
 			{
 				this.playsound.Checked = true;
 			}
@@ -337,8 +330,7 @@ namespace RetroBlaster2._0._1
 			{
 				this.playsound.Checked = false;
 			}
-			bool tgBitSwap = Settings.Default.tgBitSwap;
-			if (tgBitSwap)
+			if (Settings.Default.tgBitSwap)
 			{
 				this.TG_BITSWAP.Checked = true;
 			}
@@ -346,8 +338,7 @@ namespace RetroBlaster2._0._1
 			{
 				this.TG_BITSWAP.Checked = false;
 			}
-			bool forceCOM = Settings.Default.forceCOM;
-			if (forceCOM)
+			if (Settings.Default.forceCOM)
 			{
 				this.forceCOMToolStripMenuItem.Checked = true;
 				this.forceComport = true;
@@ -357,8 +348,7 @@ namespace RetroBlaster2._0._1
 			{
 				this.forceCOMToolStripMenuItem.Checked = false;
 			}
-			bool autoUpdate = Settings.Default.autoUpdate;
-			if (autoUpdate)
+			if (Settings.Default.autoUpdate)
 			{
 				this.autocheckForUpdatesToolStripMenuItem.Checked = true;
 				this.CheckForUpdates();
@@ -375,19 +365,16 @@ namespace RetroBlaster2._0._1
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 			try
 			{
-				bool flag = this.isMini && this.miniUpdate;
-				if (flag)
+				if (this.isMini && this.miniUpdate)
 				{
 					string input = Regex.Match(this.currentFirmware, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
 					string empotyString = await httpClient.GetStringAsync(Settings.Default.updateServer + "firmversion.txt");
 					string newestFwString = Regex.Match(empotyString, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
 					double currentFW = Convert.ToDouble(input, System.Globalization.CultureInfo.InvariantCulture);
-					bool flag2 = Convert.ToDouble(newestFwString, System.Globalization.CultureInfo.InvariantCulture) > currentFW;
-					if (flag2)
+					if (Convert.ToDouble(newestFwString, System.Globalization.CultureInfo.InvariantCulture) > currentFW)
 					{
 						this.miniUpdate = false;
-						bool flag3 = MessageBox.Show("A firmware update is available for your RetroBlaster Mini! Would you like to download the update?", "Download Update?", MessageBoxButtons.YesNo) == DialogResult.Yes;
-						if (flag3)
+						if (MessageBox.Show("A firmware update is available for your RetroBlaster Mini! Would you like to download the update?", "Download Update?", MessageBoxButtons.YesNo) == DialogResult.Yes)
 						{
 							SaveFileDialog s1 = new SaveFileDialog();
 							s1.FileName = "RetroBlaster_Mini_fw" + newestFwString + ".bin";
@@ -397,11 +384,9 @@ namespace RetroBlaster2._0._1
 							s1.DefaultExt = ".bin";
 							s1.AddExtension = true;
 							s1.RestoreDirectory = true;
-							bool flag4 = s1.ShowDialog() == DialogResult.OK;
-							if (flag4)
+							if (s1.ShowDialog() == DialogResult.OK)
 							{
-								bool flag5 = File.Exists(s1.FileName);
-								if (flag5)
+								if (File.Exists(s1.FileName))
 								{
 									File.Delete(s1.FileName);
 								}
@@ -431,11 +416,9 @@ namespace RetroBlaster2._0._1
 					string ver = await httpClient.GetStringAsync(Settings.Default.updateServer + "softversion.txt");
 					int currentVersion = Convert.ToInt16(this.softwareNumber);
 					int newestVersion = Convert.ToInt16(ver);
-					bool flag6 = newestVersion > currentVersion;
-					if (flag6)
+					if (newestVersion > currentVersion)
 					{
-						bool flag7 = MessageBox.Show("A new version is available! Would you like to update?", "Update Software?", MessageBoxButtons.YesNo) == DialogResult.Yes;
-						if (flag7)
+						if (MessageBox.Show("A new version is available! Would you like to update?", "Update Software?", MessageBoxButtons.YesNo) == DialogResult.Yes)
 						{
 							SaveFileDialog s2 = new SaveFileDialog();
 							s2.FileName = "RetroBlaster_v" + newestVersion + ".zip";
@@ -445,11 +428,9 @@ namespace RetroBlaster2._0._1
 							s2.DefaultExt = ".zip";
 							s2.AddExtension = true;
 							s2.RestoreDirectory = true;
-							bool flag8 = s2.ShowDialog() == DialogResult.OK;
-							if (flag8)
+							if (s2.ShowDialog() == DialogResult.OK)
 							{
-								bool flag9 = File.Exists(s2.FileName);
-								if (flag9)
+								if (File.Exists(s2.FileName))
 								{
 									File.Delete(s2.FileName);
 								}
@@ -491,8 +472,7 @@ namespace RetroBlaster2._0._1
 		private void RetroBlaster_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			Settings.Default.tabIndex = this.tabControl1.SelectedIndex;
-			bool @checked = this.playsound.Checked;
-			if (@checked)
+			if (this.playsound.Checked)
 			{
 				Settings.Default.playSoundbox = true;
 			}
@@ -500,8 +480,7 @@ namespace RetroBlaster2._0._1
 			{
 				Settings.Default.playSoundbox = false;
 			}
-			bool @checked2 = this.TG_BITSWAP.Checked;
-			if (@checked2)
+			if (this.TG_BITSWAP.Checked)
 			{
 				Settings.Default.tgBitSwap = true;
 			}
@@ -509,8 +488,7 @@ namespace RetroBlaster2._0._1
 			{
 				Settings.Default.tgBitSwap = false;
 			}
-			bool @checked3 = this.forceCOMToolStripMenuItem.Checked;
-			if (@checked3)
+			if (this.forceCOMToolStripMenuItem.Checked)
 			{
 				Settings.Default.forceCOM = true;
 				Settings.Default.comName = this.comport;
@@ -519,8 +497,7 @@ namespace RetroBlaster2._0._1
 			{
 				Settings.Default.forceCOM = false;
 			}
-			bool @checked4 = this.autocheckForUpdatesToolStripMenuItem.Checked;
-			if (@checked4)
+			if (this.autocheckForUpdatesToolStripMenuItem.Checked)
 			{
 				Settings.Default.autoUpdate = true;
 			}
@@ -533,8 +510,7 @@ namespace RetroBlaster2._0._1
 
 		private void SetText(string text)
 		{
-			bool invokeRequired = this.textBox1.InvokeRequired;
-			if (invokeRequired)
+			if (this.textBox1.InvokeRequired)
 			{
 				RetroBlaster.SetTextCallback method = new RetroBlaster.SetTextCallback(this.SetText);
 				this.Invoke(method, new object[]
@@ -550,8 +526,7 @@ namespace RetroBlaster2._0._1
 
 		private void AppendText(string text)
 		{
-			bool invokeRequired = this.textBox1.InvokeRequired;
-			if (invokeRequired)
+			if (this.textBox1.InvokeRequired)
 			{
 				RetroBlaster.SetTextCallback method = new RetroBlaster.SetTextCallback(this.AppendText);
 				this.Invoke(method, new object[]
@@ -584,8 +559,7 @@ namespace RetroBlaster2._0._1
 			bool twentyEight17 = false;
 			int sizeCheckingGame = 1048576;
 			bool doCheck = !pad;
-			bool flag = doCheck;
-			if (flag)
+			if (doCheck)
 			{
 				byte[] comparisonArray = new byte[testByteLength];
 				byte[] populatedArray = new byte[testByteLength];
@@ -599,8 +573,7 @@ namespace RetroBlaster2._0._1
 				}
 				while (RetroBlaster.myport.BytesToRead < testByteLength);
 				RetroBlaster.myport.Read(comparisonArray, 0, testByteLength);
-				bool flag4 = this.isMini;
-				if (flag4)
+				if (this.isMini)
 				{
 					this.SerialWriteByte(1);
 				}
@@ -614,17 +587,14 @@ namespace RetroBlaster2._0._1
 					}
 					while (RetroBlaster.myport.BytesToRead < testByteLength);
 					RetroBlaster.myport.Read(populatedArray, 0, testByteLength);
-					bool flag5 = this.isMini;
-					if (flag5)
+					if (this.isMini)
 					{
 						this.SerialWriteByte(1);
 					}
 					bool arraysEqual = populatedArray.SequenceEqual(comparisonArray);
-					bool flag6 = arraysEqual;
-					if (flag6)
+					if (arraysEqual)
 					{
-						bool flag7 = eightTestStartAddress == 131072;
-						if (flag7)
+						if (eightTestStartAddress == 131072)
 						{
 							eightEqual = true;
 							sizeCheckingGame = 131072;
@@ -632,8 +602,7 @@ namespace RetroBlaster2._0._1
 						}
 						else
 						{
-							bool flag8 = eightTestStartAddress == 262144;
-							if (flag8)
+							if (eightTestStartAddress == 262144)
 							{
 								RetroBlaster.myport.Write(this.readTG16, 0, 1);
 								RetroBlaster.myport.Write("524288n");
@@ -643,14 +612,12 @@ namespace RetroBlaster2._0._1
 								}
 								while (RetroBlaster.myport.BytesToRead < testByteLength);
 								RetroBlaster.myport.Read(populatedArray, 0, testByteLength);
-								bool flag19 = this.isMini;
-								if (flag19)
+								if (this.isMini)
 								{
 									this.SerialWriteByte(1);
 								}
 								bool arraysEqual6 = populatedArray.SequenceEqual(comparisonArray);
-								bool flag20 = arraysEqual6;
-								if (flag20)
+								if (arraysEqual6)
 								{
 									//256
 									twentyEight02 = true;
@@ -666,8 +633,7 @@ namespace RetroBlaster2._0._1
 							}
 							else
 							{
-								bool flag9 = eightTestStartAddress == 524288;
-								if (flag9)
+								if (eightTestStartAddress == 524288)
 								{
 									RetroBlaster.myport.Write(this.readTG16, 0, 1);
 									RetroBlaster.myport.Write("524288n");
@@ -677,14 +643,12 @@ namespace RetroBlaster2._0._1
 									}
 									while (RetroBlaster.myport.BytesToRead < testByteLength);
 									RetroBlaster.myport.Read(populatedArray, 0, testByteLength);
-									bool flag21 = this.isMini;
-									if (flag21)
+									if (this.isMini)
 									{
 										this.SerialWriteByte(1);
 									}
 									bool arraysEqual7 = populatedArray.SequenceEqual(comparisonArray);
-									bool flag22 = arraysEqual7;
-									if (flag22)
+									if (arraysEqual7)
 									{
 										twentyEight17 = true;
 										sizeCheckingGame = 524288;
@@ -708,8 +672,7 @@ namespace RetroBlaster2._0._1
 					}
 					else
 					{
-						bool flag10 = eightTestStartAddress == 524288 && twentyEight21 == false;
-						if (flag10)
+						if (eightTestStartAddress == 524288 && twentyEight21 == false)
 						{
 							byte[] comparisonArray2 = new byte[testByteLength];
 							RetroBlaster.myport.Write(this.readTG16, 0, 1);
@@ -720,14 +683,12 @@ namespace RetroBlaster2._0._1
 							}
 							while (RetroBlaster.myport.BytesToRead < testByteLength);
 							RetroBlaster.myport.Read(comparisonArray2, 0, testByteLength);
-							bool flag22 = this.isMini;
-							if (flag22)
+							if (this.isMini)
 							{
 								this.SerialWriteByte(1);
 							}
 							bool arraysEqual2 = comparisonArray2.SequenceEqual(populatedArray);
-							bool flag23 = arraysEqual2;
-							if (flag23)
+							if (arraysEqual2)
 							{
 								twentyEight21 = true;
 								sizeCheckingGame = 786432;
@@ -737,8 +698,7 @@ namespace RetroBlaster2._0._1
 					}
 					eightTestStartAddress += 131072;
 				}
-				bool flag12 = sizeCheckingGame >= 524288;
-				if (flag12)
+				if (sizeCheckingGame >= 524288)
 				{
 					RetroBlaster.myport.Write(this.readTG16, 0, 1);
 					RetroBlaster.myport.Write((524288 - testByteLength).ToString() + "n");
@@ -748,21 +708,18 @@ namespace RetroBlaster2._0._1
 					}
 					while (RetroBlaster.myport.BytesToRead < testByteLength);
 					RetroBlaster.myport.Read(populatedArray, 0, testByteLength);
-					bool flag13 = this.isMini;
-					if (flag13)
+					if (this.isMini)
 					{
 						this.SerialWriteByte(1);
 					}
-					bool flag14 = (populatedArray[0] == 32 && populatedArray[1] == 78 && populatedArray[2] == 69 && populatedArray[3] == 67 && populatedArray[4] == 32 && populatedArray[5] == 72 && populatedArray[6] == 69) || (populatedArray[0] == 4 && populatedArray[1] == 114 && populatedArray[2] == 162 && populatedArray[3] == 194 && populatedArray[4] == 4 && populatedArray[5] == 18 && populatedArray[6] == 162);
-					if (flag14)
+					if ((populatedArray[0] == 32 && populatedArray[1] == 78 && populatedArray[2] == 69 && populatedArray[3] == 67 && populatedArray[4] == 32 && populatedArray[5] == 72 && populatedArray[6] == 69) || (populatedArray[0] == 4 && populatedArray[1] == 114 && populatedArray[2] == 162 && populatedArray[3] == 194 && populatedArray[4] == 4 && populatedArray[5] == 18 && populatedArray[6] == 162))
 					{
 						//CD BIOS
 						cdBios = true;
 						sizeCheckingGame = 2621440;
 					}
 				}
-				bool flag15 = !eightEqual && !twentyEight02 && !twentyEight12 && !twentyEight17 && !twentyEight21 && !cdBios;
-				if (flag15)
+				if (!eightEqual && !twentyEight02 && !twentyEight12 && !twentyEight17 && !twentyEight21 && !cdBios)
 				{
 					sizeCheckingGame = 1048576;
 					//1024
@@ -771,9 +728,7 @@ namespace RetroBlaster2._0._1
 
 			int dumpGame = sizeCheckingGame;
 
-			bool flag25 = !pad;
-			bool flag26 = flag25;
-			if (flag26)
+			if (!pad)
 			{
 				this.SetText("Dumping Hucard...");
 				RetroBlaster.myport.DiscardInBuffer();
@@ -791,9 +746,8 @@ namespace RetroBlaster2._0._1
 					this.progressBar1.Value = 0;
 				}));
 				byte[] cartArray = new byte[dumpGame];
-				bool flag27 = sizeCheckingGame == 393216;
 				int readDistance;
-				if (flag27)
+				if (sizeCheckingGame == 393216)
 				{
 					//Dump 256
 					for (readDistance = 0; readDistance < 262144; readDistance += testByteLength)
@@ -811,8 +765,7 @@ namespace RetroBlaster2._0._1
 						}
 						while (RetroBlaster.myport.BytesToRead < testByteLength);
 						RetroBlaster.myport.Read(cartArray, readDistance, readLen);
-						bool flag28 = this.isMini;
-						if (flag28)
+						if (this.isMini)
 						{
 							this.SerialWriteByte(1);
 						}
@@ -832,8 +785,7 @@ namespace RetroBlaster2._0._1
 						}
 						while (RetroBlaster.myport.BytesToRead < testByteLength);
 						RetroBlaster.myport.Read(cartArray, readDistance - 524288 + 262144, readLen2);
-						bool flag30 = this.isMini;
-						if (flag30)
+						if (this.isMini)
 						{
 							this.SerialWriteByte(1);
 						}
@@ -841,15 +793,13 @@ namespace RetroBlaster2._0._1
 				}
 				else
 				{
-					bool flag31 = cdBios;
-					if (flag31)
+					if (cdBios)
 					{
 						int loopingBank = 0;
 						int nextBank = 0;
 						for (int i = 0; i < 5; i++)
 						{
-							bool flag32 = loopingBank != 0;
-							if (flag32)
+							if (loopingBank != 0)
 							{
 								this.SendUSBCommand(this.changeBankTG16);
 								RetroBlaster.myport.Write((8176 + nextBank).ToString() + "n");
@@ -859,8 +809,7 @@ namespace RetroBlaster2._0._1
 							for (readDistance = 0; readDistance < 524288; readDistance += testByteLength)
 							{
 								RetroBlaster.myport.Write(this.readTG16, 0, 1);
-								bool flag33 = nextBank > 0;
-								if (flag33)
+								if (nextBank > 0)
 								{
 									RetroBlaster.myport.Write((readDistance + 524288).ToString() + "n");
 								}
@@ -880,8 +829,7 @@ namespace RetroBlaster2._0._1
 								}
 								while (RetroBlaster.myport.BytesToRead < testByteLength);
 								RetroBlaster.myport.Read(cartArray, readDistance + loopingBank, readLen3);
-								bool flag35 = this.isMini;
-								if (flag35)
+								if (this.isMini)
 								{
 									this.SerialWriteByte(1);
 								}
@@ -907,8 +855,7 @@ namespace RetroBlaster2._0._1
 							}
 							while (RetroBlaster.myport.BytesToRead < testByteLength);
 							RetroBlaster.myport.Read(cartArray, readDistance, readLen4);
-							bool flag37 = this.isMini;
-							if (flag37)
+							if (this.isMini)
 							{
 								this.SerialWriteByte(1);
 							}
@@ -917,12 +864,11 @@ namespace RetroBlaster2._0._1
 				}
 				byte[] write = new byte[dumpGame];
 				int[] bitswap = new int[dumpGame];
-				bool flag38 = this.isTG16;
-				if (flag38)
+				if (this.isTG16)
 				{
 					for (int i = 0; i < dumpGame; i++)
 					{
-						bitswap[i] = (((int)cartArray[i] & 1) << 7 | ((int)cartArray[i] & 2) << 5 | ((int)cartArray[i] & 4) << 3 | ((int)cartArray[i] & 8) << 1 | ((int)cartArray[i] & 16) >> 1 | ((int)cartArray[i] & 32) >> 3 | ((int)cartArray[i] & 64) >> 5 | ((int)cartArray[i] & 128) >> 7);
+						bitswap[i] = ((cartArray[i] & 1) << 7 | (cartArray[i] & 2) << 5 | (cartArray[i] & 4) << 3 | (cartArray[i] & 8) << 1 | (cartArray[i] & 16) >> 1 | (cartArray[i] & 32) >> 3 | (cartArray[i] & 64) >> 5 | (cartArray[i] & 128) >> 7);
 					}
 					for (int i = 0; i < dumpGame; i++)
 					{
@@ -935,8 +881,7 @@ namespace RetroBlaster2._0._1
 				fileStream.Close();
 				this.AppendText("OK!");
 				Thread.Sleep(3000);
-				bool flag34 = new FileInfo(this.filePath).Length != (long)dumpGame;
-				if (flag34)
+				if (new FileInfo(this.filePath).Length != dumpGame)
 				{
 					this.AppendText(Environment.NewLine);
 					this.AppendText("Dump failed! Dump is the wrong size. Disconnect and reconnect the programmer, and try again.");
@@ -968,8 +913,7 @@ namespace RetroBlaster2._0._1
 					});
 					this.AppendText(Environment.NewLine);
 					this.AppendText("Elapsed Time: " + elapsedTime2);
-					bool flag35 = !this.playsound.Checked;
-					if (flag35)
+					if (!this.playsound.Checked)
 					{
 						this.playSimpleSound();
 					}
