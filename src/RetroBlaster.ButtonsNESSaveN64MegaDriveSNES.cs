@@ -123,17 +123,17 @@ namespace RetroBlaster2._0._1
                             if (isMini)
                                 buffersize = 2048;
 
-                            int f = 0;
+                            int offset = 0;
                             byte[] buffer = new byte[4096];
 
-                            f = 0;
-                            while (f < 4096)
+                            offset = 0;
+                            while (offset < 4096)
                             {
                                 // Each request sends the dump command followed by the byte offset
                                 // as decimal text with a trailing 'n'. With 512-byte chunks the
                                 // offsets are 0, 512, 1024 and so on up to 3584.
                                 myport.Write(dumpCamerica, 0, 1);
-                                myport.Write(f + "n");
+                                myport.Write(offset + "n");
                                 int toRead = buffersize;
                                 // This blocks until the whole chunk is in the receive buffer, so
                                 // the Read below gets a full chunk rather than a partial one.
@@ -145,9 +145,9 @@ namespace RetroBlaster2._0._1
                                         break;
 
                                 }
-                                // The chunk is stored at offset f, so the buffer is filled in
+                                // The chunk is stored at its offset, so the buffer is filled in
                                 // cartridge order. The checksum depends on that order.
-                                myport.Read(buffer, f, toRead);
+                                myport.Read(buffer, offset, toRead);
 
                                 if (isMini)
                                 {
@@ -157,7 +157,7 @@ namespace RetroBlaster2._0._1
                                     SerialWriteByte(0x01);  //this resets the big buffer to grab the next chunk of data. after every 2k chunk!
                                 }
 
-                                f += buffersize;
+                                offset += buffersize;
                             }
 
 

@@ -530,9 +530,9 @@ namespace RetroBlaster2._0._1 {
                 forceComport = true;
                 // Interaction.InputBox returns an empty string when the user cancels, so the check
                 // below covers both cancel and blank input.
-                string d = Interaction.InputBox("Please enter the COM port in ALL CAPS (eg 'COM3')", "Force COM Port");
+                string enteredPort = Interaction.InputBox("Please enter the COM port in ALL CAPS (eg 'COM3')", "Force COM Port");
                 // If input is left null either due to cancel or due to empty input, disable force com
-                if (string.IsNullOrEmpty(d)) {
+                if (string.IsNullOrEmpty(enteredPort)) {
                     MessageBox.Show("Input boxes cannot be left blank.");
                     // The menu item is unchecked so it again matches the fact that no port was
                     // forced.
@@ -546,15 +546,15 @@ namespace RetroBlaster2._0._1 {
                 foreach (string port in ports) {
                     // An exact, case-sensitive match, which is why the prompt asks for capitals.
                     // "com3" never matches "COM3", and "COM1" never matches a listed "COM10".
-                    if (port == d) {
+                    if (port == enteredPort) {
                         comInUse = true;
                         break;
                     }
                 }
                 if (comInUse) {
-                    MessageBox.Show(d + " is assigned!");
+                    MessageBox.Show(enteredPort + " is assigned!");
                     // The typed text is stored as entered, not the matching listed name.
-                    comport = d;
+                    comport = enteredPort;
                 } else {
                     MessageBox.Show("This port doesn't seem to be available! Check your 'Device Manager' for available COM ports.");
                     forceComport = false;

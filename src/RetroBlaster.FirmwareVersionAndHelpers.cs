@@ -994,8 +994,8 @@ namespace RetroBlaster2._0._1
         void WriteMapper(UInt16 address, Byte value)
         {
             myport.Write(writeBankNES, 0, 1);
-            myport.Write((string)address.ToString() + "n");
-            myport.Write((string)value.ToString() + "n");
+            myport.Write(address.ToString() + "n");
+            myport.Write(value.ToString() + "n");
         }
 
         protected override void Dispose(bool disposing)

@@ -368,8 +368,8 @@ namespace RetroBlaster2._0._1
 				if (this.isMini && this.miniUpdate)
 				{
 					string input = Regex.Match(this.currentFirmware, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
-					string empotyString = await httpClient.GetStringAsync(Settings.Default.updateServer + "firmversion.txt");
-					string newestFwString = Regex.Match(empotyString, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
+					string firmVersionText = await httpClient.GetStringAsync(Settings.Default.updateServer + "firmversion.txt");
+					string newestFwString = Regex.Match(firmVersionText, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
 					double currentFW = Convert.ToDouble(input, System.Globalization.CultureInfo.InvariantCulture);
 					if (Convert.ToDouble(newestFwString, System.Globalization.CultureInfo.InvariantCulture) > currentFW)
 					{
@@ -434,22 +434,22 @@ namespace RetroBlaster2._0._1
 								{
 									File.Delete(s2.FileName);
 								}
-								string destination2 = s2.FileName;
+								string destination = s2.FileName;
 								this.fileName = s2.FileName;
-								this.filePath = destination2;
+								this.filePath = destination;
 							}
 							else
 							{
 								httpClient.Dispose();
 								return;
 							}
-							HttpResponseMessage response2 = await httpClient.GetAsync(Settings.Default.updateServer + "update.zip");
-							response2.EnsureSuccessStatusCode();
-							using (FileStream fs2 = new FileStream(this.filePath, FileMode.Append, System.IO.FileAccess.Write))
+							HttpResponseMessage response = await httpClient.GetAsync(Settings.Default.updateServer + "update.zip");
+							response.EnsureSuccessStatusCode();
+							using (FileStream fs = new FileStream(this.filePath, FileMode.Append, System.IO.FileAccess.Write))
 							{
-								await response2.Content.CopyToAsync(fs2);
+								await response.Content.CopyToAsync(fs);
 							}
-							response2.Dispose();
+							response.Dispose();
 							MessageBox.Show("Download complete! Please unzip and launch the new software. This application will now close.");
 							Application.Exit();
 							return;
@@ -616,8 +616,8 @@ namespace RetroBlaster2._0._1
 								{
 									this.SerialWriteByte(1);
 								}
-								bool arraysEqual6 = populatedArray.SequenceEqual(comparisonArray);
-								if (arraysEqual6)
+								bool at512KSameAs0 = populatedArray.SequenceEqual(comparisonArray);
+								if (at512KSameAs0)
 								{
 									//256
 									twentyEight02 = true;
@@ -647,8 +647,8 @@ namespace RetroBlaster2._0._1
 									{
 										this.SerialWriteByte(1);
 									}
-									bool arraysEqual7 = populatedArray.SequenceEqual(comparisonArray);
-									if (arraysEqual7)
+									bool at512KSameAs0 = populatedArray.SequenceEqual(comparisonArray);
+									if (at512KSameAs0)
 									{
 										twentyEight17 = true;
 										sizeCheckingGame = 524288;
@@ -674,7 +674,7 @@ namespace RetroBlaster2._0._1
 					{
 						if (eightTestStartAddress == 524288 && twentyEight21 == false)
 						{
-							byte[] comparisonArray2 = new byte[testByteLength];
+							byte[] bytesAt768K = new byte[testByteLength];
 							RetroBlaster.myport.Write(this.readTG16, 0, 1);
 							RetroBlaster.myport.Write("786432n");
 							do
@@ -682,13 +682,13 @@ namespace RetroBlaster2._0._1
 								Thread.Sleep(1);
 							}
 							while (RetroBlaster.myport.BytesToRead < testByteLength);
-							RetroBlaster.myport.Read(comparisonArray2, 0, testByteLength);
+							RetroBlaster.myport.Read(bytesAt768K, 0, testByteLength);
 							if (this.isMini)
 							{
 								this.SerialWriteByte(1);
 							}
-							bool arraysEqual2 = comparisonArray2.SequenceEqual(populatedArray);
-							if (arraysEqual2)
+							bool at768KSameAs512K = bytesAt768K.SequenceEqual(populatedArray);
+							if (at768KSameAs512K)
 							{
 								twentyEight21 = true;
 								sizeCheckingGame = 786432;
@@ -774,7 +774,7 @@ namespace RetroBlaster2._0._1
 					{
 						RetroBlaster.myport.Write(this.readTG16, 0, 1);
 						RetroBlaster.myport.Write(readDistance.ToString() + "n");
-						int readLen2 = testByteLength;
+						int readLen = testByteLength;
 						this.progressBar1.BeginInvoke(new Action(delegate
 						{
 							this.progressBar1.Value = readDistance - 524288 + 262144;
@@ -784,7 +784,7 @@ namespace RetroBlaster2._0._1
 							Thread.Sleep(1);
 						}
 						while (RetroBlaster.myport.BytesToRead < testByteLength);
-						RetroBlaster.myport.Read(cartArray, readDistance - 524288 + 262144, readLen2);
+						RetroBlaster.myport.Read(cartArray, readDistance - 524288 + 262144, readLen);
 						if (this.isMini)
 						{
 							this.SerialWriteByte(1);
@@ -817,7 +817,7 @@ namespace RetroBlaster2._0._1
 								{
 									RetroBlaster.myport.Write(readDistance.ToString() + "n");
 								}
-								int readLen3 = testByteLength;
+								int readLen = testByteLength;
 								int progress = readDistance + loopingBank;
 								this.progressBar1.BeginInvoke(new Action(delegate
 								{
@@ -828,7 +828,7 @@ namespace RetroBlaster2._0._1
 									Thread.Sleep(1);
 								}
 								while (RetroBlaster.myport.BytesToRead < testByteLength);
-								RetroBlaster.myport.Read(cartArray, readDistance + loopingBank, readLen3);
+								RetroBlaster.myport.Read(cartArray, readDistance + loopingBank, readLen);
 								if (this.isMini)
 								{
 									this.SerialWriteByte(1);
@@ -844,7 +844,7 @@ namespace RetroBlaster2._0._1
 						{
 							RetroBlaster.myport.Write(this.readTG16, 0, 1);
 							RetroBlaster.myport.Write(readDistance.ToString() + "n");
-							int readLen4 = testByteLength;
+							int readLen = testByteLength;
 							this.progressBar1.BeginInvoke(new Action(delegate
 							{
 								this.progressBar1.Value = readDistance;
@@ -854,7 +854,7 @@ namespace RetroBlaster2._0._1
 								Thread.Sleep(1);
 							}
 							while (RetroBlaster.myport.BytesToRead < testByteLength);
-							RetroBlaster.myport.Read(cartArray, readDistance, readLen4);
+							RetroBlaster.myport.Read(cartArray, readDistance, readLen);
 							if (this.isMini)
 							{
 								this.SerialWriteByte(1);
@@ -903,16 +903,16 @@ namespace RetroBlaster2._0._1
 					this.AppendText(Environment.NewLine);
 					this.AppendText("Dump of '" + this.fileName + "' completed successfully!");
 					stopWatch.Stop();
-					TimeSpan ts2 = stopWatch.Elapsed;
-					string elapsedTime2 = string.Format("{1:00}:{2:00}.{3:00}", new object[]
+					TimeSpan ts = stopWatch.Elapsed;
+					string elapsedTime = string.Format("{1:00}:{2:00}.{3:00}", new object[]
 					{
-						ts2.Hours,
-						ts2.Minutes,
-						ts2.Seconds,
-						ts2.Milliseconds / 10
+						ts.Hours,
+						ts.Minutes,
+						ts.Seconds,
+						ts.Milliseconds / 10
 					});
 					this.AppendText(Environment.NewLine);
-					this.AppendText("Elapsed Time: " + elapsedTime2);
+					this.AppendText("Elapsed Time: " + elapsedTime);
 					if (!this.playsound.Checked)
 					{
 						this.playSimpleSound();
