@@ -73,7 +73,7 @@ namespace RetroBlaster2._0._1
         private LinkLabel linkLabel1;
         private CheckBox manualGBAROMsize;
         private CheckBox manualN64SaveType;
-        private CheckBox manulN64ROMsize;
+        private CheckBox manualN64ROMsize;
         private MenuStrip menuStrip1;
         private TabPage Misc;
         private TabPage N64;
@@ -84,7 +84,7 @@ namespace RetroBlaster2._0._1
         private TabPage SNES;
         private CheckBox snesManualDump;
         private TabControl tabControl1;
-        private TabPage tabPage1;
+        private TabPage TG16;
         private TextBox textBox1;
         private CheckBox TG_BITSWAP;
         private ToolStripMenuItem updateFirmwareToolStripMenuItem;

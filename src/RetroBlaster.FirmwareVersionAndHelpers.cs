@@ -774,7 +774,7 @@ namespace RetroBlaster2._0._1
                 {
                     // Reopens by the remembered port rather than by a new search, after the
                     // three-second wait for the device to come back.
-                    Init(isConnected);
+                    Init(connectedPort);
                     myport.Open();
                 }
                 catch (Exception)
@@ -855,7 +855,7 @@ namespace RetroBlaster2._0._1
                         }
                         try
                         {
-                            Init(isConnected);
+                            Init(connectedPort);
                             myport.Open();
                         }
                         catch (Exception)

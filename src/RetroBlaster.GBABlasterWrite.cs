@@ -584,8 +584,8 @@ namespace RetroBlaster2._0._1
                                 ts.Milliseconds / 10);
                                 AppendText(Environment.NewLine);
                                 AppendText("Elapsed Time: " + elapsedTime);
-                                // The sound plays only when the playsound box is not checked.
-                                if (!this.playsound.Checked)
+                                // The sound plays only when the dontPlaySound box is not checked.
+                                if (!this.dontPlaySound.Checked)
                                 {
                                     playSimpleSound();
                                 }

@@ -246,8 +246,8 @@ namespace RetroBlaster2._0._1 // 2.2.7
                     String elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + elapsedTime);
-                    // A sound is played when the playsound box is unchecked.
-                    if (playsound.Checked == false)
+                    // A sound is played when the dontPlaySound box is unchecked.
+                    if (dontPlaySound.Checked == false)
                     {
                         playSimpleSound();
                     }
@@ -488,7 +488,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                         String elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
                         AppendText(Environment.NewLine);
                         AppendText("Elapsed Time: " + elapsedTime);
-                        if (playsound.Checked == false)
+                        if (dontPlaySound.Checked == false)
                         {
                             playSimpleSound();
                         }
@@ -669,7 +669,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                     myport.Close();
                 }
 
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -831,7 +831,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                     String elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + elapsedTime);
-                    if (playsound.Checked == false)
+                    if (dontPlaySound.Checked == false)
                     {
                         playSimpleSound();
                     }
@@ -1020,7 +1020,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                     myport.Close();
                 }
 
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -1144,7 +1144,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                     myport.Close();
                 }
 
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -1386,7 +1386,7 @@ namespace RetroBlaster2._0._1 // 2.2.7
                     String elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + elapsedTime);
-                    if (playsound.Checked == false)
+                    if (dontPlaySound.Checked == false)
                     {
                         playSimpleSound();
                     }

@@ -22,7 +22,7 @@ namespace RetroBlaster2._0._1
         private bool isGBC;
 
         private TabPage GameBoy;
-        private CheckBox playsound;
+        private CheckBox dontPlaySound;
         private ProgressBar progressBar1;
 
         private byte[] setupGBC;
@@ -222,7 +222,7 @@ namespace RetroBlaster2._0._1
 
                 // The sound plays when the checkbox is not checked, so the box works as a mute
                 // option.
-                if (!playsound.Checked)
+                if (!dontPlaySound.Checked)
                 {
                     playSimpleSound();
                 }
@@ -530,7 +530,7 @@ namespace RetroBlaster2._0._1
 
 
 
-                if (!playsound.Checked)
+                if (!dontPlaySound.Checked)
                 {
                     playSimpleSound();
                 }
@@ -741,7 +741,7 @@ namespace RetroBlaster2._0._1
 
 
 
-                if (!playsound.Checked)
+                if (!dontPlaySound.Checked)
                 {
                     playSimpleSound();
                 }
@@ -943,7 +943,7 @@ namespace RetroBlaster2._0._1
                 myport.Close();
 
 
-                if (!playsound.Checked)
+                if (!dontPlaySound.Checked)
                 {
                     playSimpleSound();
                 }

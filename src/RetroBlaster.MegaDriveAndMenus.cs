@@ -388,7 +388,7 @@ namespace RetroBlaster2._0._1
                         string ftime = String.Format("{1:00}:{2:00}.{3:00}", fspan.Hours, fspan.Minutes, fspan.Seconds, fspan.Milliseconds / 10);
                         AppendText(Environment.NewLine);
                         AppendText("Elapsed Time: " + ftime);
-                        if (playsound.Checked == false)
+                        if (dontPlaySound.Checked == false)
                         {
                             playSimpleSound();
                         }
@@ -690,7 +690,7 @@ namespace RetroBlaster2._0._1
                         myport.Close();
                     }
 
-                    if (playsound.Checked == false)
+                    if (dontPlaySound.Checked == false)
                     {
                         playSimpleSound();
                     }
@@ -833,7 +833,7 @@ namespace RetroBlaster2._0._1
                 string ftime = String.Format("{1:00}:{2:00}.{3:00}", fspan.Hours, fspan.Minutes, fspan.Seconds, fspan.Milliseconds / 10);
                 AppendText(Environment.NewLine);
                 AppendText("Elapsed Time: " + ftime);
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -972,7 +972,7 @@ namespace RetroBlaster2._0._1
             {
                 myport.Close();
             }
-            if (playsound.Checked == false)
+            if (dontPlaySound.Checked == false)
             {
                 playSimpleSound();
             }

@@ -299,8 +299,8 @@ namespace RetroBlaster2._0._1
                     AppendText("Elapsed Time: " + elapsedTime);
                     myport.Close();
                 }
-                // The completion sound plays when the playsound box is unchecked.
-                if (playsound.Checked == false)
+                // The completion sound plays when the dontPlaySound box is unchecked.
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -475,7 +475,7 @@ namespace RetroBlaster2._0._1
                     AppendText("Elapsed Time: " + elapsedTime);
                     myport.Close();
                 }
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -690,7 +690,7 @@ namespace RetroBlaster2._0._1
                     AppendText("Elapsed Time: " + elapsedTime);
                     myport.Close();
                 }
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -714,7 +714,7 @@ namespace RetroBlaster2._0._1
 
             int dumpsize = 0;
 
-            if (manulN64ROMsize.Checked == true)
+            if (manualN64ROMsize.Checked == true)
             {
                 sizeInMegs = Microsoft.VisualBasic.Interaction.InputBox("Please enter the size of the game being dumped in Megabytes (MB).", "ROM Size", "", -1, -1);
                 if (string.IsNullOrEmpty(sizeInMegs) || !short.TryParse(sizeInMegs, out short megs) || megs < 1 || megs > 2047)
@@ -909,7 +909,7 @@ namespace RetroBlaster2._0._1
                     AppendText("Elapsed Time: " + elapsedTime);
                     // Here the sound is played only on success, unlike the save dumps, which play
                     // it on both outcomes.
-                    if (playsound.Checked == false)
+                    if (dontPlaySound.Checked == false)
                     {
                         playSimpleSound();
                     }

@@ -124,7 +124,7 @@ namespace RetroBlaster2._0._1
                 AppendText(Environment.NewLine);
                 AppendText("Elapsed Time: " + elapsedT);
 
-                if (!playsound.Checked)
+                if (!dontPlaySound.Checked)
                 {
                     playSimpleSound();
                 }
@@ -304,7 +304,7 @@ namespace RetroBlaster2._0._1
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + elapsedT);
 
-                    if (!playsound.Checked)
+                    if (!dontPlaySound.Checked)
                     {
                         playSimpleSound();
                     }
@@ -974,7 +974,7 @@ namespace RetroBlaster2._0._1
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + elapsedT);
 
-                    if (!playsound.Checked)
+                    if (!dontPlaySound.Checked)
                     {
                         playSimpleSound();
                     }
@@ -1069,7 +1069,7 @@ namespace RetroBlaster2._0._1
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + elapsedT);
 
-                    if (!playsound.Checked)
+                    if (!dontPlaySound.Checked)
                     {
                         playSimpleSound();
                     }
@@ -1157,7 +1157,7 @@ namespace RetroBlaster2._0._1
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + elapsedT);
 
-                    if (!playsound.Checked)
+                    if (!dontPlaySound.Checked)
                     {
                         playSimpleSound();
                     }
@@ -1321,7 +1321,7 @@ namespace RetroBlaster2._0._1
                 AppendText(Environment.NewLine);
                 AppendText("Elapsed Time: " + elapsedT);
 
-                if (!playsound.Checked)
+                if (!dontPlaySound.Checked)
                 {
                     playSimpleSound();
                 }

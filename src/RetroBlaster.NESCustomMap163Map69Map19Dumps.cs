@@ -260,7 +260,7 @@ namespace RetroBlaster2._0._1
                 string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10);
                 AppendText(Environment.NewLine);
                 AppendText("Elapsed Time: " + elapsedTime);
-                if (!playsound.Checked) { playSimpleSound(); }
+                if (!dontPlaySound.Checked) { playSimpleSound(); }
                 RetroBlaster.myport.Close();
             }
             isNES = false;
@@ -390,7 +390,7 @@ namespace RetroBlaster2._0._1
                 string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", elapsed.Hours, elapsed.Minutes, elapsed.Seconds, elapsed.Milliseconds / 10);
                 AppendText(Environment.NewLine);
                 AppendText("Elapsed Time: " + elapsedTime);
-                if (!playsound.Checked) { playSimpleSound(); }
+                if (!dontPlaySound.Checked) { playSimpleSound(); }
                 RetroBlaster.myport.Close();
                 done = true;
             }
@@ -562,7 +562,7 @@ namespace RetroBlaster2._0._1
                 string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", elapsed.Hours, elapsed.Minutes, elapsed.Seconds, elapsed.Milliseconds / 10);
                 AppendText(Environment.NewLine);
                 AppendText("Elapsed Time: " + elapsedTime);
-                if (!playsound.Checked) { playSimpleSound(); }
+                if (!dontPlaySound.Checked) { playSimpleSound(); }
                 RetroBlaster.myport.Close();
                 done = true;
             }
@@ -770,7 +770,7 @@ namespace RetroBlaster2._0._1
                 string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", elapsed.Hours, elapsed.Minutes, elapsed.Seconds, elapsed.Milliseconds / 10);
                 AppendText(Environment.NewLine);
                 AppendText("Elapsed Time: " + elapsedTime);
-                if (!playsound.Checked) { playSimpleSound(); }
+                if (!dontPlaySound.Checked) { playSimpleSound(); }
                 RetroBlaster.myport.Close();
                 done = true;
             }

@@ -390,7 +390,7 @@ namespace RetroBlaster2._0._1
                             AppendText(Environment.NewLine);
                             AppendText("Elapsed Time: " + elapsedTime);
 
-                            if (!playsound.Checked)
+                            if (!dontPlaySound.Checked)
                             {
                                 playSimpleSound();
                             }
@@ -627,7 +627,7 @@ namespace RetroBlaster2._0._1
                 }
             }
 
-            if (!playsound.Checked)
+            if (!dontPlaySound.Checked)
             {
                 playSimpleSound();
             }
@@ -876,7 +876,7 @@ namespace RetroBlaster2._0._1
                 }
             }
 
-            if (!playsound.Checked)
+            if (!dontPlaySound.Checked)
             {
                 playSimpleSound();
             }
@@ -1146,7 +1146,7 @@ namespace RetroBlaster2._0._1
 
                     // Unlike the other dumps, the sound plays here only when the size check
                     // passes.
-                    if (!playsound.Checked)
+                    if (!dontPlaySound.Checked)
                     {
                         playSimpleSound();
                     }

@@ -52,7 +52,7 @@ namespace RetroBlaster2._0._1
             TimeSpan ts = watch.Elapsed;
             AppendText(Environment.NewLine);
             AppendText("Elapsed Time: " + String.Format("{1:00}:{2:00}.{3:00}", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 10));
-            if (good && playsound.Checked == false)
+            if (good && dontPlaySound.Checked == false)
             {
                 playSimpleSound();
             }

@@ -222,7 +222,7 @@ namespace RetroBlaster2._0._1
 						AppendText("Elapsed Time: " + timeTaken);
 						RetroBlaster.myport.Close();
 					}
-					if (!this.playsound.Checked)
+					if (!this.dontPlaySound.Checked)
 					{
 						playSimpleSound();
 					}
@@ -334,7 +334,7 @@ namespace RetroBlaster2._0._1
 					});
 					AppendText(Environment.NewLine);
 					AppendText("Elapsed Time: " + timeTaken);
-					if (!this.playsound.Checked)
+					if (!this.dontPlaySound.Checked)
 					{
 						playSimpleSound();
 					}
@@ -468,7 +468,7 @@ namespace RetroBlaster2._0._1
 						});
 						AppendText(Environment.NewLine);
 						AppendText("Elapsed Time: " + timeTaken);
-						if (!this.playsound.Checked)
+						if (!this.dontPlaySound.Checked)
 						{
 							playSimpleSound();
 						}
@@ -704,7 +704,7 @@ namespace RetroBlaster2._0._1
 					RetroBlaster.myport.Close();
 				}
 			}
-			if (!this.playsound.Checked)
+			if (!this.dontPlaySound.Checked)
 			{
 				playSimpleSound();
 			}
@@ -991,7 +991,7 @@ namespace RetroBlaster2._0._1
 						});
 						AppendText(Environment.NewLine);
 						AppendText("Elapsed Time: " + timeTaken);
-						if (!this.playsound.Checked)
+						if (!this.dontPlaySound.Checked)
 						{
 							playSimpleSound();
 						}

@@ -272,7 +272,7 @@ namespace RetroBlaster2._0._1
                     AppendText("Elapsed Time: " + elapsedtime);
 
                     //beep! (unless user declined sound)
-                    if (playsound.Checked == false)
+                    if (dontPlaySound.Checked == false)
                     {
                         playSimpleSound();
                     }
@@ -861,7 +861,7 @@ namespace RetroBlaster2._0._1
                 AppendText("Elapsed Time: " + elapsedtime);
 
                 //beep! (unless user declined sound)
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -1222,7 +1222,7 @@ namespace RetroBlaster2._0._1
                 }
 
                 //beep! (unless user declined sound)
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }

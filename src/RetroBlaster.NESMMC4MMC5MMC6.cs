@@ -164,7 +164,7 @@ namespace RetroBlaster2._0._1
             }
             //end*********************
 
-            if (!playsound.Checked)
+            if (!dontPlaySound.Checked)
             {
                 playSimpleSound();
             }
@@ -309,7 +309,7 @@ namespace RetroBlaster2._0._1
 
             }
 
-            if (!playsound.Checked)
+            if (!dontPlaySound.Checked)
             {
                 playSimpleSound();
             }
@@ -460,7 +460,7 @@ namespace RetroBlaster2._0._1
 
             }
 
-            if (!playsound.Checked)
+            if (!dontPlaySound.Checked)
             {
                 playSimpleSound();
             }
@@ -562,7 +562,7 @@ namespace RetroBlaster2._0._1
 
             }
 
-            if (!playsound.Checked)
+            if (!dontPlaySound.Checked)
             {
                 playSimpleSound();
             }
@@ -779,7 +779,7 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.Close();
             }
 
-            if (!playsound.Checked)
+            if (!dontPlaySound.Checked)
             {
                 playSimpleSound();
             }
@@ -1067,7 +1067,7 @@ namespace RetroBlaster2._0._1
                     
 
                 }
-                if (!playsound.Checked)
+                if (!dontPlaySound.Checked)
                 {
                     playSimpleSound();
                 }
@@ -1223,7 +1223,7 @@ namespace RetroBlaster2._0._1
 
                     AppendText(Environment.NewLine + "Elapsed Time: " + timeTaken);
 
-                    if (!playsound.Checked)
+                    if (!dontPlaySound.Checked)
                     {
                         playSimpleSound();
                     }

@@ -1153,8 +1153,8 @@ namespace RetroBlaster2._0._1
                             AppendText(Environment.NewLine);
                             AppendText("Elapsed Time: " + elapsedTime);
 
-                            // The sound plays when the playsound box is unchecked.
-                            if (!playsound.Checked)
+                            // The sound plays when the dontPlaySound box is unchecked.
+                            if (!dontPlaySound.Checked)
                             {
                                 playSimpleSound();
                             }

@@ -135,7 +135,7 @@ namespace RetroBlaster2._0._1
         }
       }
       // The sound plays when the checkbox is unchecked, and it plays here on both outcomes.
-      if (!this.playsound.Checked)
+      if (!this.dontPlaySound.Checked)
         this.playSimpleSound();
       this.isNES = false;
       this.busy = false;
@@ -369,7 +369,7 @@ namespace RetroBlaster2._0._1
           string str = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
           this.AppendText(Environment.NewLine);
           this.AppendText("Elapsed Time: " + str);
-          if (!this.playsound.Checked)
+          if (!this.dontPlaySound.Checked)
             this.playSimpleSound();
           RetroBlaster.myport.Close();
         }
@@ -581,7 +581,7 @@ namespace RetroBlaster2._0._1
           string str = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
           this.AppendText(Environment.NewLine);
           this.AppendText("Elapsed Time: " + str);
-          if (!this.playsound.Checked)
+          if (!this.dontPlaySound.Checked)
             this.playSimpleSound();
           RetroBlaster.myport.Close();
         }

@@ -263,7 +263,7 @@ namespace RetroBlaster2._0._1
                     AppendText("Elapsed Time: " + NowTime);
                     myport.Close();
                     // The sound plays when the box is unchecked.
-                    if (playsound.Checked == false)
+                    if (dontPlaySound.Checked == false)
                     {
                         playSimpleSound();
                     }
@@ -573,7 +573,7 @@ namespace RetroBlaster2._0._1
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + NowTime);
                     myport.Close();
-                    if (playsound.Checked == false)
+                    if (dontPlaySound.Checked == false)
                     {
                         playSimpleSound();
                     }
@@ -901,7 +901,7 @@ namespace RetroBlaster2._0._1
 
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + NowTime);
-                    if (playsound.Checked == false)
+                    if (dontPlaySound.Checked == false)
                     {
                         playSimpleSound();
                     }
@@ -1264,7 +1264,7 @@ namespace RetroBlaster2._0._1
                     myport.Close();
                 }
                 // Unlike the other dumpers, the sound plays after a failed size check too.
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }

@@ -391,7 +391,7 @@ namespace RetroBlaster2._0._1
 
 
                 // The checkbox is inverted: the sound plays when it is unchecked.
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -688,7 +688,7 @@ namespace RetroBlaster2._0._1
                 }
 
 
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -824,7 +824,7 @@ namespace RetroBlaster2._0._1
                 string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}", ts2.Hours, ts2.Minutes, ts2.Seconds, ts2.Milliseconds / 10);
                 AppendText(Environment.NewLine);
                 AppendText("Elapsed Time: " + elapsedTime);
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }
@@ -978,7 +978,7 @@ namespace RetroBlaster2._0._1
                 }
 
 
-                if (playsound.Checked == false)
+                if (dontPlaySound.Checked == false)
                 {
                     playSimpleSound();
                 }

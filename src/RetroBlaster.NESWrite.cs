@@ -127,7 +127,7 @@ namespace RetroBlaster2._0._1
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + timeTaken);
 
-                    if (!playsound.Checked)
+                    if (!dontPlaySound.Checked)
                     {
                         playSimpleSound();
                     }

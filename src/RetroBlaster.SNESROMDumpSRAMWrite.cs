@@ -564,7 +564,7 @@ namespace RetroBlaster2._0._1
                 }
 
                 // The sound plays when the box is unchecked.
-                if (!playsound.Checked)
+                if (!dontPlaySound.Checked)
                 {
                     playSimpleSound();
                 }
@@ -818,7 +818,7 @@ namespace RetroBlaster2._0._1
                 myport.BaseStream.Dispose();
                 myport.Close();
 
-                if (!playsound.Checked)
+                if (!dontPlaySound.Checked)
                 {
                     playSimpleSound();
                 }

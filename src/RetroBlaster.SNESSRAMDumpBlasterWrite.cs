@@ -441,7 +441,7 @@ namespace RetroBlaster2._0._1
                     myport.Close();
                 }
 
-                if (!playsound.Checked)
+                if (!dontPlaySound.Checked)
                 {
                     playSimpleSound();
                 }
@@ -1332,7 +1332,7 @@ namespace RetroBlaster2._0._1
                     AppendText(Environment.NewLine);
                     AppendText("Elapsed Time: " + eTime);
 
-                    if (!playsound.Checked)
+                    if (!dontPlaySound.Checked)
                     {
                         playSimpleSound();
                     }

@@ -319,16 +319,16 @@ namespace RetroBlaster2._0._1
 			RetroBlaster.myport.RtsEnable = true;
 		}
 
-		private void Form1_Load(object sender, EventArgs e)
+		private void RetroBlaster_Load(object sender, EventArgs e)
 		{
 			this.tabControl1.SelectedIndex = Settings.Default.tabIndex;
 			if (Settings.Default.playSoundbox)
 			{
-				this.playsound.Checked = true;
+				this.dontPlaySound.Checked = true;
 			}
 			else
 			{
-				this.playsound.Checked = false;
+				this.dontPlaySound.Checked = false;
 			}
 			if (Settings.Default.tgBitSwap)
 			{
@@ -472,7 +472,7 @@ namespace RetroBlaster2._0._1
 		private void RetroBlaster_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			Settings.Default.tabIndex = this.tabControl1.SelectedIndex;
-			if (this.playsound.Checked)
+			if (this.dontPlaySound.Checked)
 			{
 				Settings.Default.playSoundbox = true;
 			}
@@ -913,7 +913,7 @@ namespace RetroBlaster2._0._1
 					});
 					this.AppendText(Environment.NewLine);
 					this.AppendText("Elapsed Time: " + elapsedTime);
-					if (!this.playsound.Checked)
+					if (!this.dontPlaySound.Checked)
 					{
 						this.playSimpleSound();
 					}

@@ -38,7 +38,7 @@ namespace RetroBlaster2._0._1
         // Port and firmware state.
         private bool forceComport;
         private string comport = "";
-        private string isConnected = "";
+        private string connectedPort = "";
         private string currentFirmware = "";
         private bool isUpdate;
         private bool miniUpdate;
@@ -119,13 +119,13 @@ namespace RetroBlaster2._0._1
                 {
                     isMini = reply.Contains("Mini");
                     currentFirmware = reply;
-                    isConnected = port;
+                    connectedPort = port;
                     return port;
                 }
             }
             if (forceComport)
             {
-                isConnected = comport;
+                connectedPort = comport;
                 return comport;
             }
             throw new InvalidOperationException("No RetroBlaster answered on any serial port.");

@@ -166,7 +166,7 @@ namespace RetroBlaster2._0._1
                 AppendText(Environment.NewLine);
                 AppendText("Elapsed Time: " + elapsedTime);
                 // The sound plays when the checkbox is unchecked.
-                if (playsound.Checked == false) { playSimpleSound(); }
+                if (dontPlaySound.Checked == false) { playSimpleSound(); }
                 myport.Close();
             }
 
@@ -220,7 +220,7 @@ namespace RetroBlaster2._0._1
                 BankScriptEngine.ExecutePhase(BankScriptEngine.Phase.Finish, 0, 0, script, WriteMapper);
                 AppendText(Environment.NewLine + "Write completed successfully!");
                 AppendText(Environment.NewLine + "Finished writing '" + fileName + "'");
-                if (playsound.Checked == false) { playSimpleSound(); }
+                if (dontPlaySound.Checked == false) { playSimpleSound(); }
             }
             myport.Close();
             isNES = false;
@@ -501,7 +501,7 @@ namespace RetroBlaster2._0._1
                             ts.Milliseconds / 10);
                             AppendText(Environment.NewLine);
                             AppendText("Elapsed Time: " + elapsedTime);
-                            if (playsound.Checked == false) { playSimpleSound(); }
+                            if (dontPlaySound.Checked == false) { playSimpleSound(); }
 
                         }
                         else
@@ -643,7 +643,7 @@ namespace RetroBlaster2._0._1
                             ts.Milliseconds / 10);
                             AppendText(Environment.NewLine);
                             AppendText("Elapsed Time: " + elapsedTime);
-                            if (playsound.Checked == false) { playSimpleSound(); }
+                            if (dontPlaySound.Checked == false) { playSimpleSound(); }
                         }
                         // The port is closed again after the success path already closed it. It is
                         // also closed again at 681.
@@ -842,7 +842,7 @@ namespace RetroBlaster2._0._1
                             ts.Milliseconds / 10);
                             AppendText(Environment.NewLine);
                             AppendText("Elapsed Time: " + elapsedTime);
-                            if (playsound.Checked == false) { playSimpleSound(); }
+                            if (dontPlaySound.Checked == false) { playSimpleSound(); }
                         }
                         else
                         {

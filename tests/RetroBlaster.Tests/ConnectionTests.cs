@@ -17,7 +17,7 @@ namespace RetroBlaster.Tests
             {
                 // The twin of About > Check Version, without the update check that follows it.
                 form.Call("versionToolStripMenuItem_Click", null, EventArgs.Empty);
-                Assert.Equal(StandIn.Port, form.Get<string>("isConnected"));
+                Assert.Equal(StandIn.Port, form.Get<string>("connectedPort"));
                 Assert.Equal(mini, form.Get<bool>("isMini"));
                 Assert.Contains(named, dialogs.Shown[0]);
                 Assert.Contains("2.2.7", dialogs.Shown[0]);

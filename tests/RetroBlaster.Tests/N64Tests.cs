@@ -95,7 +95,7 @@ namespace RetroBlaster.Tests
 
         [Theory]
         // Manual ROM Dump ticked: the typed size, not the listed 8 MB.
-        [InlineData("isN64ROM", "2.0", "manulN64ROMsize", "NSME", "1", 1024 * 1024)]
+        [InlineData("isN64ROM", "2.0", "manualN64ROMsize", "NSME", "1", 1024 * 1024)]
         // An id the list does not hold: the code's message, then the typed size.
         [InlineData("isN64ROM", "mini", null, "ZZZE", "1", 1024 * 1024)]
         // Manual Save Dump ticked: 16 Kbit typed where the list says 4 Kbit.
@@ -127,12 +127,12 @@ namespace RetroBlaster.Tests
         [InlineData("isN64EEPROM", "2.0", "NZLE", null, "This game uses SRAM saves. Please use the 'Dump SRAM' button.")]
         [InlineData("isN64FlashRAM", "2.0", "NDOE", null, "This game uses 16K EEPROM saves. Please use the 'Dump EEPROM' button.")]
         // Manual ROM Dump ticked and no size typed.
-        [InlineData("isN64ROM", "mini", "NSME", "manulN64ROMsize", "Must enter a dump size first.")]
+        [InlineData("isN64ROM", "mini", "NSME", "manualN64ROMsize", "Must enter a dump size first.")]
         // Manual Save Dump or Manual ROM Dump ticked and a size typed that is no number, or one
         // whose megabytes do not fit an int of bytes.
         [InlineData("isN64EEPROM", "2.0", "NSME", "manualN64SaveType", "You need to enter a EEPROM size.", "four")]
-        [InlineData("isN64ROM", "mini", "NSME", "manulN64ROMsize", "Must enter a dump size first.", "eight")]
-        [InlineData("isN64ROM", "2.0", "NSME", "manulN64ROMsize", "Must enter a dump size first.", "2048")]
+        [InlineData("isN64ROM", "mini", "NSME", "manualN64ROMsize", "Must enter a dump size first.", "eight")]
+        [InlineData("isN64ROM", "2.0", "NSME", "manualN64ROMsize", "Must enter a dump size first.", "2048")]
         public void RefusesDump(string flag, string model, string id, string box, string message, string answer = "")
         {
             using (var standIn = new StandIn(model, Game(id, 4096), Random(0x20000, 6), "retail"))

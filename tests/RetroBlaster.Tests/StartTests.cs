@@ -16,7 +16,7 @@ namespace RetroBlaster.Tests
             {
                 form.Show();
                 form.Get<TabControl>("tabControl1").SelectedIndex = tab;
-                form.Get<CheckBox>("playsound").Checked = quiet;
+                form.Get<CheckBox>("dontPlaySound").Checked = quiet;
                 form.Get<CheckBox>("TG_BITSWAP").Checked = bitSwap;
                 form.Get<ToolStripMenuItem>("autocheckForUpdatesToolStripMenuItem").Checked = autoUpdate;
                 form.Close();
@@ -33,7 +33,7 @@ namespace RetroBlaster.Tests
                 form.Show();
                 Assert.Equal(8, form.Get<TabControl>("tabControl1").TabCount);
                 Assert.Equal(4, form.Get<TabControl>("tabControl1").SelectedIndex);
-                Assert.True(form.Get<CheckBox>("playsound").Checked);
+                Assert.True(form.Get<CheckBox>("dontPlaySound").Checked);
                 Assert.True(form.Get<CheckBox>("TG_BITSWAP").Checked);
                 Assert.False(form.Get<ToolStripMenuItem>("autocheckForUpdatesToolStripMenuItem").Checked);
                 form.Close();

@@ -260,7 +260,7 @@ namespace RetroBlaster.Tests
             using (var form = FormAccess.New(ticked))
             {
                 // The start, as the form's Load event runs it.
-                form.Call("Form1_Load", null, EventArgs.Empty);
+                form.Call("RetroBlaster_Load", null, EventArgs.Empty);
                 Assert.Equal(ticked, Until(() => dialogs.Shown.Count > 0, ticked ? 20 : 3));
                 Assert.Equal(ticked, server.Served("softversion.txt"));
             }
