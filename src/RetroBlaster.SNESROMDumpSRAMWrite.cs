@@ -17,23 +17,23 @@ namespace RetroBlaster2._0._1
     {
         /// <summary>
         /// Reads the cartridge header, chooses a bank layout, dumps the ROM into one buffer and
-        /// appends it to filePath. The flags below choose exactly one read loop. is0kRAM is set
+        /// appends it to filePath. The flags below choose exactly one read loop. abortDump is set
         /// when the dump must be abandoned, so only the cleanup at the end runs.
         /// </summary>
         private void dump_SNES_ROM(bool enable)
         {
-            bool is0kRAM = false;
+            bool abortDump = false;
             bool is384kRAM = false;
             bool is32To48MBit = false;
             bool is48To64MBit = false;
             bool isSD1 = false;
             int romType = 0;
             int coProcessor = 0;
-            int ramSize = 0;
-            int countryCode = 0;
-            int bank80H = 0;
-            double numByte = 0;
-            bool isDSP1 = false;
+            int savedBankRegister = 0;
+            int titleByte9 = 0;
+            int romSizeExponent = 0;
+            double romSizeKb = 0;
+            bool isCX4 = false;
             bool islo2MB = false;
 
             // The mini device needs its clocks started before any cartridge access. Every exit
@@ -51,7 +51,7 @@ namespace RetroBlaster2._0._1
             if (snesManualDump.Checked)
             {
                 // Manual mode skips the header reads. Sizes are taken from the user in KB, so
-                // numByte holds kilobytes in both modes.
+                // romSizeKb holds kilobytes in both modes.
                 string whatBankMapping = Microsoft.VisualBasic.Interaction.InputBox("H for HiROM/ExHiROM, L for LoROM", "ROM Mapping", "", -1, -1);
                 string romSize = Microsoft.VisualBasic.Interaction.InputBox("Enter the ROM size in KB (e.g, DKC3 is 4096 KB).", "ROM Size", "", -1, -1);
 
@@ -60,12 +60,12 @@ namespace RetroBlaster2._0._1
                 // dumped and the port is still closed.
                 if (string.IsNullOrEmpty(whatBankMapping) || string.IsNullOrEmpty(romSize) || !short.TryParse(romSize, out _))
                 {
-                    is0kRAM = true;
+                    abortDump = true;
                     MessageBox.Show("Input boxes cannot be left blank.");
                 }
                 else
                 {
-                    numByte = System.Convert.ToInt32(romSize);
+                    romSizeKb = System.Convert.ToInt32(romSize);
 
                     // HiROM sizes above 4096 KB and below 8192 KB use the bank-192 loop. Sizes
                     // above 8192 KB use the bank-0 loop. Anything else, including exactly 4096 or
@@ -73,13 +73,13 @@ namespace RetroBlaster2._0._1
                     // the final 32 KB-per-bank loop.
                     if (whatBankMapping == "h" || whatBankMapping == "H")
                     {
-                        if (numByte > 4096 & numByte < 8192)
+                        if (romSizeKb > 4096 & romSizeKb < 8192)
                         {
                             is384kRAM = true;
                         }
                         else
                         {
-                            if (numByte > 8192)
+                            if (romSizeKb > 8192)
                             { 
                                 is32To48MBit = true;
                             }
@@ -99,10 +99,10 @@ namespace RetroBlaster2._0._1
                 myport.Write(isMini ? readSNES_singleBank : readSNESBanks, 0, 1);
                 myport.Write("65495n");
                 myport.Write("0n");
-                bank80H = myport.ReadByte();
+                romSizeExponent = myport.ReadByte();
                 // The header byte is an exponent of the size in KB. For example, 12 gives 2^12 =
                 // 4096 KB, and 11 gives 2048 KB.
-                numByte = Math.Pow(2.0, bank80H);
+                romSizeKb = Math.Pow(2.0, romSizeExponent);
                 // Any surplus reply bytes are discarded so the next ReadByte returns the next
                 // field, not leftover data.
                 myport.DiscardInBuffer();
@@ -119,7 +119,7 @@ namespace RetroBlaster2._0._1
                 myport.Write(isMini ? readSNES_singleBank : readSNESBanks, 0, 1);
                 myport.Write("65481n");
                 myport.Write("0n");
-                countryCode = myport.ReadByte();
+                titleByte9 = myport.ReadByte();
                 myport.DiscardInBuffer();
 
                 // Only bytes whose top three bits are 001 (values 32 to 63) get the special
@@ -133,7 +133,7 @@ namespace RetroBlaster2._0._1
                     else if (romType == 58)
                     {
                         SetText("SNES SPC7110 mapper is not supported.");
-                        is0kRAM = true;
+                        abortDump = true;
                     }
                     else
                     {
@@ -148,79 +148,79 @@ namespace RetroBlaster2._0._1
                                 myport.Write(readSNES_singleBank, 0, 1);
                                 myport.Write("18439n");
                                 myport.Write("0n");
-                                ramSize = myport.ReadByte();
+                                savedBankRegister = myport.ReadByte();
                                 // For these chips, the register value at 18439 is saved so it can
                                 // be written back after the dump. The size is fixed to 6144 KB or
                                 // 4096 KB instead of the header value.
-                                numByte = (coProcessor == 69) ? 6144 : 4096;
+                                romSizeKb = (coProcessor == 69) ? 6144 : 4096;
                                 isSD1 = true;
                             }
                             else
                             {
                                 SetText("SNES SDD-1 mapper not currently supported.");
-                                is0kRAM = true;
+                                abortDump = true;
                             }
                         }
                         else if (coProcessor == 243)
                         {
                             if (isMini)
                             { 
-                                // The size comes from the country byte here. If the value is
-                                // neither 50 nor 51, the header size is kept and isDSP1 stays
+                                // The size comes from title byte 9 here. If the value is
+                                // neither 50 nor 51, the header size is kept and isCX4 stays
                                 // false.
-                                if (countryCode == 50)
+                                if (titleByte9 == 50)
                                 {
-                                    numByte = 1536;
-                                    isDSP1 = true;
+                                    romSizeKb = 1536;
+                                    isCX4 = true;
                                 }
-                                else if (countryCode == 51)
+                                else if (titleByte9 == 51)
                                 {
-                                    numByte = 2048;
-                                    isDSP1 = true;
+                                    romSizeKb = 2048;
+                                    isCX4 = true;
                                 }
                             }
                             else
                             {
                                 SetText("SNES CX4 mapper not currently supported.");
-                                is0kRAM = true;
+                                abortDump = true;
                             }
                         }
-                        else if (bank80H == romType && romType == coProcessor && romType == countryCode)
+                        else if (romSizeExponent == romType && romType == coProcessor && romType == titleByte9)
                         {
                             SetText("Cart read error.");
-                            is0kRAM = true;
+                            abortDump = true;
                         }
 
                         // This is skipped when a failure was flagged above, so a rejected cart
                         // never reaches a read loop.
-                        if (!is0kRAM && romType != 0)
+                        if (!abortDump && romType != 0)
                         {
                             is48To64MBit = true;
                         }
                     }
                 }
 
-                if (!is0kRAM)
+                if (!abortDump)
                 {
                     // Accepts 32 KB to 8192 KB. The sizes are compared in bytes, so 32768 bytes is
                     // the 32 KB floor.
-                    if (numByte * 1024 < 32768 || numByte * 1024 > 8388608)
+                    if (romSizeKb * 1024 < 32768 || romSizeKb * 1024 > 8388608)
                     {
                         SetText("Cart read error. File size is invalid. Try cleaning the game's connector. If the issue persists, try a manual dump or email TalreLia support.");
                         AppendText(Environment.NewLine);
-                        AppendText("Cart size shows: " + numByte + "KB.");
-                        is0kRAM = true;
+                        AppendText("Cart size shows: " + romSizeKb + "KB.");
+                        abortDump = true;
                     }
                 }
             }
 
-            if (!is0kRAM)
+            if (!abortDump)
             {
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
                 // The size is narrowed to a short in KB. 8192 KB fits, and 8192 * 1024 = 8388608
                 // bytes stays within int range.
-                short wSize = Convert.ToInt16(numByte);
+                short wSize = Convert.ToInt16(romSizeKb);
                 int intFileSize = wSize * 1024;
                 // Each block request returns this many bytes: 2048 on the mini and 512 otherwise.
                 // Every loop advances by this amount, so it must divide the bank size evenly.
@@ -301,7 +301,7 @@ namespace RetroBlaster2._0._1
                     // For each 1 MB page k, the page number is written to the register at 18439.
                     // Banks 240 to 255 are then read in full, which gives 16 * 64 KB = 1 MB per
                     // page. inc tracks the buffer offset across all pages.
-                    for (int k = 0; k < numByte / 1024; k++)
+                    for (int k = 0; k < romSizeKb / 1024; k++)
                     {
                         myport.Write(writeSNES_singleBank, 0, 1);
                         myport.Write("18439n");
@@ -336,15 +336,15 @@ namespace RetroBlaster2._0._1
                     // in its original mapping.
                     myport.Write(writeSNES_singleBank, 0, 1);
                     myport.Write("18439n");
-                    myport.Write(ramSize + "n");
+                    myport.Write(savedBankRegister + "n");
                 }
-                else if (isDSP1)
+                else if (isCX4)
                 {
-                    // The value written at 32594 is chosen from the country byte before the dump,
+                    // The value written at 32594 is chosen from title byte 9 before the dump,
                     // and the opposite value is written afterwards.
                     myport.Write(writeSNES_singleBank, 0, 1);
                     myport.Write("32594n");
-                    if (countryCode == 50)
+                    if (titleByte9 == 50)
                     {
                         myport.Write("0n");
                     }
@@ -356,7 +356,7 @@ namespace RetroBlaster2._0._1
                     progressBar1.BeginInvoke((Action)(() => progressBar1.Maximum = intFileSize));
                     progressBar1.BeginInvoke((Action)(() => progressBar1.Value = 0));
                     // Sizes above 2560 KB start reading at bank 128 instead of bank 0.
-                    int inc = (numByte > 2560) ? 128 : 0;
+                    int inc = (romSizeKb > 2560) ? 128 : 0;
                     
                     i2 = 0;
                     while (i2 < intFileSize)
@@ -389,7 +389,7 @@ namespace RetroBlaster2._0._1
 
                     myport.Write(writeSNES_singleBank, 0, 1);
                     myport.Write("32594n");
-                    if (countryCode == 50)
+                    if (titleByte9 == 50)
                     {
                         myport.Write("1n");
                     }
@@ -592,7 +592,7 @@ namespace RetroBlaster2._0._1
         private void write_SNES_SRAM(bool enable)
         {
             bool emptySRAM = false;
-            double sramBankNumber = 0;
+            double sramSizeKb = 0;
 
             if (isMini)
             {
@@ -605,12 +605,12 @@ namespace RetroBlaster2._0._1
             bool has256kb = false;
             bool is48Mbit = false;
             bool hasSRAM = false;
-            int sramSize = 0;
-            int romMakeup = 0;
-            int bank80H = 0;
-            int romSize = 0;
-            int countryCode = 0;
-            int headerChecksum = 0;
+            int mapMode = 0;
+            int coProcessor = 0;
+            int titleFirstByte = 0;
+            int expansionRamExponent = 0;
+            int titleByte9 = 0;
+            int sramSizeExponent = 0;
 
             // Reset cartridge to reenter boot loop.
             myport.Write(resetHigh_SNES, 0, 1);
@@ -618,63 +618,63 @@ namespace RetroBlaster2._0._1
             myport.Write(isMini ? readSNES_singleBank : readSNESBanks, 0, 1);
             myport.Write("65496n");
             myport.Write("0n");
-            headerChecksum = myport.ReadByte();
+            sramSizeExponent = myport.ReadByte();
             // The byte read at 65496 sets the expected save size in KB as a power of two. For
-            // example, 3 gives 8 KB. Some makeup values replace this with the byte read at 65469.
-            sramBankNumber = Math.Pow(2.0, headerChecksum);
+            // example, 3 gives 8 KB. Some coProcessor values replace this with the byte read at 65469.
+            sramSizeKb = Math.Pow(2.0, sramSizeExponent);
             myport.DiscardInBuffer();
 
             // Determine what ROM is currently inserted cart.
             myport.Write(isMini ? readSNES_singleBank : readSNESBanks, 0, 1);
             myport.Write("65493n");
             myport.Write("0n");
-            sramSize = myport.ReadByte();
+            mapMode = myport.ReadByte();
             myport.DiscardInBuffer();
 
             myport.Write(isMini ? readSNES_singleBank : readSNESBanks, 0, 1);
             myport.Write("65494n");
             myport.Write("0n");
-            romMakeup = myport.ReadByte();
+            coProcessor = myport.ReadByte();
             myport.DiscardInBuffer();
 
             myport.Write(isMini ? readSNES_singleBank : readSNESBanks, 0, 1);
             myport.Write("65481n");
             myport.Write("0n");
-            countryCode = myport.ReadByte();
+            titleByte9 = myport.ReadByte();
             myport.DiscardInBuffer();
 
             myport.Write(isMini ? readSNES_singleBank : readSNESBanks, 0, 1);
             myport.Write("65472n");
             myport.Write("0n");
-            bank80H = myport.ReadByte();
+            titleFirstByte = myport.ReadByte();
             myport.DiscardInBuffer();
 
             myport.Write(isMini ? readSNES_singleBank : readSNESBanks, 0, 1);
             myport.Write("65469n");
             myport.Write("0n");
-            romSize = myport.ReadByte();
+            expansionRamExponent = myport.ReadByte();
             myport.DiscardInBuffer();
 
             // Only header values 32 to 63 are examined. Other values keep the default write path
             // at 7340032.
-            if (sramSize >> 5 == 1)
+            if (mapMode >> 5 == 1)
             {
-                if (romMakeup == 19 || romMakeup == 20 || romMakeup == 21 || romMakeup == 26)
+                if (coProcessor == 19 || coProcessor == 20 || coProcessor == 21 || coProcessor == 26)
                 {
-                    sramBankNumber = Math.Pow(2.0, romSize);
+                    sramSizeKb = Math.Pow(2.0, expansionRamExponent);
                 }
-                else if (sramSize == 50)
+                else if (mapMode == 50)
                 {
-                    if (bank80H == 83 & romMakeup == 69)
+                    if (titleFirstByte == 83 & coProcessor == 69)
                     {
                         is48Mbit = true;
                     }
                 }
-                else if (sramSize == 53)
+                else if (mapMode == 53)
                 {
                     has256kb = true;
                 }
-                else if (sramSize == 58)
+                else if (mapMode == 58)
                 {
                     SetText("SNES SPC7110 mapper is not yet supported.");
                     emptySRAM = true;
@@ -683,20 +683,20 @@ namespace RetroBlaster2._0._1
                 {
                     // Only the low bit is kept. A nonzero result selects the path that writes at
                     // 3170304.
-                    sramSize &= 1;
+                    mapMode &= 1;
 
-                    if (romMakeup == 243)
+                    if (coProcessor == 243)
                     {
                         SetText("SNES CX4 games do not use SRAM.");
                         emptySRAM = true;
                     }
-                    else if (headerChecksum == sramSize & sramSize == romMakeup & sramSize == countryCode)
+                    else if (sramSizeExponent == mapMode & mapMode == coProcessor & mapMode == titleByte9)
                     {
                         SetText("Cart read error, or SA-1 not yet supported.");
                         emptySRAM = true;
                     }
 
-                    if (!emptySRAM && sramSize != 0)
+                    if (!emptySRAM && mapMode != 0)
                     {
                         hasSRAM = true;
                     }
@@ -707,11 +707,11 @@ namespace RetroBlaster2._0._1
             {
                 // The save must match the expected size exactly. For example, an 8 KB game needs
                 // an 8192-byte file.
-                if (sramBankNumber * 1024 < snesgame.Length || sramBankNumber * 1024 > snesgame.Length)
+                if (sramSizeKb * 1024 < snesgame.Length || sramSizeKb * 1024 > snesgame.Length)
                 {
                     SetText("SRAM size mismatch. Make sure the save file you're writing is for the game you have inserted. If the issue persists, contact TalreLia support.");
                     AppendText(Environment.NewLine);
-                    AppendText("The game is expecting a save file that is " + sramBankNumber + "KB in size.");
+                    AppendText("The game is expecting a save file that is " + sramSizeKb + "KB in size.");
                     emptySRAM = true;
                 }
             }

@@ -39,11 +39,11 @@ namespace RetroBlaster2._0._1
             bool isExLoROM = false;
             bool isExHiROM = false;
 
-            int resSRAM = 0;
-            int cartData2 = 0;
-            int system_data = 0;
-            int SYSdata1 = 0;
-            int SYSdata2 = 0;
+            int mapMode = 0;
+            int coProcessor = 0;
+            int expansionRamExponent = 0;
+            int titleByte9 = 0;
+            int titleFirstByte = 0;
             int sramSizeExponent = 0;
 
             myport.Write(resetHigh_SNES, 0, 1);
@@ -69,62 +69,62 @@ namespace RetroBlaster2._0._1
             myport.Write((isMini ? readSNES_singleBank : readSNESBanks), 0, 1);
             myport.Write("65493" + "n");
             myport.Write("0" + "n");
-            resSRAM = myport.ReadByte();
+            mapMode = myport.ReadByte();
 
             myport.DiscardInBuffer();
 
             myport.Write((isMini ? readSNES_singleBank : readSNESBanks), 0, 1);
             myport.Write("65494" + "n");
             myport.Write("0" + "n");
-            cartData2 = myport.ReadByte();
+            coProcessor = myport.ReadByte();
 
             myport.DiscardInBuffer();
 
             myport.Write((isMini ? readSNES_singleBank : readSNESBanks), 0, 1);
             myport.Write("65481" + "n");
             myport.Write("0" + "n");
-            SYSdata1 = myport.ReadByte();
+            titleByte9 = myport.ReadByte();
 
             myport.DiscardInBuffer();
 
             myport.Write((isMini ? readSNES_singleBank : readSNESBanks), 0, 1);
             myport.Write("65472" + "n");
             myport.Write("0" + "n");
-            SYSdata2 = myport.ReadByte();
+            titleFirstByte = myport.ReadByte();
 
             myport.DiscardInBuffer();
 
             myport.Write((isMini ? readSNES_singleBank : readSNESBanks), 0, 1);
             myport.Write("65469" + "n");
             myport.Write("0" + "n");
-            system_data = myport.ReadByte();
+            expansionRamExponent = myport.ReadByte();
 
             myport.DiscardInBuffer();
 
             // Shifting right by 5 and comparing to 1 accepts only values 0x20 to 0x3F in the
             // 0xFFD5 byte. Any other value skips all mapper checks and falls through to the final
             // branch, which uses the 0x70_0000 base.
-            if (resSRAM >> 0x5 == (0x1))
+            if (mapMode >> 0x5 == (0x1))
             {
                 // For these 0xFFD6 values, the size exponent comes from 0xFFBD instead of 0xFFD8.
                 // So 0xFFBD = 5 gives 32 KB.
-                if (cartData2 == 0x13 || cartData2 == 0x14 || cartData2 == 0x15 || cartData2 == 0x1A)
+                if (coProcessor == 0x13 || coProcessor == 0x14 || coProcessor == 0x15 || coProcessor == 0x1A)
                 {
-                    sOffset = Math.Pow(2, system_data);
+                    sOffset = Math.Pow(2, expansionRamExponent);
                 }
-                else if (resSRAM == 0b110010)
+                else if (mapMode == 0b110010)
                 {
-                    if (SYSdata2 == 0x53 && cartData2 == 0x45)
+                    if (titleFirstByte == 0x53 && coProcessor == 0x45)
                     {
                         isExLoROM = true;
                     }
                 }
-                else if (resSRAM == 0b110101)
+                else if (mapMode == 0b110101)
                 {
                     isExHiROM = true;
                 }
 
-                else if (resSRAM == 0b111010)
+                else if (mapMode == 0b111010)
                 {
                     SetText("SNES SPC7110 mapper is not supported.");
                     abort = true;
@@ -133,16 +133,16 @@ namespace RetroBlaster2._0._1
                 {
                     // After masking, only the low bit of 0xFFD5 is kept. A 1 here selects the
                     // HiROM path below.
-                    resSRAM = resSRAM & 0x1;
+                    mapMode = mapMode & 0x1;
 
-                    if (cartData2 == 0xF3)
+                    if (coProcessor == 0xF3)
                     {
                         // abort
                         SetText("SNES CX4 games do not use SRAM.");
                         abort = true;
                     }
 
-                    else if (sramSizeExponent == resSRAM && resSRAM == cartData2 && resSRAM == SYSdata1)
+                    else if (sramSizeExponent == mapMode && mapMode == coProcessor && mapMode == titleByte9)
                     {
                         // abort if cart couldn't be properly read. Let's not dump any SA-1 SRAM for now.
                         SetText("Cart read error, or SA-1 SRAM dumping not yet supported.");
@@ -152,7 +152,7 @@ namespace RetroBlaster2._0._1
                     if (!abort)
                     {
                         // if this is not 0*, cart has SRAM
-                        if (resSRAM != 0x0)
+                        if (mapMode != 0x0)
                         {
                             isHiROM = true;
                         }
@@ -276,7 +276,7 @@ namespace RetroBlaster2._0._1
                     // For these 0xFFD6 values, the SRAM is read through the bank-addressed command
                     // in bank 0x40, from offset 0. The other HiROM carts use the plain read from
                     // 0x30_0000.
-                    if (cartData2 == 0x35 || cartData2 == 0x34)
+                    if (coProcessor == 0x35 || coProcessor == 0x34)
                     {
                         myport.Write(romselHigh_SNES, 0, 1);
 
