@@ -43,20 +43,20 @@ namespace RetroBlaster2._0._1 // 2.2.7
 
                 // The ID reply is four bytes, read in order. Only the first two take part in the
                 // Blaster test below.
-                int s1r = myport.ReadByte();
-                int s2r = myport.ReadByte();
-                int f1r = myport.ReadByte();
-                int f2r = myport.ReadByte();
+                int id1 = myport.ReadByte();
+                int id2 = myport.ReadByte();
+                int id3 = myport.ReadByte();
+                int id4 = myport.ReadByte();
 
 
                 // The "X" format gives uppercase hex with no leading zero, so a byte of 1 becomes
                 // "1", not "01". The string compares below depend on that form.
-                String s1s = s1r.ToString("X");
-                String s2s = s2r.ToString("X");
-                String f1s = f1r.ToString("X");
-                String f2s = f2r.ToString("X");
+                String idreturn1 = id1.ToString("X");
+                String idreturn2 = id2.ToString("X");
+                String idreturn3 = id3.ToString("X");
+                String idreturn4 = id4.ToString("X");
 
-                if ((s1s != "C2" && s1s != "1") || s2s != "7E")
+                if ((idreturn1 != "C2" && idreturn1 != "1") || idreturn2 != "7E")
                 {
                     isBlaster = false;
                 }
@@ -718,20 +718,20 @@ namespace RetroBlaster2._0._1 // 2.2.7
                     myport.Write(idGBA, 0, 1);
                     Thread.Sleep(500);
 
-                    int s1r = myport.ReadByte();
-                    int s2r = myport.ReadByte();
-                    int f1r = myport.ReadByte();
-                    int f2r = myport.ReadByte();
+                    int id1 = myport.ReadByte();
+                    int id2 = myport.ReadByte();
+                    int id3 = myport.ReadByte();
+                    int id4 = myport.ReadByte();
 
 
-                    String s1s = s1r.ToString("X");
-                    String s2s = s2r.ToString("X");
-                    String f1s = f1r.ToString("X");
-                    String f2s = f2r.ToString("X");
+                    String idreturn1 = id1.ToString("X");
+                    String idreturn2 = id2.ToString("X");
+                    String idreturn3 = id3.ToString("X");
+                    String idreturn4 = id4.ToString("X");
 
                     // This is the same two-byte ID test as in write_GBA_SRAM. Here the Blaster
                     // branch stops the write instead of enabling it.
-                    if ((s1s != "C2" && s1s != "1") || s2s != "7E")
+                    if ((idreturn1 != "C2" && idreturn1 != "1") || idreturn2 != "7E")
                     {
                         abort = false;
                     }
@@ -865,18 +865,18 @@ namespace RetroBlaster2._0._1 // 2.2.7
 
             Thread.Sleep(500);
 
-            int s1r = myport.ReadByte();
-            int s2r = myport.ReadByte();
-            int f1r = myport.ReadByte();
-            int f2r = myport.ReadByte();
+            int id1 = myport.ReadByte();
+            int id2 = myport.ReadByte();
+            int id3 = myport.ReadByte();
+            int id4 = myport.ReadByte();
 
 
-            String s1s = s1r.ToString("X");
-            String s2s = s2r.ToString("X");
-            String f1s = f1r.ToString("X");
-            String f2s = f2r.ToString("X");
+            String idreturn1 = id1.ToString("X");
+            String idreturn2 = id2.ToString("X");
+            String idreturn3 = id3.ToString("X");
+            String idreturn4 = id4.ToString("X");
 
-            if ((s1s != "C2" && s1s != "1") || s2s != "7E")
+            if ((idreturn1 != "C2" && idreturn1 != "1") || idreturn2 != "7E")
             {
                 abort = false;
             }

@@ -292,7 +292,7 @@ namespace RetroBlaster2._0._1
                 string idr_2 = (idread_2).ToString("X");
                 string idr_3 = (idread_3).ToString("X");
 
-                int numOfBanks32KB = 0;
+                int romSizeBytes = 0;
 
                 // The second header byte is mapped straight to a ROM size in bytes (0x00 gives
                 // 32KB, and each step doubles, up to 4MB for 0x07). Any other value leaves the
@@ -301,48 +301,48 @@ namespace RetroBlaster2._0._1
                 {
                     case 0x00:
                         {
-                            numOfBanks32KB = 0x8000;//32KB 
+                            romSizeBytes = 0x8000;//32KB 
                         }
                         break;
 
                     case 0x01:
                         {
-                            numOfBanks32KB = 0x10000;
+                            romSizeBytes = 0x10000;
                         }
                         break;
 
                     case 0x02:
                         {
-                            numOfBanks32KB = 0x20000;
+                            romSizeBytes = 0x20000;
                         }
                         break;
 
                     case 0x03:
                         {
-                            numOfBanks32KB = 0x40000;
+                            romSizeBytes = 0x40000;
                         }
                         break;
 
                     case 0x04:
                         {
-                            numOfBanks32KB = 0x80000;
+                            romSizeBytes = 0x80000;
                         }
                         break;
 
                     case 0x05:
                         {
-                            numOfBanks32KB = 0x100000;
+                            romSizeBytes = 0x100000;
                         }
                         break;
 
                     case 0x06:
                         {
-                            numOfBanks32KB = 0x200000;
+                            romSizeBytes = 0x200000;
                         }
                         break;
 
                     case 0x07:
-                        numOfBanks32KB = 0x400000;
+                        romSizeBytes = 0x400000;
                         break;
                 }
 
@@ -352,9 +352,9 @@ namespace RetroBlaster2._0._1
                 Stopwatch myStopWatch = new Stopwatch();
                 myStopWatch.Start();
 
-                SetText("Dumping " + (numOfBanks32KB / 1024) + "KB GB/ GBC game...");
+                SetText("Dumping " + (romSizeBytes / 1024) + "KB GB/ GBC game...");
                 int incoming = 0;
-                int gameFileSize = numOfBanks32KB;
+                int gameFileSize = romSizeBytes;
                 byte[] gameData = new byte[gameFileSize];
 
                 progressBar1.BeginInvoke((Action)(() =>
