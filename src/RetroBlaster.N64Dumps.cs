@@ -804,11 +804,11 @@ namespace RetroBlaster2._0._1
 
                 // This reparses the same text as dumpsize. Every size below is derived from this
                 // value, and it must match dumpsize.
-                int dumpTimer = Convert.ToInt16(sizeInMegs);
+                int romSizeMb = Convert.ToInt16(sizeInMegs);
 
                 progressBar1.BeginInvoke((Action)(() =>
                 {
-                    progressBar1.Maximum = (dumpTimer * 1024 * 1024);
+                    progressBar1.Maximum = (romSizeMb * 1024 * 1024);
                 }));
 
                 progressBar1.BeginInvoke((Action)(() =>
@@ -818,7 +818,7 @@ namespace RetroBlaster2._0._1
 
                 // The whole ROM is held in memory. 32 MB gives 33554432 bytes, which is also the
                 // progress maximum and the expected file length.
-                byte[] romBuffer = new byte[dumpTimer * 1024 * 1024];
+                byte[] romBuffer = new byte[romSizeMb * 1024 * 1024];
 
                 if (isMini == true)
                 {
@@ -831,7 +831,7 @@ namespace RetroBlaster2._0._1
                 incoming = 0;
                 // Block counts: 32 MB / 2048 = 16384 on the Mini, or / 512 = 65536 requests on the
                 // other model. A whole number of megabytes divides exactly by either block size.
-                while (incoming < (dumpTimer * 1024 * 1024))
+                while (incoming < (romSizeMb * 1024 * 1024))
                 {
                     if (isMini == false)
                     {
@@ -875,7 +875,7 @@ namespace RetroBlaster2._0._1
                 }
                 else
                 {
-                    output_file_stream.Write(romBuffer, 0, (dumpTimer * 1024 * 1024));
+                    output_file_stream.Write(romBuffer, 0, (romSizeMb * 1024 * 1024));
                 }
                 output_file_stream.Flush();
                 output_file_stream.Close();
@@ -883,7 +883,7 @@ namespace RetroBlaster2._0._1
                 Thread.Sleep(3000);
                 // The file length must equal size * 1 MB. This holds only if the file was empty
                 // before the Append.
-                if (new FileInfo(filePath).Length != (dumpTimer * 1024 * 1024))
+                if (new FileInfo(filePath).Length != (romSizeMb * 1024 * 1024))
                 {
                     AppendText(Environment.NewLine);
                     AppendText("Dump failed! Dump is the wrong size. Disconnect and reconnect the programmer, and try again.");

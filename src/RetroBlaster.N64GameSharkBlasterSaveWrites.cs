@@ -30,7 +30,7 @@ namespace RetroBlaster2._0._1
 
             // 262144 bytes (0x40000) is the whole dump. It also serves as the progress bar maximum
             // and as the expected file length checked after the write.
-            int dumpTimer = 262144;
+            int dumpSize = 262144;
             // The Mini returns 2048 bytes per request and other programmers return 512. So the
             // dump takes 262144 / 2048 = 128 requests on a Mini and 262144 / 512 = 512 requests
             // otherwise.
@@ -38,7 +38,7 @@ namespace RetroBlaster2._0._1
 
             progressBar1.BeginInvoke((Action)(() =>
             {
-                this.progressBar1.Maximum = dumpTimer;
+                this.progressBar1.Maximum = dumpSize;
             }));
 
             progressBar1.BeginInvoke((Action)(() =>
@@ -46,13 +46,13 @@ namespace RetroBlaster2._0._1
                 this.progressBar1.Value = 0;
             }));
 
-            byte[] outputBytes = new byte[dumpTimer];
+            byte[] outputBytes = new byte[dumpSize];
             // Addresses sent to the programmer start at 0x00C00000. The offset into outputBytes is
             // always incoming - 0x00C00000, so the last request starts at 0x00C3F800 on a Mini and
             // 0x00C3FE00 otherwise.
             int incoming = 0x00C00000;
 
-            while (incoming < dumpTimer + 0x00C00000)
+            while (incoming < dumpSize + 0x00C00000)
             {
                 if (isMini)
                 {
@@ -93,7 +93,7 @@ namespace RetroBlaster2._0._1
             // Append mode means any bytes already in filePath stay in front of the dump and make
             // the length check below fail.
             FileStream stream = new FileStream(filePath, FileMode.Append, FileAccess.Write);  // High speed - Framebuffered write!
-            stream.Write(outputBytes, 0, dumpTimer);
+            stream.Write(outputBytes, 0, dumpSize);
             stream.Flush();
             stream.Close();
             
@@ -102,7 +102,7 @@ namespace RetroBlaster2._0._1
 
             // The only success test is that the file holds exactly 262144 bytes. The content of
             // the dump is not verified.
-            if ((new FileInfo(filePath)).Length != dumpTimer)
+            if ((new FileInfo(filePath)).Length != dumpSize)
             {
                 AppendText(Environment.NewLine);
                 AppendText("Dump failed! Disconnect and reconnect the programmer, and try again.");
@@ -744,7 +744,7 @@ namespace RetroBlaster2._0._1
                         // region, and the upper nibble of byte 63 is used as ext.
                         byte[] cicTypes = { 0x00, 0xDE, 0xDB, 0x14, 0xEC, 0xD5 };
                         byte[] pdata = { 0x55 };
-                        bool eepSize;
+                        bool eeprom16K;
 
                         byte idFirstChar, idSecondChar, versionByte, regionCode, cictype;
                         byte regionBit ;
@@ -796,20 +796,20 @@ namespace RetroBlaster2._0._1
                             if (string.IsNullOrEmpty(input))
                             {
                                 System.Windows.Forms.MessageBox.Show("Input boxes cannot be left blank. Defaulting to 4K EEPROM size (most common).");
-                                eepSize = false;
+                                eeprom16K = false;
                             }
                             else
                             {
                                 switch (input)
                                 {
                                     case "4":
-                                        eepSize = false;
+                                        eeprom16K = false;
                                         break;
                                     case "16":
-                                        eepSize = true;
+                                        eeprom16K = true;
                                         break;
                                     default:
-                                        eepSize = false;
+                                        eeprom16K = false;
                                         break;   
                                 }
                             }
@@ -828,16 +828,16 @@ namespace RetroBlaster2._0._1
                                 idFirstChar == 0x45 && idSecondChar == 0x50 ||
                                 idFirstChar == 0x59 && idSecondChar == 0x53)
                         {
-                            eepSize = true;
+                            eeprom16K = true;
                         }
                         //2 or the upper nibble is set for games which we currently know have 16KB Mk1 EEPROM.
                         else if (ext == 0x02)
                         {
-                            eepSize = true;
+                            eeprom16K = true;
                         }
                         else
                         {
-                            eepSize = false;
+                            eeprom16K = false;
                         }
 
                         
@@ -948,7 +948,7 @@ namespace RetroBlaster2._0._1
                             RetroBlaster.myport.Write(CIC, 0, 1);
                             RetroBlaster.myport.Write(setupSoftSerialN64, 0, 1);
                             RetroBlaster.myport.Write(region, 0, 1);
-                            if (eepSize)
+                            if (eeprom16K)
                             {
                                 RetroBlaster.myport.Write(setupSoftSerialN64, 0, 1);
                                 RetroBlaster.myport.Write(eepSizeLarge, 0, 1);
