@@ -948,10 +948,10 @@ namespace RetroBlaster2._0._1
 
                 for (int i = 0; i < hexString.Length; i += 2)
                 {
-                    String hs = string.Empty;
+                    String hexPair = string.Empty;
 
-                    hs = hexString.Substring(i, 2);
-                    uint decval = System.Convert.ToUInt32(hs, 16);
+                    hexPair = hexString.Substring(i, 2);
+                    uint decval = System.Convert.ToUInt32(hexPair, 16);
                     char character = System.Convert.ToChar(decval);
                     ascii += character;
 

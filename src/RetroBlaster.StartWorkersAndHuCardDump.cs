@@ -367,31 +367,31 @@ namespace RetroBlaster2._0._1
 			{
 				if (this.isMini && this.miniUpdate)
 				{
-					string input = Regex.Match(this.currentFirmware, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
+					string currentFwString = Regex.Match(this.currentFirmware, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
 					string firmVersionText = await httpClient.GetStringAsync(Settings.Default.updateServer + "firmversion.txt");
 					string newestFwString = Regex.Match(firmVersionText, "(\\d+(\\.\\d+)?)|(\\.\\d+)").Value;
-					double currentFW = Convert.ToDouble(input, System.Globalization.CultureInfo.InvariantCulture);
+					double currentFW = Convert.ToDouble(currentFwString, System.Globalization.CultureInfo.InvariantCulture);
 					if (Convert.ToDouble(newestFwString, System.Globalization.CultureInfo.InvariantCulture) > currentFW)
 					{
 						this.miniUpdate = false;
 						if (MessageBox.Show("A firmware update is available for your RetroBlaster Mini! Would you like to download the update?", "Download Update?", MessageBoxButtons.YesNo) == DialogResult.Yes)
 						{
-							SaveFileDialog s1 = new SaveFileDialog();
-							s1.FileName = "RetroBlaster_Mini_fw" + newestFwString + ".bin";
-							s1.InitialDirectory = "C:/";
-							s1.Filter = "Binary files |*.bin";
-							s1.FilterIndex = 1;
-							s1.DefaultExt = ".bin";
-							s1.AddExtension = true;
-							s1.RestoreDirectory = true;
-							if (s1.ShowDialog() == DialogResult.OK)
+							SaveFileDialog firmwareSaveDialog = new SaveFileDialog();
+							firmwareSaveDialog.FileName = "RetroBlaster_Mini_fw" + newestFwString + ".bin";
+							firmwareSaveDialog.InitialDirectory = "C:/";
+							firmwareSaveDialog.Filter = "Binary files |*.bin";
+							firmwareSaveDialog.FilterIndex = 1;
+							firmwareSaveDialog.DefaultExt = ".bin";
+							firmwareSaveDialog.AddExtension = true;
+							firmwareSaveDialog.RestoreDirectory = true;
+							if (firmwareSaveDialog.ShowDialog() == DialogResult.OK)
 							{
-								if (File.Exists(s1.FileName))
+								if (File.Exists(firmwareSaveDialog.FileName))
 								{
-									File.Delete(s1.FileName);
+									File.Delete(firmwareSaveDialog.FileName);
 								}
-								string destination = s1.FileName;
-								this.fileName = s1.FileName;
+								string destination = firmwareSaveDialog.FileName;
+								this.fileName = firmwareSaveDialog.FileName;
 								this.filePath = destination;
 							}
 							else
@@ -413,29 +413,29 @@ namespace RetroBlaster2._0._1
 				}
 				else
 				{
-					string ver = await httpClient.GetStringAsync(Settings.Default.updateServer + "softversion.txt");
+					string softVersionText = await httpClient.GetStringAsync(Settings.Default.updateServer + "softversion.txt");
 					int currentVersion = Convert.ToInt16(this.softwareNumber);
-					int newestVersion = Convert.ToInt16(ver);
+					int newestVersion = Convert.ToInt16(softVersionText);
 					if (newestVersion > currentVersion)
 					{
 						if (MessageBox.Show("A new version is available! Would you like to update?", "Update Software?", MessageBoxButtons.YesNo) == DialogResult.Yes)
 						{
-							SaveFileDialog s2 = new SaveFileDialog();
-							s2.FileName = "RetroBlaster_v" + newestVersion + ".zip";
-							s2.InitialDirectory = "C:/";
-							s2.Filter = "Zip files |*.zip";
-							s2.FilterIndex = 1;
-							s2.DefaultExt = ".zip";
-							s2.AddExtension = true;
-							s2.RestoreDirectory = true;
-							if (s2.ShowDialog() == DialogResult.OK)
+							SaveFileDialog updateSaveDialog = new SaveFileDialog();
+							updateSaveDialog.FileName = "RetroBlaster_v" + newestVersion + ".zip";
+							updateSaveDialog.InitialDirectory = "C:/";
+							updateSaveDialog.Filter = "Zip files |*.zip";
+							updateSaveDialog.FilterIndex = 1;
+							updateSaveDialog.DefaultExt = ".zip";
+							updateSaveDialog.AddExtension = true;
+							updateSaveDialog.RestoreDirectory = true;
+							if (updateSaveDialog.ShowDialog() == DialogResult.OK)
 							{
-								if (File.Exists(s2.FileName))
+								if (File.Exists(updateSaveDialog.FileName))
 								{
-									File.Delete(s2.FileName);
+									File.Delete(updateSaveDialog.FileName);
 								}
-								string destination = s2.FileName;
-								this.fileName = s2.FileName;
+								string destination = updateSaveDialog.FileName;
+								this.fileName = updateSaveDialog.FileName;
 								this.filePath = destination;
 							}
 							else
@@ -726,7 +726,7 @@ namespace RetroBlaster2._0._1
 				}
 			}
 
-			int dumpGame = sizeCheckingGame;
+			int dumpSize = sizeCheckingGame;
 
 			if (!pad)
 			{
@@ -739,13 +739,13 @@ namespace RetroBlaster2._0._1
 				Thread.Sleep(1000);
 				this.progressBar1.BeginInvoke(new Action(delegate
 				{
-					this.progressBar1.Maximum = dumpGame;
+					this.progressBar1.Maximum = dumpSize;
 				}));
 				this.progressBar1.BeginInvoke(new Action(delegate
 				{
 					this.progressBar1.Value = 0;
 				}));
-				byte[] cartArray = new byte[dumpGame];
+				byte[] cartArray = new byte[dumpSize];
 				int readDistance;
 				if (sizeCheckingGame == 393216)
 				{
@@ -840,7 +840,7 @@ namespace RetroBlaster2._0._1
 					else
 					{
 						//Dump all bytes
-						for (readDistance = 0; readDistance < dumpGame; readDistance += testByteLength)
+						for (readDistance = 0; readDistance < dumpSize; readDistance += testByteLength)
 						{
 							RetroBlaster.myport.Write(this.readTG16, 0, 1);
 							RetroBlaster.myport.Write(readDistance.ToString() + "n");
@@ -862,26 +862,26 @@ namespace RetroBlaster2._0._1
 						}
 					}
 				}
-				byte[] write = new byte[dumpGame];
-				int[] bitswap = new int[dumpGame];
+				byte[] reversedBytes = new byte[dumpSize];
+				int[] bitswap = new int[dumpSize];
 				if (this.isTG16)
 				{
-					for (int i = 0; i < dumpGame; i++)
+					for (int i = 0; i < dumpSize; i++)
 					{
 						bitswap[i] = ((cartArray[i] & 1) << 7 | (cartArray[i] & 2) << 5 | (cartArray[i] & 4) << 3 | (cartArray[i] & 8) << 1 | (cartArray[i] & 16) >> 1 | (cartArray[i] & 32) >> 3 | (cartArray[i] & 64) >> 5 | (cartArray[i] & 128) >> 7);
 					}
-					for (int i = 0; i < dumpGame; i++)
+					for (int i = 0; i < dumpSize; i++)
 					{
-						write[i] = Convert.ToByte(bitswap[i]);
+						reversedBytes[i] = Convert.ToByte(bitswap[i]);
 					}
 				}
 				FileStream fileStream = new FileStream(this.filePath, FileMode.Append, System.IO.FileAccess.Write);
-				fileStream.Write(this.isTG16 ? write : cartArray, 0, dumpGame);
+				fileStream.Write(this.isTG16 ? reversedBytes : cartArray, 0, dumpSize);
 				fileStream.Flush();
 				fileStream.Close();
 				this.AppendText("OK!");
 				Thread.Sleep(3000);
-				if (new FileInfo(this.filePath).Length != dumpGame)
+				if (new FileInfo(this.filePath).Length != dumpSize)
 				{
 					this.AppendText(Environment.NewLine);
 					this.AppendText("Dump failed! Dump is the wrong size. Disconnect and reconnect the programmer, and try again.");
