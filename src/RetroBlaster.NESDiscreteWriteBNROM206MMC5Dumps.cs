@@ -169,7 +169,7 @@ namespace RetroBlaster2._0._1
                             // Header byte 4 counts PRG in 16 KB units. Example: a value of 2 gives
                             // 0x8000 bytes. A value of 0 makes the division in the loop below
                             // throw DivideByZeroException.
-                            int prgPage = Convert.ToInt16(nesgame[4]) * 0x4000;
+                            int prgLength = Convert.ToInt16(nesgame[4]) * 0x4000;
 
                             // The image is mirrored across the full 512 KB flash so that every
                             // bank the game may select holds valid data. Example: a 32 KB PRG is
@@ -177,9 +177,9 @@ namespace RetroBlaster2._0._1
                             // 16-byte header.
                             byte[] tooSmallPrg = new byte[0x80000];
 
-                            for (int c = 0; c < (tooSmallPrg.Length / prgPage); c++)
+                            for (int c = 0; c < (tooSmallPrg.Length / prgLength); c++)
                             {
-                                Array.ConstrainedCopy(nesgame, 0x10, tooSmallPrg, c * prgPage, prgPage);
+                                Array.ConstrainedCopy(nesgame, 0x10, tooSmallPrg, c * prgLength, prgLength);
                             }
 
                             myport.Write(writeDiscretePro_PRG, 0, 1);
@@ -223,24 +223,24 @@ namespace RetroBlaster2._0._1
                         {
                             updateMapper(0xFC, 5);
                             // Same sizing as the CHR-RAM branch, but both PRG and CHR are padded
-                            // to 128 KB here. CHR starts right after PRG in the file, at prgPage +
+                            // to 128 KB here. CHR starts right after PRG in the file, at prgLength +
                             // 0x10.
-                            int prgPage = Convert.ToInt16(nesgame[4]) * 0x4000;
-                            int chrPage = Convert.ToInt16(nesgame[5]) * 0x2000;
+                            int prgLength = Convert.ToInt16(nesgame[4]) * 0x4000;
+                            int chrLength = Convert.ToInt16(nesgame[5]) * 0x2000;
 
                             byte[] tooSmallPrg = new byte[0x20000];
                             byte[] tooSmallCHR = new byte[0x20000];
 
-                            for (int a = 0; a < (tooSmallPrg.Length / prgPage); a++)
+                            for (int a = 0; a < (tooSmallPrg.Length / prgLength); a++)
                             {
-                                Array.ConstrainedCopy(nesgame, 0x10, tooSmallPrg, a * prgPage, prgPage);
+                                Array.ConstrainedCopy(nesgame, 0x10, tooSmallPrg, a * prgLength, prgLength);
                             }
-                            for (int b = 0; b < (tooSmallCHR.Length / chrPage); b++)
+                            for (int b = 0; b < (tooSmallCHR.Length / chrLength); b++)
                             {
                                 // CHR is mirrored the same way as PRG. Example: 4 banks of 8 KB
                                 // (0x8000 bytes) are copied 4 times to fill 0x20000. A CHR count
                                 // of 0 never reaches this branch.
-                                Array.ConstrainedCopy(nesgame, prgPage + 0x10, tooSmallCHR, b * chrPage, chrPage);
+                                Array.ConstrainedCopy(nesgame, prgLength + 0x10, tooSmallCHR, b * chrLength, chrLength);
                             }
 
                             myport.Write(writeDiscretePro_PRG, 0, 1);

@@ -117,9 +117,9 @@ namespace RetroBlaster2._0._1
           // The hours argument at index 0 is not referenced in the format, so the output is
           // minutes, seconds and hundredths (for example 01:05.37). Runs of an hour or more wrap
           // the minutes.
-          string str = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
+          string elapsedTime = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
           this.AppendText(Environment.NewLine);
-          this.AppendText("Elapsed Time: " + str);
+          this.AppendText("Elapsed Time: " + elapsedTime);
           RetroBlaster.myport.Close();
         }
         else
@@ -128,9 +128,9 @@ namespace RetroBlaster2._0._1
           this.AppendText("Dump of '" + this.fileName + "' completed successfully!");
           stopwatch.Stop();
           TimeSpan timeSpan = stopwatch.Elapsed;
-          string str = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
+          string elapsedTime = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
           this.AppendText(Environment.NewLine);
-          this.AppendText("Elapsed Time: " + str);
+          this.AppendText("Elapsed Time: " + elapsedTime);
           RetroBlaster.myport.Close();
         }
       }
@@ -355,9 +355,9 @@ namespace RetroBlaster2._0._1
           this.AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
           stopwatch.Stop();
           TimeSpan timeSpan = stopwatch.Elapsed;
-          string str = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
+          string elapsedTime = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
           this.AppendText(Environment.NewLine);
-          this.AppendText("Elapsed Time: " + str);
+          this.AppendText("Elapsed Time: " + elapsedTime);
           RetroBlaster.myport.Close();
         }
         else
@@ -366,9 +366,9 @@ namespace RetroBlaster2._0._1
           this.AppendText("Dump of '" + this.fileName + "' completed successfully!");
           stopwatch.Stop();
           TimeSpan timeSpan = stopwatch.Elapsed;
-          string str = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
+          string elapsedTime = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
           this.AppendText(Environment.NewLine);
-          this.AppendText("Elapsed Time: " + str);
+          this.AppendText("Elapsed Time: " + elapsedTime);
           if (!this.playsound.Checked)
             this.playSimpleSound();
           RetroBlaster.myport.Close();
@@ -567,9 +567,9 @@ namespace RetroBlaster2._0._1
           this.AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
           stopwatch.Stop();
           TimeSpan timeSpan = stopwatch.Elapsed;
-          string str = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
+          string elapsedTime = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
           this.AppendText(Environment.NewLine);
-          this.AppendText("Elapsed Time: " + str);
+          this.AppendText("Elapsed Time: " + elapsedTime);
           RetroBlaster.myport.Close();
         }
         else
@@ -578,9 +578,9 @@ namespace RetroBlaster2._0._1
           this.AppendText("Dump of '" + this.fileName + "' completed successfully!");
           stopwatch.Stop();
           TimeSpan timeSpan = stopwatch.Elapsed;
-          string str = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
+          string elapsedTime = string.Format("{1:00}:{2:00}.{3:00}", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds / 10);
           this.AppendText(Environment.NewLine);
-          this.AppendText("Elapsed Time: " + str);
+          this.AppendText("Elapsed Time: " + elapsedTime);
           if (!this.playsound.Checked)
             this.playSimpleSound();
           RetroBlaster.myport.Close();

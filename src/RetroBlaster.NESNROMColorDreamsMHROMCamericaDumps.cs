@@ -41,10 +41,10 @@ namespace RetroBlaster2._0._1
 
                 // Sizes are in KB, checked above to be numbers. A value such as 24 gives prgnum 1,
                 // since the header counts whole 16 KB units while the read covers all 24 KB.
-                int chrprgsize = gameFound == false ? Convert.ToInt16(chrInput) : CHRSIZE / 1024;
+                int chrsize = gameFound == false ? Convert.ToInt16(chrInput) : CHRSIZE / 1024;
                 int prgsize = gameFound == false ? Convert.ToInt16(prgInput) : PRGSIZE / 1024;
                 int prgnum = prgsize / 16;
-                int chrnum = chrprgsize / 8;
+                int chrnum = chrsize / 8;
                 byte mirroringSet = 0;
                 // Convert.ToByte throws above 255 units, for example PRG over 4080 KB.
                 byte _prgnum = Convert.ToByte(prgnum);
@@ -121,7 +121,7 @@ namespace RetroBlaster2._0._1
                 int bufferSize = isMini == true ? 2048 : 512;
                 int incoming = 0;
                 int prgfileSize = prgsize * 1024;
-                int chrfileSize = chrprgsize * 1024;
+                int chrfileSize = chrsize * 1024;
                 Byte[] prgarray = new Byte[prgfileSize];
                 Byte[] chrarray = new Byte[chrfileSize];
 
@@ -240,12 +240,12 @@ namespace RetroBlaster2._0._1
                     TimeSpan ts = mywatch.Elapsed;
                     // Index 0 (Hours) is left out of the format string, so the time reads mm:ss.cc
                     // and hours drop off. For example 1:02:03.456 shows as 02:03.45.
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}",
+                    string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}",
                     ts.Hours, ts.Minutes, ts.Seconds,
                     ts.Milliseconds / 10);
 
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
+                    AppendText("Elapsed Time: " + elapsedTime);
                     myport.Close();
                 }//end if
                 else
@@ -255,12 +255,12 @@ namespace RetroBlaster2._0._1
                     mywatch.Stop();
 
                     TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}",
+                    string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}",
                     ts.Hours, ts.Minutes, ts.Seconds,
                     ts.Milliseconds / 10);
 
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
+                    AppendText("Elapsed Time: " + elapsedTime);
                     myport.Close();
                     // The sound plays when the box is unchecked.
                     if (playsound.Checked == false)
@@ -302,10 +302,10 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
 
-                int chrprgsize = gameFound == false ? Convert.ToInt16(chrInput) : CHRSIZE / 1024;
+                int chrsize = gameFound == false ? Convert.ToInt16(chrInput) : CHRSIZE / 1024;
                 int prgsize = gameFound == false ? Convert.ToInt16(prgInput) : PRGSIZE / 1024;
                 int prgnum = prgsize / 16;
-                int chrnum = chrprgsize / 8;
+                int chrnum = chrsize / 8;
                 byte mirroringSet = 0x00;
                 byte _prgnum = Convert.ToByte(prgnum);
                 byte _chrnum = Convert.ToByte(chrnum);
@@ -426,7 +426,7 @@ namespace RetroBlaster2._0._1
                 int incoming = 0;
                 int bufferSize = isMini == true ? 2048 : 512;
                 int prgfileSize = prgsize * 1024;
-                int chrfileSize = chrprgsize * 1024;
+                int chrfileSize = chrsize * 1024;
                 Byte[] prgarray = new Byte[prgfileSize];
                 Byte[] chrarray = new Byte[chrfileSize];
 
@@ -551,12 +551,12 @@ namespace RetroBlaster2._0._1
                     mywatch.Stop();
 
                     TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}",
+                    string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}",
                     ts.Hours, ts.Minutes, ts.Seconds,
                     ts.Milliseconds / 10);
 
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
+                    AppendText("Elapsed Time: " + elapsedTime);
                     myport.Close();
                 }//end if
                 else
@@ -566,12 +566,12 @@ namespace RetroBlaster2._0._1
                     mywatch.Stop();
 
                     TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}",
+                    string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}",
                     ts.Hours, ts.Minutes, ts.Seconds,
                     ts.Milliseconds / 10);
 
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
+                    AppendText("Elapsed Time: " + elapsedTime);
                     myport.Close();
                     if (playsound.Checked == false)
                     {
@@ -618,10 +618,10 @@ namespace RetroBlaster2._0._1
                 myport.DiscardInBuffer();
                 myport.DiscardOutBuffer();
 
-                int chrprgsize = gameFound == false ? Convert.ToInt16(chrInput) : CHRSIZE / 1024;
+                int chrsize = gameFound == false ? Convert.ToInt16(chrInput) : CHRSIZE / 1024;
                 int prgsize = gameFound == false ? Convert.ToInt16(prgInput) : PRGSIZE / 1024;
                 int prgnum = prgsize / 16;
-                int chrnum = chrprgsize / 8;
+                int chrnum = chrsize / 8;
                 byte mirroringSet = 0;
                 byte mirroringSet2 = 0;
                 byte _prgnum = Convert.ToByte(prgnum);
@@ -752,7 +752,7 @@ namespace RetroBlaster2._0._1
 
                 int incoming = 0;
                 int prgfileSize = prgsize * 1024;
-                int chrfileSize = chrprgsize * 1024;
+                int chrfileSize = chrsize * 1024;
                 Byte[] prgarray = new Byte[prgfileSize];
                 Byte[] chrarray = new Byte[chrfileSize];
 
@@ -880,12 +880,12 @@ namespace RetroBlaster2._0._1
                     mywatch.Stop();
 
                     TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}",
+                    string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}",
                     ts.Hours, ts.Minutes, ts.Seconds,
                     ts.Milliseconds / 10);
 
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
+                    AppendText("Elapsed Time: " + elapsedTime);
                     myport.Close();
                 }//end if
                 else
@@ -895,12 +895,12 @@ namespace RetroBlaster2._0._1
                     mywatch.Stop();
 
                     TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}",
+                    string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}",
                     ts.Hours, ts.Minutes, ts.Seconds,
                     ts.Milliseconds / 10);
 
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
+                    AppendText("Elapsed Time: " + elapsedTime);
                     if (playsound.Checked == false)
                     {
                         playSimpleSound();
@@ -1243,11 +1243,11 @@ namespace RetroBlaster2._0._1
                     AppendText("Dump failed! File is the wrong size. Make sure you selected the right mapper and PRG/CHR sizes.");
                     mywatch.Stop();
                     TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}",
+                    string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}",
                     ts.Hours, ts.Minutes, ts.Seconds,
                     ts.Milliseconds / 10);
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
+                    AppendText("Elapsed Time: " + elapsedTime);
                     myport.Close();
                 }//end if
                 else
@@ -1256,11 +1256,11 @@ namespace RetroBlaster2._0._1
                     AppendText("Dump of '" + fileName + "' completed successfully!");
                     mywatch.Stop();
                     TimeSpan ts = mywatch.Elapsed;
-                    string NowTime = String.Format("{1:00}:{2:00}.{3:00}",
+                    string elapsedTime = String.Format("{1:00}:{2:00}.{3:00}",
                     ts.Hours, ts.Minutes, ts.Seconds,
                     ts.Milliseconds / 10);
                     AppendText(Environment.NewLine);
-                    AppendText("Elapsed Time: " + NowTime);
+                    AppendText("Elapsed Time: " + elapsedTime);
                     myport.Close();
                 }
                 // Unlike the other dumpers, the sound plays after a failed size check too.

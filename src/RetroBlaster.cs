@@ -94,9 +94,9 @@ namespace RetroBlaster2._0._1
                 // iter is passed to the Ram phase as the bank index, so the script selects bank 0,
                 // then 1, and so on. It rises in step with curBank.
                 int iter = 0; //ensures we start at the first bank
-                // extended is the byte offset of the current bank within romBytes: 0, 0x2000,
+                // bankOffset is the byte offset of the current bank within romBytes: 0, 0x2000,
                 // 0x4000 and so on.
-                int extended = 0;
+                int bankOffset = 0;
 
                 SetText("Dumping PRG-RAM...");
 
@@ -125,7 +125,7 @@ namespace RetroBlaster2._0._1
                         int bytesToRead = blockSize;
 
                         progressBar1.BeginInvoke((Action)(() =>
-                            progressBar1.Value = curAddr + extended));
+                            progressBar1.Value = curAddr + bankOffset));
 
                         // Busy-waits until a whole block is buffered. There is no timeout, so a
                         // device that stops responding hangs this loop.
@@ -135,10 +135,10 @@ namespace RetroBlaster2._0._1
 
                         // Assumes one Read returns the full block, since the wait above guaranteed
                         // at least blockSize bytes are buffered.
-                        myport.Read(romBytes, curAddr + extended, bytesToRead);
+                        myport.Read(romBytes, curAddr + bankOffset, bytesToRead);
                     }
 
-                    extended += 0x2000;
+                    bankOffset += 0x2000;
                     iter++;
                 }
 
