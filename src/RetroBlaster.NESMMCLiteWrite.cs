@@ -62,10 +62,10 @@ namespace RetroBlaster2._0._1
             // Gowin board, and anything else takes the non-Gowin mapper list.
             myport.Write("0n");
             myport.Write("512n");
-            int reader = 0;
+            int boardIdByte = 0;
             try
             {
-                reader = myport.ReadByte();
+                boardIdByte = myport.ReadByte();
             }
             catch (System.TimeoutException)
             {
@@ -78,7 +78,7 @@ namespace RetroBlaster2._0._1
                 myport.ReadExisting();
             }//clear the junk in the buffer
             myport.Write("k"); //reset the buffer at the end
-            if (reader == 0x55)
+            if (boardIdByte == 0x55)
             {
                 isGowin = true;
                 nesCommand(0x50C6, 0);
@@ -148,7 +148,7 @@ namespace RetroBlaster2._0._1
             // example, "0100" becomes 4.
             if (!endthis && originalMapper == 105)
             {
-                bool isBranch = true;
+                bool dipInputValid = true;
                 string input = Microsoft.VisualBasic.Interaction.InputBox(
                 "Enter 4-bit DIP switch value (e.g. 0000 is shortest timer, 1111 is longest. 0100 is NWC default):",
                 "Set DIP Switches",
@@ -158,7 +158,7 @@ namespace RetroBlaster2._0._1
                 if (string.IsNullOrWhiteSpace(input))
                 {
                     MessageBox.Show("No value entered. Using NWC default setting of 0100.");
-                    isBranch = false;
+                    dipInputValid = false;
                 }
                 input = input.Trim();
                 // Only exactly four characters of 0 and 1 are accepted. Anything else keeps the
@@ -166,10 +166,10 @@ namespace RetroBlaster2._0._1
                 if (input.Length != 4 || !System.Text.RegularExpressions.Regex.IsMatch(input, "^[01]+$"))
                 {
                     MessageBox.Show("Invalid entry. Using NWC default setting of 0100.");
-                    isBranch = false;
+                    dipInputValid = false;
                 }
 
-                if (isBranch)
+                if (dipInputValid)
                 {
                     dipSetting = Convert.ToByte(Convert.ToInt32(input, 2));
                 }

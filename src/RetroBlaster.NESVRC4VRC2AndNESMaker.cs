@@ -238,11 +238,11 @@ namespace RetroBlaster2._0._1
                 currentPage = 0;
 
 
-                bool RAM = false;
-                bool RAM54 = false;
-                bool RAM35 = false;
-                bool RAM38 = false;
-                bool RAM13 = false;
+                bool chrHighB002 = false;
+                bool chrHighB00A = false;
+                bool chrHighB040 = false;
+                bool chrHighB00ASig189 = false;
+                bool chrHighB004 = false;
 
                 // The same PRG signature picks which register holds the upper nibble of the CHR
                 // bank number. Different boards wire the register address lines differently, so
@@ -250,21 +250,21 @@ namespace RetroBlaster2._0._1
                 switch ((int)fullFile[1])
                 {
                     case 165:
-                        RAM = true;
+                        chrHighB002 = true;
                         break;
                     case 32:
-                        RAM35 = true;
+                        chrHighB040 = true;
                         break;
                     case 0:
                     case 96:
-                        RAM13 = true;
+                        chrHighB004 = true;
                         break;
                     case 189:
-                        RAM38 = true;
+                        chrHighB00ASig189 = true;
                         break;
                     case 5:
                     case 15:
-                        RAM54 = true;
+                        chrHighB00A = true;
                         break;
                     default:
                         break;
@@ -281,36 +281,36 @@ namespace RetroBlaster2._0._1
                     myport.Write(45056 + "n");
                     myport.Write((currentPage & 15) + "n");
 
-                    // Each variant uses a different second register: RAM $B002, RAM54 and RAM38
-                    // $B00A, RAM35 $B040, RAM13 $B004, and the default $B001.
-                    if (RAM)
+                    // Each flag names the variant's second register; both chrHighB00A and
+                    // chrHighB00ASig189 use $B00A, and the default is $B001.
+                    if (chrHighB002)
                     {
                         myport.Write(writeBankNES, 0, 1);
                         myport.Write(45058 + "n");
                         myport.Write(((currentPage >> 4) & 15) + "n");
                     }
 
-                    else if (RAM54)
+                    else if (chrHighB00A)
                     {
                         myport.Write(writeBankNES, 0, 1);
                         myport.Write(45066 + "n");
                         myport.Write(((currentPage >> 4) & 15) + "n");
                     }
 
-                    else if (RAM35)
+                    else if (chrHighB040)
                     {
                         myport.Write(writeBankNES, 0, 1);
                         myport.Write(45120 + "n");
                         myport.Write(((currentPage >> 4) & 15) + "n");
                     }
-                    else if (RAM38)
+                    else if (chrHighB00ASig189)
                     {
                         myport.Write(writeBankNES, 0, 1);
                         myport.Write(45066 + "n");
                         myport.Write(((currentPage >> 4) & 15) + "n");
                     }
 
-                    else if (RAM13)
+                    else if (chrHighB004)
                     {
                         myport.Write(writeBankNES, 0, 1);
                         myport.Write(45060 + "n");
@@ -572,20 +572,20 @@ namespace RetroBlaster2._0._1
                 AppendText("Dumping CHR...");
                 currentPage = 0;
 
-                // add boards get the page number shifted left by 1, so the bank value counts 1 KB
-                // units twice. Its bits above 3 go to $B002. and boards split the nibbles to $B000
-                // and $B001, and all others use $B000 and $B00A.
-                bool add = false;
-                bool and = false;
+                // chrShiftedHighB002 boards get the page number shifted left by 1, so the bank
+                // value counts 1 KB units twice. Its bits above 3 go to $B002. chrHighB001 boards
+                // split the nibbles to $B000 and $B001, and all others use $B000 and $B00A.
+                bool chrShiftedHighB002 = false;
+                bool chrHighB001 = false;
 
                 switch ((int)fullFile[1])
                 {
                     case 165:
                     case 173:
-                        add = true;
+                        chrShiftedHighB002 = true;
                         break;
                     case 37:
-                        and = true;
+                        chrHighB001 = true;
                         break;
                     case 128:
                     default:
@@ -597,7 +597,7 @@ namespace RetroBlaster2._0._1
                 for (chrOffset = 0; chrOffset < chrfileSize;)
                 {
 
-                    if (add)
+                    if (chrShiftedHighB002)
                     {
                         myport.Write(writeBankNES, 0, 1);
                         myport.Write(45056 + "n");
@@ -609,7 +609,7 @@ namespace RetroBlaster2._0._1
                         myport.Write(((currentPage >> 3) & 15) + "n");
                     }
 
-                    else if (and)
+                    else if (chrHighB001)
                     {
                         myport.Write(writeBankNES, 0, 1);
                         myport.Write(45056 + "n");
