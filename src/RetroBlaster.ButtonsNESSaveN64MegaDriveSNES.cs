@@ -223,17 +223,17 @@ namespace RetroBlaster2._0._1
                                 // only the local copy drives mapperSelected.
                                 this.MAPPER = Convert.ToInt32(mapper);
 
-                                int MAPPER = Convert.ToInt32(mapper);
+                                int saveMapper = Convert.ToInt32(mapper);
 
                                 // Entries whose notes contain this title are handled as mapper 6
                                 // for the save write, whatever number the database gives.
                                 if (notes.Contains("StarTropics"))
-                                    MAPPER = 6;
+                                    saveMapper = 6;
 
                                 // Mapper 5 is turned away before the switch so it gets its own
                                 // message. It also returns while the port is closed and busy is
                                 // cleared.
-                                if (MAPPER == 5)
+                                if (saveMapper == 5)
                                 {
                                     SetText("MMC5 SRAM writing not yet supported.");
                                     busy = false;
@@ -244,7 +244,7 @@ namespace RetroBlaster2._0._1
 
                                 // Only mappers 1, 4, 6 and 10 reach the background save writer.
                                 // Every other mapper ends with the port closed and busy cleared.
-                                switch (MAPPER)
+                                switch (saveMapper)
                                 {
                                     case (1):
                                     case (4):
@@ -252,7 +252,7 @@ namespace RetroBlaster2._0._1
                                     case (10):
                                         {
                                             //supported for now...
-                                            mapperSelected = MAPPER;
+                                            mapperSelected = saveMapper;
 
                                             // isNES and mapperSelected must both be set before
                                             // RunWorkerAsync. They are the only way this handler
@@ -299,12 +299,12 @@ namespace RetroBlaster2._0._1
                                 // the local copy may be overridden.
                                 this.MAPPER = Convert.ToInt32(mapper);
 
-                                int MAPPER = Convert.ToInt32(mapper);
+                                int saveMapper = Convert.ToInt32(mapper);
 
                                 if (notes.Contains("StarTropics"))
-                                    MAPPER = 6;
+                                    saveMapper = 6;
 
-                                if (MAPPER == 5)
+                                if (saveMapper == 5)
                                 {
                                     SetText("MMC5 SRAM writing not yet supported.");
                                     busy = false;
@@ -313,7 +313,7 @@ namespace RetroBlaster2._0._1
                                 }
 
 
-                                switch (MAPPER)
+                                switch (saveMapper)
                                 {
                                     case (1):
                                     case (4):
@@ -321,7 +321,7 @@ namespace RetroBlaster2._0._1
                                     case (10):
                                         {
                                             //supported for now...
-                                            mapperSelected = MAPPER;
+                                            mapperSelected = saveMapper;
 
                                             isNES = true;
 

@@ -70,8 +70,8 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.DiscardInBuffer();
                 RetroBlaster.myport.DiscardOutBuffer();
 
-                int CHRSIZE = cfg.ChrKb * 1024;
-                int PRGSIZE = cfg.PrgRomKb * 1024;
+                int chrSizeBytes = cfg.ChrKb * 1024;
+                int prgSizeBytes = cfg.PrgRomKb * 1024;
                 int PrgBankSize = cfg.PrgBankKb; // Size of banks to read in the dump, in KB
                 int ChrBankSize = cfg.ChrBankKb; // Size of banks to read in the dump, in KB
 
@@ -123,14 +123,14 @@ namespace RetroBlaster2._0._1
                 }
                 int CHRRAMSIZE = 0; // CHR-RAM exists or not
                 // With no CHR-ROM the header declares CHR-RAM as shift 7, 64 << 7 = 8192 bytes.
-                if (CHRSIZE == 0) CHRRAMSIZE = 0x07; 
+                if (chrSizeBytes == 0) CHRRAMSIZE = 0x07; 
 
                 byte byteflag10 = (byte)(((sRAM << 4) | (prgRAM & 0x0F)));
                 byte byteflag11 = (byte)(CHRRAMSIZE & 0x0F);
                 // PRG size is counted in 16 KB units and CHR in 8 KB units, e.g. 256 KB PRG gives
                 // 16 and 128 KB CHR gives 16.
-                int combinedprg = ((PRGSIZE / 1024) / 16);
-                int combinedchr = ((CHRSIZE / 1024) / 8);
+                int combinedprg = ((prgSizeBytes / 1024) / 16);
+                int combinedchr = ((chrSizeBytes / 1024) / 8);
                 byte prgByte1 = (byte)(combinedprg & 0xFF);
                 byte chrByte1 = (byte)(combinedchr & 0xFF);
                 // The upper 4 bits of each unit count go into byte 9, CHR in the high nibble and
@@ -167,18 +167,18 @@ namespace RetroBlaster2._0._1
 
                 SetText("Dumping PRG...");
 
-                byte[] prgoutputdata = new byte[PRGSIZE];
-                byte[] chroutputdata = new byte[CHRSIZE];
+                byte[] prgoutputdata = new byte[prgSizeBytes];
+                byte[] chroutputdata = new byte[chrSizeBytes];
            
-                progressBar1.BeginInvoke(new Action(() => { progressBar1.Maximum = PRGSIZE + CHRSIZE; }));
+                progressBar1.BeginInvoke(new Action(() => { progressBar1.Maximum = prgSizeBytes + chrSizeBytes; }));
                 progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = 0; }));
 
                 int bank_num = 0;
 
                 // Each outer pass selects one PRG bank through the script and reads PrgBankSize KB
-                // of it. PRGSIZE should be a multiple of the bank size, or the last read runs past
-                // the array.
-                for (int fullFile = 0; fullFile < PRGSIZE; fullFile += PrgBankSize * 1024)
+                // of it. prgSizeBytes should be a multiple of the bank size, or the last read runs
+                // past the array.
+                for (int fullFile = 0; fullFile < prgSizeBytes; fullFile += PrgBankSize * 1024)
                 {
                     BankScriptEngine.ExecutePhase(BankScriptEngine.Phase.Prg, bank_num, 0, scriptProgram,
                         (addr, val) => WriteMapper(addr, val));
@@ -211,12 +211,12 @@ namespace RetroBlaster2._0._1
                 myport.Write(setupNES, 0, 1);
                 Thread.Sleep(1000);
 
-                if (CHRSIZE > 0)
+                if (chrSizeBytes > 0)
                 {
                     AppendText(Environment.NewLine);
                     AppendText("Dumping CHR...");
 
-                    for (int fullFile = 0; fullFile < CHRSIZE; fullFile += ChrBankSize * 1024)
+                    for (int fullFile = 0; fullFile < chrSizeBytes; fullFile += ChrBankSize * 1024)
                     {
                         // For CHR the bank counter goes in the second argument, and PRG bank stays
                         // 0.
@@ -233,7 +233,7 @@ namespace RetroBlaster2._0._1
 
                             int bytesToRead = 512;
 
-                            progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = PRGSIZE + fullFile + incoming; }));
+                            progressBar1.BeginInvoke(new Action(() => { progressBar1.Value = prgSizeBytes + fullFile + incoming; }));
 
                             while (myport.BytesToRead < 512) { Thread.Sleep(1); };
 
@@ -301,8 +301,8 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.DiscardOutBuffer();
 
                 // A known game supplies its size in bytes, otherwise the typed value is in KB.
-                int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(prgInput));
-                int combinedprg = ((PRGSIZE / 16));
+                int prgSizeKb = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(prgInput));
+                int combinedprg = ((prgSizeKb / 16));
                 byte byteflag6 = 0x00;
                 byte prgByte1 = Convert.ToByte(combinedprg);
                 byte chrByte1 = Convert.ToByte(0);
@@ -323,7 +323,7 @@ namespace RetroBlaster2._0._1
                 Thread.Sleep(1000);
 
                 int incoming = 0;
-                int prgfileSize = PRGSIZE * 1024;
+                int prgfileSize = prgSizeKb * 1024;
                 byte[] prgoutputdata = new byte[prgfileSize];
 
                 progressBar1.BeginInvoke(new Action(() => { progressBar1.Maximum = (prgfileSize); }));
@@ -434,10 +434,10 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.DiscardInBuffer();
                 RetroBlaster.myport.DiscardOutBuffer();
 
-                int CHRSIZE = ((gameFound) ? this.CHRSIZE / 1024 : Convert.ToInt16(chrInput));
-                int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(prgInput));
-                int combinedprg = ((PRGSIZE / 16));
-                int combinedchr = ((CHRSIZE / 8));
+                int chrSizeKb = ((gameFound) ? this.CHRSIZE / 1024 : Convert.ToInt16(chrInput));
+                int prgSizeKb = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(prgInput));
+                int combinedprg = ((prgSizeKb / 16));
+                int combinedchr = ((chrSizeKb / 8));
                 byte prgByte1 = Convert.ToByte(combinedprg);
                 byte chrByte1 = Convert.ToByte(combinedchr);
                 // Flags 6 is 0x52 with battery RAM and 0x50 without, as for mapper 19 below.
@@ -458,8 +458,8 @@ namespace RetroBlaster2._0._1
                 Thread.Sleep(1000);
 
                 int incoming = 0;
-                int prgfileSize = PRGSIZE * 1024;
-                int chrfileSize = CHRSIZE * 1024;
+                int prgfileSize = prgSizeKb * 1024;
+                int chrfileSize = chrSizeKb * 1024;
                 byte[] prgoutputdata = new byte[prgfileSize];
                 byte[] chroutputdata = new byte[chrfileSize];
 
@@ -606,10 +606,10 @@ namespace RetroBlaster2._0._1
                 RetroBlaster.myport.DiscardInBuffer();
                 RetroBlaster.myport.DiscardOutBuffer();
 
-                int CHRSIZE = ((gameFound) ? this.CHRSIZE / 1024 : Convert.ToInt16(chrInput));
-                int PRGSIZE = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(prgInput));
-                int combinedprg = ((PRGSIZE / 16));
-                int combinedchr = ((CHRSIZE / 8));
+                int chrSizeKb = ((gameFound) ? this.CHRSIZE / 1024 : Convert.ToInt16(chrInput));
+                int prgSizeKb = ((gameFound) ? this.PRGSIZE / 1024 : Convert.ToInt16(prgInput));
+                int combinedprg = ((prgSizeKb / 16));
+                int combinedchr = ((chrSizeKb / 8));
                 byte byteflag6 = 0x00;
                 byte prgByte1 = Convert.ToByte(combinedprg);
                 byte chrByte1 = Convert.ToByte(combinedchr);
@@ -633,8 +633,8 @@ namespace RetroBlaster2._0._1
                 Thread.Sleep(1000);
 
                 int incoming = 0;
-                int prgfileSize = PRGSIZE * 1024;
-                int chrfileSize = CHRSIZE * 1024;
+                int prgfileSize = prgSizeKb * 1024;
+                int chrfileSize = chrSizeKb * 1024;
                 byte[] prgoutputdata = new byte[prgfileSize];
                 byte[] chroutputdata = new byte[chrfileSize];
 
