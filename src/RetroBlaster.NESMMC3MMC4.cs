@@ -299,14 +299,14 @@ namespace RetroBlaster2._0._1
             busy = false;
             myport.Write(idPRG_MMC3, 0, 1);
             System.Threading.Thread.Sleep(1000);
-            int prgbit3upper = myport.ReadByte();
+            int prgChipId = myport.ReadByte();
             myport.Write(idPRG_MMC3_8mbit, 0, 1);
             System.Threading.Thread.Sleep(1000);
-            int prgdratbit = myport.ReadByte();
+            int prgChipId8mbit = myport.ReadByte();
             // Hex text is uppercase and not zero-padded. Example: 0xB5 becomes "B5" and 0x0B
             // becomes "B". The chip checks below compare these strings.
-            string prgupperhexid = prgbit3upper.ToString("X");
-            string prghexbit = prgdratbit.ToString("X");
+            string prgChipIdHex = prgChipId.ToString("X");
+            string prgChipIdHex8mbit = prgChipId8mbit.ToString("X");
 
             //start timer now
             Stopwatch sw = new Stopwatch();
@@ -332,7 +332,7 @@ namespace RetroBlaster2._0._1
                 {
                     // "D6" from the second id byte selects the 8-megabit erase command. Otherwise
                     // the erase covers PRG and CHR only when the image has CHR data.
-                    if (prghexbit != "D6")
+                    if (prgChipIdHex8mbit != "D6")
                     {
                         SetText("Erasing cart, please wait...");
                         if (chrsize > 0)
@@ -380,11 +380,11 @@ namespace RetroBlaster2._0._1
 
                 // prgnum is a count of 8KB banks: 16 banks is 128KB, 32 is 256KB and 64 is 512KB.
                 // Any id not listed falls through to 64.
-                if (prgupperhexid == "B5" || prgupperhexid == "20")
+                if (prgChipIdHex == "B5" || prgChipIdHex == "20")
                 {
                     prgnum = 16;
                 }
-                else if (prgupperhexid == "B6")
+                else if (prgChipIdHex == "B6")
                 {
                     prgnum = 32;
                 }
@@ -774,7 +774,7 @@ namespace RetroBlaster2._0._1
                     }
 
                     //512KB PRG
-                    else if (prgupperhexid == "B7" || prgupperhexid == "D7")
+                    else if (prgChipIdHex == "B7" || prgChipIdHex == "D7")
                     {
                         byte[] prgfullsizeE = new byte[524288];
                         Array.ConstrainedCopy(nesgame, 0x0010, prgfullsizeE, 0, 524288);
@@ -795,7 +795,7 @@ namespace RetroBlaster2._0._1
                     }
 
                     //8MBIT MMC3
-                    else if (prghexbit == "D6")
+                    else if (prgChipIdHex8mbit == "D6")
                     {
                         // 128 banks of 8KB is 1MB, the full size of the 8-megabit chip.
                         prgnum = 128;
@@ -835,7 +835,7 @@ namespace RetroBlaster2._0._1
                         SetText("Game too large for this Blaster. Please select a game with a PRG size of 256KB or less.");
                         AppendText(System.Environment.NewLine);
                         // The first id byte is shown so the unsupported chip can be recognised.
-                        AppendText("Error code: " + prgupperhexid);
+                        AppendText("Error code: " + prgChipIdHex);
                     }
                 }
                 else

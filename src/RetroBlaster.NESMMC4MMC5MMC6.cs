@@ -585,17 +585,17 @@ namespace RetroBlaster2._0._1
             // skipFirstWrites is always 0 here, so the dump branch always runs and the else branch
             // only closes the port.
             int skipFirstWrites = 0;
-            int incoming;
+            int chunkSize;
 
             if (isMini == true)
             {
                 // The Mini returns 2048 bytes per request and the other reader 512, and every
                 // block loop below steps by this amount.
-                incoming = 2048;
+                chunkSize = 2048;
             }
             else
             {
-                incoming = 512;
+                chunkSize = 512;
             }
             //**********************
             if (skipFirstWrites == 0)
@@ -659,21 +659,21 @@ namespace RetroBlaster2._0._1
                 // to 31.
                 for (int fullFile = 0; fullFile < (prgfileSize * 1024); fullFile += 8192)// added buffer size
                 {
-                    for (int i = 0; i < 8192; i += incoming)
+                    for (int i = 0; i < 8192; i += chunkSize)
                     {
                         RetroBlaster.myport.Write(dumpMMC3_PRG, 0, 1);
                         // Each request sends the offset within the bank, then the bank number,
                         // each followed by 'n'.
                         RetroBlaster.myport.Write(i + "n");
                         RetroBlaster.myport.Write(prgsectionOffset + "n");
-                        int addamount = incoming;
+                        int addamount = chunkSize;
                         progressBar1.BeginInvoke((Action)(() => progressBar1.Value = (fullFile + i)));
 
                         do
                         {
                             System.Threading.Thread.Sleep(1);
                         }
-                        while (RetroBlaster.myport.BytesToRead < incoming);
+                        while (RetroBlaster.myport.BytesToRead < chunkSize);
 
                         // Bytes land at fullFile + i, so the buffer ends up in bank order with no
                         // gaps.
@@ -703,18 +703,18 @@ namespace RetroBlaster2._0._1
                 // values sent are 0, 2, 4 and so on.
                 for (int fullFile = 0; fullFile < (chrfileSize * 1024); fullFile += 4096)// actual code, added add amount
                 {
-                    for (int i = 0; i < 4096; i += incoming)
+                    for (int i = 0; i < 4096; i += chunkSize)
                     {
                         RetroBlaster.myport.Write(dumpMMC3_CHR, 0, 1);
                         RetroBlaster.myport.Write(i + "n");
                         RetroBlaster.myport.Write(prgsectionOffset + "n");
-                        int addamount = incoming;
+                        int addamount = chunkSize;
                         progressBar1.BeginInvoke((Action)(() => progressBar1.Value = ((prgfileSize * 1024) + fullFile + i)));
                         do
                         {
                             System.Threading.Thread.Sleep(1);
                         }
-                        while (RetroBlaster.myport.BytesToRead < incoming);
+                        while (RetroBlaster.myport.BytesToRead < chunkSize);
 
                         RetroBlaster.myport.Read(chrsectionBuffer, (i + fullFile), addamount);
                         if (isMini == true)
@@ -795,20 +795,20 @@ namespace RetroBlaster2._0._1
         private void NES_MMC4_dump(bool enable)
         {
 
-            bool findingFlag = false;
+            bool inputMissing = false;
 
-            int incoming;
-            string prgFileSize = "0";
-            string chrFileSize = "0";
+            int chunkSize;
+            string prgInput = "0";
+            string chrInput = "0";
             string userInput = "V";
 
             if (isMini == true)
             {
-                incoming = 2048;
+                chunkSize = 2048;
             }
             else
             {
-                incoming = 512;
+                chunkSize = 512;
             }
 
 
@@ -817,21 +817,21 @@ namespace RetroBlaster2._0._1
             // below.
             if (!gameFound)  //if we didn't find the drop-down game, do bologna
             {
-                prgFileSize = Microsoft.VisualBasic.Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
-                chrFileSize = Microsoft.VisualBasic.Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
+                prgInput = Microsoft.VisualBasic.Interaction.InputBox("Please enter the PRG file size, in KBytes.", "PRG File Size", "", -1, -1);
+                chrInput = Microsoft.VisualBasic.Interaction.InputBox("Please enter the CHR file size, in KBytes. Enter 0 if game uses CHR-RAM.", "CHR File Size", "", -1, -1);
                 userInput = Microsoft.VisualBasic.Interaction.InputBox("Does this game use SRAM for battery-backed saving? Y for Yes, N for No.", "SRAM Saving", "", -1, -1);
 
-                if (string.IsNullOrEmpty(prgFileSize) || string.IsNullOrEmpty(chrFileSize) || string.IsNullOrEmpty(userInput))
+                if (string.IsNullOrEmpty(prgInput) || string.IsNullOrEmpty(chrInput) || string.IsNullOrEmpty(userInput))
                 {
-                    findingFlag = true;
+                    inputMissing = true;
                     MessageBox.Show("Input boxes cannot be left blank.");
                 }
             }
            
 
-            // The body always ends in a break, so it runs at most once. findingFlag set by a blank
+            // The body always ends in a break, so it runs at most once. inputMissing set by a blank
             // entry skips it entirely.
-            while (!findingFlag)
+            while (!inputMissing)
             {
                 RetroBlaster.myport.DiscardInBuffer();
                 RetroBlaster.myport.DiscardOutBuffer();
@@ -850,8 +850,8 @@ namespace RetroBlaster2._0._1
                 {
                     // Convert.ToInt16 throws on non-numeric input, so a non-blank but invalid
                     // entry still stops this routine with an exception.
-                    chrfileSize = Convert.ToInt16(chrFileSize);
-                    prgfileSize = Convert.ToInt16(prgFileSize);
+                    chrfileSize = Convert.ToInt16(chrInput);
+                    prgfileSize = Convert.ToInt16(prgInput);
                 }
   
 
@@ -933,7 +933,7 @@ namespace RetroBlaster2._0._1
                 // block, not just once per bank.
                 for (int fullFile = 0; fullFile < prgfileSizeB; fullFile += 16384)// added buffer size
                 {
-                    for (int i = 0; i < 16384; i += incoming)
+                    for (int i = 0; i < 16384; i += chunkSize)
                     {
                         RetroBlaster.myport.Write(writeBankNES, 0, 1);
                         RetroBlaster.myport.Write("40960n");
@@ -943,14 +943,14 @@ namespace RetroBlaster2._0._1
                         // the bank.
                         RetroBlaster.myport.Write(dumpCamerica, 0, 1);
                         RetroBlaster.myport.Write(i + "n");
-                        int addamount = incoming;
+                        int addamount = chunkSize;
                         progressBar1.BeginInvoke((Action)(() => progressBar1.Value = (fullFile + i)));
 
                         do
                         {
                             System.Threading.Thread.Sleep(1);
                         }
-                        while (RetroBlaster.myport.BytesToRead < incoming);
+                        while (RetroBlaster.myport.BytesToRead < chunkSize);
 
                         RetroBlaster.myport.Read(prgsectionBuffer, (i + fullFile), addamount);
                         if (isMini == true)
@@ -1001,7 +1001,7 @@ namespace RetroBlaster2._0._1
                     RetroBlaster.myport.Write((chrBankRegister + 4096) + "n");
                     RetroBlaster.myport.Write(prgsectionOffset + "n");
 
-                    // CHR blocks are always 512 bytes here, even on the Mini, whatever incoming is
+                    // CHR blocks are always 512 bytes here, even on the Mini, whatever chunkSize is
                     // set to.
                     for (int i = 0; i < 4096; i += 512) //chr a0-a15 written
                     {
@@ -1137,8 +1137,8 @@ namespace RetroBlaster2._0._1
             // The ID byte is compared as uppercase hex with no leading zero, so 0x20 is matched as
             // "20".
             int chipId = RetroBlaster.myport.ReadByte();
-            string check = chipId.ToString("X");
-            if (check == "B6" || check == "B5" || check == "B7" || check == "D7" || check == "20" || check == "A4") // 04-07-23 flash B5, bexiga B7, 512kb B6, 512dehw D7, 4M 20
+            string chipIdHex = chipId.ToString("X");
+            if (chipIdHex == "B6" || chipIdHex == "B5" || chipIdHex == "B7" || chipIdHex == "D7" || chipIdHex == "20" || chipIdHex == "A4") // 04-07-23 flash B5, bexiga B7, 512kb B6, 512dehw D7, 4M 20
             {
                 while (!failedFlag)
                 {
