@@ -645,8 +645,7 @@ namespace RetroBlaster2._0._1
                             AppendText("Elapsed Time: " + elapsedTime);
                             if (dontPlaySound.Checked == false) { playSimpleSound(); }
                         }
-                        // The port is closed again after the success path already closed it. It is
-                        // also closed again at 681.
+                        // The port is closed again after the success path already closed it.
                         myport.Close();
                     }
 
